@@ -1,0 +1,129 @@
+using System;
+using Avalonia.Controls;
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace GcsX.ViewModels;
+
+public partial class MainViewModel : ViewModelBase, IParametersViewModel, IDisposable
+{
+    /// <summary>
+    /// Each attribute raises PropertyChanged for a computed layout member whenever this flag
+    /// changes; a computed member that reads this flag but is missing here will not refresh in the
+    /// view.
+    /// </summary>
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(ConnectionColumnWidth))]
+    [NotifyPropertyChangedFor(nameof(WorkspaceColumnWidth))]
+    [NotifyPropertyChangedFor(nameof(SplitterColumnWidth))]
+    [NotifyPropertyChangedFor(nameof(BothPanelsExpanded))]
+    [NotifyPropertyChangedFor(nameof(IsSidebarExpanded))]
+    [NotifyPropertyChangedFor(nameof(LeftColumnMinWidth))]
+    [NotifyPropertyChangedFor(nameof(ConnectionMinWidth))]
+    private bool _isLeftPanelExpanded = true;
+
+    /// <summary>
+    /// The list also covers LeftColumnMaxWidth and WorkspaceMinWidth, which the left-panel flag
+    /// does not list, so the two sets must be kept in step with each other by hand.
+    /// </summary>
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(ConnectionColumnWidth))]
+    [NotifyPropertyChangedFor(nameof(WorkspaceColumnWidth))]
+    [NotifyPropertyChangedFor(nameof(SplitterColumnWidth))]
+    [NotifyPropertyChangedFor(nameof(BothPanelsExpanded))]
+    [NotifyPropertyChangedFor(nameof(IsSidebarExpanded))]
+    [NotifyPropertyChangedFor(nameof(LeftColumnMinWidth))]
+    [NotifyPropertyChangedFor(nameof(LeftColumnMaxWidth))]
+    [NotifyPropertyChangedFor(nameof(WorkspaceMinWidth))]
+    private bool _isWorkspaceExpanded = false;
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(LeftPanelPinIcon))]
+    [NotifyPropertyChangedFor(nameof(LeftPanelPinTooltip))]
+    private bool _isLeftPanelPinned = true;
+
+    /// <summary>
+    /// Star units split the remaining width by ratio: with the workspace at 3*, this column starts
+    /// near 0.15 / 3.15 of the space.
+    /// </summary>
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(SplitterColumnWidth))]
+    [NotifyPropertyChangedFor(nameof(BothPanelsExpanded))]
+    private GridLength _connectionColumnWidth = new GridLength(0.15, GridUnitType.Star);
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(SplitterColumnWidth))]
+    [NotifyPropertyChangedFor(nameof(BothPanelsExpanded))]
+    private GridLength _workspaceColumnWidth = new GridLength(3, GridUnitType.Star);
+
+    /// <summary>
+    /// Zero pixels keeps the middle column collapsed until a new width is assigned.
+    /// </summary>
+    [ObservableProperty] private GridLength _middleColumnWidth = new GridLength(0, GridUnitType.Pixel);
+
+    /// <summary>
+    /// The view flags are separate booleans, so nothing here stops two of them from being true at
+    /// once; the computed members that read them decide the result.
+    /// </summary>
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(IsParameterView))]
+    [NotifyPropertyChangedFor(nameof(ShowParameterColumns))]
+    [NotifyPropertyChangedFor(nameof(ShowFlightArea))]
+    private bool _isFlightView = false;
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(IsParameterView))]
+    [NotifyPropertyChangedFor(nameof(ShowParameterColumns))]
+    [NotifyPropertyChangedFor(nameof(ShowPlanArea))]
+    private bool _isPlanView = false;
+
+    /// <summary>
+    /// Starts null until it is first assigned.
+    /// </summary>
+    [ObservableProperty] private string _planStatusText;
+
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(IsParameterView))]
+    [NotifyPropertyChangedFor(nameof(ShowParameterColumns))]
+    [NotifyPropertyChangedFor(nameof(ShowFlightArea))]
+    [NotifyPropertyChangedFor(nameof(ShowPlanArea))]
+    [NotifyPropertyChangedFor(nameof(ShowFirmwareArea))]
+    private bool _isFirmwareView = false;
+
+    /// <summary>
+    /// Changing the setup view refreshes every IsXxxSelected member and the title, icon and
+    /// description, since all of them depend on this flag; a new setup page needs its own entry
+    /// here.
+    /// </summary>
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(IsParameterView))]
+    [NotifyPropertyChangedFor(nameof(ShowParameterColumns))]
+    [NotifyPropertyChangedFor(nameof(ShowFlightArea))]
+    [NotifyPropertyChangedFor(nameof(ShowPlanArea))]
+    [NotifyPropertyChangedFor(nameof(ShowSetupArea))]
+    [NotifyPropertyChangedFor(nameof(SetupViewTitle))]
+    [NotifyPropertyChangedFor(nameof(SetupViewIcon))]
+    [NotifyPropertyChangedFor(nameof(SetupViewDescription))]
+    [NotifyPropertyChangedFor(nameof(IsFrameTypeSelected))]
+    [NotifyPropertyChangedFor(nameof(IsAccelCalibSelected))]
+    [NotifyPropertyChangedFor(nameof(IsCompassSelected))]
+    [NotifyPropertyChangedFor(nameof(IsRadioCalibSelected))]
+    [NotifyPropertyChangedFor(nameof(IsEscCalibSelected))]
+    [NotifyPropertyChangedFor(nameof(IsFlightModesSelected))]
+    [NotifyPropertyChangedFor(nameof(IsFailsafeSelected))]
+    [NotifyPropertyChangedFor(nameof(IsHardwareIdSelected))]
+    [NotifyPropertyChangedFor(nameof(IsGeoFenceSelected))]
+    [NotifyPropertyChangedFor(nameof(IsPidTuningSelected))]
+    [NotifyPropertyChangedFor(nameof(IsMotorTestSelected))]
+    [NotifyPropertyChangedFor(nameof(IsBatteryMonitorSelected))]
+    [NotifyPropertyChangedFor(nameof(IsServoOutputSelected))]
+    [NotifyPropertyChangedFor(nameof(IsSitlSelected))]
+    [NotifyPropertyChangedFor(nameof(IsNtripRtkSelected))]
+    [NotifyPropertyChangedFor(nameof(IsAntennaSelected))]
+    [NotifyPropertyChangedFor(nameof(IsInsPositionSelected))]
+    [NotifyPropertyChangedFor(nameof(IsSerialPortsSelected))]
+    [NotifyPropertyChangedFor(nameof(IsJoystickSelected))]
+    [NotifyPropertyChangedFor(nameof(IsGimbalSelected))]
+    [NotifyPropertyChangedFor(nameof(IsCompassMotSelected))]
+    [NotifyPropertyChangedFor(nameof(ShowSetupPlaceholder))]
+    private bool _isSetupView = false;
+}

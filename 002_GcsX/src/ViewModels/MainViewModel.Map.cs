@@ -1,0 +1,27 @@
+using System.Net.Http;
+using System.Text.Json;
+using CommunityToolkit.Mvvm.ComponentModel;
+using Avalonia.Input;
+using Avalonia.Media;
+using Mapsui;
+using Mapsui.Projections;
+using Mapsui.Layers;
+using GcsX.Config;
+using GcsX.IO;
+using GcsX.Models;
+using GcsX.Services;
+using GcsX.Serial;
+
+namespace GcsX.ViewModels;
+
+public partial class MainViewModel
+{
+    /// <summary>
+    /// Null means no saved location is selected.
+    /// </summary>
+    [ObservableProperty] private FavoriteLocation? _selectedFavorite;
+    /// <summary>
+    /// Off by default, so the elevation profile stays hidden until enabled.
+    /// </summary>
+    [ObservableProperty] private bool _showElevationProfile;
+}

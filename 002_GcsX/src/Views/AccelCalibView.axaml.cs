@@ -1,0 +1,15 @@
+using Avalonia.Controls;
+
+namespace GcsX.Views
+{
+    public partial class AccelCalibView : UserControl
+    {
+        /// <summary>
+        /// Markup binds to MainViewModel, so DataContext must supply one.
+        /// </summary>
+        public AccelCalibView()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,12 @@
+using Avalonia.Controls;
+
+namespace GcsX.Views;
+
+public partial class GimbalCardView : UserControl
+{
+    public GimbalCardView()
+    {
+        // Loads the XAML, whose compiled bindings expect a GimbalViewModel DataContext.
+        InitializeComponent();
+    }
+}

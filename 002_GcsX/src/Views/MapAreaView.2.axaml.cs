@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace GcsX.Views;
+
+public partial class MapAreaView : UserControl
+{
+}

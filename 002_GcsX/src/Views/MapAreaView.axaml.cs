@@ -1,0 +1,7 @@
+namespace GcsX.Views;
+
+using Avalonia.Controls;
+
+public partial class MapAreaView : UserControl
+{
+}

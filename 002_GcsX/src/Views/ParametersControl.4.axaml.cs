@@ -1,0 +1,8 @@
+using Avalonia.Controls;
+
+namespace GcsX.Views
+{
+    public partial class ParametersControl : UserControl
+    {
+    }
+}

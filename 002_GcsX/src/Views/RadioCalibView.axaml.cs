@@ -1,0 +1,13 @@
+using Avalonia.Controls;
+
+namespace GcsX.Views
+{
+    public partial class RadioCalibView : UserControl
+    {
+        public RadioCalibView()
+        {
+            // Bindings are compiled against RadioCalibViewModel, so DataContext must be one.
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,242 @@
+using System;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
+using Avalonia.Data;
+using Avalonia.Data.Converters;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Layout;
+using Avalonia.Markup.Xaml.MarkupExtensions;
+using Avalonia.Media;
+using Avalonia.Media.Immutable;
+using Avalonia.Styling;
+using Avalonia.Threading;
+using GcsX.Controls;
+using GcsX.Infrastructure;
+using GcsX.Themes;
+
+namespace GcsX.Views;
+
+public partial class TelemetryBarView : UserControl
+{
+    public TelemetryBarView()
+    {
+        InitializeComponent();
+    }
+
+    private void InitializeComponent()
+    {
+        UseLayoutRounding = true;
+
+        Styles.Add(new Style(x => x.OfType<PwmProgressBar>().Class("pwm-cell"))
+        {
+            Setters =
+            {
+                new Setter(PwmProgressBar.MinimumProperty, 1000d),
+                new Setter(PwmProgressBar.MaximumProperty, 2000d),
+                new Setter(TemplatedControl.BackgroundProperty, new DynamicResourceExtension("SurfaceAlt2Brush")),
+                new Setter(TemplatedControl.BorderBrushProperty, new DynamicResourceExtension("PanelBorderBrush")),
+                new Setter(TemplatedControl.BorderThicknessProperty, new Thickness(1)),
+                new Setter(TemplatedControl.CornerRadiusProperty, new CornerRadius(4)),
+                new Setter(Layoutable.WidthProperty, 33d),
+                new Setter(Layoutable.HeightProperty, 19d),
+            }
+        });
+        Styles.Add(new Style(x => x.OfType<PwmProgressBar>().Class("pwm-rc"))
+        {
+            Setters =
+            {
+                new Setter(TemplatedControl.ForegroundProperty, new DynamicResourceExtension("AccentBrush")),
+            }
+        });
+        Styles.Add(new Style(x => x.OfType<PwmProgressBar>().Class("pwm-out"))
+        {
+            Setters =
+            {
+                new Setter(TemplatedControl.ForegroundProperty, new ImmutableSolidColorBrush(0xFFFFD166)),
+            }
+        });
+        Styles.Add(new Style(x => x.OfType<Border>().Class("pwm-group"))
+        {
+            Setters =
+            {
+                new Setter(Border.BackgroundProperty, new DynamicResourceExtension("SurfaceAltBrush")),
+                new Setter(Border.BorderBrushProperty, new DynamicResourceExtension("PanelBorderBrush")),
+                new Setter(Border.BorderThicknessProperty, new Thickness(1)),
+                new Setter(Border.CornerRadiusProperty, new CornerRadius(5)),
+                new Setter(Border.PaddingProperty, new Thickness(3, 1, 3, 1)),
+            }
+        });
+        Styles.Add(new Style(x => x.OfType<TextBlock>().Class("pwm-group-label"))
+        {
+            Setters =
+            {
+                new Setter(TextBlock.FontSizeProperty, 11d),
+                new Setter(TextBlock.FontWeightProperty, FontWeight.Bold),
+                new Setter(TextBlock.ForegroundProperty, new DynamicResourceExtension("TextDimBrush")),
+                new Setter(Layoutable.VerticalAlignmentProperty, VerticalAlignment.Center),
+                new Setter(Layoutable.MarginProperty, new Thickness(0, 0, 2, 0)),
+            }
+        });
+        Styles.Add(new Style(x => x.OfType<TextBlock>().Class("active-alert"))
+        {
+            Setters =
+            {
+                new Setter(TextBlock.FontSizeProperty, 12d),
+                new Setter(TextBlock.FontWeightProperty, FontWeight.Bold),
+                new Setter(TextBlock.ForegroundProperty, new DynamicResourceExtension("AccentAmberFg")),
+            }
+        });
+        Styles.Add(new Style(x => x.OfType<TextBlock>().Class("active-alert").Class("critical"))
+        {
+            Setters =
+            {
+                new Setter(TextBlock.ForegroundProperty, new DynamicResourceExtension("DangerFg")),
+            }
+        });
+
+        var bar = new Border
+        {
+            BorderThickness = new Thickness(0, 1, 0, 0),
+            Padding = new Thickness(8, 2, 8, 2),
+        };
+        bar.Bind(Border.BackgroundProperty, new DynamicResourceExtension("SurfaceAltBrush"));
+        bar.Bind(Border.BorderBrushProperty, new DynamicResourceExtension("PanelBorderBrush"));
+
+        MenuItem Toggle(string header, string path)
+        {
+            var item = new MenuItem { Header = header, ToggleType = MenuItemToggleType.CheckBox };
+            item.Bind(MenuItem.IsCheckedProperty,
+                new ReflectionBinding(path) { Mode = BindingMode.TwoWay, FallbackValue = true });
+            return item;
+        }
+
+        var resetLayout = new MenuItem { Header = "Reset Layout" };
+        resetLayout.Bind(MenuItem.CommandProperty, new ReflectionBinding("ResetStatusLayoutCommand"));
+
+        bar.ContextMenu = new ContextMenu
+        {
+            Items =
+            {
+                Toggle("Flight Mode", "FlightModeItem.IsVisible"),
+                new MenuItem
+                {
+                    Header = "Attitude (RPY)",
+                    Items =
+                    {
+                        Toggle("Roll", "RollItem.IsVisible"),
+                        Toggle("Pitch", "PitchItem.IsVisible"),
+                        Toggle("Yaw", "YawItem.IsVisible"),
+                    }
+                },
+                new MenuItem
+                {
+                    Header = "Voltage",
+                    Items =
+                    {
+                        Toggle("Volt 1", "Volt1Item.IsVisible"),
+                        Toggle("Volt 2", "Volt2Item.IsVisible"),
+                    }
+                },
+                Toggle("Altitude", "AltitudeItem.IsVisible"),
+                new MenuItem
+                {
+                    Header = "GPS",
+                    Items =
+                    {
+                        Toggle("GPS 1", "Gps1Item.IsVisible"),
+                        Toggle("GPS 2", "Gps2Item.IsVisible"),
+                    }
+                },
+                new Separator(),
+                Toggle("RC Input", "RcInputItem.IsVisible"),
+                Toggle("Servo Output", "ServoOutputItem.IsVisible"),
+                new Separator(),
+                resetLayout,
+            }
+        };
+
+        var items = new ItemsControl
+        {
+            ItemsPanel = new FuncTemplate<Panel?>(CreateStatusItemsPanel),
+            ItemTemplate = new FuncDataTemplate<object>((_, _) => CreateStatusItemCell()),
+        };
+        items.Bind(ItemsControl.ItemsSourceProperty, new ReflectionBinding("StatusItems"));
+        items.AddHandler(PointerMovedEvent, OnTelemetryItemPointerMoved,
+            RoutingStrategies.Direct | RoutingStrategies.Bubble);
+        items.AddHandler(PointerReleasedEvent, OnTelemetryItemPointerReleased,
+            RoutingStrategies.Direct | RoutingStrategies.Bubble);
+
+        var activeAlert = new TextBlock { Classes = { "active-alert" } };
+        activeAlert.BindClass("critical", new ReflectionBinding("IsActiveAlertCritical"), null);
+        activeAlert.Bind(TextBlock.TextProperty, new ReflectionBinding("ActiveAlert") { StringFormat = "⚠ {0}" });
+        activeAlert.Bind(IsVisibleProperty, new ReflectionBinding("ActiveAlert") { Converter = ObjectConverters.IsNotNull });
+
+        var externalControl = new TextBlock { Text = "🔌 외부 제어 켜짐", FontSize = 11 };
+        externalControl.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("AccentBrush"));
+        externalControl.Bind(IsVisibleProperty, new ReflectionBinding("IsExternalControlEnabled"));
+
+        bar.Child = new StackPanel
+        {
+            Spacing = 8,
+            Children = { items, activeAlert, externalControl }
+        };
+
+        Content = bar;
+    }
+
+    private const string CellDragMime = "x-gcsx/status-cell";
+
+    private string? _cellMaybeId, _cellDragId;
+    private Point     _cellPressPt;
+    private IPointer? _cellPointer;
+
+    /// <summary>
+    /// Starts a drag only after the pointer moves more than 5 px on either axis from the press
+    /// point, so a plain click never turns into a drag.
+    /// </summary>
+    private void OnTelemetryItemPointerMoved(object? sender, PointerEventArgs e)
+    {
+        if (DataContext is MainViewModel { StatusItems: { } items } vm
+            && _cellMaybeId is { } srcId && _cellDragId is null
+            && e.Source is Control src && src.DataContext is StatusItem srcItem && srcItem.Id == srcId)
+        {
+            var p = e.GetPosition(this);
+            if (Math.Abs(p.X - _cellPressPt.X) > 5 || Math.Abs(p.Y - _cellPressPt.Y) > 5)
+            {
+                // Set before the async drag begins so later move events skip this block and a
+                // second drag cannot start.
+                _cellDragId = srcId;
+                DataTransfer data = new DataTransfer();
+                data.Add(DataTransferItem.Create(CellDragMime, srcId));
+                // Runs the drag from the dispatcher at Input priority; any exception from the drag
+                // is swallowed so a failed drag leaves the bar usable.
+                _ = Dispatcher.UIThread.InvokeAsync(async () =>
+                {
+                    try { await DragDrop.DoDragDropAsync(e, data, DragDropEffects.Move); }
+                    catch { }
+                }, DispatcherPriority.Input);
+            }
+        }
+    }
+
+    private void OnTelemetryItemPointerReleased(object? sender, PointerReleasedEventArgs e)
+    {
+        if (DataContext is MainViewModel vm)
+        {
+            // Layout is marked changed only when the view model reports the drop changed
+            // something.
+            if (_cellMaybeId is { } rid && _cellDragId is { } did && vm.DropStatusItem(rid, did))
+                vm.MarkDragLayoutChanged();
+            // The state is cleared on every release, dragged or not, so the next press starts
+            // fresh.
+            _cellMaybeId = null;
+            _cellDragId  = null;
+            _cellPointer?.Capture(null);
+            _cellPointer = null;
+            vm.CommitStatusItemDrag();
+        }
+    }
+}
