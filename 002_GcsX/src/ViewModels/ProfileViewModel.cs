@@ -12,8 +12,3 @@ public enum DiagnosticSeverity { Ok, Warning, Problem, NoData }
 public enum FlashResultSeverity { None, Success, Warning, Failure }
 
 public enum RadioCalChannelVerdict { Usable, NoSignal, TooLittleTravel }
-
-/// <summary>
-/// How the target system relates to the previous one: first seen, same, or changed.
-/// </summary>
-public enum TargetSystemChange { First, Same, Changed }
