@@ -26,34 +26,6 @@ public partial class MainViewModel : ViewModelBase, IParametersViewModel, IDispo
     private PortInfo? selectedPortInfo;
 
     [ObservableProperty]
-    private ObservableCollection<int> baudRates = [];
-
-    /// <summary>
-    /// Defaults to the connection manager's baud rate so a serial connect works without a manual
-    /// choice.
-    /// </summary>
-    [ObservableProperty]
-    private int selectedBaudRate = ConnectionManager.DefaultBaudRate;
-
-    [ObservableProperty]
-    private string portComboBoxBackground = "White";
-
-    [ObservableProperty]
-    private string tcpHost = ConnectionManager.DefaultTcpHost;
-
-    [ObservableProperty]
-    private int tcpPort = ConnectionManager.DefaultTcpPort;
-
-    [ObservableProperty]
-    private string udpHost = ConnectionManager.DefaultUdpHost;
-
-    [ObservableProperty]
-    private int udpPort = ConnectionManager.DefaultUdpPort;
-
-    [ObservableProperty]
-    private ObservableCollection<RecentConnection> recentNetworkConnections = [];
-
-    [ObservableProperty]
     private RecentConnection? selectedRecentConnection;
 
     /// <summary>
@@ -86,52 +58,13 @@ public partial class MainViewModel : ViewModelBase, IParametersViewModel, IDispo
     private string? logDownloadDirectory = LogDownloadStateStore.CreateDefaultLogDirectory();
 
     [ObservableProperty]
-    private bool useMavLinkFtp;
-
-    [ObservableProperty]
-    private string relayGcsToken;
-
-    [ObservableProperty]
     private LogAnalysisViewModel? activeLogAnalysis;
-
-    [ObservableProperty]
-    private string writeAllHotkey;
-
-    [ObservableProperty]
-    private string rebootHotkey;
-
-    [ObservableProperty]
-    private string searchHotkey;
-
-    [ObservableProperty]
-    private string openFileHotkey;
-
-    [ObservableProperty]
-    private string resetDefaultsHotkey;
-
-    [ObservableProperty]
-    private string statusText;
 
     [ObservableProperty]
     private double loadProgress;
 
-    /// <summary>
-    /// Starts at "0%" to match loadProgress at zero until the first progress update arrives.
-    /// </summary>
-    [ObservableProperty]
-    private string progressText = "0%";
-
-    /// <summary>
-    /// Starts at "00:00" so the elapsed field shows minutes and seconds before any load has run.
-    /// </summary>
-    [ObservableProperty]
-    private string loadElapsedText = "00:00";
-
     [ObservableProperty]
     private double ftpDownloadProgress;
-
-    [ObservableProperty]
-    private string ftpProgressText = "0%";
 
     [ObservableProperty]
     private bool isFtpProgressVisible = true;

@@ -7,21 +7,6 @@ namespace GcsX.ViewModels;
 public partial class MainViewModel : ViewModelBase, IParametersViewModel, IDisposable
 {
     /// <summary>
-    /// Each attribute raises PropertyChanged for a computed layout member whenever this flag
-    /// changes; a computed member that reads this flag but is missing here will not refresh in the
-    /// view.
-    /// </summary>
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(ConnectionColumnWidth))]
-    [NotifyPropertyChangedFor(nameof(WorkspaceColumnWidth))]
-    [NotifyPropertyChangedFor(nameof(SplitterColumnWidth))]
-    [NotifyPropertyChangedFor(nameof(BothPanelsExpanded))]
-    [NotifyPropertyChangedFor(nameof(IsSidebarExpanded))]
-    [NotifyPropertyChangedFor(nameof(LeftColumnMinWidth))]
-    [NotifyPropertyChangedFor(nameof(ConnectionMinWidth))]
-    private bool _isLeftPanelExpanded = true;
-
-    /// <summary>
     /// The list also covers LeftColumnMaxWidth and WorkspaceMinWidth, which the left-panel flag
     /// does not list, so the two sets must be kept in step with each other by hand.
     /// </summary>
@@ -35,30 +20,6 @@ public partial class MainViewModel : ViewModelBase, IParametersViewModel, IDispo
     [NotifyPropertyChangedFor(nameof(LeftColumnMaxWidth))]
     [NotifyPropertyChangedFor(nameof(WorkspaceMinWidth))]
     private bool _isWorkspaceExpanded = false;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(LeftPanelPinIcon))]
-    [NotifyPropertyChangedFor(nameof(LeftPanelPinTooltip))]
-    private bool _isLeftPanelPinned = true;
-
-    /// <summary>
-    /// Star units split the remaining width by ratio: with the workspace at 3*, this column starts
-    /// near 0.15 / 3.15 of the space.
-    /// </summary>
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(SplitterColumnWidth))]
-    [NotifyPropertyChangedFor(nameof(BothPanelsExpanded))]
-    private GridLength _connectionColumnWidth = new GridLength(0.15, GridUnitType.Star);
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(SplitterColumnWidth))]
-    [NotifyPropertyChangedFor(nameof(BothPanelsExpanded))]
-    private GridLength _workspaceColumnWidth = new GridLength(3, GridUnitType.Star);
-
-    /// <summary>
-    /// Zero pixels keeps the middle column collapsed until a new width is assigned.
-    /// </summary>
-    [ObservableProperty] private GridLength _middleColumnWidth = new GridLength(0, GridUnitType.Pixel);
 
     /// <summary>
     /// The view flags are separate booleans, so nothing here stops two of them from being true at
@@ -75,11 +36,6 @@ public partial class MainViewModel : ViewModelBase, IParametersViewModel, IDispo
     [NotifyPropertyChangedFor(nameof(ShowParameterColumns))]
     [NotifyPropertyChangedFor(nameof(ShowPlanArea))]
     private bool _isPlanView = false;
-
-    /// <summary>
-    /// Starts null until it is first assigned.
-    /// </summary>
-    [ObservableProperty] private string _planStatusText;
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsParameterView))]

@@ -8,23 +8,12 @@ namespace GcsX.ViewModels;
 public partial class MainViewModel : ViewModelBase, IParametersViewModel, IDisposable
 {
     /// <summary>
-    /// Source of the parameter grid; kept as one collection instance that the view binds to, so
-    /// refreshes should change its contents rather than swap it.
-    /// </summary>
-    [ObservableProperty] private ObservableCollection<ParameterTreeNodeViewModel> _gridParameters = new();
-
-    /// <summary>
     /// Changing the selection raises IsWriteSelectedEnabled too, so the write-selected command
     /// rechecks whether it can run.
     /// </summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsWriteSelectedEnabled))]
     private ParameterTreeNodeViewModel _selectedGridItem;
-    [ObservableProperty] private string _selectedParamName;
-    [ObservableProperty] private string _selectedParamDefault;
-    [ObservableProperty] private string _selectedParamDisplayName;
-    [ObservableProperty] private string _selectedParamDescription;
-    [ObservableProperty] private string _selectedParamUnits;
     /// <summary>
     /// Null means no lower bound; any change re-raises the range text and the out-of-range flag.
     /// </summary>
@@ -42,19 +31,10 @@ public partial class MainViewModel : ViewModelBase, IParametersViewModel, IDispo
     private float? _selectedParamMax;
     [ObservableProperty] private bool _selectedParamReadOnly;
     [ObservableProperty] private float _selectedParamValue;
-    /// <summary>
-    /// Edited value as typed; each keystroke re-raises IsSelectedValueOutOfRange, so the range
-    /// check follows the text, not SelectedParamValue.
-    /// </summary>
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsSelectedValueOutOfRange))]
-    private string _selectedParamValueText;
     [ObservableProperty] private ParameterOption _selectedEnumOption;
     [ObservableProperty] private bool _hasDroneIdParam;
-    [ObservableProperty] private ObservableCollection<string> _droneClassOptions;
     [ObservableProperty] private string _selectedDroneClass;
     [ObservableProperty] private bool _hasFcsIdParam;
-    [ObservableProperty] private ObservableCollection<string> _fcOptions;
     [ObservableProperty] private string _selectedFc;
     [ObservableProperty] private bool _isEnumEditorVisible;
     [ObservableProperty] private bool _isBitmaskEditorVisible;

@@ -30,23 +30,6 @@ namespace GcsX.ViewModels
         /// that property, not to the field.
         /// </summary>
         [ObservableProperty] private double _processMemoryUsage;
-        [ObservableProperty] private string _processMemoryText = "Memory: N/A";
-        [ObservableProperty] private string _systemMemoryText = "System Memory Usage: N/A";
-        [ObservableProperty] private string _cpuStatusText = "CPU: N/A";
-        [ObservableProperty] private string _memoryStatusText = "Memory: N/A";
-        [ObservableProperty] private string _cpuTooltipText = "CPU: N/A";
-        [ObservableProperty] private string _memoryTooltipText = "Memory: N/A";
-        /// <summary>
-        /// Each change to UpdateSpeed also raises change notifications for IsUpdateSpeedHigh,
-        /// Normal, Low and Paused, since they are derived from this string. A new speed name needs
-        /// its own flag added here, or bindings to it will not refresh.
-        /// </summary>
-        [ObservableProperty]
-        [NotifyPropertyChangedFor(nameof(IsUpdateSpeedHigh))]
-        [NotifyPropertyChangedFor(nameof(IsUpdateSpeedNormal))]
-        [NotifyPropertyChangedFor(nameof(IsUpdateSpeedLow))]
-        [NotifyPropertyChangedFor(nameof(IsUpdateSpeedPaused))]
-        private string _updateSpeed = "Normal";
         [ObservableProperty] private double _attitudeRoll;
         [ObservableProperty] private double _attitudePitch;
         [ObservableProperty] private double _attitudeYaw;
@@ -58,7 +41,6 @@ namespace GcsX.ViewModels
         [ObservableProperty] private double _airspeed;
         [ObservableProperty] private double _groundspeed;
         [ObservableProperty] private double _climbRate;
-        [ObservableProperty] private string _flightMode = "STABILIZE";
         /// <summary>
         /// Changing IsArmed also notifies ArmedText and ArmedColor, which are computed from it and
         /// have no backing fields of their own to trigger updates.
@@ -67,20 +49,6 @@ namespace GcsX.ViewModels
         [NotifyPropertyChangedFor(nameof(ArmedText))]
         [NotifyPropertyChangedFor(nameof(ArmedColor))]
         private bool _isArmed;
-        [ObservableProperty] private int _currentMissionSeq;
-        /// <summary>
-        /// An empty string means no alert text.
-        /// </summary>
-        [ObservableProperty] private string _hudAlertText = "";
-        [ObservableProperty] private int _hudAlertSeverity;
-        [ObservableProperty] private string _gps1Text = "GPS 1: N/A";
-        /// <summary>
-        /// GPS colours are ARGB hex strings, and the grey default is the one shown before any fix
-        /// status arrives.
-        /// </summary>
-        [ObservableProperty] private string _gps1Color = "#FF888888";
-        [ObservableProperty] private string _gps2Text = "GPS 2: N/A";
-        [ObservableProperty] private string _gps2Color = "#FF888888";
         [ObservableProperty] private double _droneLatitude;
         [ObservableProperty] private double _droneLongitude;
         [ObservableProperty] private double _homeLatitude;

@@ -26,12 +26,6 @@ public partial class MainViewModel : ViewModelBase, IParametersViewModel, IDispo
     private double _ekfWorstVariance;
 
     [ObservableProperty]
-    private string _ekfStatusText = "EKF: N/A";
-
-    [ObservableProperty]
-    private string _ekfStatusColor = "#8E8E93";
-
-    [ObservableProperty]
     private bool _hasVibration;
 
     [ObservableProperty]
@@ -47,12 +41,6 @@ public partial class MainViewModel : ViewModelBase, IParametersViewModel, IDispo
     private uint _clippingCount;
 
     [ObservableProperty]
-    private string _vibrationStatusText = "Vibration N/A";
-
-    [ObservableProperty]
-    private string _vibrationStatusColor = "#8E8E93";
-
-    [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(ShowAnyGpsSatelliteGraph))]
     [NotifyPropertyChangedFor(nameof(ShowGps1SatelliteGraphEffective))]
     private bool _showGps1SatelliteGraph = true;
@@ -61,14 +49,6 @@ public partial class MainViewModel : ViewModelBase, IParametersViewModel, IDispo
     [NotifyPropertyChangedFor(nameof(ShowAnyGpsSatelliteGraph))]
     [NotifyPropertyChangedFor(nameof(ShowGps2SatelliteGraphEffective))]
     private bool _showGps2SatelliteGraph;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(Gps1HwTooltip))]
-    private string _gps1HardwareInfo = string.Empty;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(Gps2HwTooltip))]
-    private string _gps2HardwareInfo = string.Empty;
 
     [ObservableProperty]
     private bool _isReconnectingAfterReboot;

@@ -346,14 +346,4 @@ public partial class MainViewModel : ViewModelBase, IParametersViewModel, IDispo
             return result?.ToString() ?? "TIMEOUT";
         }
     }
-
-    private sealed partial record ParamMetaSnapshot(
-        string? Default,
-        string? Units,
-        float? RangeMin,
-        float? RangeMax,
-        string? Description,
-        string? OptionsText,
-        bool IsBitmask,
-        (float, string)[]? OptionPairs);
 }

@@ -111,10 +111,6 @@ public partial class MainViewModel : ViewModelBase, IParametersViewModel, IDispo
     [ObservableProperty] private string _udpHost = "127.0.0.1";
     [ObservableProperty] private int _udpPort = 14550;
 
-    // --- Recent Connection Lists ---
-    private List<string> _recentTcpConnections = new();
-    private List<string> _recentUdpConnections = new();
-
     [ObservableProperty]
     private ObservableCollection<RecentConnection> _recentNetworkConnections = new();
 

@@ -20,8 +20,4 @@ public partial class MainViewModel
     /// Null means no saved location is selected.
     /// </summary>
     [ObservableProperty] private FavoriteLocation? _selectedFavorite;
-    /// <summary>
-    /// Off by default, so the elevation profile stays hidden until enabled.
-    /// </summary>
-    [ObservableProperty] private bool _showElevationProfile;
 }

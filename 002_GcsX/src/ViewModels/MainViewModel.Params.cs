@@ -10,13 +10,6 @@ namespace GcsX.ViewModels;
 
 public partial class MainViewModel
 {
-    /// <summary>Metadata projection of the selected parameter.</summary>
-    private sealed record ParamMetaSnapshot(
-        string? Default, string? Units,
-        float? RangeMin, float? RangeMax,
-        string? Description, string OptionsText, bool IsBitmask,
-        (float Value, string Text)[]? OptionPairs);
-
     /// <summary>Outcome of a parameter write batch.</summary>
     public sealed record ParameterWriteResult(
         int Total,
