@@ -14,6 +14,8 @@ namespace GcsX.ViewModels;
 
 public partial class LogAnalysisViewModel : ViewModelBase, IDisposable
 {
+    [ObservableProperty] private string _outputText = "";
+
     [ObservableProperty]
     private bool _isLoading;
 
