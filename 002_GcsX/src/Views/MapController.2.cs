@@ -20,20 +20,6 @@ namespace GcsX.Views;
 /// </summary>
 internal sealed partial class MapController
 {
-    public GcsX.ViewModels.MainViewModel? ViewModel { get; set; }
-
-    private double _rightClickLat;
-    private double _rightClickLon;
-    private ContextMenu? _planContextMenu;
-
-    bool _surveyDrawMode;
-    DrawPurpose _drawPurpose = DrawPurpose.Survey;
-    readonly List<(double lat,double lon)> _surveyVertices = new();
-    /// <summary>
-    /// A polygon needs at least three vertices. The same minimum gates finishing Rally points too.
-    /// </summary>
-    private int MinVerticesToFinish => 3;
-
     /// <summary>
     /// Failures are swallowed, and on platforms other than Windows, macOS and Linux nothing is
     /// opened at all.

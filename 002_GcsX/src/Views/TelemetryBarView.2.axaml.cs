@@ -21,11 +21,6 @@ namespace GcsX.Views;
 
 public partial class TelemetryBarView : UserControl
 {
-    public TelemetryBarView()
-    {
-        InitializeComponent();
-    }
-
     private void InitializeComponent()
     {
         UseLayoutRounding = true;
@@ -192,51 +187,4 @@ public partial class TelemetryBarView : UserControl
     private string? _cellMaybeId, _cellDragId;
     private Point     _cellPressPt;
     private IPointer? _cellPointer;
-
-    /// <summary>
-    /// Starts a drag only after the pointer moves more than 5 px on either axis from the press
-    /// point, so a plain click never turns into a drag.
-    /// </summary>
-    private void OnTelemetryItemPointerMoved(object? sender, PointerEventArgs e)
-    {
-        if (DataContext is MainViewModel { StatusItems: { } items } vm
-            && _cellMaybeId is { } srcId && _cellDragId is null
-            && e.Source is Control src && src.DataContext is StatusItem srcItem && srcItem.Id == srcId)
-        {
-            var p = e.GetPosition(this);
-            if (Math.Abs(p.X - _cellPressPt.X) > 5 || Math.Abs(p.Y - _cellPressPt.Y) > 5)
-            {
-                // Set before the async drag begins so later move events skip this block and a
-                // second drag cannot start.
-                _cellDragId = srcId;
-                DataTransfer data = new DataTransfer();
-                data.Add(DataTransferItem.Create(CellDragMime, srcId));
-                // Runs the drag from the dispatcher at Input priority; any exception from the drag
-                // is swallowed so a failed drag leaves the bar usable.
-                _ = Dispatcher.UIThread.InvokeAsync(async () =>
-                {
-                    try { await DragDrop.DoDragDropAsync(e, data, DragDropEffects.Move); }
-                    catch { }
-                }, DispatcherPriority.Input);
-            }
-        }
-    }
-
-    private void OnTelemetryItemPointerReleased(object? sender, PointerReleasedEventArgs e)
-    {
-        if (DataContext is MainViewModel vm)
-        {
-            // Layout is marked changed only when the view model reports the drop changed
-            // something.
-            if (_cellMaybeId is { } rid && _cellDragId is { } did && vm.DropStatusItem(rid, did))
-                vm.MarkDragLayoutChanged();
-            // The state is cleared on every release, dragged or not, so the next press starts
-            // fresh.
-            _cellMaybeId = null;
-            _cellDragId  = null;
-            _cellPointer?.Capture(null);
-            _cellPointer = null;
-            vm.CommitStatusItemDrag();
-        }
-    }
 }

@@ -9,6 +9,7 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media.Immutable;
 using Avalonia.Styling;
+using GcsX.Utils;
 using GcsX.ViewModels;
 
 namespace GcsX.Views;
@@ -20,6 +21,7 @@ public partial class TelemetryBarView : UserControl
     public TelemetryBarView()
     {
         InitializeComponent();
+        StartupTimeline.Mark("      sub: TelemetryBarView");
         _itemsControl = this.FindControl<ItemsControl>("ItemsControl");
         AttachedToVisualTree += TelemetryBarView_AttachedToVisualTree;
         DetachedFromVisualTree += OnDetachedFromVisualTree;
@@ -52,16 +54,6 @@ public partial class TelemetryBarView : UserControl
         {
             DragManager.Reset();
             e.Handled = true;
-        }
-    }
-
-    private void OnTelemetryItemPointerPressed(object? sender, PointerPressedEventArgs e)
-    {
-        // Only a Border whose Tag holds a status item counts; presses on anything else leave the
-        // current drag state untouched.
-        if (sender is Border border && border.Tag is StatusItemViewModelBase item)
-        {
-            DragManager.DraggedItem = item;
         }
     }
 

@@ -12,11 +12,6 @@ namespace GcsX.Views;
 /// </summary>
 public partial class TelemetryBarView : UserControl
 {
-    public TelemetryBarView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Each binding climbs to the nearest UserControl ancestor and reads its DataContext, so it
     /// only resolves once the element sits inside such a control; detached, it stays unset.

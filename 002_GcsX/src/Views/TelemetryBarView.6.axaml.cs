@@ -61,17 +61,4 @@ public partial class TelemetryBarView : UserControl
 
         return panel;
     }
-
-    private static Binding ViewModelBinding(string property)
-    {
-        // Binds through the DataContext of the nearest enclosing UserControl, so these panels read
-        // the view's data even when an intermediate element carries its own DataContext.
-        return new Binding("DataContext." + property)
-        {
-            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
-            {
-                AncestorType = typeof(UserControl)
-            }
-        };
-    }
 }

@@ -13,11 +13,6 @@ public partial class TelemetryBarView : UserControl
     private const int RcChannelCount = 16;
     private const int RcChannelsPerGroup = 4;
 
-    public TelemetryBarView()
-    {
-        InitializeComponent();
-    }
-
     private static Control BuildRcChannelsPanel()
     {
         var panel = new StackPanel

@@ -10,11 +10,6 @@ namespace GcsX.Views;
 
 public partial class TelemetryBarView : UserControl
 {
-    public TelemetryBarView()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
     private static StackPanel BuildServoOutputPanel()
     {
         var panel = new StackPanel
@@ -70,18 +65,4 @@ public partial class TelemetryBarView : UserControl
 
         return panel;
     }
-
-    /// <summary>
-    /// Bindings go through the nearest UserControl ancestor's DataContext, so elements built in
-    /// code need no DataContext of their own. Until a bar or label is attached under a UserControl,
-    /// the binding has no source and the value stays unset.
-    /// </summary>
-    private static ReflectionBinding ViewModelBinding(string property) =>
-        new ReflectionBinding($"DataContext.{property}")
-        {
-            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
-            {
-                AncestorType = typeof(UserControl)
-            }
-        };
 }

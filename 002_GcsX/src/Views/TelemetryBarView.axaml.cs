@@ -18,12 +18,6 @@ namespace GcsX.Views
         private Border? _draggedBorder;
         private StatusItemViewModel? _draggedItem;
 
-        public TelemetryBarView()
-        {
-            InitializeComponent();
-            StartupTimeline.Mark("      sub: TelemetryBarView");
-        }
-
         private void OnTelemetryItemPointerPressed(object? sender, PointerPressedEventArgs e)
         {
             if (sender is not Border border) return;

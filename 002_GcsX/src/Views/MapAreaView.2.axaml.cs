@@ -1,7 +1,0 @@
-using Avalonia.Controls;
-
-namespace GcsX.Views;
-
-public partial class MapAreaView : UserControl
-{
-}

@@ -1,8 +1,0 @@
-using Avalonia.Controls;
-
-namespace GcsX.Views
-{
-    public partial class ParametersControl : UserControl
-    {
-    }
-}
