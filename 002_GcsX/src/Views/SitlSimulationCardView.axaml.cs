@@ -7,7 +7,7 @@ namespace GcsX.Views
     public partial class SitlSimulationCardView : UserControl
     {
         /// <summary>
-        /// View only; all state and commands come from the bound SitlSimulationViewModel.
+        /// View only; all state and commands come from the bound SitlSimulationCardViewModel.
         /// </summary>
         public SitlSimulationCardView()
         {
