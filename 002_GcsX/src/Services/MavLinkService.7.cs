@@ -6,7 +6,7 @@ using System.Net.Sockets;
 using System.Text.Json;
 using System.Threading.Channels;
 using System.Threading.Tasks;
-using static MAVLink;
+using MAVLink;
 using GcsX.Helpers;
 using GcsX.Models;
 
