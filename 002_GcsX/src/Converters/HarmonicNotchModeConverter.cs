@@ -7,7 +7,7 @@ using GcsX.ViewModels;
 namespace GcsX.Converters;
 
 /// <summary>
-/// Converts INS_HNTCH_MODE float ↔ RcOptionItem for ComboBox binding.
+/// Converts INS_HNTCH_MODE float ↔ ParameterOption for ComboBox binding.
 /// Values: 0=Disabled, 1=Throttle, 2=RPM Sensor, 3=ESC Telemetry, 4=FFT
 /// </summary>
 public class HarmonicNotchModeConverter : IValueConverter
@@ -15,7 +15,7 @@ public class HarmonicNotchModeConverter : IValueConverter
     /// <summary>
     /// Keys 0 to 4 map to the harmonic notch modes; other stored values give no selection.
     /// </summary>
-    private static readonly RcOptionItem[] Options =
+    private static readonly ParameterOption[] Options =
     {
         new(0, "Disabled"),
         new(1, "Throttle"),
@@ -38,7 +38,7 @@ public class HarmonicNotchModeConverter : IValueConverter
 
     public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)
     {
-        if (value is RcOptionItem item) return item.Key;
+        if (value is ParameterOption item) return item.Key;
         // A missing selection writes 0, the Disabled mode.
         return 0f;
     }

@@ -11,10 +11,10 @@ namespace GcsX.Converters;
 /// </summary>
 public class NotchEnableConverter : IValueConverter
 {
-    private static readonly RcOptionItem[] Options = new[]
+    private static readonly ParameterOption[] Options = new[]
     {
-        new RcOptionItem(0, "Disabled"),
-        new RcOptionItem(1, "Enabled")
+        new ParameterOption(0, "Disabled"),
+        new ParameterOption(1, "Enabled")
     };
 
     public object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
@@ -30,7 +30,7 @@ public class NotchEnableConverter : IValueConverter
 
     public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)
     {
-        if (value is RcOptionItem item) return item.Key;
+        if (value is ParameterOption item) return item.Key;
         // Anything that is not an option item writes 0, which is Disabled.
         return 0f;
     }

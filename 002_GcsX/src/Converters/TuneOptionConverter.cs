@@ -11,14 +11,14 @@ namespace GcsX.Converters;
 /// </summary>
 public class TuneOptionConverter : IValueConverter
 {
-    private static readonly RcOptionItem[] Options = new[]
+    private static readonly ParameterOption[] Options = new[]
     {
-        new RcOptionItem(0, "None"),
-        new RcOptionItem(1, "Stb Roll/Pitch Kp"),
-        new RcOptionItem(2, "Rate Roll/Pitch Kp"),
-        new RcOptionItem(3, "Rate Roll/Pitch Ki"),
-        new RcOptionItem(4, "Rate Roll/Pitch Kd"),
-        new RcOptionItem(5, "Yaw Rate Kp")
+        new ParameterOption(0, "None"),
+        new ParameterOption(1, "Stb Roll/Pitch Kp"),
+        new ParameterOption(2, "Rate Roll/Pitch Kp"),
+        new ParameterOption(3, "Rate Roll/Pitch Ki"),
+        new ParameterOption(4, "Rate Roll/Pitch Kd"),
+        new ParameterOption(5, "Yaw Rate Kp")
     };
 
     public object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
@@ -35,7 +35,7 @@ public class TuneOptionConverter : IValueConverter
 
     public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)
     {
-        if (value is RcOptionItem item) return item.Key;
+        if (value is ParameterOption item) return item.Key;
         return 0f;
     }
 }

@@ -277,7 +277,7 @@ public class AirspaceService
         return false;
     }
 
-    private static double DistanceMetersStatic(double lat1, double lon1, double lat2, double lon2)
+    internal static double DistanceMetersStatic(double lat1, double lon1, double lat2, double lon2)
     {
         double dLat = (lat2 - lat1) * Math.PI / 180.0;
         double dLon = (lon2 - lon1) * Math.PI / 180.0;

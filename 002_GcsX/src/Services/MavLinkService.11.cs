@@ -12,7 +12,6 @@ using System.Threading.Channels;
 using System.Threading.Tasks;
 using Avalonia.Threading;
 using GcsX.Models;
-using GcsX.Services.Video;
 using MAVLink;
 
 namespace GcsX.Services;

@@ -7,7 +7,6 @@ using System.Text.Json;
 using System.Threading.Channels;
 using System.Threading.Tasks;
 using static MAVLink;
-using GcsX.Helpers;
 using GcsX.Models;
 
 namespace GcsX.Services

@@ -3,7 +3,6 @@ using System.Net.Http;
 using System.Text.Json;
 using System.Xml.Linq;
 using Avalonia.Platform;
-using GcsX.Utilities;
 using GcsX.Models;
 
 namespace GcsX.Services;
@@ -29,12 +28,12 @@ public class ParameterMetadataService
 
     public ParameterMetadataService()
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(GcsX.Utilities.CacheStore.ParameterMetadataFile)!);
+        Directory.CreateDirectory(Path.GetDirectoryName(CacheStore.ParameterMetadataFile)!);
     }
 
     private static string CachePathFor(MetadataVehicle v)
     {
-        string dir = Path.GetDirectoryName(GcsX.Utilities.CacheStore.ParameterMetadataFile)!;
+        string dir = Path.GetDirectoryName(CacheStore.ParameterMetadataFile)!;
         return Path.Combine(dir, MetadataVehicles.CacheFileName(v));
     }
 

@@ -39,6 +39,24 @@ public class LogTextMessageItem
     public string Text { get; set; } = string.Empty;
 }
 
+/// <summary>One log record as a table row: its position, message type and up to 12 cells.</summary>
+public class LogRowItem
+{
+    public int Index { get; set; }
+    public string Type { get; set; } = string.Empty;
+    public string TimeText { get; set; } = string.Empty;
+    public List<string> Values { get; } = new();
+}
+
+/// <summary>An EV (event) or ERR (error) record, placed on the time axis like LogModeChangeItem.</summary>
+public class LogEventItem
+{
+    public double Time { get; set; }
+    public double OriginalTime { get; set; }
+    public string Message { get; set; } = string.Empty;
+    public bool IsError { get; set; }
+}
+
 public class LogData
 {
     public List<LogGroupData> Groups { get; set; } = new();

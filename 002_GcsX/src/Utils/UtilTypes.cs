@@ -10,5 +10,3 @@ public interface ITrackableProperty
     void Commit();
     void Rollback();
 }
-
-public enum ParameterScriptSource { Line, Comment }

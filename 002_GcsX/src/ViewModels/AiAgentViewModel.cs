@@ -15,7 +15,6 @@ using CommunityToolkit.Mvvm.Input;
 using GcsX.Models;
 using GcsX.Services;
 using GcsX.Utils;
-using MavlinkCS;
 
 namespace GcsX.ViewModels;
 

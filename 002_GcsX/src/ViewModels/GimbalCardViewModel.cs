@@ -517,7 +517,7 @@ namespace GcsX.ViewModels
             if (!IsCardExpanded) return;
 
             var now = DateTime.UtcNow;
-            if (a.Source == GimbalAttitudeSource.Device)
+            if (a.Source == GimbalControl.AttitudeSource.DeviceAttitudeStatus)
             {
                 // With several gimbals attached, ignore reports for a different one.
                 if (_managers.Count > 1 && a.DeviceId != 0
@@ -536,7 +536,7 @@ namespace GcsX.ViewModels
             CurrentPitch = a.Euler.PitchDeg;
             CurrentYaw = a.Euler.YawDeg;
             YawFrameLabel = a.Euler.YawIsEarthFrame ? "북쪽 기준" : "기체 기준";
-            AttitudeSourceLabel = a.Source == GimbalAttitudeSource.Device
+            AttitudeSourceLabel = a.Source == GimbalControl.AttitudeSource.DeviceAttitudeStatus
                 ? "GIMBAL_DEVICE_ATTITUDE_STATUS"
                 : "MOUNT_ORIENTATION";
 

@@ -5,7 +5,6 @@ using Avalonia;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using GcsX.Mavlink;
 using GcsX.Models;
 using GcsX.Services;
 

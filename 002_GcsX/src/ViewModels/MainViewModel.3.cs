@@ -13,7 +13,6 @@ using System.Linq;
 using System.Linq.Expressions;
 using GcsX.Models;
 using GcsX.Services;
-using GcsX.Resolvers;
 using GcsX.Utils;
 using System.Diagnostics;
 using MAVLink;

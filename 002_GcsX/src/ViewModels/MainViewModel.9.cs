@@ -46,7 +46,7 @@ namespace GcsX.ViewModels
                     if (change == TargetSystemChange.Changed)
                     {
                         StatusText = $"⚠ 대상 기체 변경: SYSID {previous} → {sysId} — 이후 모든 명령은 새 기체로 전송됩니다";
-                        GcsX.Services.TtsService.Instance.SpeakAsync("경고, 대상 기체 변경", forceInterrupt: true);
+                        GcsX.Services.TtsService.Instance.SpeakAsync("경고, 대상 기체 변경", critical: true);
 
                         // Stale per-vehicle alarm/sample state from the previous
                         // airframe must not carry over to the new latched vehicle.

@@ -445,4 +445,7 @@ public class ParameterOption : ObservableObject
         Key = key;
         Value = value;
     }
+
+    // Combo boxes without an item template (the PID card's RC-option lists) show this text.
+    public override string ToString() => Value;
 }

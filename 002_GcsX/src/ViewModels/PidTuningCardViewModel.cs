@@ -152,7 +152,7 @@ public partial class PidTuningCardViewModel : CardViewModelBase
         }
     }
 
-    public List<RcOptionItem> RcOptionList { get; } = new()
+    public List<ParameterOption> RcOptionList { get; } = new()
     {
         new(0, "Do Nothing"),
         new(2, "Flip"),
@@ -247,7 +247,7 @@ public partial class PidTuningCardViewModel : CardViewModelBase
         new(307, "Scripting8")
     };
 
-    public List<RcOptionItem> TuneOptions { get; } = new()
+    public List<ParameterOption> TuneOptions { get; } = new()
     {
         new(0, "None"),
         new(1, "Stb Roll/Pitch Kp"),
@@ -256,12 +256,12 @@ public partial class PidTuningCardViewModel : CardViewModelBase
         new(4, "Rate Roll/Pitch Kd"),
         new(5, "Yaw Rate Kp")
     };
-    public List<RcOptionItem> NotchEnableOptions { get; } = new()
+    public List<ParameterOption> NotchEnableOptions { get; } = new()
     {
         new(0, "Disabled"),
         new(1, "Enabled")
     };
-    public List<RcOptionItem> HarmonicNotchModeOptions { get; } = new()
+    public List<ParameterOption> HarmonicNotchModeOptions { get; } = new()
     {
         new(0, "Disabled"),
         new(1, "Throttle"),
@@ -541,17 +541,17 @@ public partial class PidTuningCardViewModel : CardViewModelBase
     /// Selection matches within 0.01 because RC option codes are whole numbers held as float. A
     /// drone value missing from the list gives null, and the combo shows blank.
     /// </summary>
-    public RcOptionItem? Rc6OptItem { get => RcOptionList.FirstOrDefault(o => Math.Abs(o.Key - Rc6Opt) < 0.01f); set { if (value != null) Rc6Opt = value.Key; } }
-    public RcOptionItem? Rc7OptItem { get => RcOptionList.FirstOrDefault(o => Math.Abs(o.Key - Rc7Opt) < 0.01f); set { if (value != null) Rc7Opt = value.Key; } }
-    public RcOptionItem? Rc8OptItem { get => RcOptionList.FirstOrDefault(o => Math.Abs(o.Key - Rc8Opt) < 0.01f); set { if (value != null) Rc8Opt = value.Key; } }
-    public RcOptionItem? Rc9OptItem { get => RcOptionList.FirstOrDefault(o => Math.Abs(o.Key - Rc9Opt) < 0.01f); set { if (value != null) Rc9Opt = value.Key; } }
-    public RcOptionItem? Rc10OptItem { get => RcOptionList.FirstOrDefault(o => Math.Abs(o.Key - Rc10Opt) < 0.01f); set { if (value != null) Rc10Opt = value.Key; } }
-    public RcOptionItem? Rc11OptItem { get => RcOptionList.FirstOrDefault(o => Math.Abs(o.Key - Rc11Opt) < 0.01f); set { if (value != null) Rc11Opt = value.Key; } }
-    public RcOptionItem? Rc12OptItem { get => RcOptionList.FirstOrDefault(o => Math.Abs(o.Key - Rc12Opt) < 0.01f); set { if (value != null) Rc12Opt = value.Key; } }
-    public RcOptionItem? Rc13OptItem { get => RcOptionList.FirstOrDefault(o => Math.Abs(o.Key - Rc13Opt) < 0.01f); set { if (value != null) Rc13Opt = value.Key; } }
-    public RcOptionItem? Rc14OptItem { get => RcOptionList.FirstOrDefault(o => Math.Abs(o.Key - Rc14Opt) < 0.01f); set { if (value != null) Rc14Opt = value.Key; } }
-    public RcOptionItem? Rc15OptItem { get => RcOptionList.FirstOrDefault(o => Math.Abs(o.Key - Rc15Opt) < 0.01f); set { if (value != null) Rc15Opt = value.Key; } }
-    public RcOptionItem? TuneItem { get => TuneOptions.FirstOrDefault(o => Math.Abs(o.Key - Tune) < 0.01f); set { if (value != null) Tune = value.Key; } }
+    public ParameterOption? Rc6OptItem { get => RcOptionList.FirstOrDefault(o => Math.Abs(o.Key - Rc6Opt) < 0.01f); set { if (value != null) Rc6Opt = value.Key; } }
+    public ParameterOption? Rc7OptItem { get => RcOptionList.FirstOrDefault(o => Math.Abs(o.Key - Rc7Opt) < 0.01f); set { if (value != null) Rc7Opt = value.Key; } }
+    public ParameterOption? Rc8OptItem { get => RcOptionList.FirstOrDefault(o => Math.Abs(o.Key - Rc8Opt) < 0.01f); set { if (value != null) Rc8Opt = value.Key; } }
+    public ParameterOption? Rc9OptItem { get => RcOptionList.FirstOrDefault(o => Math.Abs(o.Key - Rc9Opt) < 0.01f); set { if (value != null) Rc9Opt = value.Key; } }
+    public ParameterOption? Rc10OptItem { get => RcOptionList.FirstOrDefault(o => Math.Abs(o.Key - Rc10Opt) < 0.01f); set { if (value != null) Rc10Opt = value.Key; } }
+    public ParameterOption? Rc11OptItem { get => RcOptionList.FirstOrDefault(o => Math.Abs(o.Key - Rc11Opt) < 0.01f); set { if (value != null) Rc11Opt = value.Key; } }
+    public ParameterOption? Rc12OptItem { get => RcOptionList.FirstOrDefault(o => Math.Abs(o.Key - Rc12Opt) < 0.01f); set { if (value != null) Rc12Opt = value.Key; } }
+    public ParameterOption? Rc13OptItem { get => RcOptionList.FirstOrDefault(o => Math.Abs(o.Key - Rc13Opt) < 0.01f); set { if (value != null) Rc13Opt = value.Key; } }
+    public ParameterOption? Rc14OptItem { get => RcOptionList.FirstOrDefault(o => Math.Abs(o.Key - Rc14Opt) < 0.01f); set { if (value != null) Rc14Opt = value.Key; } }
+    public ParameterOption? Rc15OptItem { get => RcOptionList.FirstOrDefault(o => Math.Abs(o.Key - Rc15Opt) < 0.01f); set { if (value != null) Rc15Opt = value.Key; } }
+    public ParameterOption? TuneItem { get => TuneOptions.FirstOrDefault(o => Math.Abs(o.Key - Tune) < 0.01f); set { if (value != null) Tune = value.Key; } }
 
     public float LogMask { get => GetVal("LogMask"); set => SetVal("LogMask", value); }
     public float LogOpt { get => GetVal("LogOpt"); set => SetVal("LogOpt", value); }
@@ -568,9 +568,9 @@ public partial class PidTuningCardViewModel : CardViewModelBase
     public float HNotchOpts { get => GetVal("HNotchOpts"); set => SetVal("HNotchOpts", value); }
     public float HNotchHmncs { get => GetVal("HNotchHmncs"); set => SetVal("HNotchHmncs", value); }
 
-    public RcOptionItem? SNotchEnableItem { get => NotchEnableOptions.FirstOrDefault(o => Math.Abs(o.Key - SNotchEnable) < 0.01f); set { if (value != null) SNotchEnable = value.Key; } }
-    public RcOptionItem? HNotchEnableItem { get => NotchEnableOptions.FirstOrDefault(o => Math.Abs(o.Key - HNotchEnable) < 0.01f); set { if (value != null) HNotchEnable = value.Key; } }
-    public RcOptionItem? HNotchModeItem { get => HarmonicNotchModeOptions.FirstOrDefault(o => Math.Abs(o.Key - HNotchMode) < 0.01f); set { if (value != null) HNotchMode = value.Key; } }
+    public ParameterOption? SNotchEnableItem { get => NotchEnableOptions.FirstOrDefault(o => Math.Abs(o.Key - SNotchEnable) < 0.01f); set { if (value != null) SNotchEnable = value.Key; } }
+    public ParameterOption? HNotchEnableItem { get => NotchEnableOptions.FirstOrDefault(o => Math.Abs(o.Key - HNotchEnable) < 0.01f); set { if (value != null) HNotchEnable = value.Key; } }
+    public ParameterOption? HNotchModeItem { get => HarmonicNotchModeOptions.FirstOrDefault(o => Math.Abs(o.Key - HNotchMode) < 0.01f); set { if (value != null) HNotchMode = value.Key; } }
 
     /// <summary>
     /// Enable flags are floats, and anything above 0.5 counts as on, so 1 is on and 0 is off.

@@ -1,6 +1,5 @@
 #nullable enable
 using System;
-using GcsX.Assets;
 using GcsX.Models;
 using GcsX.ViewModels;
 using NetTopologySuite.Geometries;

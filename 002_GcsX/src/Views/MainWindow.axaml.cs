@@ -6,6 +6,7 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using GcsX.Services;
+using GcsX.Settings;
 using GcsX.Utils;
 using GcsX.ViewModels;
 using System;

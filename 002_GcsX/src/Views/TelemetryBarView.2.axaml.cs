@@ -14,8 +14,7 @@ using Avalonia.Media.Immutable;
 using Avalonia.Styling;
 using Avalonia.Threading;
 using GcsX.Controls;
-using GcsX.Infrastructure;
-using GcsX.Themes;
+using GcsX.ViewModels;
 
 namespace GcsX.Views;
 
@@ -201,7 +200,7 @@ public partial class TelemetryBarView : UserControl
     {
         if (DataContext is MainViewModel { StatusItems: { } items } vm
             && _cellMaybeId is { } srcId && _cellDragId is null
-            && e.Source is Control src && src.DataContext is StatusItem srcItem && srcItem.Id == srcId)
+            && e.Source is Control src && src.DataContext is StatusItemViewModel srcItem && srcItem.Id == srcId)
         {
             var p = e.GetPosition(this);
             if (Math.Abs(p.X - _cellPressPt.X) > 5 || Math.Abs(p.Y - _cellPressPt.Y) > 5)

@@ -59,7 +59,7 @@ public partial class TelemetryBarView : UserControl
     {
         // Only a Border whose Tag holds a status item counts; presses on anything else leave the
         // current drag state untouched.
-        if (sender is Border border && border.Tag is StatusItemViewModelBase item)
+        if (sender is Border border && border.Tag is StatusItemViewModel item)
         {
             DragManager.DraggedItem = item;
         }
