@@ -14,8 +14,7 @@ using Avalonia.Media.Immutable;
 using Avalonia.Styling;
 using Avalonia.Threading;
 using GcsX.Controls;
-using GcsX.Infrastructure;
-using GcsX.Themes;
+using GcsX.ViewModels;
 
 namespace GcsX.Views;
 
