@@ -30,7 +30,7 @@ public partial class LogDownloaderViewModel : ViewModelBase
     public const int BlockSize = 90;
 
     private static readonly TimeSpan ListIdleTimeout = TimeSpan.FromMilliseconds(1500);
-    private static readonly TimeSpan DataIdleTimeout = TimeSpan.FromMilliseconds(1000);
+    private static readonly TimeSpan DataIdleTimeout = TimeSpan.FromMilliseconds(500);
     private const int MaxListRounds = 3;
     private const int MaxDataRetries = 20;
 
@@ -303,7 +303,7 @@ public partial class LogDownloaderViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// Fetches one log into a .part file, asking for the first missing span whenever the data
+    /// Fetches one log into a .part file, asking again for the missing part whenever the data
     /// stops, and renames it to path once every byte is in. False when the vehicle stops answering.
     /// </summary>
     private async Task<bool> DownloadOneAsync(LogFileItemViewModel item, string path, Action<double> progress, CancellationToken ct)
@@ -356,7 +356,7 @@ public partial class LogDownloaderViewModel : ViewModelBase
                 received = transfer.Received;
                 fraction = item.Size == 0 ? 1 : (double)received / item.Size;
                 idle = DateTime.UtcNow - transfer.LastDataUtc;
-                gap = complete ? null : transfer.FirstGap();
+                gap = complete ? null : transfer.MissingSpan();
             }
             progress(fraction);
             if (complete) return true;
@@ -414,14 +414,17 @@ public partial class LogDownloaderViewModel : ViewModelBase
             Received += count;
         }
 
-        /// <summary>The first run of missing blocks, as an offset and byte count.</summary>
-        public (uint Offset, uint Count)? FirstGap()
+        /// <summary>
+        /// The span from the first to the last missing block, as an offset and byte count: one
+        /// request then refills every gap (the vehicle serves one request at a time).
+        /// </summary>
+        public (uint Offset, uint Count)? MissingSpan()
         {
-            int start = Array.IndexOf(_blocks, false);
-            if (start < 0) return null;
-            int end = Array.IndexOf(_blocks, true, start);
-            uint offset = (uint)start * BlockSize;
-            uint stop = end < 0 ? _size : (uint)end * BlockSize;
+            int first = Array.IndexOf(_blocks, false);
+            if (first < 0) return null;
+            int last = Array.LastIndexOf(_blocks, false);
+            uint offset = (uint)first * BlockSize;
+            uint stop = Math.Min(_size, (uint)(last + 1) * BlockSize);
             return (offset, stop - offset);
         }
     }
