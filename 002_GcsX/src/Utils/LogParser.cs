@@ -745,27 +745,37 @@ public static class LogParser
         using (var fs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
         {
             fs.Seek(startOffset, SeekOrigin.Begin);
-            using (var sr = new StreamReader(fs))
+            // A chunk that starts mid-file first drops the line it lands in, which may be a
+            // fragment.
+            if (startOffset > 0)
             {
-                // A chunk that starts mid-file first drops the line it lands in, which may be a
-                // fragment.
-                if (startOffset > 0)
-                {
-                    sr.ReadLine();
-                }
+                ReadRawLine(fs);
+            }
 
-                string? line;
-                while (fs.Position <= endOffset && (line = sr.ReadLine()) != null)
-                {
-                    cancellationToken.ThrowIfCancellationRequested();
-                    if (line.StartsWith("FMT,", StringComparison.Ordinal)) continue;
+            // Lines are read straight from the file stream, so its position is the start of
+            // the next line and each line belongs to exactly one chunk.
+            string? line;
+            while (fs.Position <= endOffset && (line = ReadRawLine(fs)) != null)
+            {
+                cancellationToken.ThrowIfCancellationRequested();
+                if (line.StartsWith("FMT,", StringComparison.Ordinal)) continue;
 
-                    ParseLineForChunk(line, result, fmtFormats);
-                }
+                ParseLineForChunk(line, result, fmtFormats);
             }
         }
 
         return result;
+    }
+
+    /// <summary>One UTF-8 line without its terminator; null at the end of the stream.</summary>
+    private static string? ReadRawLine(Stream fs)
+    {
+        var bytes = new List<byte>(128);
+        int b;
+        while ((b = fs.ReadByte()) >= 0 && b != '\n') bytes.Add((byte)b);
+        if (b < 0 && bytes.Count == 0) return null;
+        if (bytes.Count > 0 && bytes[^1] == '\r') bytes.RemoveAt(bytes.Count - 1);
+        return System.Text.Encoding.UTF8.GetString(bytes.ToArray());
     }
 
     /// <summary>
