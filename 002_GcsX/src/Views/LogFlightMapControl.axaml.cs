@@ -58,18 +58,18 @@ namespace GcsX.Views
             _baseLayer = MapTileSource.CreateLayer(_provider, _layerType);
             if (_baseLayer != null)
             {
-                Map.Map.Layers.Add(_baseLayer, index: 0);
+                Map.Map.Layers.Add(_baseLayer);
             }
 
             _pathLayer = new WritableLayer { Name = "Flight Path", Style = null };
             _waypointLayer = new WritableLayer { Name = "Waypoints", Style = null };
             _cursorLayer = new WritableLayer { Name = "Time Cursor", Style = null };
-            // Each Add at index 0 pushes the earlier layers up, so the final order from bottom to
-            // top is cursor, waypoints, path, base. Insertion order here decides which layer draws
-            // over which.
-            Map.Map.Layers.Add(_pathLayer, index: 0);
-            Map.Map.Layers.Add(_waypointLayer, index: 0);
-            Map.Map.Layers.Add(_cursorLayer, index: 0);
+            // Each Add goes on top of the earlier layers, so the final order from bottom to top is
+            // base, path, waypoints, cursor. Insertion order here decides which layer draws over
+            // which.
+            Map.Map.Layers.Add(_pathLayer);
+            Map.Map.Layers.Add(_waypointLayer);
+            Map.Map.Layers.Add(_cursorLayer);
         }
 
         private async void OnExportKmlClick(object? sender, RoutedEventArgs e) => await ExportAsync("kml");

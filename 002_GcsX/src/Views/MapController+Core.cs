@@ -449,8 +449,8 @@ internal sealed partial class MapController
         // reads Navigator.Resolutions.
         mapControl.Map.Navigator.OverrideResolutions = wantedResolutions;
 
-        // The base tile layer is added first, at index 0. Each overlay below is then inserted at
-        // index 0 as well.
+        // The base tile layer goes in first, at the bottom. Each overlay below is then added on
+        // top of the ones before it.
         UpdateMapLayer();
 
         // Resolutions[5] is available because the override above always produces 22 entries.
@@ -459,30 +459,29 @@ internal sealed partial class MapController
             mapControl.Map.Navigator.Resolutions[5]);
 
         TargetLayer = new WritableLayer { Name = "Target", Style = null };
-        mapControl.Map.Layers.Add(TargetLayer, index: 0);
+        mapControl.Map.Layers.Add(TargetLayer);
 
         WaypointPathLayer = new WritableLayer { Name = "WaypointPath", Style = null };
-        mapControl.Map.Layers.Add(WaypointPathLayer, index: 0);
+        mapControl.Map.Layers.Add(WaypointPathLayer);
         WaypointsLayer = new WritableLayer { Name = "Waypoints", Style = null };
-        mapControl.Map.Layers.Add(WaypointsLayer, index: 0);
+        mapControl.Map.Layers.Add(WaypointsLayer);
         LocationPinLayer = new WritableLayer { Name = "LocationPin", Style = null };
-        mapControl.Map.Layers.Add(LocationPinLayer, index: 0);
+        mapControl.Map.Layers.Add(LocationPinLayer);
         HomeLayer = new WritableLayer { Name = "Home", Style = null };
-        mapControl.Map.Layers.Add(HomeLayer, index: 0);
+        mapControl.Map.Layers.Add(HomeLayer);
         FavoritesLayer = new WritableLayer { Name = "Favorites", Style = null };
-        mapControl.Map.Layers.Add(FavoritesLayer, index: 0);
+        mapControl.Map.Layers.Add(FavoritesLayer);
         SurveyLayer = new WritableLayer { Name = "Survey", Style = null };
-        mapControl.Map.Layers.Add(SurveyLayer, index: 0);
+        mapControl.Map.Layers.Add(SurveyLayer);
         FenceLayer = new WritableLayer { Name = "Fence", Style = null };
-        mapControl.Map.Layers.Add(FenceLayer, index: 0);
+        mapControl.Map.Layers.Add(FenceLayer);
         RallyLayer = new WritableLayer { Name = "Rally", Style = null };
-        mapControl.Map.Layers.Add(RallyLayer, index: 0);
+        mapControl.Map.Layers.Add(RallyLayer);
         TrailLayer = new WritableLayer { Name = "Trail", Style = null };
-        mapControl.Map.Layers.Add(TrailLayer, index: 0);
+        mapControl.Map.Layers.Add(TrailLayer);
         InitAirspaceLayer(mapControl);
-        // The drone layer is inserted last, which means it goes in at index 0 after all the other
-        // overlays.
-        mapControl.Map.Layers.Add(DroneLayer, index: 0);
+        // The drone layer is added last, so it draws above all the other overlays.
+        mapControl.Map.Layers.Add(DroneLayer);
         UpdateFavoritesLayer();
 
         UpdateLoggingWidgetVisibility();

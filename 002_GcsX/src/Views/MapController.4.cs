@@ -17,7 +17,6 @@ using Mapsui.Styles.Thematics;
 using Mapsui.UI.Avalonia;
 using MapsuiBrush = Mapsui.Styles.Brush;
 using MapsuiColor = Mapsui.Styles.Color;
-using MapsuiIBrush = Mapsui.Styles.IBrush;
 using System;
 using System.Net.Http;
 using System.Text.Json;
