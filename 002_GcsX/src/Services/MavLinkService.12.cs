@@ -32,12 +32,19 @@ public static class MpvLibraryLoader
     private static readonly object _gate = new();
     private static bool _inFlight;
     private const string DllName = "libmpv-2.dll";
+    private const string LinuxLibName = "libmpv.so.2"; // Debian/Ubuntu package libmpv2
+    /// <summary>Library name the mpv P/Invokes use; it resolves to the library loaded here.</summary>
+    public const string ImportName = "mpv";
+    private static IntPtr _handle;
     private const string DownloadUrl = "https://downloads.example/gcsx/lib/libmpv-2.dll";
     // Hex SHA-256 of the DLL, e.g. "1a2b…". Empty means "no pin" — size/PE/load checks still run.
     private const string ExpectedSha256 = "";
 
     [DllImport("kernel32", CharSet = CharSet.Unicode, SetLastError = true)]
     private static extern IntPtr LoadLibraryW(string lpLibFileName);
+
+    static MpvLibraryLoader() => NativeLibrary.SetDllImportResolver(typeof(MpvLibraryLoader).Assembly,
+        (name, _, _) => name == ImportName ? _handle : IntPtr.Zero);
 
     public static bool IsLoaded { get; private set; }
     public static string StatusText { get; private set; } = "";
@@ -47,7 +54,8 @@ public static class MpvLibraryLoader
     public static bool TryLoadLocal()
     {
         if (IsLoaded) return true;
-        if (!OperatingSystem.IsWindows()) return false; // libmpv here is Windows-only
+        if (OperatingSystem.IsLinux()) return IsLoaded = NativeLibrary.TryLoad(LinuxLibName, out _handle); // the system's libmpv
+        if (!OperatingSystem.IsWindows()) return false;
 
         string app = Path.Combine(AppContext.BaseDirectory, DllName);
         if (File.Exists(app) && TryLoad(app)) return true;     // ① Installation location
@@ -59,7 +67,8 @@ public static class MpvLibraryLoader
     {
         if (!OperatingSystem.IsWindows())
         {
-            StatusText = "RTSP 영상은 현재 Windows 버전에서만 지원됩니다.";
+            StatusText = !OperatingSystem.IsLinux() ? "RTSP 영상은 현재 Windows와 Linux 버전에서만 지원됩니다."
+                : TryLoadLocal() ? "" : "libmpv2 패키지가 필요합니다 (apt-get install libmpv2).";
             return;
         }
         lock (_gate)
@@ -145,7 +154,7 @@ public static class MpvLibraryLoader
 
     private static bool TryLoad(string path)
     {
-        if (LoadLibraryW(path) != IntPtr.Zero)
+        if ((_handle = LoadLibraryW(path)) != IntPtr.Zero)
         {
             IsLoaded = true;
             return true;

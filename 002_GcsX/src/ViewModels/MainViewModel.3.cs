@@ -22,8 +22,6 @@ using System.Net.Sockets;
 using Mapsui.UI.Avalonia;
 using Mapsui;
 using SkiaSharp;
-using HanumanInstitute.LibMpv.Core;
-using HanumanInstitute.LibMpv.Avalonia;
 
 namespace GcsX.ViewModels;
 
