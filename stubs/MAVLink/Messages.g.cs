@@ -257,6 +257,23 @@ public struct mavlink_heartbeat_t
     public byte mavlink_version;
 }
 
+public struct mavlink_log_data_t
+{
+    public uint ofs;
+    public ushort id;
+    public byte count;
+    public byte[] data;
+}
+
+public struct mavlink_log_entry_t
+{
+    public uint time_utc;
+    public uint size;
+    public ushort id;
+    public ushort num_logs;
+    public ushort last_log_num;
+}
+
 public struct mavlink_log_erase_t
 {
     public byte target_system;
@@ -1051,6 +1068,8 @@ internal static partial class Messages
         Add(24, Decode_gps_raw_int, Encode_gps_raw_int);
         Add(233, Decode_gps_rtcm_data, Encode_gps_rtcm_data);
         Add(0, Decode_heartbeat, Encode_heartbeat);
+        Add(120, Decode_log_data, Encode_log_data);
+        Add(118, Decode_log_entry, Encode_log_entry);
         Add(121, Decode_log_erase, Encode_log_erase);
         Add(119, Decode_log_request_data, Encode_log_request_data);
         Add(122, Decode_log_request_end, Encode_log_request_end);
@@ -1557,6 +1576,42 @@ internal static partial class Messages
         Wire.Put(p, 6, m.base_mode);
         Wire.Put(p, 7, m.system_status);
         Wire.Put(p, 8, m.mavlink_version);
+    }
+
+    private static object Decode_log_data(byte[] p) => new mavlink_log_data_t
+    {
+        ofs = Wire.U32(p, 0),
+        id = Wire.U16(p, 4),
+        count = Wire.U8(p, 6),
+        data = Wire.ReadArray(p, 7, 90, 1, Wire.U8),
+    };
+
+    private static void Encode_log_data(object o, byte[] p)
+    {
+        var m = (mavlink_log_data_t)o;
+        Wire.Put(p, 0, m.ofs);
+        Wire.Put(p, 4, m.id);
+        Wire.Put(p, 6, m.count);
+        Wire.PutArray(p, 7, m.data, 90, 1, Wire.Put);
+    }
+
+    private static object Decode_log_entry(byte[] p) => new mavlink_log_entry_t
+    {
+        time_utc = Wire.U32(p, 0),
+        size = Wire.U32(p, 4),
+        id = Wire.U16(p, 8),
+        num_logs = Wire.U16(p, 10),
+        last_log_num = Wire.U16(p, 12),
+    };
+
+    private static void Encode_log_entry(object o, byte[] p)
+    {
+        var m = (mavlink_log_entry_t)o;
+        Wire.Put(p, 0, m.time_utc);
+        Wire.Put(p, 4, m.size);
+        Wire.Put(p, 8, m.id);
+        Wire.Put(p, 10, m.num_logs);
+        Wire.Put(p, 12, m.last_log_num);
     }
 
     private static object Decode_log_erase(byte[] p) => new mavlink_log_erase_t
