@@ -5,10 +5,8 @@ using System.IO.Ports;
 using Avalonia.Styling;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using GcsX.Common.Connections;
 using GcsX.Models;
 using GcsX.Services;
-using GcsX.Services.Mavlink;
 using Microsoft.CSharp.RuntimeBinder;
 
 namespace GcsX.ViewModels;

@@ -5,7 +5,6 @@ using Avalonia;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using GcsX.Mavlink;
 using GcsX.Models;
 using GcsX.Services;
 
@@ -51,11 +50,11 @@ public partial class MainViewModel : ViewModelBase, IParametersViewModel, IDispo
     private string? lastDirectory;
 
     /// <summary>
-    /// Starts from the store's default log directory instead of null, so downloads have a target
+    /// Starts from Documents/GcsX/Logs instead of null, so downloads have a target
     /// before the user picks one.
     /// </summary>
     [ObservableProperty]
-    private string? logDownloadDirectory = LogDownloadStateStore.CreateDefaultLogDirectory();
+    private string? logDownloadDirectory = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "GcsX", "Logs");
 
     [ObservableProperty]
     private LogAnalysisViewModel? activeLogAnalysis;

@@ -300,8 +300,8 @@ public partial class MainViewModel : ViewModelBase, IParametersViewModel, IDispo
         // The metadata language is switched before the dependent text is refreshed, so the refresh
         // reads descriptions in the new language.
         _metadataService.Language = value
-            ? MetadataLanguage.KO
-            : MetadataLanguage.EN;
+            ? MetadataLanguage.Korean
+            : MetadataLanguage.English;
         RefreshLanguageDependentText();
         SaveAppConfig();
     }

@@ -19,12 +19,10 @@ using Avalonia.Controls.ApplicationLifetimes;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using GcsX;
-using GcsX.Mavlink;
 using System.Text.Json;
 using GcsX.Models;
 using GcsX.Services;
 using GcsX.ViewModels;
-using GcsX.VideoSurface;
 
 namespace GcsX.ViewModels
 {
@@ -455,84 +453,6 @@ namespace GcsX.ViewModels
             }
 
             return null;
-        }
-
-        private async void SaveWaypointsOrMissionItemsToFile(List<WaypointItem> waypointsToSave)
-        {
-            // Ensure StorageProvider is available
-            if (StorageProvider == null && MainWindow?.StorageProvider != null)
-            {
-                StorageProvider = MainWindow.StorageProvider;
-            }
-
-            if (StorageProvider == null)
-            {
-                SetStatusText(Loc._("Storage provider not available."));
-                return;
-            }
-
-            var fileTypes = new FilePickerFileType[]
-            {
-                new(Loc._("Mission files (*.mission)"))
-                {
-                    Patterns = new[] { "*.mission" }
-                },
-                new(Loc._("Text files (*.txt)"))
-                {
-                    Patterns = new[] { "*.txt" }
-                },
-                new(Loc._("All files (*.*)"))
-                {
-                    Patterns = new[] { "*.*" }
-                }
-            };
-
-            var result = await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
-            {
-                Title = Loc._("Save Waypoints"),
-                FileTypeChoices = fileTypes,
-                DefaultExtension = "mission"
-            });
-
-            if (result != null)
-            {
-                var filePath = result.Path.LocalPath;
-                
-                try
-                {
-                    var missionItemsToSave = new List<GcsX.Models.MissionItem>();
-                    
-                    int seq = 0;
-                    foreach (var wp in waypointsToSave)
-                    {
-                        // The first item is forced to be Home. Seq comes from each waypoint's
-                        // Number, not from its position in the list.
-                        if (seq == 0) wp.IsHome = true;
-                        
-                        missionItemsToSave.Add(new GcsX.Models.MissionItem
-                        {
-                            Seq = (uint)wp.Number,
-                            Command = MavCmd.MAV_CMD_NAV_WAYPOINT,
-                            X = wp.Latitude,
-                            Y = wp.Longitude,
-                            Z = wp.Altitude,
-                            Annotation = wp.Annotation
-                        });
-                        seq++;
-                    }
-                    
-                    GcsX.Models.MissionSerializer.WriteMission(filePath, missionItemsToSave);
-                    SetStatusText(string.Format(Loc._("Waypoints saved to {0}"), Path.GetFileName(filePath)));
-                }
-                catch (Exception ex)
-                {
-                    SetStatusText(result.Path.LocalPath + $": {ex.Message}");
-                }
-            }
-            else
-            {
-                SetStatusText(Loc._("Save waypoint list from file canceled."));
-            }
         }
     }
 }

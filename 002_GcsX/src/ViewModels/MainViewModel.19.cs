@@ -26,74 +26,64 @@ public partial class MainViewModel : ViewModelBase, IParametersViewModel, IDispo
     [RelayCommand]
     private void ToggleSetupExpanded()
     {
-        SetupExpanded = !SetupExpanded;
+        IsSetupExpanded = !IsSetupExpanded;
     }
 
     [RelayCommand]
     private void ToggleConfigExpanded()
     {
-        ConfigExpanded = !ConfigExpanded;
+        IsConfigExpanded = !IsConfigExpanded;
     }
 
     [RelayCommand]
     private void SelectFlightView()
     {
-        SelectedSidebarItem = null;
-        ConfigOpen = false;
         CurrentView = "Flight";
         // An unpinned panel closes after navigation; a pinned one stays as it is.
-        if (!PinLeftPanel)
-            IsLeftPanelOpen = false;
+        if (!IsLeftPanelPinned)
+            IsLeftPanelExpanded = false;
     }
 
     [RelayCommand]
     private void SelectParameterView()
     {
-        SelectedSidebarItem = null;
-        ConfigOpen = false;
         CurrentView = "Parameters";
         // Auto-load runs at most once per instance, and only when nothing is loading and no rows
         // exist, so returning to the view never refetches on its own.
-        if (!_hasAutoLoadedParameters && !IsParameterLoading && ParameterRows.Count == 0)
+        if (!_hasAutoLoadedParameters && !_paramLoadStopwatch.IsRunning && _parameters.Count == 0)
         {
             _hasAutoLoadedParameters = true;
-            _ = LoadParametersAsync();
+            FetchParameters();
         }
 
-        if (!PinLeftPanel)
-            IsLeftPanelOpen = false;
+        if (!IsLeftPanelPinned)
+            IsLeftPanelExpanded = false;
     }
 
     [RelayCommand]
     private void SelectSetupView(string? section)
     {
-        SelectedSidebarItem = null;
-        ConfigOpen = false;
-        CurrentView = "Flight";
-        // A null or blank section falls back to "Home".
-        SelectedSetupSection = string.IsNullOrWhiteSpace(section) ? "Home" : section;
-        if (!PinLeftPanel)
-            IsLeftPanelOpen = false;
+        CurrentView = "Setup";
+        // A null or blank section shows the setup placeholder.
+        CurrentSetupSection = string.IsNullOrWhiteSpace(section) ? "" : section;
+        if (!IsLeftPanelPinned)
+            IsLeftPanelExpanded = false;
     }
 
     [RelayCommand]
     private void SelectPlanView()
     {
-        SelectedSidebarItem = null;
-        ConfigOpen = false;
         CurrentView = "Plan";
-        if (!PinLeftPanel)
-            IsLeftPanelOpen = false;
+        if (!IsLeftPanelPinned)
+            IsLeftPanelExpanded = false;
     }
 
     [RelayCommand]
     private void ShowFirmwareView()
     {
-        SelectedSidebarItem = null;
-        ConfigOpen = false;
-        CurrentView = FirmwareSectionValue;
-        if (!PinLeftPanel)
-            IsLeftPanelOpen = false;
+        CurrentView = "Firmware";
+        if (!IsLeftPanelPinned)
+            IsLeftPanelExpanded = false;
     }
 
     /// <summary>
@@ -105,106 +95,66 @@ public partial class MainViewModel : ViewModelBase, IParametersViewModel, IDispo
     {
         if (item == null) return;
 
-        var targetView = item.ViewName;
-        // Flight and Parameters are compared case-insensitively here, but the switch below matches
-        // ViewName exactly, so a differently cased name falls through every case.
+        // An entry keyed by a view name opens that view; every other key is a setup card. Flight and
+        // Parameters are compared case-insensitively here, but the switch below matches exactly, so
+        // a differently cased name falls through every case.
+        var targetView = item.Section is "Flight" or "Parameters" or "Plan" or "Firmware" ? item.Section : "Setup";
         bool isStackedView =
                string.Equals(targetView, "Flight", StringComparison.OrdinalIgnoreCase)
             || string.Equals(targetView, "Parameters", StringComparison.OrdinalIgnoreCase);
 
-        if (item.IsOpen && !isStackedView)
+        if (item.IsSelected && !isStackedView)
         {
-            if (CurrentView == "Config" && ConfigSection == item.SetupKey)
+            if (CurrentView == "Setup" && CurrentSetupSection == item.Section)
             {
                 ToggleWorkspaceCommand.Execute(null);
                 return;
             }
         }
 
-        switch (item.ViewName)
+        switch (targetView)
         {
             case "Flight":
-                SelectedSidebarItem = null;
-                ConfigOpen = false;
                 CurrentView = "Flight";
-                IsLeftPanelOpen = true;
+                IsLeftPanelExpanded = true;
                 break;
             case "Parameters":
-                SelectedSidebarItem = null;
-                ConfigOpen = false;
                 CurrentView = "Parameters";
-                if (!_hasAutoLoadedParameters && !IsParameterLoading && ParameterRows.Count == 0)
+                if (!_hasAutoLoadedParameters && !_paramLoadStopwatch.IsRunning && _parameters.Count == 0)
                 {
                     _hasAutoLoadedParameters = true;
-                    _ = LoadParametersAsync();
+                    FetchParameters();
                 }
-                IsLeftPanelOpen = true;
+                IsLeftPanelExpanded = true;
                 break;
             case "Plan":
-                SelectedSidebarItem = null;
-                ConfigOpen = false;
                 CurrentView = "Plan";
-                // The mission count is refreshed only on the first Plan visit; later visits rely
-                // on whatever keeps it current.
-                if (!_hasMissionPageBeenVisited)
-                {
-                    _hasMissionPageBeenVisited = true;
-                    RefreshMissionPlanCount();
-                }
-                WorkspaceClosed = true;
-                IsLeftPanelOpen = false;
-                // A mission connect is started only when control is allowed and the planner link
-                // is not ready yet; it is fire-and-forget.
-                if (IsVehicleControlAllowed && !IsMissionPlannerConnectionReady)
-                {
-                    _ = DispatchMissionConnectToVehicleAsync();
-                }
+                // Both panels close so the plan map gets the width.
+                IsWorkspaceExpanded = false;
+                IsLeftPanelExpanded = false;
                 break;
             case "Firmware":
-                SelectedSidebarItem = null;
-                ConfigOpen = false;
                 CurrentView = "Firmware";
                 break;
             case "Setup":
-                SelectedSidebarItem = null;
-                ConfigOpen = false;
-                // With a Copter or Plane category, setup lives inside the Flight view; clicking
-                // the active config section again toggles the workspace.
-                if (SelectedEcuCategory is "Copter" or "Plane")
-                {
-                    bool inConfigMode =
-                           IsInConfigMode
-                        && CurrentView == "Config"
-                        && ConfigSection == item.SetupKey;
+                // Clicking the section that is already showing toggles the workspace.
+                bool inConfigMode =
+                       CurrentView == "Setup"
+                    && CurrentSetupSection == item.Section;
 
-                    if (inConfigMode)
-                        ToggleWorkspace();
-                    else
-                    {
-                        CurrentView = "Flight";
-                        if (WorkspaceClosed)
-                            OpenWorkspaceFromGuard();
-                    }
-                }
+                if (inConfigMode)
+                    ToggleWorkspace();
                 else
                 {
-                    // Without a connection, setup is not opened; the transport gate is requested
-                    // instead and nothing else changes.
-                    if (!IsConnected)
-                    {
-                        RequestTransportGate("ParameterWrite");
-                        return;
-                    }
-                    // Forces the category to Copter before entering Setup, so the next Setup click
-                    // takes the Copter/Plane branch above.
-                    SelectedEcuCategory = "Copter";
-                    SelectedSetupSection = item.SetupKey;
+                    CurrentSetupSection = item.Section;
                     if (CurrentView != "Setup")
                     {
                         CurrentView = "Setup";
-                        if (!IsLeftPanelOpen)
-                            IsLeftPanelOpen = true;
+                        if (!IsLeftPanelExpanded)
+                            IsLeftPanelExpanded = true;
                     }
+                    if (!IsWorkspaceExpanded)
+                        IsWorkspaceExpanded = true;
                 }
                 break;
         }
@@ -213,13 +163,13 @@ public partial class MainViewModel : ViewModelBase, IParametersViewModel, IDispo
     [RelayCommand]
     private void ClearSearch()
     {
-        SidebarSearchQuery = "";
+        SearchText = "";
     }
 
     [RelayCommand]
     private void ClearGridSearch()
     {
-        SearchText = "";
+        GridSearchText = "";
     }
 
     #endregion

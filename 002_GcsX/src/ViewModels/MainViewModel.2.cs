@@ -10,7 +10,6 @@ using System.Diagnostics;
 using Avalonia.Media.Imaging;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using GcsX.Localization;
 using GcsX.Models;
 using GcsX.Services;
 using Avalonia.Threading;
@@ -374,7 +373,7 @@ public partial class MainViewModel : ViewModelBase, IParametersViewModel, IDispo
         IReadOnlyDictionary<string, PortDescriptor> descriptions;
         // If the provider fails, descriptions are treated as unchanged, so a provider error never
         // rebuilds the list on every tick.
-        try { descriptions = App.PortInfoProvider.GetPortInfo(force: false); }
+        try { descriptions = App.PortInfoProvider.GetPortInfo(fresh: false); }
         catch { return false; }
 
         foreach (var entry in Ports)
@@ -393,7 +392,7 @@ public partial class MainViewModel : ViewModelBase, IParametersViewModel, IDispo
     {
         // Cached snapshot only (force: false).
         IReadOnlyDictionary<string, PortDescriptor> descriptions;
-        try { descriptions = App.PortInfoProvider.GetPortInfo(force: false); }
+        try { descriptions = App.PortInfoProvider.GetPortInfo(fresh: false); }
         catch { descriptions = new Dictionary<string, PortDescriptor>(); }
 
         Ports.Clear();

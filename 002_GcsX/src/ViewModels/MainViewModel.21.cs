@@ -17,9 +17,10 @@ public partial class MainViewModel : ViewModelBase, IParametersViewModel, IDispo
     /// <summary>
     /// Writes jobs strictly in order, one name at a time; each gets up to 4 sends and ends as
     /// written, mismatched or failed. Progress is reported per job, so 3 jobs step through 1/3,
-    /// 2/3, 3/3.
+    /// 2/3, 3/3. Returns the index where the link dropped, or -1 when every job was tried.
     /// </summary>
-    private async Task PerformParameterWritesAsync(List<(ParameterTreeNodeViewModel Node, string Name, float Value, bool Registry)> jobs)
+    private async Task<int> PerformParameterWritesAsync(List<(ParameterTreeNodeViewModel Node, string Name, float Value, bool Registry)> jobs,
+        List<string> written, List<(string Name, float Requested, float Actual)> mismatched, List<string> failed)
     {
         int total = jobs.Count;
         int abortedAt = -1;
@@ -119,8 +120,7 @@ public partial class MainViewModel : ViewModelBase, IParametersViewModel, IDispo
             for (int j = abortedAt; j < total; j++)
                 failed.Add(jobs[j].Name);
 
-        // Posted last so it is queued after every progress and status update posted above.
-        Dispatcher.UIThread.Post(FinishParamWrite);
+        return abortedAt;
     }
     /// <summary>
     /// Sequential layout keeps the field order as declared for native interop.

@@ -13,7 +13,6 @@ using System.Linq;
 using System.Linq.Expressions;
 using GcsX.Models;
 using GcsX.Services;
-using GcsX.Resolvers;
 using GcsX.Utils;
 using System.Diagnostics;
 using MAVLink;
@@ -22,7 +21,6 @@ using System.Net.Sockets;
 using Mapsui.UI.Avalonia;
 using Mapsui;
 using SkiaSharp;
-using HanumanInstitute.LibMpv.Core;
 using HanumanInstitute.LibMpv.Avalonia;
 
 namespace GcsX.ViewModels;

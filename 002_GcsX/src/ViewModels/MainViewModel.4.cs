@@ -19,7 +19,6 @@ using Avalonia.Markup.Xaml.Styling;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using GcsX.Models;
-using GcsX.Services.AI;
 using GcsX.Services;
 using GcsX.Utils;
 

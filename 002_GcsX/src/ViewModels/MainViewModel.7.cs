@@ -337,7 +337,7 @@ namespace GcsX.ViewModels
             {
                 // The reboot is sent even if the parameter set above was not acknowledged; nothing
                 // checks that before it.
-                _mavLinkService.SendReboot();
+                _mavLinkService.SendReboot(false);
                 StatusText = "Sent reboot command. Flight controller is resetting to defaults...";
             }
             catch (Exception ex)
@@ -465,7 +465,7 @@ namespace GcsX.ViewModels
             // touches plain data — no ParameterTreeNodeViewModel or other observable property
             // is read or written off the UI thread.
             var jobs = modifiedNodes
-                .Select(node => (Node: node, Name: node.FullPath, Value: (float)node.Value, Staged: AppSettingsService.GetParameterStages(node.FullPath) is { Count: > 0 }))
+                .Select(node => (Node: node, Name: node.FullPath, Value: (float)node.Value, Registry: false))
                 .ToList();
 
             var written = new List<string>();
@@ -474,67 +474,9 @@ namespace GcsX.ViewModels
             // While this flag is set, parameter-set refetches are deferred. The flag is cleared
             // after the loop, and a deferred refetch runs once at the end.
             _bulkWriteInProgress = true;
-            var abortedAt = -1;
             // The loop runs on a worker thread. Node updates and UI text go back through
-            // Dispatcher.UIThread.Post, while the result lists are touched only by this loop.
-            await Task.Run(async () =>
-            {
-                foreach (var job in jobs)
-                {
-                    // Parameters are sent one at a time in list order, so a failure affects only
-                    // that parameter and progress moves by one job per step.
-                    var oneParam = new[] { job.Name };
-                    var result = job.Staged
-                        ? await _mavLinkService.SetParametersByPathWithStagesAsync(oneParam, job.Value, (requestedStage, stageName) =>
-                        {
-                            // Report progress for each staged write.
-                            Avalonia.Threading.Dispatcher.UIThread.Post(() =>
-                            {
-                                StatusText = stageName is { Length: > 0 }
-                                    ? $"{requestedStage} → {stageName}"
-                                    : requestedStage;
-                            });
-                        })
-                        : await _mavLinkService.SetParametersByPathAsync(oneParam, job.Value);
-
-                    if (result.Success)
-                    {
-                        // The node takes the requested value only on confirmed success. Mismatched
-                        // and failed nodes keep their modified state for a retry.
-                        Dispatcher.UIThread.Post(() => job.Node.UpdateValue(job.Value));
-                        written.Add(job.Name);
-                    }
-                    else if (result.Mismatch is { } m)
-                    {
-                        mismatched.Add((job.Name, job.Value, m.ActualValue));
-                    }
-                    else if (result.AbortedByDisconnect)
-                    {
-                        // abortedAt counts the jobs finished before the drop, e.g. 3 written and 1
-                        // failed gives 4. Only whether it is 0 or more is used later.
-                        abortedAt = written.Count + mismatched.Count + failed.Count;
-                        break; // link dropped under us — every later wait times out identically
-                    }
-                    else
-                    {
-                        failed.Add(job.Name);
-                    }
-
-                    // Progress counts every finished job, e.g. 3 of 12 gives 25.0 percent.
-                    var progress = (double)(written.Count + mismatched.Count + failed.Count) / total * 100.0;
-                    Avalonia.Threading.Dispatcher.UIThread.Post(() => WriteProgress = progress);
-                    if (isWriteAll)
-                    {
-                        // The status count leaves out failed jobs, so it can lag behind the
-                        // progress bar.
-                        Avalonia.Threading.Dispatcher.UIThread.Post(() => StatusText = $"Writing all modified... {written.Count + mismatched.Count}/{total}");
-                    }
-
-                    // The 600 ms pause after each parameter sets the pace of the whole batch, e.g.
-                    // 20 parameters take at least 12 seconds.
-                    await Task.Delay(600);
-                }
-            });
+            // Dispatcher.UIThread.Post, while the result lists are touched only by the loop.
+            var abortedAt = await Task.Run(() => PerformParameterWritesAsync(jobs, written, mismatched, failed));
             // If the task faults, this line is skipped and the flag stays set.
             _bulkWriteInProgress = false;
             if (_refetchDeferredDuringBulkWrite)

@@ -57,7 +57,7 @@ public partial class MainViewModel : ViewModelBase, IParametersViewModel, IDispo
                     _lastEkfWarningTime = DateTime.Now;
                     StatusText = $"⚠ EKF 분산 높음 ({worstVar:F2}) — 위치/자세 추정이 불안정합니다.";
                     if (CanSpeakVehicleAlerts)
-                        TtsService.Instance.SpeakAsync("경고, EKF 오차 큽니다", queue: true);
+                        TtsService.Instance.SpeakAsync("경고, EKF 오차 큽니다", critical: true);
                 }
             }
         }
@@ -83,7 +83,7 @@ public partial class MainViewModel : ViewModelBase, IParametersViewModel, IDispo
                     _lastVibeWarningTime = DateTime.Now;
                     StatusText = $"⚠ 진동 과다 ({worstVib:F0} m/s/s) — 프롭/마운트를 점검하세요.";
                     if (CanSpeakVehicleAlerts)
-                        TtsService.Instance.SpeakAsync("경고, 진동 과다", queue: false);
+                        TtsService.Instance.SpeakAsync("경고, 진동 과다", critical: false);
                 }
             }
         }
@@ -163,19 +163,19 @@ public partial class MainViewModel : ViewModelBase, IParametersViewModel, IDispo
         {
             StatusText = $"⚠ {label} 위험 ({valueText}) — 즉시 착륙하세요.";
             if (CanSpeakVehicleAlerts)
-                TtsService.Instance.SpeakAsync($"경고, {label} 위험. 즉시 착륙하세요", queue: true);
+                TtsService.Instance.SpeakAsync($"경고, {label} 위험. 즉시 착륙하세요", critical: true);
         }
         else if (marginExhausted)
         {
             StatusText = $"⚠ 복귀 여유 없음 ({valueText}, 여유 {ReturnMarginText}) — 지금 복귀하세요.";
             if (CanSpeakVehicleAlerts)
-                TtsService.Instance.SpeakAsync("경고, 복귀 여유 없음. 지금 복귀하세요", queue: false);
+                TtsService.Instance.SpeakAsync("경고, 복귀 여유 없음. 지금 복귀하세요", critical: false);
         }
         else
         {
             StatusText = $"⚠ {label} 부족 ({valueText}) — 복귀를 준비하세요.";
             if (CanSpeakVehicleAlerts)
-                TtsService.Instance.SpeakAsync($"경고, {label} 부족. 복귀를 준비하세요", queue: false);
+                TtsService.Instance.SpeakAsync($"경고, {label} 부족. 복귀를 준비하세요", critical: false);
         }
     }
 
@@ -192,13 +192,13 @@ public partial class MainViewModel : ViewModelBase, IParametersViewModel, IDispo
         {
             StatusText = $"⚠ 기체 비상 상태 ({(MAVLink.MAV_STATE)t.SystemStatus}) — 즉시 대응하세요.";
             if (CanSpeakVehicleAlerts)
-                TtsService.Instance.SpeakAsync("비상, 기체 비상 상태", queue: true);
+                TtsService.Instance.SpeakAsync("비상, 기체 비상 상태", critical: true);
         }
         else
         {
             StatusText = "⚠ 기체 페일세이프 발생 (CRITICAL) — 메시지 창에서 원인을 확인하세요.";
             if (CanSpeakVehicleAlerts)
-                TtsService.Instance.SpeakAsync("경고, 기체 페일세이프 발생", queue: true);
+                TtsService.Instance.SpeakAsync("경고, 기체 페일세이프 발생", critical: true);
         }
     }
 
@@ -233,13 +233,13 @@ public partial class MainViewModel : ViewModelBase, IParametersViewModel, IDispo
         {
             StatusText = "⚠ GPS 신호 상실 — 위치 유지가 불가능합니다. 수동 비행에 대비하세요.";
             if (CanSpeakVehicleAlerts)
-                TtsService.Instance.SpeakAsync("경고, GPS 신호 상실", queue: true);
+                TtsService.Instance.SpeakAsync("경고, GPS 신호 상실", critical: true);
         }
         else
         {
             StatusText = "⚠ GPS 3D 고정 상실 (2D) — 위치 정확도가 떨어졌습니다.";
             if (CanSpeakVehicleAlerts)
-                TtsService.Instance.SpeakAsync("경고, GPS 3D 고정 상실", queue: true);
+                TtsService.Instance.SpeakAsync("경고, GPS 3D 고정 상실", critical: true);
         }
     }
 
@@ -293,7 +293,7 @@ public partial class MainViewModel : ViewModelBase, IParametersViewModel, IDispo
                 AirspaceBreachText = null;
                 StatusText = "비행금지구역을 벗어났습니다.";
                 if (CanSpeakVehicleAlerts)
-                    TtsService.Instance.SpeakAsync("비행금지구역 벗어났습니다", queue: false);
+                    TtsService.Instance.SpeakAsync("비행금지구역 벗어났습니다", critical: false);
             }
             return;
         }
@@ -330,7 +330,7 @@ public partial class MainViewModel : ViewModelBase, IParametersViewModel, IDispo
             }
 
             if (CanSpeakVehicleAlerts)
-                TtsService.Instance.SpeakAsync("경고, 비행금지구역 진입", queue: true);
+                TtsService.Instance.SpeakAsync("경고, 비행금지구역 진입", critical: true);
         }
     }
 
@@ -402,7 +402,7 @@ public partial class MainViewModel : ViewModelBase, IParametersViewModel, IDispo
 
         if (_lastTtsArmed.HasValue && _lastTtsArmed.Value != t.Armed && CanSpeakVehicleAlerts)
         {
-            TtsService.Instance.SpeakAsync(t.Armed ? "아밍" : "디스아밍", queue: false);
+            TtsService.Instance.SpeakAsync(t.Armed ? "아밍" : "디스아밍", critical: false);
         }
         _lastTtsArmed = t.Armed;
 
@@ -415,7 +415,7 @@ public partial class MainViewModel : ViewModelBase, IParametersViewModel, IDispo
                 StatusText = $"⚠ 비행 모드 {t.FlightMode} — 지상국 명령 없이 기체가 전환했습니다 (페일세이프/조종기 스위치 확인).";
             }
             if (CanSpeakVehicleAlerts)
-                TtsService.Instance.SpeakAsync(unsolicited ? $"{t.FlightMode} 모드, 기체 자체 전환" : $"{t.FlightMode} 모드", queue: false);
+                TtsService.Instance.SpeakAsync(unsolicited ? $"{t.FlightMode} 모드, 기체 자체 전환" : $"{t.FlightMode} 모드", critical: false);
         }
         _lastTtsFlightMode = t.FlightMode;
 

@@ -46,7 +46,7 @@ namespace GcsX.ViewModels
                     if (change == TargetSystemChange.Changed)
                     {
                         StatusText = $"⚠ 대상 기체 변경: SYSID {previous} → {sysId} — 이후 모든 명령은 새 기체로 전송됩니다";
-                        GcsX.Services.TtsService.Instance.SpeakAsync("경고, 대상 기체 변경", forceInterrupt: true);
+                        GcsX.Services.TtsService.Instance.SpeakAsync("경고, 대상 기체 변경", critical: true);
 
                         // Stale per-vehicle alarm/sample state from the previous
                         // airframe must not carry over to the new latched vehicle.
@@ -619,7 +619,7 @@ namespace GcsX.ViewModels
                 Avalonia.Threading.Dispatcher.UIThread.Post(() => IsReconnectingAfterReboot = false);
                 // A third check narrows the window in which a user disconnect arrives just after
                 // the flag was cleared.
-                if (!token.IsCancellationRequested) ConnectToMavlink(false);
+                if (!token.IsCancellationRequested) Avalonia.Threading.Dispatcher.UIThread.Post(async () => await ConnectAsync());
             }, token);
         }
 
@@ -812,7 +812,7 @@ namespace GcsX.ViewModels
             try
             {
                 var result = await _mavLinkService.SendCommandLongAckAsync(command, param1, param2, param3, param4, param5, param6, param7,
-                    cancellationToken: pending.Cts.Token).ConfigureAwait(false);
+                    ct: pending.Cts.Token).ConfigureAwait(false);
                 return new CommandAckOutcome(result, Superseded: false);
             }
             catch (OperationCanceledException) when (pending.Cts.IsCancellationRequested)

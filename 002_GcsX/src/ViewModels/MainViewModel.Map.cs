@@ -6,11 +6,8 @@ using Avalonia.Media;
 using Mapsui;
 using Mapsui.Projections;
 using Mapsui.Layers;
-using GcsX.Config;
-using GcsX.IO;
 using GcsX.Models;
 using GcsX.Services;
-using GcsX.Serial;
 
 namespace GcsX.ViewModels;
 

@@ -16,8 +16,8 @@ public partial class MainViewModel
         IReadOnlyList<string> Written,
         IReadOnlyList<(string Name, float Sent, float Read)> Mismatched,
         IReadOnlyList<string> Failed,
-        bool Refused,
-        bool Aborted)
+        bool ConfirmationCancelled,
+        bool AbortedByDisconnect)
     {
         /// <summary>
         /// Shared empty result with zero total, no entries and both flags false.

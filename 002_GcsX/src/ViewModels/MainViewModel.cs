@@ -30,8 +30,6 @@ using GcsX.ViewModels;
 using GcsX.Views;
 using Mapsui;
 using Mapsui.Nts.Extensions;
-using Mavlink;
-using Mavlink.Filesystem;
 using NetTopologySuite.Geometries;
 using SkiaSharp;
 
