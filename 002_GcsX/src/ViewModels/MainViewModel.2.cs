@@ -390,7 +390,7 @@ public partial class MainViewModel : ViewModelBase, IParametersViewModel, IDispo
 
     private void PopulatePorts(string[] portNames, string previousSelection)
     {
-        // Cached snapshot only (force: false).
+        // Cached snapshot only (fresh: false).
         IReadOnlyDictionary<string, PortDescriptor> descriptions;
         try { descriptions = App.PortInfoProvider.GetPortInfo(fresh: false); }
         catch { descriptions = new Dictionary<string, PortDescriptor>(); }

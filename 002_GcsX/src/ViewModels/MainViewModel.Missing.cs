@@ -217,6 +217,12 @@ public partial class MainViewModel
         get => IsSetupView ? "Setup" : IsPlanView ? "Plan" : IsFirmwareView ? "Firmware" : IsFlightView ? "Flight" : "Parameters";
         set
         {
+            // The chosen flag goes up before the others come down, so no step passes through the
+            // parameter view.
+            IsSetupView |= value == "Setup";
+            IsPlanView |= value == "Plan";
+            IsFirmwareView |= value == "Firmware";
+            IsFlightView |= value == "Flight";
             IsSetupView = value == "Setup";
             IsPlanView = value == "Plan";
             IsFirmwareView = value == "Firmware";
@@ -297,9 +303,9 @@ public partial class MainViewModel
     public bool IsCompassMotSelected => IsSetupSectionShown("CompassMot");
 
     /// <summary>
-    /// Fills the Setup and Configuration lists of the sidebar. A card is handed to an item only
-    /// once it exists, so building the menu creates no card; each item's selection is re-read
-    /// whenever the setup view or section changes.
+    /// Fills the Setup and Configuration lists of the sidebar. The items get no card, so building
+    /// the menu creates none (cards stay lazy until their section opens); each item's selection is
+    /// re-read whenever the setup view or section changes.
     /// </summary>
     private void InitializeSidebarMenuItems()
     {
