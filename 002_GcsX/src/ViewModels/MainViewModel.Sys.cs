@@ -327,7 +327,7 @@ namespace GcsX.ViewModels
             // A displayed alert is not replaced by one the rules rank lower
             // during the 10-second display window.
             if (!VehicleAlertRules.CanReplaceHudAlert(
-                !string.IsNullOrEmpty(HudAlertText), HudAlertSeverity, severity))
+                !string.IsNullOrEmpty(HudAlertText), (byte)HudAlertSeverity, severity))
             {
                 return;
             }
