@@ -582,7 +582,7 @@ namespace GcsX.ViewModels
             return ($"U{prn}", "U", ConstUnknown);
         }
 
-        public void SendRebootToVehicle(bool toBootloader)
+        public void SendRebootToVehicle(bool toBootloader = false)
         {
             if (RefuseWhileReplaying()) return;
             if (!IsConnected)
