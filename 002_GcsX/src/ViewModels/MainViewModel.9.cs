@@ -582,7 +582,7 @@ namespace GcsX.ViewModels
             return ($"U{prn}", "U", ConstUnknown);
         }
 
-        public void SendRebootToVehicle(bool toBootloader)
+        public void SendRebootToVehicle(bool toBootloader = false)
         {
             if (RefuseWhileReplaying()) return;
             if (!IsConnected)
@@ -619,7 +619,7 @@ namespace GcsX.ViewModels
                 Avalonia.Threading.Dispatcher.UIThread.Post(() => IsReconnectingAfterReboot = false);
                 // A third check narrows the window in which a user disconnect arrives just after
                 // the flag was cleared.
-                if (!token.IsCancellationRequested) ConnectToMavlink(false);
+                if (!token.IsCancellationRequested) Avalonia.Threading.Dispatcher.UIThread.Post(async () => await ConnectAsync());
             }, token);
         }
 
@@ -812,7 +812,7 @@ namespace GcsX.ViewModels
             try
             {
                 var result = await _mavLinkService.SendCommandLongAckAsync(command, param1, param2, param3, param4, param5, param6, param7,
-                    cancellationToken: pending.Cts.Token).ConfigureAwait(false);
+                    ct: pending.Cts.Token).ConfigureAwait(false);
                 return new CommandAckOutcome(result, Superseded: false);
             }
             catch (OperationCanceledException) when (pending.Cts.IsCancellationRequested)
