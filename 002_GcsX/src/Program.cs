@@ -89,3 +89,38 @@ public class App: Application
     /// <summary>Platform-specific gamepad provider.</summary>
     public static GcsX.Services.IGamepadService? GamepadService { get; set; } = new GcsX.Services.NullGamepadService();
 }
+
+/// <summary>Entry point: the splash and start-up timeline come first, then the platform hooks,
+/// then the classic desktop lifetime.</summary>
+public static class Program
+{
+    [STAThread]
+    public static void Main(string[] args)
+    {
+        GcsX.Utils.StartupTimeline.Mark("main");
+        // The render watchdog leaves settings/safe_render after a stall; later readers only check
+        // the environment variable.
+        bool safeRender = string.Equals(Environment.GetEnvironmentVariable("GCSX_SAFE_RENDER"), "1", StringComparison.Ordinal)
+            || File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "GcsX", "settings", "safe_render"));
+        if (safeRender) Environment.SetEnvironmentVariable("GCSX_SAFE_RENDER", "1");
+
+        // No platform provider exists in the code, so the Null speech, port and gamepad hooks stay.
+        App.SpeechService ??= new NullSpeechService();
+        App.PortInfoProvider ??= new NullPortInfoProvider();
+        App.GamepadService ??= new NullGamepadService();
+
+        BuildAvaloniaApp(safeRender).StartWithClassicDesktopLifetime(args);
+    }
+
+    public static AppBuilder BuildAvaloniaApp(bool safeRender = false)
+    {
+        var builder = AppBuilder.Configure<App>().UsePlatformDetect().LogToTrace();
+        if (safeRender)
+        {
+            builder = builder
+                .With(new Win32PlatformOptions { RenderingMode = new[] { Win32RenderingMode.Software } })
+                .With(new X11PlatformOptions { RenderingMode = new[] { X11RenderingMode.Software } });
+        }
+        return builder;
+    }
+}

@@ -845,12 +845,12 @@ namespace GcsX.Services
         {
             var m = (mavlink_compassmot_status_t)packet.data;
             CompassMotStatusReceived?.Invoke(new CompassMotSample(
-                Throttle: m.throttle / 10.0,
-                Current: m.current,
-                Interference: m.interference,
-                CompensationX: m.CompensationX,
-                CompensationY: m.CompensationY,
-                CompensationZ: m.CompensationZ));
+                ThrottlePercent: m.throttle / 10.0,
+                CurrentA: m.current,
+                InterferencePercent: m.interference,
+                CompX: m.CompensationX,
+                CompY: m.CompensationY,
+                CompZ: m.CompensationZ));
         }
 
         public string? CurrentFirmwareGitHash { get; private set; }

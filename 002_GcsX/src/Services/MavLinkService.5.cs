@@ -155,7 +155,7 @@ public partial class MavLinkService
             byte probeErrno = 0;
             FtpProbeOutcome outcome;
             if (!openResp.HasValue)
-                outcome = openHitInitFailure ? FtpProbeOutcome.InitFailed : FtpProbeOutcome.Timeout;
+                outcome = openHitInitFailure ? FtpProbeOutcome.InitFailed : FtpProbeOutcome.NoAnswer;
             else if (openResp.Value.payload[3] == 128)
                 outcome = FtpProbeOutcome.Ack;
             else

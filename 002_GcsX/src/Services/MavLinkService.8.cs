@@ -353,6 +353,16 @@ namespace GcsX.Services
                 }
                 return true;
             }
+
+            /// <summary>
+            /// 0 the first time a seq in range is asked for (and marks it), 1 for a repeat or an
+            /// out-of-range seq.
+            /// </summary>
+            public byte TryDeduplicate(int seq)
+            {
+                int before = DistinctRequested;
+                return (byte)(MarkRequested(seq) && DistinctRequested > before ? 0 : 1);
+            }
         }
         /// <summary>
         /// Each hold raised _silenceHolds once and lowers it exactly once when disposed.

@@ -445,7 +445,7 @@ public partial class CompassMotCardViewModel : CardViewModelBase
         // The flag is cleared before sending, so a burst of samples triggers only one stop; the
         // result of that send is not checked.
         _stopOwedOnReconnect = false;
-        _ = Mav.StopCompassMotAsync();
+        Mav.StopCompassMotAsync();
         Dispatcher.UIThread.Post(() =>
         {
             StatusText = "재연결 후 기체가 아직 CompassMot 상태여서 종료 신호를 보냈습니다. 모터가 멈췄는지 확인하세요.";

@@ -436,11 +436,11 @@ public partial class FirmwareViewModel : ViewModelBase
                 // A port snapshot from before the reboot, passed to the uploader with the reboot
                 // request.
                 portsBeforeReboot = SerialPort.GetPortNames();
-                _mainViewModel.MavLinkService.SendReboot(bootloader: true);
+                _mainViewModel.MavLinkService.SendReboot(toBootloader: true);
                 // A short pause before the port is closed, after the reboot command is sent.
                 await Task.Delay(100);
                 await Task.Run(() => _mainViewModel.MavLinkService.Disconnect(
-                    switchToBootloadPort: true, zeroLedsIfSwitching: true));
+                    releasePortFully: true, intentional: true));
                 await Task.Delay(500);
             }
             else if (apPort != null)
@@ -456,7 +456,7 @@ public partial class FirmwareViewModel : ViewModelBase
                     if (_mainViewModel.IsArmed)
                     {
                         await Task.Run(() => _mainViewModel.MavLinkService.Disconnect(
-                            switchToBootloadPort: false, zeroLedsIfSwitching: true));
+                            releasePortFully: false, intentional: true));
                         // This ends in the general failure path with _eraseStarted still false, so
                         // the board is reported as keeping its firmware.
                         throw new InvalidOperationException(
@@ -464,16 +464,16 @@ public partial class FirmwareViewModel : ViewModelBase
                     }
                     AppendFlashLine("Rebooting into bootloader via MAVLink...");
                     portsBeforeReboot = SerialPort.GetPortNames();
-                    _mainViewModel.MavLinkService.SendReboot(bootloader: true);
+                    _mainViewModel.MavLinkService.SendReboot(toBootloader: true);
                     await Task.Delay(100);
-                    await Task.Run(() => _mainViewModel.MavLinkService.Disconnect(switchToBootloadPort: true, zeroLedsIfSwitching: true));
+                    await Task.Run(() => _mainViewModel.MavLinkService.Disconnect(releasePortFully: true, intentional: true));
                     await Task.Delay(500);
                 }
                 else
                 {
                     // Heartbeat wait timed out — if the user actually has the board in bootloader, jump straight
                     // into upload mode instead of making them manually click Bootloader Mode first.
-                    await Task.Run(() => _mainViewModel.MavLinkService.Disconnect(switchToBootloadPort: true, zeroLedsIfSwitching: true));
+                    await Task.Run(() => _mainViewModel.MavLinkService.Disconnect(releasePortFully: true, intentional: true));
                     await Task.Delay(300);
                     AppendFlashLine("No MAVLink heartbeat — checking for bootloader...");
                     string? bootloaderPort = await Task.Run(() =>
@@ -937,7 +937,7 @@ public partial class FirmwareViewModel : ViewModelBase
                     // The port is always released, so the operator's own connect can open it
                     // afterwards.
                     await Task.Run(() => _mainViewModel.MavLinkService.Disconnect(
-                        switchToBootloadPort: false, zeroLedsIfSwitching: true));
+                        releasePortFully: false, intentional: true));
                 }
                 catch (Exception) { }
             }

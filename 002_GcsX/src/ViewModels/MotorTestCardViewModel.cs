@@ -344,7 +344,7 @@ public partial class MotorTestCardViewModel : CardViewModelBase, IDisposable
         // writing.
         if (!ok || !IsConnected) return;
 
-        var failures = await MainViewModel.WriteParametersVerifiedAsync((name, value));
+        var failures = await MainViewModel.WriteParametersVerifiedAsync(new[] { (name, value) });
         TestStatusText = failures.Count == 0
             ? $"{name} = {value:0.00} 기체에 저장 확인됨."
             : $"{name} 쓰기 실패 — 기체가 값을 확인해 주지 않았습니다. 값은 {current:0.00} 그대로입니다.";
