@@ -1,6 +1,7 @@
 #nullable enable
 using System;
 using GcsX.Models;
+using GcsX.Services;
 using GcsX.ViewModels;
 using NetTopologySuite.Geometries;
 using System.IO;
@@ -582,9 +583,7 @@ internal sealed partial class MapController
         {
             _trailTotalMeters -= _trailPoints[1].SegmentMeters;
             _trailPoints.RemoveAt(0);
-            var first = _trailPoints[0];
-            first.SegmentMeters = 0;
-            _trailPoints[0] = first;
+            _trailPoints[0] = _trailPoints[0] with { SegmentMeters = 0 };
             trimmed = true;
         }
 
@@ -601,13 +600,48 @@ internal sealed partial class MapController
         RebuildTrailLayer();
     }
 
-    private LineString BuildTrailLineString(int startIndex)
+    private LineString BuildTrailLineString(int startIndex, int endIndex = int.MaxValue)
     {
-        var coords = new Coordinate[_trailPoints.Count - startIndex];
-        for (int i = startIndex; i < _trailPoints.Count; i++)
+        endIndex = Math.Min(endIndex, _trailPoints.Count);
+        var coords = new Coordinate[endIndex - startIndex];
+        for (int i = startIndex; i < endIndex; i++)
             coords[i - startIndex] = new Coordinate(_trailPoints[i].X, _trailPoints[i].Y);
         return new LineString(coords);
     }
+
+    /// <summary>
+    /// Redraws the whole trail. The oldest TrailFadeLengthMeters are drawn segment by segment with
+    /// alpha rising from 0 to TrailBaseAlpha; the rest is one solid line from _trailSolidStartIndex,
+    /// which RecordTrailPoint extends in place once the fade zone is complete.
+    /// </summary>
+    private void RebuildTrailLayer()
+    {
+        if (TrailLayer == null) return;
+        TrailLayer.Clear();
+        _trailSolidFeature = null;
+        double along = 0;
+        int i = 1;
+        for (; i < _trailPoints.Count && along < TrailFadeLengthMeters; i++)
+        {
+            along += _trailPoints[i].SegmentMeters;
+            var segment = new GeometryFeature(BuildTrailLineString(i - 1, i + 1));
+            segment.Styles.Add(TrailStyle((int)(TrailBaseAlpha * Math.Min(1.0, along / TrailFadeLengthMeters))));
+            TrailLayer.Add(segment);
+        }
+        _trailFadeZoneComplete = along >= TrailFadeLengthMeters;
+        _trailSolidStartIndex = i - 1;
+        // The solid line needs two points; until then the next point goes through a rebuild.
+        if (_trailPoints.Count - _trailSolidStartIndex >= 2)
+        {
+            _trailSolidFeature = new GeometryFeature(BuildTrailLineString(_trailSolidStartIndex));
+            _trailSolidFeature.Styles.Add(TrailStyle(TrailBaseAlpha));
+            TrailLayer.Add(_trailSolidFeature);
+        }
+        TrailLayer.DataHasChanged();
+    }
+
+    // The trail uses the connected drone marker's cyan.
+    private static VectorStyle TrailStyle(int alpha) => new() { Line = new Pen(new Color(0, 229, 255, alpha), 3) };
 
     private static double HaversineMeters(double lat1, double lon1, double lat2, double lon2)
     {
@@ -629,7 +663,7 @@ internal sealed partial class MapController
 
     private static string PurposeName(DrawPurpose p) => p switch
     {
-        DrawPurpose.Fence => "지오펜스",
+        DrawPurpose.FenceInclusion => "지오펜스",
         DrawPurpose.Rally => "랠리 포인트",
         _ => "Survey Grid"
     };
@@ -637,7 +671,7 @@ internal sealed partial class MapController
     /// <summary>목적별 표시 색상 hex (Survey=#FFB454 / Fence=#FF4F5E / Rally=#34D399)</summary>
     private static string PurposeColor(DrawPurpose p) => p switch
     {
-        DrawPurpose.Fence => "#FF4F5E",
+        DrawPurpose.FenceInclusion => "#FF4F5E",
         DrawPurpose.Rally => "#34D399",
         _ => "#FFB454"
     };
@@ -694,5 +728,199 @@ internal sealed partial class MapController
         _surveyVertices.Add((lat, lon));
         UpdateSurveyLayer();
         if (ViewModel != null) ViewModel.PlanStatusText = $"{PurposeName(_drawPurpose)}: 포인트 {_surveyVertices.Count}개. 우클릭 메뉴로 완료.";
+    }
+
+    // Survey grid lines are this far apart; survey waypoints and rally points go this high above home.
+    private const double SurveyLineSpacingMeters = 20;
+    private const double DrawAltitudeMeters = 50;
+
+    /// <summary>그리기 완료 — Survey는 격자 경유지를 미션 끝에 추가하고, 지오펜스/랠리는 기체에 업로드.
+    /// 업로드가 실패하면 그린 점을 그대로 두어 다시 완료하거나 취소할 수 있게 함.</summary>
+    private async void FinishDrawAsync()
+    {
+        var vm = ViewModel;
+        if (vm == null || _surveyVertices.Count < MinVerticesToFinish) return;
+        var purpose = _drawPurpose;
+        var points = _surveyVertices.ToList();
+        try
+        {
+            if (purpose == DrawPurpose.Survey)
+            {
+                var grid = BuildSurveyGrid(points);
+                if (grid.Count == 0)
+                {
+                    vm.PlanStatusText = $"Survey Grid: 영역이 선 간격({SurveyLineSpacingMeters:F0}m)보다 좁아 경유지를 만들 수 없습니다.";
+                    return;
+                }
+                vm.Plan?.SaveUndoStateImmediate();
+                vm.Plan?.StartBulkOperation();
+                try
+                {
+                    foreach (var (lat, lon) in grid)
+                        vm.Waypoints.Add(new WaypointItem { Sequence = vm.Waypoints.Count + 1, Command = "WAYPOINT", Altitude = DrawAltitudeMeters, Latitude = lat, Longitude = lon });
+                    vm.RenumberWaypoints();
+                    vm.RecalculateWaypointMetrics();
+                }
+                finally { vm.Plan?.EndBulkOperation(); }
+                vm.PlanStatusText = $"Survey Grid: 웨이포인트 {grid.Count}개 추가됨";
+            }
+            else
+            {
+                // An upload replaces the vehicle's whole fence, so shapes a single polygon cannot
+                // carry (circles, exclusions, return point, several polygons) are confirmed first.
+                if (purpose == DrawPurpose.FenceInclusion && _lastKnownFence?.HasShapesUploadCannotWriteBack == true
+                    && !await ConfirmCriticalAsync("지오펜스 업로드",
+                        "기체의 지오펜스에 원·제외 영역·복귀 지점 등 이 폴리곤 하나로 다시 쓸 수 없는 영역이 있습니다.\n" +
+                        "업로드하면 모두 지워지고 이 폴리곤으로 바뀝니다.\n\n계속할까요?", "업로드"))
+                    return;
+                vm.PlanStatusText = $"{PurposeName(purpose)} 업로드 중…";
+                bool ok = purpose == DrawPurpose.Rally
+                    ? await vm.MavLinkService.UploadRallyPointsAsync(points, (float)DrawAltitudeMeters)
+                    : await vm.MavLinkService.UploadFencePolygonAsync(points);
+                if (!ok)
+                {
+                    vm.PlanStatusText = $"{PurposeName(purpose)} 업로드 실패 — 연결을 확인한 뒤 다시 완료하거나 취소하세요.";
+                    return;
+                }
+                if (purpose == DrawPurpose.Rally) UpdateRallyLayer(points);
+                else
+                {
+                    _lastKnownFence = new FenceGeometryData { Polygons = new[] { new FencePolygonData { Vertices = points, IsInclusion = true } }, ItemCount = points.Count };
+                    UpdateFenceLayer();
+                }
+                vm.PlanStatusText = $"{PurposeName(purpose)} 업로드 완료 ({points.Count}점)";
+            }
+            _surveyDrawMode = false;
+            _surveyVertices.Clear();
+            UpdateSurveyLayer();
+        }
+        catch (Exception ex) { vm.PlanStatusText = $"{PurposeName(purpose)} 실패: " + ex.Message; }
+    }
+
+    /// <summary>
+    /// Lawnmower sweep over the drawn polygon: east-west lines SurveyLineSpacingMeters apart, the
+    /// first half a spacing in from the southern edge, flown in alternating directions. Each line
+    /// contributes the points where it crosses the polygon's edges.
+    /// </summary>
+    private static List<(double Lat, double Lon)> BuildSurveyGrid(IReadOnlyList<(double Lat, double Lon)> polygon)
+    {
+        // Flat local projection around the first vertex, in metres (x east, y north).
+        double lat0 = polygon[0].Lat, lon0 = polygon[0].Lon;
+        double mPerDegLat = 111320.0, mPerDegLon = 111320.0 * Math.Cos(lat0 * Math.PI / 180);
+        var xy = polygon.Select(p => (X: (p.Lon - lon0) * mPerDegLon, Y: (p.Lat - lat0) * mPerDegLat)).ToList();
+        double maxY = xy.Max(p => p.Y);
+        var grid = new List<(double Lat, double Lon)>();
+        bool eastward = true;
+        for (double y = xy.Min(p => p.Y) + SurveyLineSpacingMeters / 2; y < maxY; y += SurveyLineSpacingMeters)
+        {
+            var xs = new List<double>();
+            for (int i = 0; i < xy.Count; i++)
+            {
+                var a = xy[i];
+                var b = xy[(i + 1) % xy.Count];
+                // Half-open test, so a vertex lying exactly on the line is counted once.
+                if ((a.Y <= y) != (b.Y <= y)) xs.Add(a.X + (y - a.Y) / (b.Y - a.Y) * (b.X - a.X));
+            }
+            xs.Sort();
+            if (!eastward) xs.Reverse();
+            foreach (var x in xs) grid.Add((lat0 + y / mPerDegLat, lon0 + x / mPerDegLon));
+            eastward = !eastward;
+        }
+        return grid;
+    }
+
+    /// <summary>그리는 중인 꼭짓점/포인트(폴리곤 목적이면 외곽선까지)를 목적 색상으로 Survey 레이어에 다시 그림.</summary>
+    private void UpdateSurveyLayer()
+    {
+        if (SurveyLayer == null) return;
+        SurveyLayer.Clear();
+        var hex = PurposeColor(_drawPurpose);
+        if (DrawAsPolygon) AddArea(SurveyLayer, _surveyVertices, hex);
+        foreach (var (lat, lon) in _surveyVertices) AddDot(SurveyLayer, lat, lon, hex);
+        SurveyLayer.DataHasChanged();
+        _getMap()?.RefreshGraphics();
+    }
+
+    /// <summary>기체 지오펜스(_lastKnownFence)를 Fence 레이어에 그림 — 포함 영역은 지오펜스 색, 제외 영역은 앰버, 복귀 지점은 노란 점.</summary>
+    private void UpdateFenceLayer()
+    {
+        if (FenceLayer == null) return;
+        FenceLayer.Clear();
+        if (_lastKnownFence is { } fence)
+        {
+            foreach (var p in fence.Polygons)
+                AddArea(FenceLayer, p.Vertices, p.IsInclusion ? PurposeColor(DrawPurpose.FenceInclusion) : FenceExclusionColor);
+            foreach (var c in fence.Circles)
+                AddArea(FenceLayer, CirclePoints(c.Lat, c.Lon, c.RadiusMeters), c.IsInclusion ? PurposeColor(DrawPurpose.FenceInclusion) : FenceExclusionColor);
+            if (fence.ReturnPoint is { } rp) AddDot(FenceLayer, rp.Lat, rp.Lon, FenceReturnPointColor);
+        }
+        FenceLayer.DataHasChanged();
+        _getMap()?.RefreshGraphics();
+    }
+
+    private void UpdateRallyLayer(IEnumerable<(double Lat, double Lon)> points)
+    {
+        if (RallyLayer == null) return;
+        RallyLayer.Clear();
+        foreach (var (lat, lon) in points) AddDot(RallyLayer, lat, lon, PurposeColor(DrawPurpose.Rally));
+        RallyLayer.DataHasChanged();
+        _getMap()?.RefreshGraphics();
+    }
+
+    /// <summary>
+    /// Hooks the current service's fence and rally downloads (once per service), so geometry read
+    /// from the vehicle is drawn on the map and FinishDrawAsync knows what a fence upload replaces.
+    /// </summary>
+    private void AttachVehicleGeometrySync()
+    {
+        var svc = ViewModel?.MavLinkService;
+        if (svc == null || ReferenceEquals(svc, _geometryHookedService)) return;
+        if (_geometryHookedService != null)
+        {
+            _geometryHookedService.FenceDownloaded -= OnVehicleFenceDownloaded;
+            _geometryHookedService.RallyPointsDownloaded -= OnVehicleRallyPointsDownloaded;
+        }
+        svc.FenceDownloaded += OnVehicleFenceDownloaded;
+        svc.RallyPointsDownloaded += OnVehicleRallyPointsDownloaded;
+        _geometryHookedService = svc;
+    }
+
+    // Downloads complete off the UI thread, so the layers are redrawn through the dispatcher.
+    private void OnVehicleFenceDownloaded(FenceGeometryData fence) =>
+        Dispatcher.UIThread.Post(() => { _lastKnownFence = fence; UpdateFenceLayer(); });
+
+    private void OnVehicleRallyPointsDownloaded(IReadOnlyList<RallyPointData> points) =>
+        Dispatcher.UIThread.Post(() => UpdateRallyLayer(points.Select(p => (p.Lat, p.Lon))));
+
+    /// <summary>3점 이상은 채운 폴리곤(공역 표시처럼 알파 45), 2점은 선으로 추가.</summary>
+    private static void AddArea(WritableLayer layer, IReadOnlyList<(double Lat, double Lon)> points, string hex)
+    {
+        if (points.Count < 2) return;
+        var coords = points.Select(p => { var (x, y) = SphericalMercator.FromLonLat(p.Lon, p.Lat); return new Coordinate(x, y); }).ToList();
+        Geometry shape = coords.Count >= 3 ? new Polygon(new LinearRing(coords.Append(coords[0]).ToArray())) : new LineString(coords.ToArray());
+        var color = MapColor.Parse(hex);
+        var feature = new GeometryFeature(shape);
+        feature.Styles.Add(new VectorStyle { Fill = new Brush(new Color(color.R, color.G, color.B, 45)), Line = new Pen(color, 2) });
+        layer.Add(feature);
+    }
+
+    private static void AddDot(WritableLayer layer, double lat, double lon, string hex)
+    {
+        var point = new PointFeature(SphericalMercator.FromLonLat(lon, lat));
+        point.Styles.Add(new SymbolStyle { SymbolScale = 0.5, SymbolType = SymbolType.Ellipse, Fill = new Brush(MapColor.Parse(hex)), Outline = new Pen(Color.Black, 1.5) });
+        layer.Add(point);
+    }
+
+    /// <summary>48-point ring around a fence circle, with the same flat-earth offsets as the airspace circles.</summary>
+    private static List<(double Lat, double Lon)> CirclePoints(double lat, double lon, double radiusMeters)
+    {
+        var ring = new List<(double Lat, double Lon)>();
+        for (int i = 0; i < 48; i++)
+        {
+            double angle = i * 2 * Math.PI / 48;
+            ring.Add((lat + radiusMeters / 6371000.0 * (180 / Math.PI) * Math.Cos(angle),
+                      lon + radiusMeters / (6371000.0 * Math.Cos(lat * Math.PI / 180)) * (180 / Math.PI) * Math.Sin(angle)));
+        }
+        return ring;
     }
 }

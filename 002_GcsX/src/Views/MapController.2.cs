@@ -70,7 +70,7 @@ internal sealed partial class MapController
         {
             // ── Drawing Active ──
             string purpLabel = _drawPurpose switch {
-                DrawPurpose.Fence => $"🛑 지오펜스 업로드 ({_surveyVertices.Count}점)",
+                DrawPurpose.FenceInclusion => $"🛑 지오펜스 업로드 ({_surveyVertices.Count}점)",
                 DrawPurpose.Rally => $"🚩 랠리 포인트 업로드 ({_surveyVertices.Count}개)",
                 _ => $"▦ Survey Grid 생성 ({_surveyVertices.Count}점)",
             };
@@ -119,7 +119,7 @@ internal sealed partial class MapController
             _planContextMenu.Items.Add(new MenuItem
             {
                 Header = "🛑 지오펜스 영역 그리기",
-                Command = new RelayCommand(() => StartPolygonDraw(DrawPurpose.Fence)),
+                Command = new RelayCommand(() => StartPolygonDraw(DrawPurpose.FenceInclusion)),
                 Foreground = MenuFg(map),
                 FontSize = 11,
                 Height = 28,
@@ -144,7 +144,7 @@ internal sealed partial class MapController
             _planContextMenu.Items.Add(new MenuItem
             {
                 Header = $"✏️ Rename Favorite",
-                Command = new RelayCommand(() => _ = RenameFavoriteAsync(clickedFav)),
+                Command = new RelayCommand(() => RenameFavoriteAsync(clickedFav)),
                 Foreground = MenuFg(map),
                 FontSize = 11,
                 Height = 28,

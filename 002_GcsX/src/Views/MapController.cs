@@ -39,8 +39,8 @@ internal sealed partial class MapController
     private readonly Func<bool> _isAutoCenterEnabled;
     private readonly Func<string, Control?> _findControl;
 
-    private MapProvider _currentProvider = MapProvider.EsriWorldImagery;
-    private MapLayerType _currentLayerType = MapLayerType.Base;
+    private MapProvider _currentProvider = MapProvider.Esri;
+    private MapLayerType _currentLayerType = MapLayerType.Satellite;
     private TileLayer? _baseTileLayer;
     private bool _isSelectedPinVisible;
     private double _wheelDeltaAccumulator;
@@ -134,14 +134,15 @@ internal sealed partial class MapController
     private const string FenceExclusionColor = "#F59E0B"; // 앰버
     private const string FenceReturnPointColor = "#FFD166"; // 밝은 노란색 (일반 경유지 주황과 구분)
 
-    // 드로잉 용도 — Survey 영역, 지오펜스 포함/제외 폴리곤, 원 중심, RTL 도착 지점
+    // 드로잉 용도 — Survey 영역, 지오펜스 포함/제외 폴리곤, 원 중심, RTL 도착 지점, 랠리 포인트
     private enum DrawPurpose
     {
         Survey,
         FenceInclusion,
         FenceExclusion,
         FenceCircleCenter,
-        FenceReturnPoint
+        FenceReturnPoint,
+        Rally
     }
 
     // 지오펜스 기하 데이터 변경을 구독한 서비스 참조
@@ -176,6 +177,11 @@ internal sealed partial class MapController
         "svg-content://<svg xmlns=\"http://www.w3.org/2000/svg\" viewBox=\"0 0 100 100\" width=\"26\" height=\"26\">" +
         "<path d=\"M 50 6 L 68 92 L 50 80 L 32 92 Z\" fill=\"#FFB300\" stroke=\"#4D2A00\" stroke-width=\"5\" " +
         "stroke-linejoin=\"round\"/></svg>";
+    /// <summary>이 시간 동안 새 fix가 없는 항공기는 지도에서 제거(OpenSky 15초 폴링 몇 번을 놓쳐도 유지).</summary>
+    private static readonly TimeSpan AdsbStaleAfter = TimeSpan.FromSeconds(60);
+    // 트레일 실선(항공기 SVG와 같은 호박색, 반투명) / 라벨 배경 — 모든 항공기가 같은 스타일 객체를 공유
+    private static readonly VectorStyle AdsbTrailStyle = new() { Line = new Mapsui.Styles.Pen(new ProjectionColor(255, 179, 0, 140), 2) };
+    private static readonly Mapsui.Styles.Brush AdsbLabelBack = new(ProjectionColor.FromArgb(TrailBaseAlpha, 20, 20, 24));
 
     public void SetAdsbEnabled(bool enabled)
     {
