@@ -9,6 +9,7 @@ using Avalonia.Data.Converters;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
+using Avalonia.Markup.Xaml.Styling;
 using Avalonia.Media;
 using Avalonia.Styling;
 using GcsX.Controls;
@@ -24,6 +25,22 @@ public partial class ParametersControl : Avalonia.Controls.UserControl
     private TextBox GridSearchTextBox = null!;
     private GcsDataGrid ParamsDataGrid = null!;
     private ContentControl DetailHost = null!;
+
+    public ParametersControl()
+    {
+        InitializeComponent();
+        ParamsDataGrid.BeginningEdit += OnParamsGridBeginningEdit;
+        ParamsDataGrid.KeyDown += OnParamsDataGridKeyDown;
+        ParamsDataGrid.DoubleTapped += OnParamsDataGridDoubleTapped;
+        KeyDown += OnUserControlKeyDown;
+        DataContextChanged += UpdateDetailHost;
+    }
+
+    /// <summary>
+    /// The grid styles this view shares with the log downloader (Styles/DataGridStyles.axaml).
+    /// </summary>
+    private static IStyle LoadSharedStyles() =>
+        new StyleInclude(new Uri("avares://GcsX/")) { Source = new Uri("avares://GcsX/Styles/DataGridStyles.axaml") };
 
     /// <summary>
     /// Builds the whole view in code. Every control field is assigned by the Create* helpers before
@@ -44,7 +61,7 @@ public partial class ParametersControl : Avalonia.Controls.UserControl
 
         BodyGrid = new Grid { Name = "BodyGrid" };
         var treeColumn = new ColumnDefinition { MinWidth = 250 };
-        treeColumn.Bind(ColumnDefinition.WidthProperty, new ReflectionBinding("DataContext.TreeColumnWidth")
+        treeColumn.Bind(ColumnDefinition.WidthProperty, new ReflectionBinding("DataContext.MiddleColumnWidth")
         {
             Source = this,
             Mode = BindingMode.TwoWay
@@ -99,7 +116,7 @@ public partial class ParametersControl : Avalonia.Controls.UserControl
         Grid.SetColumn(frame, column);
         BindResource(frame, Border.BackgroundProperty, "SurfaceAltBrush");
         BindResource(frame, Border.BorderBrushProperty, "PanelBorderBrush");
-        frame.Bind(Visual.IsVisibleProperty, new ReflectionBinding("IsParameterViewVisible"));
+        frame.Bind(Visual.IsVisibleProperty, new ReflectionBinding("ShowParameterColumns"));
         return frame;
     }
 
@@ -140,7 +157,7 @@ public partial class ParametersControl : Avalonia.Controls.UserControl
             }
         };
         BindResource(overlay, Border.BorderBrushProperty, "PanelBorderBrush");
-        overlay.Bind(Visual.IsVisibleProperty, new ReflectionBinding("IsLoading"));
+        overlay.Bind(Visual.IsVisibleProperty, new ReflectionBinding("ShowParametersLoadingOverlay"));
         return overlay;
     }
 
@@ -199,7 +216,7 @@ public partial class ParametersControl : Avalonia.Controls.UserControl
         // Children selects the child collection for each node. The same template is reused at
         // every depth of the tree.
         ParameterTreeView.DataTemplates.Add(new FuncTreeDataTemplate<ParameterTreeNodeViewModel>(
-            (_, _) => CreateTreeNodeContent(),
+            (_, _) => BuildParameterNodeTemplate(),
             node => node.Children));
 
         treeFrame.Child = ParameterTreeView;
@@ -245,15 +262,15 @@ public partial class ParametersControl : Avalonia.Controls.UserControl
         };
 
         toolbar.Children.Add(CreateSelectionInfo());
-        toolbar.Children.Add(CreateToolbarButton(1, "Load File", "LoadFileCommand", null, "AccentCyanFg"));
-        toolbar.Children.Add(CreateToolbarButton(2, "Save File", "SaveFileCommand", null, "AccentBrush"));
-        toolbar.Children.Add(CreateToolbarButton(3, "Refresh", "RefreshCommand", "IsIdle", "AccentCyanFg"));
-        toolbar.Children.Add(CreateToolbarButton(4, "Apply File", "ApplyFileCommand", "CanApplyFile", "BannerInfoFg"));
-        toolbar.Children.Add(CreateToolbarButton(5, "Default", "ResetToDefaultCommand", "CanResetToDefault", "AccentCyanFg"));
-        toolbar.Children.Add(CreateToolbarButton(6, "Write", "WriteCommand", "CanWrite", "AccentBrush"));
+        toolbar.Children.Add(CreateToolbarButton(1, "Load File", "LoadFromFileCommand", null, "AccentCyanFg"));
+        toolbar.Children.Add(CreateToolbarButton(2, "Save File", "SaveToFileCommand", null, "AccentBrush"));
+        toolbar.Children.Add(CreateToolbarButton(3, "Refresh", "FetchParametersCommand", "IsIdle", "AccentCyanFg"));
+        toolbar.Children.Add(CreateToolbarButton(4, "Apply File", "ApplyAllFileValuesCommand", "HasFileValues", "BannerInfoFg"));
+        toolbar.Children.Add(CreateToolbarButton(5, "Default", "ResetDefaultsCommand", "IsResetDefaultsEnabled", "AccentCyanFg"));
+        toolbar.Children.Add(CreateToolbarButton(6, "Write", "WriteSelectedParameterCommand", "IsWriteSelectedEnabled", "AccentBrush"));
         // Write All is the last column, so it gets no trailing gap and lines up with the toolbar's
         // right edge.
-        toolbar.Children.Add(CreateToolbarButton(7, "Write All", "WriteAllCommand", "IsIdle", "DangerFg", trailingGap: false));
+        toolbar.Children.Add(CreateToolbarButton(7, "Write All", "WriteAllModifiedCommand", "IsIdle", "DangerFg", trailingGap: false));
 
         return toolbar;
     }
@@ -313,8 +330,8 @@ public partial class ParametersControl : Avalonia.Controls.UserControl
             VerticalAlignment = VerticalAlignment.Center,
             Margin = new Thickness(0)
         };
-        classSelector.Bind(ItemsControl.ItemsSourceProperty, new ReflectionBinding("VehicleClasses"));
-        classSelector.Bind(ComboBox.SelectedItemProperty, new ReflectionBinding("SelectedVehicleClass") { Mode = BindingMode.TwoWay });
+        classSelector.Bind(ItemsControl.ItemsSourceProperty, new ReflectionBinding("DroneClassOptions"));
+        classSelector.Bind(ComboBox.SelectedItemProperty, new ReflectionBinding("SelectedDroneClass") { Mode = BindingMode.TwoWay });
         BindResource(classSelector, ComboBox.BackgroundProperty, "ControlBrush");
         BindResource(classSelector, ComboBox.ForegroundProperty, "AccentCyanFg");
         BindResource(classSelector, ComboBox.BorderBrushProperty, "PanelBorderBrush");
@@ -330,8 +347,8 @@ public partial class ParametersControl : Avalonia.Controls.UserControl
         };
         // The Moving Base RTK option sits in the class row, so it is shown only when both
         // ShowClassSelector and ShowMovingBaseOption are true.
-        movingBase.Bind(CheckBox.IsCheckedProperty, new ReflectionBinding("IsMovingBaseRtk") { Mode = BindingMode.TwoWay });
-        movingBase.Bind(Visual.IsVisibleProperty, new ReflectionBinding("ShowMovingBaseOption"));
+        movingBase.Bind(CheckBox.IsCheckedProperty, new ReflectionBinding("IsMovingBaseRtkSelected") { Mode = BindingMode.TwoWay });
+        movingBase.Bind(Visual.IsVisibleProperty, new ReflectionBinding("IsMovingBaseRtkEnabled"));
         BindResource(movingBase, CheckBox.ForegroundProperty, "TextPrimaryBrush");
 
         var classRow = new StackPanel
@@ -341,7 +358,7 @@ public partial class ParametersControl : Avalonia.Controls.UserControl
             VerticalAlignment = VerticalAlignment.Center,
             Children = { classLabel, classSelector, movingBase }
         };
-        classRow.Bind(Visual.IsVisibleProperty, new ReflectionBinding("ShowClassSelector"));
+        classRow.Bind(Visual.IsVisibleProperty, new ReflectionBinding("HasDroneIdParam"));
 
         var detailRow = new StackPanel
         {
@@ -507,7 +524,7 @@ public partial class ParametersControl : Avalonia.Controls.UserControl
             BorderThickness = new Thickness(1)
         };
         Grid.SetColumn(differencesButton, 1);
-        differencesButton.Bind(Button.CommandProperty, new ReflectionBinding("ShowModifiedOnlyCommand"));
+        differencesButton.Bind(Button.CommandProperty, new ReflectionBinding("ToggleOriginalFilterCommand"));
         BindResource(differencesButton, Button.BackgroundProperty, "ControlBrush");
         BindResource(differencesButton, Button.ForegroundProperty, "AccentAmberFg");
         BindResource(differencesButton, Button.BorderBrushProperty, "PanelBorderBrush");
@@ -564,8 +581,8 @@ public partial class ParametersControl : Avalonia.Controls.UserControl
             SelectionMode = DataGridSelectionMode.Extended,
             ClipboardCopyMode = DataGridClipboardCopyMode.None
         };
-        ParamsDataGrid.Bind(DataGrid.ItemsSourceProperty, new ReflectionBinding("VisibleParameters"));
-        ParamsDataGrid.Bind(DataGrid.SelectedItemProperty, new ReflectionBinding("SelectedParameter") { Mode = BindingMode.TwoWay });
+        ParamsDataGrid.Bind(DataGrid.ItemsSourceProperty, new ReflectionBinding("GridParameters"));
+        ParamsDataGrid.Bind(DataGrid.SelectedItemProperty, new ReflectionBinding("SelectedGridItem") { Mode = BindingMode.TwoWay });
         // The grid stays hidden until a tree node is selected, which matches the empty-selection
         // hint.
         ParamsDataGrid.Bind(Visual.IsVisibleProperty, new ReflectionBinding("SelectedNode") { Converter = ObjectConverters.IsNotNull });
@@ -591,34 +608,34 @@ public partial class ParametersControl : Avalonia.Controls.UserControl
         {
             Width = new DataGridLength(1.5, DataGridLengthUnitType.Star),
             Header = CreateValueHeader(),
-            CellTemplate = CreateCellTemplate(CreateValueCell),
-            CellEditingTemplate = CreateCellTemplate(CreateValueEditor)
+            CellTemplate = CreateCellTemplate(BuildParameterValueTemplate),
+            CellEditingTemplate = CreateCellTemplate(BuildParameterValueEditorTemplate)
         });
         ParamsDataGrid.Columns.Add(new DataGridTemplateColumn
         {
             Width = new DataGridLength(1, DataGridLengthUnitType.Star),
             Header = CreateFilterHeader("Original", "IsOriginalFilterActive", "OriginalFilterBg", "ToggleOriginalFilterCommand", "ShowWriteActions",
                 "클릭: Original과 다른 항목만 필터 (다시 클릭 시 해제)"),
-            CellTemplate = CreateCellTemplate(CreateOriginalValueCell)
+            CellTemplate = CreateOriginalValueCellTemplate()
         });
         ParamsDataGrid.Columns.Add(new DataGridTemplateColumn
         {
             Width = new DataGridLength(1, DataGridLengthUnitType.Star),
             Header = CreateFilterHeader("File", "IsFileFilterActive", "FileFilterBg", "ToggleFileFilterCommand", "HasFileValues",
                 "클릭: File과 다른 항목만 필터 (다시 클릭 시 해제)"),
-            CellTemplate = CreateCellTemplate(CreateFileValueCell)
+            CellTemplate = CreateFileValueCellTemplate()
         });
         ParamsDataGrid.Columns.Add(new DataGridTemplateColumn
         {
             Header = "Default",
             Width = new DataGridLength(1, DataGridLengthUnitType.Star),
-            CellTemplate = CreateCellTemplate(CreateDefaultValueCell)
+            CellTemplate = CreateSmallTextCellTemplate("DefaultVal")
         });
         ParamsDataGrid.Columns.Add(new DataGridTemplateColumn
         {
             Header = "Units",
             Width = new DataGridLength(1, DataGridLengthUnitType.Star),
-            CellTemplate = CreateCellTemplate(CreateUnitsCell)
+            CellTemplate = CreateUnitsCellTemplate()
         });
         ParamsDataGrid.Columns.Add(new DataGridTemplateColumn
         {
@@ -630,7 +647,7 @@ public partial class ParametersControl : Avalonia.Controls.UserControl
         {
             Header = "Description",
             Width = new DataGridLength(4, DataGridLengthUnitType.Star),
-            CellTemplate = CreateCellTemplate(CreateDescriptionCell)
+            CellTemplate = CreateCellTemplate(BuildDescriptionCell)
         });
 
         return ParamsDataGrid;
@@ -643,6 +660,85 @@ public partial class ParametersControl : Avalonia.Controls.UserControl
     private static FuncDataTemplate<ParameterTreeNodeViewModel> CreateCellTemplate(Func<Control> build)
     {
         return new FuncDataTemplate<ParameterTreeNodeViewModel>((_, _) => build());
+    }
+
+    /// <summary>
+    /// Enum parameters pick from a combo box bound to SelectedOption; bitmask parameters show their
+    /// set bits and open a list where each click toggles one bit; other parameters show their
+    /// options text. Picking follows the grid view model's IsConnected, like the value editor.
+    /// </summary>
+    private static Control CreateOptionsCell()
+    {
+        var text = new TextBlock
+        {
+            FontSize = 11,
+            VerticalAlignment = VerticalAlignment.Center,
+            TextTrimming = TextTrimming.CharacterEllipsis
+        };
+        text.Bind(TextBlock.TextProperty, new ReflectionBinding("OptionsText"));
+        text.Bind(Visual.IsVisibleProperty, new ReflectionBinding("!HasOptions"));
+
+        var combo = new ComboBox
+        {
+            Height = 24,
+            MinHeight = 0,
+            Padding = new Thickness(4, 0, 4, 0),
+            BorderThickness = new Thickness(0),
+            Background = Brushes.Transparent,
+            HorizontalAlignment = HorizontalAlignment.Stretch,
+            VerticalAlignment = VerticalAlignment.Center,
+            VerticalContentAlignment = VerticalAlignment.Center
+        };
+        combo.Bind(ItemsControl.ItemsSourceProperty, new ReflectionBinding("Options"));
+        combo.Bind(ComboBox.SelectedItemProperty, new ReflectionBinding("SelectedOption") { Mode = BindingMode.TwoWay });
+        combo.Bind(Visual.IsVisibleProperty, new ReflectionBinding("HasEnumOptions"));
+        combo.Bind(InputElement.IsEnabledProperty, GridContextBinding("IsConnected"));
+        BindResource(combo, ComboBox.ForegroundProperty, "AccentCyanFg");
+
+        var bitmask = new Button
+        {
+            Height = 24,
+            MinHeight = 0,
+            Padding = new Thickness(4, 0, 4, 0),
+            BorderThickness = new Thickness(0),
+            Background = Brushes.Transparent,
+            HorizontalAlignment = HorizontalAlignment.Stretch,
+            HorizontalContentAlignment = HorizontalAlignment.Left,
+            VerticalAlignment = VerticalAlignment.Center,
+            VerticalContentAlignment = VerticalAlignment.Center,
+            FontSize = 11
+        };
+        bitmask.Bind(Button.ContentProperty, new ReflectionBinding("SelectedBitmaskText"));
+        bitmask.Bind(Visual.IsVisibleProperty, new ReflectionBinding("HasBitmaskOptions"));
+        bitmask.Bind(InputElement.IsEnabledProperty, GridContextBinding("IsConnected"));
+        BindResource(bitmask, Button.ForegroundProperty, "AccentCyanFg");
+
+        // Each option's text carries its "[✓] " or "[ ] " mark, which ToggleOption keeps current.
+        var bits = new ItemsControl
+        {
+            ItemTemplate = new FuncDataTemplate<ParameterOption>((_, _) =>
+            {
+                var item = new Button
+                {
+                    Background = Brushes.Transparent,
+                    BorderThickness = new Thickness(0),
+                    Padding = new Thickness(4, 2, 4, 2),
+                    HorizontalAlignment = HorizontalAlignment.Stretch,
+                    HorizontalContentAlignment = HorizontalAlignment.Left
+                };
+                item.Bind(Button.ContentProperty, new ReflectionBinding("Value"));
+                item.Click += (_, _) =>
+                {
+                    if (bitmask.DataContext is ParameterTreeNodeViewModel node && item.DataContext is ParameterOption option)
+                        node.ToggleOptionCommand.Execute(option);
+                };
+                return item;
+            })
+        };
+        bits.Bind(ItemsControl.ItemsSourceProperty, new ReflectionBinding("DataContext.Options") { Source = bitmask });
+        bitmask.Flyout = new Flyout { Placement = PlacementMode.Bottom, Content = bits };
+
+        return new Panel { Children = { text, combo, bitmask } };
     }
 
     private static Button CreateValueHeader()

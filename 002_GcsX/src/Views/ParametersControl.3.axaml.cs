@@ -23,20 +23,20 @@ public partial class ParametersControl : UserControl
         new FuncDataTemplate<object>((_, _) => BuildValueCell(
             OnOriginalValueDoubleTapped,
             "Double click to restore original value",
-            "OriginalBackground",
-            "$parent[DataGrid].DataContext.IsOriginalFilterActive",
-            "OriginalValue",
-            "OriginalForeground"));
+            "OriginalValueBackground",
+            "IsOriginalFilterActive",
+            "OriginalValueText",
+            "OriginalValueColor"));
 
     // Cell showing the value from a loaded file; double click applies it.
     private IDataTemplate CreateFileValueCellTemplate() =>
         new FuncDataTemplate<object>((_, _) => BuildValueCell(
             OnFileValueDoubleTapped,
             "Double click to apply file value",
-            "FileBackground",
-            "$parent[DataGrid].DataContext.IsFileFilterActive",
-            "FileValue",
-            "FileForeground"));
+            "FileValueBackground",
+            "IsFileFilterActive",
+            "FileValueText",
+            "FileValueColor"));
 
     private static IDataTemplate CreateUnitsCellTemplate() => CreateSmallTextCellTemplate("Units");
 
@@ -73,7 +73,7 @@ public partial class ParametersControl : UserControl
         border.Bind(Border.BackgroundProperty, new ReflectionBinding(backgroundPath));
         // The "filter-on" class follows the grid's view model flag, letting styles highlight the
         // cell while that filter is active.
-        border.BindClass("filter-on", new ReflectionBinding(filterActivePath), null);
+        border.BindClass("filter-on", GridContextBinding(filterActivePath), null);
         panel.Children.Add(border);
 
         var text = new TextBlock
@@ -90,7 +90,8 @@ public partial class ParametersControl : UserControl
     }
 
     /// <summary>
-    /// Shared by the units and range columns, which differ only in the bound property name.
+    /// Shared by the default, units and range columns, which differ only in the bound property
+    /// name.
     /// </summary>
     private static IDataTemplate CreateSmallTextCellTemplate(string textPath) =>
         new FuncDataTemplate<object>((_, _) =>

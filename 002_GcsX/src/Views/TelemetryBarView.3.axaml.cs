@@ -23,16 +23,9 @@ public partial class TelemetryBarView : UserControl
         InitializeComponent();
         StartupTimeline.Mark("      sub: TelemetryBarView");
         _itemsControl = this.FindControl<ItemsControl>("ItemsControl");
+        // The layout (order and hidden items) is persisted by MainViewModel whenever StatusItems
+        // or an item's IsVisible changes.
         AttachedToVisualTree += TelemetryBarView_AttachedToVisualTree;
-        DetachedFromVisualTree += OnDetachedFromVisualTree;
-
-        // The layout is persisted whenever the store raises Saved.
-        _layoutStore.Saved += (sender, e) => SaveLayout();
-    }
-
-    private void OnDetachedFromVisualTree(object? sender, VisualTreeAttachmentEventArgs e)
-    {
-        _layoutStore.Saved -= (sender, e) => SaveLayout();
     }
 
     private void TelemetryBarView_AttachedToVisualTree(object? sender, VisualTreeAttachmentEventArgs e)
@@ -130,18 +123,19 @@ public partial class TelemetryBarView : UserControl
         // type.
         content.Bind(ContentControl.ContentProperty, new ReflectionBinding());
         // Templates are matched in order, so an item type not listed here gets no specific view.
-        content.DataTemplates.Add(new FuncDataTemplate<ModeStatusItemViewModel>((_, _) => BuildModeStatusView()));
-        content.DataTemplates.Add(new FuncDataTemplate<RollStatusItemViewModel>((_, _) => BuildRollStatusView()));
-        content.DataTemplates.Add(new FuncDataTemplate<PitchStatusItemViewModel>((_, _) => BuildPitchStatusView()));
-        content.DataTemplates.Add(new FuncDataTemplate<YawStatusItemViewModel>((_, _) => BuildYawStatusView()));
-        content.DataTemplates.Add(new FuncDataTemplate<Volt1StatusItemViewModel>((_, _) => BuildVolt1StatusView()));
-        content.DataTemplates.Add(new FuncDataTemplate<Volt2StatusItemViewModel>((_, _) => BuildVolt2StatusView()));
-        content.DataTemplates.Add(new FuncDataTemplate<AltitudeStatusItemViewModel>((_, _) => BuildAltitudeStatusView()));
-        content.DataTemplates.Add(new FuncDataTemplate<Gps1StatusItemViewModel>((_, _) => BuildGps1StatusView()));
-        content.DataTemplates.Add(new FuncDataTemplate<Gps2StatusItemViewModel>((_, _) => BuildGps2StatusView()));
-        content.DataTemplates.Add(new FuncDataTemplate<SeparatorStatusItemViewModel>((_, _) => BuildSeparatorStatusView()));
-        content.DataTemplates.Add(new FuncDataTemplate<RcStatusItemViewModel>((_, _) => BuildRcStatusView()));
-        content.DataTemplates.Add(new FuncDataTemplate<OutStatusItemViewModel>((_, _) => BuildOutStatusView()));
+        // The XamlClosure_27 builders do not use their service provider.
+        content.DataTemplates.Add(new FuncDataTemplate<ModeStatusItemViewModel>((_, _) => BuildFlightModePanel()));
+        content.DataTemplates.Add(new FuncDataTemplate<RollStatusItemViewModel>((_, _) => BuildRollPanel()));
+        content.DataTemplates.Add(new FuncDataTemplate<PitchStatusItemViewModel>((_, _) => BuildPitchPanel()));
+        content.DataTemplates.Add(new FuncDataTemplate<YawStatusItemViewModel>((_, _) => (Control)XamlClosure_27.Build_6(null!)));
+        content.DataTemplates.Add(new FuncDataTemplate<Volt1StatusItemViewModel>((_, _) => (Control)XamlClosure_27.Build_7(null!)));
+        content.DataTemplates.Add(new FuncDataTemplate<Volt2StatusItemViewModel>((_, _) => (Control)XamlClosure_27.Build_8(null!)));
+        content.DataTemplates.Add(new FuncDataTemplate<AltitudeStatusItemViewModel>((_, _) => (Control)XamlClosure_27.Build_9(null!)));
+        content.DataTemplates.Add(new FuncDataTemplate<Gps1StatusItemViewModel>((_, _) => (Control)BuildGps1Panel()));
+        content.DataTemplates.Add(new FuncDataTemplate<Gps2StatusItemViewModel>((_, _) => (Control)BuildGps2Panel()));
+        content.DataTemplates.Add(new FuncDataTemplate<SeparatorStatusItemViewModel>((_, _) => (Control)BuildSpacerLine()));
+        content.DataTemplates.Add(new FuncDataTemplate<RcStatusItemViewModel>((_, _) => BuildRcChannelsPanel()));
+        content.DataTemplates.Add(new FuncDataTemplate<OutStatusItemViewModel>((_, _) => BuildServoOutputPanel()));
         border.Child = content;
 
         return border;
