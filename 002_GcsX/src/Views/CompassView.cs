@@ -12,6 +12,12 @@ public partial class CompassView : UserControl
     public static readonly StyledProperty<double> HeadingDegProperty =
         AvaloniaProperty.Register<CompassView, double>(nameof(HeadingDeg), 0.0);
 
+    public double HeadingDeg
+    {
+        get => GetValue(HeadingDegProperty);
+        set => SetValue(HeadingDegProperty, value);
+    }
+
     /// <summary>
     /// Marks HeadingDeg as render-affecting, so any change invalidates the visual and triggers a
     /// redraw.

@@ -31,7 +31,7 @@ public partial class PlanView : UserControl
     // Delete button shown in each waypoint row.
     private static Button CreateRemoveWaypointButton()
     {
-        var button = CreateRowButton("✕", "RemoveWaypointCommand", "삭제");
+        var button = CreateRowButton("✕", "DeleteWaypointCommand", "삭제");
         button.FontWeight = FontWeight.Bold;
         // Bound through a resource observable so the colour follows theme changes instead of being
         // fixed at creation.

@@ -30,7 +30,7 @@ public partial class PlanView : UserControl
             VerticalAlignment = VerticalAlignment.Center,
             FontWeight = FontWeight.Bold
         };
-        text.Bind(TextBlock.TextProperty, new Binding("Seq"));
+        text.Bind(TextBlock.TextProperty, new Binding("Sequence"));
         border.Child = text;
         return border;
     }
@@ -46,18 +46,18 @@ public partial class PlanView : UserControl
         };
         // Every row shares the command list from the view's DataContext rather than holding its
         // own copy.
-        combo.Bind(ItemsControl.ItemsSourceProperty, AncestorDataContextBinding("Commands"));
+        combo.Bind(ItemsControl.ItemsSourceProperty, AncestorDataContextBinding("WaypointCommands"));
         combo.Bind(ComboBox.SelectedItemProperty, new Binding("Command") { Mode = BindingMode.TwoWay });
         return combo;
     }
 
-    private Control BuildParam1Cell() => BuildParamCell("Param1", "Param1Tip");
+    private Control BuildParam1Cell() => BuildParamCell("Param1", "Param1Label");
 
-    private Control BuildParam2Cell() => BuildParamCell("Param2", "Param2Tip");
+    private Control BuildParam2Cell() => BuildParamCell("Param2", "Param2Label");
 
-    private Control BuildParam3Cell() => BuildParamCell("Param3", "Param3Tip");
+    private Control BuildParam3Cell() => BuildParamCell("Param3", "Param3Label");
 
-    private Control BuildParam4Cell() => BuildParamCell("Param4", "Param4Tip");
+    private Control BuildParam4Cell() => BuildParamCell("Param4", "Param4Label");
 
     /// <summary>
     /// valuePath is bound TwoWay so edits write straight back to the row; tipPath is read-only and
@@ -85,19 +85,19 @@ public partial class PlanView : UserControl
             BorderThickness = new Thickness(0),
             Background = Brushes.Transparent
         };
-        combo.Bind(ItemsControl.ItemsSourceProperty, AncestorDataContextBinding("Frames"));
+        combo.Bind(ItemsControl.ItemsSourceProperty, AncestorDataContextBinding("WaypointFrames"));
         // OneWay so the picker never writes Frame itself; a user choice reaches the row only
         // through OnFrameSelectionChanged.
         combo.Bind(ComboBox.SelectedItemProperty, new Binding("Frame") { Mode = BindingMode.OneWay });
         combo.SelectionChanged += OnFrameSelectionChanged;
-        // When IsFrameEditable is false the picker is disabled, locking the frame for that row.
-        combo.Bind(InputElement.IsEnabledProperty, new Binding("IsFrameEditable"));
+        // When the command has no altitude frame the picker is disabled, locking the frame for that row.
+        combo.Bind(InputElement.IsEnabledProperty, new Binding("HasAltitudeFrame"));
         return combo;
     }
 
     /// <summary>
     /// Cells sit inside the grid, so their own DataContext is the row; this climbs to the nearest
-    /// UserControl and reads its DataContext, where the shared Commands and Frames lists live.
+    /// UserControl and reads its DataContext, where the shared WaypointCommands and WaypointFrames lists live.
     /// </summary>
     private static Binding AncestorDataContextBinding(string path)
     {
