@@ -215,7 +215,7 @@ internal sealed class LayoutController {
 
 	// Reacts to AI agent PropertyChanged — only layout-affecting properties trigger a refresh
 	private void OnAiAgentPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e) {
-		if (e.PropertyName == nameof(GcsX.ViewModels.AiAgentManager.IsAiPanelExpanded))
+		if (e.PropertyName == nameof(GcsX.ViewModels.AiAgentViewModel.IsAiPanelExpanded))
 			UpdateAiPanelLayout();
 	}
 

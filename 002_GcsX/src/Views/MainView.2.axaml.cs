@@ -15,6 +15,11 @@ public partial class MainView : UserControl
     public MainView()
     {
         AvaloniaXamlLoader.Load(this);
+        _dialogController = new DialogController(GetTopLevel);
+        _layoutController = new LayoutController(FindBodyControl);
+        MapController = _mapController = new MapController(() => GetActiveMapControl()!, GetAutoCenterDroneChecked, name => GetHostTab(name)!);
+        _logController = new LogController(name => FindBodyControl(name)!, () => GetActiveMap()!);
+        InitializeMembers();
     }
 
     /// <summary>

@@ -252,7 +252,7 @@ public partial class MainView : UserControl
 
     private Control? FindSetupControl(string name) => this.FindControl<Control>(name);
 
-    private Control? FindBodyControl(string name) => this.FindControl<Control>(name);
+    private Control? FindBodyControl(string name) => FindNamedDescendant(name);
 
     private Mapsui.UI.Avalonia.MapControl? GetActiveMap() => GetMapControl();
 
