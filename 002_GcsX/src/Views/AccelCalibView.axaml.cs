@@ -5,7 +5,7 @@ namespace GcsX.Views
     public partial class AccelCalibView : UserControl
     {
         /// <summary>
-        /// Markup binds to MainViewModel, so DataContext must supply one.
+        /// Markup binds to AccelCalibCardViewModel, so DataContext must supply one.
         /// </summary>
         public AccelCalibView()
         {

@@ -9,11 +9,11 @@ namespace GcsX.Views;
 public partial class CompassMotCardView : UserControl
 {
     /// <summary>
-    /// Code-behind for the CompassMot card; all state comes from CompassMotViewModel bindings.
+    /// Code-behind for the CompassMot card; all state comes from CompassMotCardViewModel bindings.
     /// </summary>
     public CompassMotCardView()
     {
-        // Loads the compiled-binding XAML; bindings resolve against CompassMotViewModel.
+        // Loads the compiled-binding XAML; bindings resolve against CompassMotCardViewModel.
         InitializeComponent();
     }
 }

@@ -6,7 +6,7 @@ public partial class GimbalCardView : UserControl
 {
     public GimbalCardView()
     {
-        // Loads the XAML, whose compiled bindings expect a GimbalViewModel DataContext.
+        // Loads the XAML, whose compiled bindings expect a GimbalCardViewModel DataContext.
         InitializeComponent();
     }
 }

@@ -5,7 +5,7 @@ namespace GcsX.Views;
 public partial class NtripRtkCardView : UserControl
 {
     /// <summary>
-    /// Markup is compiled with x:DataType NtripRtkViewModel; DataContext must be that type.
+    /// Markup is compiled with x:DataType NtripRtkCardViewModel; DataContext must be that type.
     /// </summary>
     public NtripRtkCardView()
     {

@@ -6,7 +6,7 @@ namespace GcsX.Views
     {
         public RadioCalibView()
         {
-            // Bindings are compiled against RadioCalibViewModel, so DataContext must be one.
+            // Bindings are compiled against RadioCalibCardViewModel, so DataContext must be one.
             InitializeComponent();
         }
     }
