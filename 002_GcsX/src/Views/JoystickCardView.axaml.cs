@@ -8,7 +8,7 @@ namespace GcsX.Views;
 public partial class JoystickCardView : UserControl
 {
     /// <summary>
-    /// DataContext comes from the parent; the XAML expects MainWindowViewModel with Joystick.
+    /// DataContext comes from the parent; the XAML expects JoystickCardViewModel with Joystick.
     /// </summary>
     public JoystickCardView()
     {
