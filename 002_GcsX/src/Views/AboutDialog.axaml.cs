@@ -44,7 +44,7 @@ public partial class ParametersControl : Avalonia.Controls.UserControl
 
         BodyGrid = new Grid { Name = "BodyGrid" };
         var treeColumn = new ColumnDefinition { MinWidth = 250 };
-        treeColumn.Bind(ColumnDefinition.WidthProperty, new ReflectionBinding("DataContext.TreeColumnWidth")
+        treeColumn.Bind(ColumnDefinition.WidthProperty, new ReflectionBinding("DataContext.MiddleColumnWidth")
         {
             Source = this,
             Mode = BindingMode.TwoWay
@@ -64,7 +64,6 @@ public partial class ParametersControl : Avalonia.Controls.UserControl
         };
         Grid.SetColumn(splitter, 1);
         splitter.Classes.Add("vertical-splitter");
-        splitter.Bind(Visual.IsVisibleProperty, new ReflectionBinding("IsTreeCollapsed") { Converter = BoolConverters.Not });
         BodyGrid.Children.Add(splitter);
 
         var parameterPanel = CreatePanelFrame(2);
@@ -99,7 +98,7 @@ public partial class ParametersControl : Avalonia.Controls.UserControl
         Grid.SetColumn(frame, column);
         BindResource(frame, Border.BackgroundProperty, "SurfaceAltBrush");
         BindResource(frame, Border.BorderBrushProperty, "PanelBorderBrush");
-        frame.Bind(Visual.IsVisibleProperty, new ReflectionBinding("IsParameterViewVisible"));
+        frame.Bind(Visual.IsVisibleProperty, new ReflectionBinding("ShowParameterColumns"));
         return frame;
     }
 
@@ -140,7 +139,7 @@ public partial class ParametersControl : Avalonia.Controls.UserControl
             }
         };
         BindResource(overlay, Border.BorderBrushProperty, "PanelBorderBrush");
-        overlay.Bind(Visual.IsVisibleProperty, new ReflectionBinding("IsLoading"));
+        overlay.Bind(Visual.IsVisibleProperty, new ReflectionBinding("ShowParametersLoadingOverlay"));
         return overlay;
     }
 
@@ -245,15 +244,15 @@ public partial class ParametersControl : Avalonia.Controls.UserControl
         };
 
         toolbar.Children.Add(CreateSelectionInfo());
-        toolbar.Children.Add(CreateToolbarButton(1, "Load File", "LoadFileCommand", null, "AccentCyanFg"));
-        toolbar.Children.Add(CreateToolbarButton(2, "Save File", "SaveFileCommand", null, "AccentBrush"));
-        toolbar.Children.Add(CreateToolbarButton(3, "Refresh", "RefreshCommand", "IsIdle", "AccentCyanFg"));
-        toolbar.Children.Add(CreateToolbarButton(4, "Apply File", "ApplyFileCommand", "CanApplyFile", "BannerInfoFg"));
-        toolbar.Children.Add(CreateToolbarButton(5, "Default", "ResetToDefaultCommand", "CanResetToDefault", "AccentCyanFg"));
-        toolbar.Children.Add(CreateToolbarButton(6, "Write", "WriteCommand", "CanWrite", "AccentBrush"));
+        toolbar.Children.Add(CreateToolbarButton(1, "Load File", "LoadFromFileCommand", null, "AccentCyanFg"));
+        toolbar.Children.Add(CreateToolbarButton(2, "Save File", "SaveToFileCommand", null, "AccentBrush"));
+        toolbar.Children.Add(CreateToolbarButton(3, "Refresh", "FetchParametersCommand", "IsConnected", "AccentCyanFg"));
+        toolbar.Children.Add(CreateToolbarButton(4, "Apply File", "ApplyAllFileValuesCommand", "HasFileValues", "BannerInfoFg"));
+        toolbar.Children.Add(CreateToolbarButton(5, "Default", "ResetDefaultsCommand", "IsResetDefaultsEnabled", "AccentCyanFg"));
+        toolbar.Children.Add(CreateToolbarButton(6, "Write", "WriteSelectedParameterCommand", "IsWriteSelectedEnabled", "AccentBrush"));
         // Write All is the last column, so it gets no trailing gap and lines up with the toolbar's
         // right edge.
-        toolbar.Children.Add(CreateToolbarButton(7, "Write All", "WriteAllCommand", "IsIdle", "DangerFg", trailingGap: false));
+        toolbar.Children.Add(CreateToolbarButton(7, "Write All", "WriteAllModifiedCommand", "IsConnected", "DangerFg", trailingGap: false));
 
         return toolbar;
     }
@@ -313,8 +312,8 @@ public partial class ParametersControl : Avalonia.Controls.UserControl
             VerticalAlignment = VerticalAlignment.Center,
             Margin = new Thickness(0)
         };
-        classSelector.Bind(ItemsControl.ItemsSourceProperty, new ReflectionBinding("VehicleClasses"));
-        classSelector.Bind(ComboBox.SelectedItemProperty, new ReflectionBinding("SelectedVehicleClass") { Mode = BindingMode.TwoWay });
+        classSelector.Bind(ItemsControl.ItemsSourceProperty, new ReflectionBinding("DroneClassOptions"));
+        classSelector.Bind(ComboBox.SelectedItemProperty, new ReflectionBinding("SelectedDroneClass") { Mode = BindingMode.TwoWay });
         BindResource(classSelector, ComboBox.BackgroundProperty, "ControlBrush");
         BindResource(classSelector, ComboBox.ForegroundProperty, "AccentCyanFg");
         BindResource(classSelector, ComboBox.BorderBrushProperty, "PanelBorderBrush");
@@ -329,9 +328,9 @@ public partial class ParametersControl : Avalonia.Controls.UserControl
             VerticalContentAlignment = VerticalAlignment.Center
         };
         // The Moving Base RTK option sits in the class row, so it is shown only when both
-        // ShowClassSelector and ShowMovingBaseOption are true.
-        movingBase.Bind(CheckBox.IsCheckedProperty, new ReflectionBinding("IsMovingBaseRtk") { Mode = BindingMode.TwoWay });
-        movingBase.Bind(Visual.IsVisibleProperty, new ReflectionBinding("ShowMovingBaseOption"));
+        // HasDroneIdParam and IsMovingBaseRtkEnabled are true.
+        movingBase.Bind(CheckBox.IsCheckedProperty, new ReflectionBinding("IsMovingBaseRtkSelected") { Mode = BindingMode.TwoWay });
+        movingBase.Bind(Visual.IsVisibleProperty, new ReflectionBinding("IsMovingBaseRtkEnabled"));
         BindResource(movingBase, CheckBox.ForegroundProperty, "TextPrimaryBrush");
 
         var classRow = new StackPanel
@@ -341,7 +340,7 @@ public partial class ParametersControl : Avalonia.Controls.UserControl
             VerticalAlignment = VerticalAlignment.Center,
             Children = { classLabel, classSelector, movingBase }
         };
-        classRow.Bind(Visual.IsVisibleProperty, new ReflectionBinding("ShowClassSelector"));
+        classRow.Bind(Visual.IsVisibleProperty, new ReflectionBinding("HasDroneIdParam"));
 
         var detailRow = new StackPanel
         {
@@ -445,7 +444,7 @@ public partial class ParametersControl : Avalonia.Controls.UserControl
         // The icon, text box and clear button are placed in columns 0, 1 and 2 of the inner
         // Auto,*,Auto grid, not the filter bar grid.
         Grid.SetColumn(GridSearchTextBox, 1);
-        GridSearchTextBox.Bind(TextBox.TextProperty, new ReflectionBinding("SearchText"));
+        GridSearchTextBox.Bind(TextBox.TextProperty, new ReflectionBinding("GridSearchText") { Mode = BindingMode.TwoWay });
         BindResource(GridSearchTextBox, TextBox.ForegroundProperty, "TextPrimaryBrush");
         BindResource(GridSearchTextBox, TextBox.CaretBrushProperty, "AccentBrush");
 
@@ -466,9 +465,9 @@ public partial class ParametersControl : Avalonia.Controls.UserControl
             VerticalContentAlignment = VerticalAlignment.Center
         };
         Grid.SetColumn(clearButton, 2);
-        clearButton.Bind(Button.CommandProperty, new ReflectionBinding("ClearSearchCommand"));
+        clearButton.Bind(Button.CommandProperty, new ReflectionBinding("ClearGridSearchCommand"));
         // The clear button appears only while there is search text.
-        clearButton.Bind(Visual.IsVisibleProperty, new ReflectionBinding("HasSearchText"));
+        clearButton.Bind(Visual.IsVisibleProperty, new ReflectionBinding("HasGridSearchText"));
         ToolTip.SetTip(clearButton, "필터 제거");
         BindResource(clearButton, Button.ForegroundProperty, "TextPrimaryBrush");
 
@@ -507,7 +506,7 @@ public partial class ParametersControl : Avalonia.Controls.UserControl
             BorderThickness = new Thickness(1)
         };
         Grid.SetColumn(differencesButton, 1);
-        differencesButton.Bind(Button.CommandProperty, new ReflectionBinding("ShowModifiedOnlyCommand"));
+        differencesButton.Bind(Button.CommandProperty, new ReflectionBinding("ToggleOriginalFilterCommand"));
         BindResource(differencesButton, Button.BackgroundProperty, "ControlBrush");
         BindResource(differencesButton, Button.ForegroundProperty, "AccentAmberFg");
         BindResource(differencesButton, Button.BorderBrushProperty, "PanelBorderBrush");
@@ -564,8 +563,8 @@ public partial class ParametersControl : Avalonia.Controls.UserControl
             SelectionMode = DataGridSelectionMode.Extended,
             ClipboardCopyMode = DataGridClipboardCopyMode.None
         };
-        ParamsDataGrid.Bind(DataGrid.ItemsSourceProperty, new ReflectionBinding("VisibleParameters"));
-        ParamsDataGrid.Bind(DataGrid.SelectedItemProperty, new ReflectionBinding("SelectedParameter") { Mode = BindingMode.TwoWay });
+        ParamsDataGrid.Bind(DataGrid.ItemsSourceProperty, new ReflectionBinding("GridParameters"));
+        ParamsDataGrid.Bind(DataGrid.SelectedItemProperty, new ReflectionBinding("SelectedGridItem") { Mode = BindingMode.TwoWay });
         // The grid stays hidden until a tree node is selected, which matches the empty-selection
         // hint.
         ParamsDataGrid.Bind(Visual.IsVisibleProperty, new ReflectionBinding("SelectedNode") { Converter = ObjectConverters.IsNotNull });

@@ -870,7 +870,7 @@ namespace GcsX.Views
 
         private IBrush ThemeBrush(string key, string fallback)
         {
-            if (TryFindResource(key, ActualThemeVariant, out var resource) && resource is IBrush brush)
+            if (this.TryFindResource(key, ActualThemeVariant, out var resource) && resource is IBrush brush)
                 return brush;
             // The fallback colour creates a new brush on each call when the theme has no such key.
             return new SolidColorBrush(Color.Parse(fallback));

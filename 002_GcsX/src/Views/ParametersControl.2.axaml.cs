@@ -120,8 +120,8 @@ public partial class ParametersControl : UserControl
         // the marker stays at the edge.
         DockPanel.SetDock(warningIcon, Dock.Right);
         warningIcon.Bind(TextBlock.ForegroundProperty, warningIcon.GetResourceObservable("WarningAmberFg"));
-        warningIcon.Bind(Visual.IsVisibleProperty, new Binding("HasWarning"));
-        warningIcon.Bind(ToolTip.TipProperty, new Binding("WarningText"));
+        warningIcon.Bind(Visual.IsVisibleProperty, new Binding("IsOutOfRange"));
+        warningIcon.Bind(ToolTip.TipProperty, new Binding("RangeWarningText"));
         dock.Children.Add(warningIcon);
 
         var valueText = new TextBlock
@@ -129,7 +129,7 @@ public partial class ParametersControl : UserControl
             VerticalAlignment = VerticalAlignment.Center,
             Padding = new Thickness(2, 0, 2, 0)
         };
-        valueText.Bind(TextBlock.TextProperty, new Binding("Value"));
+        valueText.Bind(TextBlock.TextProperty, new Binding("ValueText"));
         valueText.Bind(TextBlock.ForegroundProperty, valueText.GetResourceObservable("AccentCyanFg"));
         dock.Children.Add(valueText);
 
@@ -139,7 +139,7 @@ public partial class ParametersControl : UserControl
     private Control BuildParameterValueEditorTemplate()
     {
         var textBox = new TextBox();
-        textBox.Bind(TextBox.TextProperty, new Binding("Value") { Mode = BindingMode.TwoWay });
+        textBox.Bind(TextBox.TextProperty, new Binding("ValueText") { Mode = BindingMode.TwoWay });
         textBox.Bind(TemplatedControl.ForegroundProperty, textBox.GetResourceObservable("AccentCyanFg"));
         textBox.Bind(TemplatedControl.BackgroundProperty, new Binding("ValueBackground"));
         textBox.BorderThickness = new Thickness(0);

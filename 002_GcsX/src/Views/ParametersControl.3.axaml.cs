@@ -23,20 +23,20 @@ public partial class ParametersControl : UserControl
         new FuncDataTemplate<object>((_, _) => BuildValueCell(
             OnOriginalValueDoubleTapped,
             "Double click to restore original value",
-            "OriginalBackground",
+            "OriginalValueBackground",
             "$parent[DataGrid].DataContext.IsOriginalFilterActive",
-            "OriginalValue",
-            "OriginalForeground"));
+            "OriginalValueText",
+            "OriginalValueColor"));
 
     // Cell showing the value from a loaded file; double click applies it.
     private IDataTemplate CreateFileValueCellTemplate() =>
         new FuncDataTemplate<object>((_, _) => BuildValueCell(
             OnFileValueDoubleTapped,
             "Double click to apply file value",
-            "FileBackground",
+            "FileValueBackground",
             "$parent[DataGrid].DataContext.IsFileFilterActive",
-            "FileValue",
-            "FileForeground"));
+            "FileValueText",
+            "FileValueColor"));
 
     private static IDataTemplate CreateUnitsCellTemplate() => CreateSmallTextCellTemplate("Units");
 

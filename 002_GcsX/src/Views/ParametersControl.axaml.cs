@@ -372,7 +372,7 @@ public partial class ParametersControl : UserControl
 
         var text = string.Join(Environment.NewLine, selected.Select(vm => CellText(vm, col)));
 
-        var clipboard = GetTopLevel(this)?.Clipboard;
+        var clipboard = TopLevel.GetTopLevel(this)?.Clipboard;
         if (clipboard != null)
             await clipboard.SetTextAsync(text);
     }
