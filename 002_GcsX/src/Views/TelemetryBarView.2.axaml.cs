@@ -108,21 +108,21 @@ public partial class TelemetryBarView : UserControl
         }
 
         var resetLayout = new MenuItem { Header = "Reset Layout" };
-        resetLayout.Bind(MenuItem.CommandProperty, new ReflectionBinding("ResetStatusLayoutCommand"));
+        resetLayout.Bind(MenuItem.CommandProperty, new ReflectionBinding("ResetStatusItemsCommand"));
 
         bar.ContextMenu = new ContextMenu
         {
             Items =
             {
-                Toggle("Flight Mode", "FlightModeItem.IsVisible"),
+                Toggle("Flight Mode", "ModeStatus.IsVisible"),
                 new MenuItem
                 {
                     Header = "Attitude (RPY)",
                     Items =
                     {
-                        Toggle("Roll", "RollItem.IsVisible"),
-                        Toggle("Pitch", "PitchItem.IsVisible"),
-                        Toggle("Yaw", "YawItem.IsVisible"),
+                        Toggle("Roll", "RollStatus.IsVisible"),
+                        Toggle("Pitch", "PitchStatus.IsVisible"),
+                        Toggle("Yaw", "YawStatus.IsVisible"),
                     }
                 },
                 new MenuItem
@@ -130,23 +130,23 @@ public partial class TelemetryBarView : UserControl
                     Header = "Voltage",
                     Items =
                     {
-                        Toggle("Volt 1", "Volt1Item.IsVisible"),
-                        Toggle("Volt 2", "Volt2Item.IsVisible"),
+                        Toggle("Volt 1", "Volt1Status.IsVisible"),
+                        Toggle("Volt 2", "Volt2Status.IsVisible"),
                     }
                 },
-                Toggle("Altitude", "AltitudeItem.IsVisible"),
+                Toggle("Altitude", "AltitudeStatus.IsVisible"),
                 new MenuItem
                 {
                     Header = "GPS",
                     Items =
                     {
-                        Toggle("GPS 1", "Gps1Item.IsVisible"),
-                        Toggle("GPS 2", "Gps2Item.IsVisible"),
+                        Toggle("GPS 1", "Gps1Status.IsVisible"),
+                        Toggle("GPS 2", "Gps2Status.IsVisible"),
                     }
                 },
                 new Separator(),
-                Toggle("RC Input", "RcInputItem.IsVisible"),
-                Toggle("Servo Output", "ServoOutputItem.IsVisible"),
+                Toggle("RC Input", "RcStatus.IsVisible"),
+                Toggle("Servo Output", "OutStatus.IsVisible"),
                 new Separator(),
                 resetLayout,
             }
@@ -165,12 +165,12 @@ public partial class TelemetryBarView : UserControl
 
         var activeAlert = new TextBlock { Classes = { "active-alert" } };
         activeAlert.BindClass("critical", new ReflectionBinding("IsActiveAlertCritical"), null);
-        activeAlert.Bind(TextBlock.TextProperty, new ReflectionBinding("ActiveAlert") { StringFormat = "⚠ {0}" });
-        activeAlert.Bind(IsVisibleProperty, new ReflectionBinding("ActiveAlert") { Converter = ObjectConverters.IsNotNull });
+        activeAlert.Bind(TextBlock.TextProperty, new ReflectionBinding("ActiveAlertText") { StringFormat = "⚠ {0}" });
+        activeAlert.Bind(IsVisibleProperty, new ReflectionBinding("ActiveAlertText") { Converter = ObjectConverters.IsNotNull });
 
         var externalControl = new TextBlock { Text = "🔌 외부 제어 켜짐", FontSize = 11 };
         externalControl.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("AccentBrush"));
-        externalControl.Bind(IsVisibleProperty, new ReflectionBinding("IsExternalControlEnabled"));
+        externalControl.Bind(IsVisibleProperty, new ReflectionBinding("IsControlPipeRunning"));
 
         bar.Child = new StackPanel
         {

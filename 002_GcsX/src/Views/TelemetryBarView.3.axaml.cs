@@ -24,15 +24,6 @@ public partial class TelemetryBarView : UserControl
         StartupTimeline.Mark("      sub: TelemetryBarView");
         _itemsControl = this.FindControl<ItemsControl>("ItemsControl");
         AttachedToVisualTree += TelemetryBarView_AttachedToVisualTree;
-        DetachedFromVisualTree += OnDetachedFromVisualTree;
-
-        // The layout is persisted whenever the store raises Saved.
-        _layoutStore.Saved += (sender, e) => SaveLayout();
-    }
-
-    private void OnDetachedFromVisualTree(object? sender, VisualTreeAttachmentEventArgs e)
-    {
-        _layoutStore.Saved -= (sender, e) => SaveLayout();
     }
 
     private void TelemetryBarView_AttachedToVisualTree(object? sender, VisualTreeAttachmentEventArgs e)

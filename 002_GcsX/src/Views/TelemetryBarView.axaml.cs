@@ -252,6 +252,8 @@ namespace GcsX.Views
             if (_draggedBorder != null)
             {
                 e.Pointer.Capture(null);
+                // A drag may have reordered the items; the new order is saved.
+                if (_isDragging) SaveLayout();
                 _draggedBorder = null;
                 _draggedItem = null;
                 _isDragging = false;
