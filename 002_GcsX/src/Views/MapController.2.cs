@@ -144,7 +144,7 @@ internal sealed partial class MapController
             _planContextMenu.Items.Add(new MenuItem
             {
                 Header = $"✏️ Rename Favorite",
-                Command = new RelayCommand(() => _ = RenameFavoriteAsync(clickedFav)),
+                Command = new RelayCommand(() => RenameFavoriteAsync(clickedFav)),
                 Foreground = MenuFg(map),
                 FontSize = 11,
                 Height = 28,

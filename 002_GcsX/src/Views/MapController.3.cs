@@ -441,7 +441,7 @@ namespace GcsX.Views
             // lost. Param1 = 0 selects the given location rather than the current one, and
             // altitude is sent as 0.
             ViewModel.SendMavlinkCommand(
-                (uint)MavCmd.MAV_CMD_DO_SET_HOME,
+                (ushort)MAVLink.MAV_CMD.DO_SET_HOME,
                 0f, 0f, 0f, 0f,
                 (float)_rightClickLat,
                 (float)_rightClickLon,
@@ -456,7 +456,7 @@ namespace GcsX.Views
                 // The 1 is passed in the fifth parameter slot of the digicam command. Nothing is
                 // sent when there is no view model, and there is no connection check here, unlike
                 // Set Home.
-                ViewModel.SendMavlinkCommand((uint)MavCmd.MAV_CMD_DO_DIGICAM_CONTROL, 0, 0, 0, 0, 1, 0, 0);
+                ViewModel.SendMavlinkCommand((ushort)MAVLink.MAV_CMD.DO_DIGICAM_CONTROL, 0, 0, 0, 0, 1, 0, 0);
             }
         }
         #endregion

@@ -33,7 +33,7 @@ internal sealed partial class MapController
     }
 
     // 트레일 점: 투영 좌표, 직전 점과의 구간 길이(m), 시각(s), 위경도.
-    private readonly record struct TrailPoint(double X, double Y, double SegmentMeters, double TimeS, double Lat, double Lon);
+    private record struct TrailPoint(double X, double Y, double SegmentMeters, double TimeS, double Lat, double Lon);
 
     /// <summary>
     /// Builds a whole-number spinner: Increment 1 and FormatString "0" step and display integers

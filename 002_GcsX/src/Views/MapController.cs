@@ -39,8 +39,8 @@ internal sealed partial class MapController
     private readonly Func<bool> _isAutoCenterEnabled;
     private readonly Func<string, Control?> _findControl;
 
-    private MapProvider _currentProvider = MapProvider.EsriWorldImagery;
-    private MapLayerType _currentLayerType = MapLayerType.Base;
+    private MapProvider _currentProvider = MapProvider.Google;
+    private MapLayerType _currentLayerType = MapLayerType.Street;
     private TileLayer? _baseTileLayer;
     private bool _isSelectedPinVisible;
     private double _wheelDeltaAccumulator;
@@ -141,7 +141,9 @@ internal sealed partial class MapController
         FenceInclusion,
         FenceExclusion,
         FenceCircleCenter,
-        FenceReturnPoint
+        FenceReturnPoint,
+        Fence,
+        Rally
     }
 
     // 지오펜스 기하 데이터 변경을 구독한 서비스 참조
