@@ -9,7 +9,6 @@ using Avalonia.Data.Converters;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
-using Avalonia.Markup.Xaml.Styling;
 using Avalonia.Media;
 using Avalonia.Styling;
 using GcsX.Controls;
@@ -25,22 +24,6 @@ public partial class ParametersControl : Avalonia.Controls.UserControl
     private TextBox GridSearchTextBox = null!;
     private GcsDataGrid ParamsDataGrid = null!;
     private ContentControl DetailHost = null!;
-
-    public ParametersControl()
-    {
-        InitializeComponent();
-        ParamsDataGrid.BeginningEdit += OnParamsGridBeginningEdit;
-        ParamsDataGrid.KeyDown += OnParamsDataGridKeyDown;
-        ParamsDataGrid.DoubleTapped += OnParamsDataGridDoubleTapped;
-        KeyDown += OnUserControlKeyDown;
-        DataContextChanged += UpdateDetailHost;
-    }
-
-    /// <summary>
-    /// The grid styles this view shares with the log downloader (Styles/DataGridStyles.axaml).
-    /// </summary>
-    private static IStyle LoadSharedStyles() =>
-        new StyleInclude(new Uri("avares://GcsX/")) { Source = new Uri("avares://GcsX/Styles/DataGridStyles.axaml") };
 
     /// <summary>
     /// Builds the whole view in code. Every control field is assigned by the Create* helpers before
@@ -81,7 +64,6 @@ public partial class ParametersControl : Avalonia.Controls.UserControl
         };
         Grid.SetColumn(splitter, 1);
         splitter.Classes.Add("vertical-splitter");
-        splitter.Bind(Visual.IsVisibleProperty, new ReflectionBinding("IsTreeCollapsed") { Converter = BoolConverters.Not });
         BodyGrid.Children.Add(splitter);
 
         var parameterPanel = CreatePanelFrame(2);
@@ -216,7 +198,7 @@ public partial class ParametersControl : Avalonia.Controls.UserControl
         // Children selects the child collection for each node. The same template is reused at
         // every depth of the tree.
         ParameterTreeView.DataTemplates.Add(new FuncTreeDataTemplate<ParameterTreeNodeViewModel>(
-            (_, _) => BuildParameterNodeTemplate(),
+            (_, _) => CreateTreeNodeContent(),
             node => node.Children));
 
         treeFrame.Child = ParameterTreeView;
@@ -264,13 +246,13 @@ public partial class ParametersControl : Avalonia.Controls.UserControl
         toolbar.Children.Add(CreateSelectionInfo());
         toolbar.Children.Add(CreateToolbarButton(1, "Load File", "LoadFromFileCommand", null, "AccentCyanFg"));
         toolbar.Children.Add(CreateToolbarButton(2, "Save File", "SaveToFileCommand", null, "AccentBrush"));
-        toolbar.Children.Add(CreateToolbarButton(3, "Refresh", "FetchParametersCommand", "IsIdle", "AccentCyanFg"));
+        toolbar.Children.Add(CreateToolbarButton(3, "Refresh", "FetchParametersCommand", "IsConnected", "AccentCyanFg"));
         toolbar.Children.Add(CreateToolbarButton(4, "Apply File", "ApplyAllFileValuesCommand", "HasFileValues", "BannerInfoFg"));
         toolbar.Children.Add(CreateToolbarButton(5, "Default", "ResetDefaultsCommand", "IsResetDefaultsEnabled", "AccentCyanFg"));
         toolbar.Children.Add(CreateToolbarButton(6, "Write", "WriteSelectedParameterCommand", "IsWriteSelectedEnabled", "AccentBrush"));
         // Write All is the last column, so it gets no trailing gap and lines up with the toolbar's
         // right edge.
-        toolbar.Children.Add(CreateToolbarButton(7, "Write All", "WriteAllModifiedCommand", "IsIdle", "DangerFg", trailingGap: false));
+        toolbar.Children.Add(CreateToolbarButton(7, "Write All", "WriteAllModifiedCommand", "IsConnected", "DangerFg", trailingGap: false));
 
         return toolbar;
     }
@@ -346,7 +328,7 @@ public partial class ParametersControl : Avalonia.Controls.UserControl
             VerticalContentAlignment = VerticalAlignment.Center
         };
         // The Moving Base RTK option sits in the class row, so it is shown only when both
-        // ShowClassSelector and ShowMovingBaseOption are true.
+        // HasDroneIdParam and IsMovingBaseRtkEnabled are true.
         movingBase.Bind(CheckBox.IsCheckedProperty, new ReflectionBinding("IsMovingBaseRtkSelected") { Mode = BindingMode.TwoWay });
         movingBase.Bind(Visual.IsVisibleProperty, new ReflectionBinding("IsMovingBaseRtkEnabled"));
         BindResource(movingBase, CheckBox.ForegroundProperty, "TextPrimaryBrush");
@@ -462,7 +444,7 @@ public partial class ParametersControl : Avalonia.Controls.UserControl
         // The icon, text box and clear button are placed in columns 0, 1 and 2 of the inner
         // Auto,*,Auto grid, not the filter bar grid.
         Grid.SetColumn(GridSearchTextBox, 1);
-        GridSearchTextBox.Bind(TextBox.TextProperty, new ReflectionBinding("SearchText"));
+        GridSearchTextBox.Bind(TextBox.TextProperty, new ReflectionBinding("GridSearchText") { Mode = BindingMode.TwoWay });
         BindResource(GridSearchTextBox, TextBox.ForegroundProperty, "TextPrimaryBrush");
         BindResource(GridSearchTextBox, TextBox.CaretBrushProperty, "AccentBrush");
 
@@ -483,9 +465,9 @@ public partial class ParametersControl : Avalonia.Controls.UserControl
             VerticalContentAlignment = VerticalAlignment.Center
         };
         Grid.SetColumn(clearButton, 2);
-        clearButton.Bind(Button.CommandProperty, new ReflectionBinding("ClearSearchCommand"));
+        clearButton.Bind(Button.CommandProperty, new ReflectionBinding("ClearGridSearchCommand"));
         // The clear button appears only while there is search text.
-        clearButton.Bind(Visual.IsVisibleProperty, new ReflectionBinding("HasSearchText"));
+        clearButton.Bind(Visual.IsVisibleProperty, new ReflectionBinding("HasGridSearchText"));
         ToolTip.SetTip(clearButton, "필터 제거");
         BindResource(clearButton, Button.ForegroundProperty, "TextPrimaryBrush");
 
@@ -608,34 +590,34 @@ public partial class ParametersControl : Avalonia.Controls.UserControl
         {
             Width = new DataGridLength(1.5, DataGridLengthUnitType.Star),
             Header = CreateValueHeader(),
-            CellTemplate = CreateCellTemplate(BuildParameterValueTemplate),
-            CellEditingTemplate = CreateCellTemplate(BuildParameterValueEditorTemplate)
+            CellTemplate = CreateCellTemplate(CreateValueCell),
+            CellEditingTemplate = CreateCellTemplate(CreateValueEditor)
         });
         ParamsDataGrid.Columns.Add(new DataGridTemplateColumn
         {
             Width = new DataGridLength(1, DataGridLengthUnitType.Star),
             Header = CreateFilterHeader("Original", "IsOriginalFilterActive", "OriginalFilterBg", "ToggleOriginalFilterCommand", "ShowWriteActions",
                 "클릭: Original과 다른 항목만 필터 (다시 클릭 시 해제)"),
-            CellTemplate = CreateOriginalValueCellTemplate()
+            CellTemplate = CreateCellTemplate(CreateOriginalValueCell)
         });
         ParamsDataGrid.Columns.Add(new DataGridTemplateColumn
         {
             Width = new DataGridLength(1, DataGridLengthUnitType.Star),
             Header = CreateFilterHeader("File", "IsFileFilterActive", "FileFilterBg", "ToggleFileFilterCommand", "HasFileValues",
                 "클릭: File과 다른 항목만 필터 (다시 클릭 시 해제)"),
-            CellTemplate = CreateFileValueCellTemplate()
+            CellTemplate = CreateCellTemplate(CreateFileValueCell)
         });
         ParamsDataGrid.Columns.Add(new DataGridTemplateColumn
         {
             Header = "Default",
             Width = new DataGridLength(1, DataGridLengthUnitType.Star),
-            CellTemplate = CreateSmallTextCellTemplate("DefaultVal")
+            CellTemplate = CreateCellTemplate(CreateDefaultValueCell)
         });
         ParamsDataGrid.Columns.Add(new DataGridTemplateColumn
         {
             Header = "Units",
             Width = new DataGridLength(1, DataGridLengthUnitType.Star),
-            CellTemplate = CreateUnitsCellTemplate()
+            CellTemplate = CreateCellTemplate(CreateUnitsCell)
         });
         ParamsDataGrid.Columns.Add(new DataGridTemplateColumn
         {
@@ -647,7 +629,7 @@ public partial class ParametersControl : Avalonia.Controls.UserControl
         {
             Header = "Description",
             Width = new DataGridLength(4, DataGridLengthUnitType.Star),
-            CellTemplate = CreateCellTemplate(BuildDescriptionCell)
+            CellTemplate = CreateCellTemplate(CreateDescriptionCell)
         });
 
         return ParamsDataGrid;
@@ -660,85 +642,6 @@ public partial class ParametersControl : Avalonia.Controls.UserControl
     private static FuncDataTemplate<ParameterTreeNodeViewModel> CreateCellTemplate(Func<Control> build)
     {
         return new FuncDataTemplate<ParameterTreeNodeViewModel>((_, _) => build());
-    }
-
-    /// <summary>
-    /// Enum parameters pick from a combo box bound to SelectedOption; bitmask parameters show their
-    /// set bits and open a list where each click toggles one bit; other parameters show their
-    /// options text. Picking follows the grid view model's IsConnected, like the value editor.
-    /// </summary>
-    private static Control CreateOptionsCell()
-    {
-        var text = new TextBlock
-        {
-            FontSize = 11,
-            VerticalAlignment = VerticalAlignment.Center,
-            TextTrimming = TextTrimming.CharacterEllipsis
-        };
-        text.Bind(TextBlock.TextProperty, new ReflectionBinding("OptionsText"));
-        text.Bind(Visual.IsVisibleProperty, new ReflectionBinding("!HasOptions"));
-
-        var combo = new ComboBox
-        {
-            Height = 24,
-            MinHeight = 0,
-            Padding = new Thickness(4, 0, 4, 0),
-            BorderThickness = new Thickness(0),
-            Background = Brushes.Transparent,
-            HorizontalAlignment = HorizontalAlignment.Stretch,
-            VerticalAlignment = VerticalAlignment.Center,
-            VerticalContentAlignment = VerticalAlignment.Center
-        };
-        combo.Bind(ItemsControl.ItemsSourceProperty, new ReflectionBinding("Options"));
-        combo.Bind(ComboBox.SelectedItemProperty, new ReflectionBinding("SelectedOption") { Mode = BindingMode.TwoWay });
-        combo.Bind(Visual.IsVisibleProperty, new ReflectionBinding("HasEnumOptions"));
-        combo.Bind(InputElement.IsEnabledProperty, GridContextBinding("IsConnected"));
-        BindResource(combo, ComboBox.ForegroundProperty, "AccentCyanFg");
-
-        var bitmask = new Button
-        {
-            Height = 24,
-            MinHeight = 0,
-            Padding = new Thickness(4, 0, 4, 0),
-            BorderThickness = new Thickness(0),
-            Background = Brushes.Transparent,
-            HorizontalAlignment = HorizontalAlignment.Stretch,
-            HorizontalContentAlignment = HorizontalAlignment.Left,
-            VerticalAlignment = VerticalAlignment.Center,
-            VerticalContentAlignment = VerticalAlignment.Center,
-            FontSize = 11
-        };
-        bitmask.Bind(Button.ContentProperty, new ReflectionBinding("SelectedBitmaskText"));
-        bitmask.Bind(Visual.IsVisibleProperty, new ReflectionBinding("HasBitmaskOptions"));
-        bitmask.Bind(InputElement.IsEnabledProperty, GridContextBinding("IsConnected"));
-        BindResource(bitmask, Button.ForegroundProperty, "AccentCyanFg");
-
-        // Each option's text carries its "[✓] " or "[ ] " mark, which ToggleOption keeps current.
-        var bits = new ItemsControl
-        {
-            ItemTemplate = new FuncDataTemplate<ParameterOption>((_, _) =>
-            {
-                var item = new Button
-                {
-                    Background = Brushes.Transparent,
-                    BorderThickness = new Thickness(0),
-                    Padding = new Thickness(4, 2, 4, 2),
-                    HorizontalAlignment = HorizontalAlignment.Stretch,
-                    HorizontalContentAlignment = HorizontalAlignment.Left
-                };
-                item.Bind(Button.ContentProperty, new ReflectionBinding("Value"));
-                item.Click += (_, _) =>
-                {
-                    if (bitmask.DataContext is ParameterTreeNodeViewModel node && item.DataContext is ParameterOption option)
-                        node.ToggleOptionCommand.Execute(option);
-                };
-                return item;
-            })
-        };
-        bits.Bind(ItemsControl.ItemsSourceProperty, new ReflectionBinding("DataContext.Options") { Source = bitmask });
-        bitmask.Flyout = new Flyout { Placement = PlacementMode.Bottom, Content = bits };
-
-        return new Panel { Children = { text, combo, bitmask } };
     }
 
     private static Button CreateValueHeader()

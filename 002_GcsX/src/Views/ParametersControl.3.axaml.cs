@@ -24,7 +24,7 @@ public partial class ParametersControl : UserControl
             OnOriginalValueDoubleTapped,
             "Double click to restore original value",
             "OriginalValueBackground",
-            "IsOriginalFilterActive",
+            "$parent[DataGrid].DataContext.IsOriginalFilterActive",
             "OriginalValueText",
             "OriginalValueColor"));
 
@@ -34,7 +34,7 @@ public partial class ParametersControl : UserControl
             OnFileValueDoubleTapped,
             "Double click to apply file value",
             "FileValueBackground",
-            "IsFileFilterActive",
+            "$parent[DataGrid].DataContext.IsFileFilterActive",
             "FileValueText",
             "FileValueColor"));
 
@@ -73,7 +73,7 @@ public partial class ParametersControl : UserControl
         border.Bind(Border.BackgroundProperty, new ReflectionBinding(backgroundPath));
         // The "filter-on" class follows the grid's view model flag, letting styles highlight the
         // cell while that filter is active.
-        border.BindClass("filter-on", GridContextBinding(filterActivePath), null);
+        border.BindClass("filter-on", new ReflectionBinding(filterActivePath), null);
         panel.Children.Add(border);
 
         var text = new TextBlock
@@ -90,8 +90,7 @@ public partial class ParametersControl : UserControl
     }
 
     /// <summary>
-    /// Shared by the default, units and range columns, which differ only in the bound property
-    /// name.
+    /// Shared by the units and range columns, which differ only in the bound property name.
     /// </summary>
     private static IDataTemplate CreateSmallTextCellTemplate(string textPath) =>
         new FuncDataTemplate<object>((_, _) =>
