@@ -44,11 +44,16 @@ public partial class ParametersControl : Avalonia.Controls.UserControl
 
         BodyGrid = new Grid { Name = "BodyGrid" };
         var treeColumn = new ColumnDefinition { MinWidth = 250 };
-        treeColumn.Bind(ColumnDefinition.WidthProperty, new ReflectionBinding("DataContext.MiddleColumnWidth")
+        // The tree column follows the view model's width once there is a view model to follow.
+        DataContextChanged += (_, _) =>
         {
-            Source = this,
-            Mode = BindingMode.TwoWay
-        });
+            if (DataContext is IParametersViewModel)
+                treeColumn.Bind(ColumnDefinition.WidthProperty, new ReflectionBinding(nameof(IParametersViewModel.MiddleColumnWidth))
+                {
+                    Source = DataContext,
+                    Mode = BindingMode.TwoWay
+                });
+        };
         BodyGrid.ColumnDefinitions.Add(treeColumn);
         BodyGrid.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Auto));
         BodyGrid.ColumnDefinitions.Add(new ColumnDefinition(1, GridUnitType.Star) { MinWidth = 480 });
@@ -265,9 +270,11 @@ public partial class ParametersControl : Avalonia.Controls.UserControl
             FontWeight = FontWeight.Bold,
             VerticalAlignment = VerticalAlignment.Center
         };
-        // The fallback text is shown while SelectedNode is null, because the path cannot resolve
-        // then.
-        selectionName.Bind(TextBlock.TextProperty, new ReflectionBinding("SelectedNode.Name") { FallbackValue = "No Selection" });
+        // "No Selection" is shown while SelectedNode is null.
+        selectionName.Bind(TextBlock.TextProperty, new ReflectionBinding("SelectedNode")
+        {
+            Converter = new FuncValueConverter<ParameterTreeNodeViewModel?, string>(node => node?.Name ?? "No Selection")
+        });
         BindResource(selectionName, TextBlock.ForegroundProperty, "AccentBrush");
 
         var categoryRow = new StackPanel

@@ -47,8 +47,8 @@ public partial class AntennaCardView : UserControl
             Width = 300,
             HorizontalAlignment = HorizontalAlignment.Left
         };
-        settingsPanel.Children.Add(BuildOffsetCard("Base Antenna (GPS1)", "AccentBrush", "Base", "IsBaseEnabled"));
-        settingsPanel.Children.Add(BuildOffsetCard("Rover Antenna (GPS2)", "DangerFg", "Rover", "IsRoverEnabled"));
+        settingsPanel.Children.Add(BuildOffsetCard("Base Antenna (GPS1)", "AccentBrush", "Base", "IsBaseAntennaAdjustable"));
+        settingsPanel.Children.Add(BuildOffsetCard("Rover Antenna (GPS2)", "DangerFg", "Rover", "IsRoverAntennaAdjustable"));
 
         var scroller = new ScrollViewer
         {
@@ -83,10 +83,10 @@ public partial class AntennaCardView : UserControl
         });
         topCanvas.Children.Add(PlaceAt(MutedText("앞 (Forward)", 8), 125, 35));
         topCanvas.Children.Add(BuildInfoPanel());
-        BaseAntennaNode = AddAntennaNode(topCanvas, nameScope, "BaseAntennaNode", "IsBaseEnabled", "AccentBrush", "BaseCanvas", OnAntennaPointerPressed);
-        topCanvas.Children.Add(BuildAntennaLabel("Base", "IsBaseEnabled", "AccentBrush", "BaseCanvas", new Thickness(8, -10, 0, 0)));
-        RoverAntennaNode = AddAntennaNode(topCanvas, nameScope, "RoverAntennaNode", "IsRoverEnabled", "DangerFg", "RoverCanvas", OnAntennaPointerPressed);
-        topCanvas.Children.Add(BuildAntennaLabel("Rover", "IsRoverEnabled", "DangerFg", "RoverCanvas", new Thickness(8, 8, 0, 0)));
+        BaseAntennaNode = AddAntennaNode(topCanvas, nameScope, "BaseAntennaNode", "IsBaseAntennaAdjustable", "AccentBrush", "BaseCanvas", OnAntennaPointerPressed);
+        topCanvas.Children.Add(BuildAntennaLabel("Base", "IsBaseAntennaAdjustable", "AccentBrush", "BaseCanvas", new Thickness(8, -10, 0, 0)));
+        RoverAntennaNode = AddAntennaNode(topCanvas, nameScope, "RoverAntennaNode", "IsRoverAntennaAdjustable", "DangerFg", "RoverCanvas", OnAntennaPointerPressed);
+        topCanvas.Children.Add(BuildAntennaLabel("Rover", "IsRoverAntennaAdjustable", "DangerFg", "RoverCanvas", new Thickness(8, 8, 0, 0)));
 
         // Side view
         var sideCanvas = BuildViewCanvas();
@@ -98,10 +98,10 @@ public partial class AntennaCardView : UserControl
         sideCanvas.Children.Add(FrameLine(90, 185, 210, 185, 2));
         sideCanvas.Children.Add(PlaceAt(MutedText("위 (Up)", 8), 138, 85));
         sideCanvas.Children.Add(BuildInfoPanel());
-        BaseSideAntennaNode = AddAntennaNode(sideCanvas, nameScope, "BaseSideAntennaNode", "IsBaseEnabled", "AccentBrush", "BaseSideCanvas", OnSideAntennaPointerPressed);
-        sideCanvas.Children.Add(BuildAntennaLabel("Base", "IsBaseEnabled", "AccentBrush", "BaseSideCanvas", new Thickness(8, -10, 0, 0)));
-        RoverSideAntennaNode = AddAntennaNode(sideCanvas, nameScope, "RoverSideAntennaNode", "IsRoverEnabled", "DangerFg", "RoverSideCanvas", OnSideAntennaPointerPressed);
-        sideCanvas.Children.Add(BuildAntennaLabel("Rover", "IsRoverEnabled", "DangerFg", "RoverSideCanvas", new Thickness(8, 8, 0, 0)));
+        BaseSideAntennaNode = AddAntennaNode(sideCanvas, nameScope, "BaseSideAntennaNode", "IsBaseAntennaAdjustable", "AccentBrush", "BaseSideCanvas", OnSideAntennaPointerPressed);
+        sideCanvas.Children.Add(BuildAntennaLabel("Base", "IsBaseAntennaAdjustable", "AccentBrush", "BaseSideCanvas", new Thickness(8, -10, 0, 0)));
+        RoverSideAntennaNode = AddAntennaNode(sideCanvas, nameScope, "RoverSideAntennaNode", "IsRoverAntennaAdjustable", "DangerFg", "RoverSideCanvas", OnSideAntennaPointerPressed);
+        sideCanvas.Children.Add(BuildAntennaLabel("Rover", "IsRoverAntennaAdjustable", "DangerFg", "RoverSideCanvas", new Thickness(8, 8, 0, 0)));
 
         var views = new Grid
         {
@@ -146,11 +146,11 @@ public partial class AntennaCardView : UserControl
     }
 
     /// <summary>
-    /// All data paths are relative to an "Antenna" object on the DataContext, so the view expects
-    /// that property to exist.
+    /// All data paths are relative to the card's MainViewModel, which holds the antenna offsets,
+    /// their canvas positions and whether each antenna can be adjusted.
     /// </summary>
     private static void BindTo(AvaloniaObject target, AvaloniaProperty property, string path, IValueConverter? converter = null) =>
-        target.Bind(property, new Binding("Antenna." + path) { Converter = converter });
+        target.Bind(property, new Binding("MainViewModel." + path) { Converter = converter });
 
     private static T PlaceAt<T>(T control, double left, double top) where T : Control
     {
@@ -177,8 +177,8 @@ public partial class AntennaCardView : UserControl
     }
 
     /// <summary>
-    /// The prefix "Base" or "Rover" is joined with X, Y and Z to form the value paths, for example
-    /// "BaseX". All three inputs share one enabled path, so the whole card is enabled or disabled
+    /// The prefix "Base" or "Rover" is joined with OffsetX, OffsetY and OffsetZ to form the value
+    /// paths, for example "BaseOffsetX". All three inputs share one enabled path, so the whole card is enabled or disabled
     /// together.
     /// </summary>
     private static Border BuildOffsetCard(string title, string titleBrushKey, string prefix, string enabledPath)
@@ -188,9 +188,9 @@ public partial class AntennaCardView : UserControl
             RowDefinitions = new RowDefinitions("Auto,Auto,Auto"),
             ColumnDefinitions = new ColumnDefinitions("80,150,Auto")
         };
-        AddOffsetRow(fields, 0, "X (앞 / 뒤):", prefix + "X", enabledPath);
-        AddOffsetRow(fields, 1, "Y (좌 / 우):", prefix + "Y", enabledPath);
-        AddOffsetRow(fields, 2, "Z (높이):", prefix + "Z", enabledPath);
+        AddOffsetRow(fields, 0, "X (앞 / 뒤):", prefix + "OffsetX", enabledPath);
+        AddOffsetRow(fields, 1, "Y (좌 / 우):", prefix + "OffsetY", enabledPath);
+        AddOffsetRow(fields, 2, "Z (높이):", prefix + "OffsetZ", enabledPath);
 
         var separator = WithResource(new Separator
         {
@@ -325,8 +325,8 @@ public partial class AntennaCardView : UserControl
     private static StackPanel BuildInfoPanel()
     {
         var panel = PlaceAt(new StackPanel { Spacing = 2 }, 10, 10);
-        panel.Children.Add(InfoText("BaseInfoText", "AccentBrush"));
-        panel.Children.Add(InfoText("RoverInfoText", "DangerFg"));
+        panel.Children.Add(InfoText("BaseOffsetDetails", "AccentBrush"));
+        panel.Children.Add(InfoText("RoverOffsetDetails", "DangerFg"));
         return panel;
     }
 

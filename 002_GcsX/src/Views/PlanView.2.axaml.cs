@@ -70,11 +70,11 @@ public partial class PlanView : UserControl
             Cursor = new Cursor(StandardCursorType.Hand)
         };
         // The row's DataContext is the waypoint item, so the command is looked up on the enclosing
-        // UserControl's DataContext via an ancestor search; a plain path would resolve against the
+        // DataGrid's DataContext (the plan) via an ancestor search; a plain path would resolve against the
         // waypoint and find nothing.
         button.Bind(Button.CommandProperty, new Binding("DataContext." + commandName)
         {
-            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl) }
+            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(DataGrid) }
         });
         // An empty Binding passes the row's own DataContext, so the command receives the waypoint
         // this button belongs to.

@@ -69,7 +69,7 @@ public partial class PlanView : UserControl
     {
         var dragged = _dragItem;
         _dragItem = null;
-        if (dragged == null || DataContext is not PlanViewModel vm || sender is not DataGrid grid) return;
+        if (dragged == null || sender is not DataGrid { DataContext: PlanViewModel vm } grid) return;
 
         // The row under the pointer, not the one the press started on, is the drop target.
         var row = (grid.InputHitTest(e.GetPosition(grid)) as Visual)?.FindAncestorOfType<DataGridRow>(includeSelf: true);

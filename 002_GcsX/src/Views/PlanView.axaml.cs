@@ -96,8 +96,8 @@ public partial class PlanView : UserControl
     }
 
     /// <summary>
-    /// Cells sit inside the grid, so their own DataContext is the row; this climbs to the nearest
-    /// UserControl and reads its DataContext, where the shared WaypointCommands and WaypointFrames lists live.
+    /// Cells sit inside the grid, so their own DataContext is the row; this climbs to the
+    /// DataGrid and reads its DataContext (the plan), where the shared WaypointCommands and WaypointFrames lists live.
     /// </summary>
     private static Binding AncestorDataContextBinding(string path)
     {
@@ -105,7 +105,7 @@ public partial class PlanView : UserControl
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
             {
-                AncestorType = typeof(UserControl)
+                AncestorType = typeof(DataGrid)
             }
         };
     }

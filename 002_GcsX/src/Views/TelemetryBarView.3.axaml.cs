@@ -4,6 +4,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Data.Converters;
 using Avalonia.Interactivity;
 using Avalonia.Input;
 using Avalonia.Layout;
@@ -16,13 +17,10 @@ namespace GcsX.Views;
 
 public partial class TelemetryBarView : UserControl
 {
-    private ItemsControl? _itemsControl;
-
     public TelemetryBarView()
     {
         InitializeComponent();
         StartupTimeline.Mark("      sub: TelemetryBarView");
-        _itemsControl = this.FindControl<ItemsControl>("ItemsControl");
         AttachedToVisualTree += TelemetryBarView_AttachedToVisualTree;
     }
 
@@ -58,7 +56,12 @@ public partial class TelemetryBarView : UserControl
         {
             Background = new ImmutableSolidColorBrush(0x00FFFFFFu)
         };
-        border.Bind(InputElement.CursorProperty, new ReflectionBinding("DragCursor"));
+        // DragCursor names a standard cursor ("Hand", "Arrow").
+        border.Bind(InputElement.CursorProperty, new ReflectionBinding("DragCursor")
+        {
+            Converter = new FuncValueConverter<string?, Cursor?>(name =>
+                Enum.TryParse<StandardCursorType>(name, out var type) ? new Cursor(type) : null)
+        });
         // With handledEventsToo false, presses that a child control has already handled do not
         // start a drag.
         border.AddHandler(InputElement.PointerPressedEvent, new EventHandler<PointerPressedEventArgs>(OnTelemetryItemPointerPressed), RoutingStrategies.Direct | RoutingStrategies.Bubble, false);
