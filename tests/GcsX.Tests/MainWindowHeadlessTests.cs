@@ -121,4 +121,36 @@ public sealed class MainWindowHeadlessTests : IDisposable
         Assert.True(errors.Count == 0, string.Join("\n", errors.Distinct()));
         Assert.Equal(SetupSections.Concat(new[] { "Flight", "Plan", "Parameters", "Firmware", "AI" }), opened);
     }
+
+    [Fact]
+    public async Task Log_analysis_window_shows_a_DataFlash_log_without_binding_errors()
+    {
+        using var session = HeadlessUnitTestSession.StartNew(typeof(HeadlessApp));
+        var (errors, series) = await session.Dispatch<(List<string>, int)>(() =>
+        {
+            var sink = new ErrorSink();
+            Logger.Sink = sink;
+            var vm = new LogAnalysisViewModel(Path.Combine(AppContext.BaseDirectory, "Data", "flight.bin"));
+            var window = new LogAnalysisWindow { DataContext = vm };
+            window.Show();
+            // The log is parsed off the UI thread; its results are posted back.
+            for (int i = 0; i < 100 && (vm.IsLoading || vm.MessageGroups.Count == 0); i++)
+            {
+                Dispatcher.UIThread.RunJobs();
+                Thread.Sleep(50);
+            }
+            // Ticking a field puts its series on the chart.
+            vm.MessageGroups.SelectMany(g => g.Fields).First().IsChecked = true;
+            Dispatcher.UIThread.RunJobs();
+            window.UpdateLayout();
+            Dispatcher.UIThread.RunJobs();
+            int count = vm.ActiveSeries.Count;
+            window.Close();
+            Dispatcher.UIThread.RunJobs();
+            return (sink.Errors.ToList(), count);
+        }, CancellationToken.None);
+
+        Assert.True(errors.Count == 0, string.Join("\n", errors.Distinct()));
+        Assert.Equal(1, series);
+    }
 }

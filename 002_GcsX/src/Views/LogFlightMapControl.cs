@@ -105,7 +105,7 @@ public partial class LogFlightMapControl : UserControl
             CornerRadius = new CornerRadius(6),
             Padding = new Thickness(2),
         };
-        layerPanel.Bind(Visual.IsVisibleProperty, new Binding("HasGpsTrack"));
+        layerPanel.Bind(Visual.IsVisibleProperty, new Binding("HasFlightPath"));
         BindResource(layerPanel, Border.BackgroundProperty, "SurfaceBrush");
         BindResource(layerPanel, Border.BorderBrushProperty, "PanelBorderBrush");
 
@@ -140,7 +140,7 @@ public partial class LogFlightMapControl : UserControl
             CornerRadius = new CornerRadius(6),
             Padding = new Thickness(10, 8, 10, 8),
         };
-        legendPanel.Bind(Visual.IsVisibleProperty, new Binding("HasGpsTrack"));
+        legendPanel.Bind(Visual.IsVisibleProperty, new Binding("HasFlightPath"));
         BindResource(legendPanel, Border.BorderBrushProperty, "PanelBorderBrush");
 
         var legendStack = new StackPanel { Spacing = 5 };
@@ -201,7 +201,7 @@ public partial class LogFlightMapControl : UserControl
             CornerRadius = new CornerRadius(8),
             Padding = new Thickness(12, 8, 12, 8),
         };
-        scrubPanel.Bind(Visual.IsVisibleProperty, new Binding("HasGpsTrack"));
+        scrubPanel.Bind(Visual.IsVisibleProperty, new Binding("HasFlightPath"));
         BindResource(scrubPanel, Border.BorderBrushProperty, "PanelBorderBrush");
 
         var scrubGrid = new Grid
@@ -247,7 +247,7 @@ public partial class LogFlightMapControl : UserControl
             CornerRadius = new CornerRadius(8),
             Padding = new Thickness(18, 12, 18, 12),
         };
-        noGpsPanel.Bind(Visual.IsVisibleProperty, new Binding("HasGpsTrack") { Converter = BoolConverters.Not });
+        noGpsPanel.Bind(Visual.IsVisibleProperty, new Binding("HasFlightPath") { Converter = BoolConverters.Not });
         BindResource(noGpsPanel, Border.BackgroundProperty, "SurfaceBrush");
         BindResource(noGpsPanel, Border.BorderBrushProperty, "PanelBorderBrush");
 
@@ -280,7 +280,7 @@ public partial class LogFlightMapControl : UserControl
         }, "StripSplitter");
         Grid.SetRow(StripSplitter, 1);
         StripSplitter.Classes.Add("horizontal-splitter");
-        StripSplitter.Bind(Visual.IsVisibleProperty, new Binding("ShowStrip"));
+        StripSplitter.Bind(Visual.IsVisibleProperty, new Binding("HasScrubState"));
         StripSplitter.DragCompleted += OnStripSplitterDragCompleted;
         ToolTip.SetTip(StripSplitter, "위아래로 끌어 상태 표시 영역 높이 조절");
         LayoutRoot.Children.Add(StripSplitter);
@@ -293,7 +293,7 @@ public partial class LogFlightMapControl : UserControl
             Padding = new Thickness(10, 8, 10, 8),
         }, "StripBorder");
         Grid.SetRow(StripBorder, 2);
-        StripBorder.Bind(Visual.IsVisibleProperty, new Binding("ShowStrip"));
+        StripBorder.Bind(Visual.IsVisibleProperty, new Binding("HasScrubState"));
         BindResource(StripBorder, Border.BackgroundProperty, "SurfaceBrush");
         BindResource(StripBorder, Border.BorderBrushProperty, "PanelBorderBrush");
 
@@ -312,13 +312,13 @@ public partial class LogFlightMapControl : UserControl
             IsConnected = true,
         };
         Grid.SetColumn(hud, 0);
-        hud.Bind(HudControl.RollProperty, new Binding("Roll"));
-        hud.Bind(HudControl.PitchProperty, new Binding("Pitch"));
-        hud.Bind(HudControl.YawProperty, new Binding("Yaw"));
-        hud.Bind(HudControl.AltitudeProperty, new Binding("Altitude"));
-        hud.Bind(HudControl.AirspeedProperty, new Binding("Airspeed"));
-        hud.Bind(HudControl.GroundspeedProperty, new Binding("Groundspeed"));
-        hud.Bind(HudControl.ClimbRateProperty, new Binding("ClimbRate"));
+        hud.Bind(HudControl.RollProperty, new Binding("ScrubRoll"));
+        hud.Bind(HudControl.PitchProperty, new Binding("ScrubPitch"));
+        hud.Bind(HudControl.YawProperty, new Binding("ScrubYaw"));
+        hud.Bind(HudControl.AltitudeProperty, new Binding("ScrubHudAltitude"));
+        hud.Bind(HudControl.AirspeedProperty, new Binding("ScrubHudAirspeed"));
+        hud.Bind(HudControl.GroundspeedProperty, new Binding("ScrubHudGroundspeed"));
+        hud.Bind(HudControl.ClimbRateProperty, new Binding("ScrubHudClimbRate"));
         StripGrid.Children.Add(hud);
 
         var readouts = new Grid
@@ -328,24 +328,24 @@ public partial class LogFlightMapControl : UserControl
             VerticalAlignment = VerticalAlignment.Top,
         };
         Grid.SetColumn(readouts, 1);
-        readouts.Children.Add(CreateReadout(0, 0, "시각", "TimeText", out _));
-        readouts.Children.Add(CreateReadout(1, 0, "비행 모드", "ModeText", out var modeValue));
+        readouts.Children.Add(CreateReadout(0, 0, "시각", "ScrubClock", out _));
+        readouts.Children.Add(CreateReadout(1, 0, "비행 모드", "ScrubMode", out var modeValue));
         modeValue.Foreground = new ImmutableSolidColorBrush(0xFF00E5FF);
-        readouts.Children.Add(CreateReadout(2, 0, "시동", "ArmedText", out var armedValue));
-        armedValue.Bind(TextBlock.ForegroundProperty, new Binding("ArmedBrush"));
-        readouts.Children.Add(CreateReadout(3, 0, "고도 (홈 기준)", "AltitudeText", out _));
-        readouts.Children.Add(CreateReadout(0, 1, "대지속도", "GroundspeedText", out _));
-        readouts.Children.Add(CreateReadout(1, 1, "대기속도", "AirspeedText", out _));
-        readouts.Children.Add(CreateReadout(2, 1, "상승률", "ClimbRateText", out _));
-        readouts.Children.Add(CreateReadout(3, 1, "진동 (최대축)", "VibrationText", out _));
-        readouts.Children.Add(CreateReadout(0, 2, "롤", "RollText", out _));
-        readouts.Children.Add(CreateReadout(1, 2, "피치", "PitchText", out _));
-        readouts.Children.Add(CreateReadout(2, 2, "요", "YawText", out _));
-        readouts.Children.Add(CreateReadout(3, 2, "위성 / HDOP", "SatellitesText", out _));
-        readouts.Children.Add(CreateReadout(0, 3, "GPS", "GpsText", out _));
-        readouts.Children.Add(CreateReadout(1, 3, "전압", "VoltageText", out _));
-        readouts.Children.Add(CreateReadout(2, 3, "전류", "CurrentText", out _));
-        readouts.Children.Add(CreateReadout(3, 3, "위치", "PositionText", out var positionValue));
+        readouts.Children.Add(CreateReadout(2, 0, "시동", "ScrubArmed", out var armedValue));
+        armedValue.Bind(TextBlock.ForegroundProperty, new Binding("ScrubArmedColor"));
+        readouts.Children.Add(CreateReadout(3, 0, "고도 (홈 기준)", "ScrubAltitude", out _));
+        readouts.Children.Add(CreateReadout(0, 1, "대지속도", "ScrubGroundspeed", out _));
+        readouts.Children.Add(CreateReadout(1, 1, "대기속도", "ScrubAirspeed", out _));
+        readouts.Children.Add(CreateReadout(2, 1, "상승률", "ScrubClimb", out _));
+        readouts.Children.Add(CreateReadout(3, 1, "진동 (최대축)", "ScrubVibe", out _));
+        readouts.Children.Add(CreateReadout(0, 2, "롤", "ScrubAttitudeRoll", out _));
+        readouts.Children.Add(CreateReadout(1, 2, "피치", "ScrubAttitudePitch", out _));
+        readouts.Children.Add(CreateReadout(2, 2, "요", "ScrubAttitudeYaw", out _));
+        readouts.Children.Add(CreateReadout(3, 2, "위성 / HDOP", "ScrubSats", out _));
+        readouts.Children.Add(CreateReadout(0, 3, "GPS", "ScrubGpsFix", out _));
+        readouts.Children.Add(CreateReadout(1, 3, "전압", "ScrubVoltage", out _));
+        readouts.Children.Add(CreateReadout(2, 3, "전류", "ScrubCurrent", out _));
+        readouts.Children.Add(CreateReadout(3, 3, "위치", "ScrubPosition", out var positionValue));
         positionValue.FontSize = 10;
         StripGrid.Children.Add(readouts);
 
@@ -361,10 +361,10 @@ public partial class LogFlightMapControl : UserControl
             HorizontalAlignment = HorizontalAlignment.Left,
         };
         Grid.SetRow(rcSticks, 1);
-        rcSticks.Bind(RcStickControl.RollPwmProperty, new Binding("RcRollPwm"));
-        rcSticks.Bind(RcStickControl.PitchPwmProperty, new Binding("RcPitchPwm"));
-        rcSticks.Bind(RcStickControl.ThrottlePwmProperty, new Binding("RcThrottlePwm"));
-        rcSticks.Bind(RcStickControl.YawPwmProperty, new Binding("RcYawPwm"));
+        rcSticks.Bind(RcStickControl.RollPwmProperty, new Binding("ScrubRcRoll"));
+        rcSticks.Bind(RcStickControl.PitchPwmProperty, new Binding("ScrubRcPitch"));
+        rcSticks.Bind(RcStickControl.ThrottlePwmProperty, new Binding("ScrubRcThrottle"));
+        rcSticks.Bind(RcStickControl.YawPwmProperty, new Binding("ScrubRcYaw"));
         ToolTip.SetTip(rcSticks, "RCIN 1-4 (Mode 2). 피치는 ArduPilot 규약대로 반대로 그린다 — 스틱을 밀면(기수 하강) 점이 위로 간다.");
         rcColumn.Children.Add(rcSticks);
         StripGrid.Children.Add(rcColumn);
@@ -404,7 +404,7 @@ public partial class LogFlightMapControl : UserControl
         {
             ItemTemplate = new FuncDataTemplate<LogScrubMessage>((message, _) => new TextBlock { Text = message?.ToString() }),
         };
-        messageList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Messages"));
+        messageList.Bind(ItemsControl.ItemsSourceProperty, new Binding("ScrubMessages"));
         messageScroll.Content = messageList;
         MessageBorder.Child = messageScroll;
         StripGrid.Children.Add(MessageBorder);
