@@ -9,6 +9,7 @@ using Avalonia.Data.Converters;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
+using Avalonia.Markup.Xaml.Styling;
 using Avalonia.Media;
 using Avalonia.Styling;
 using GcsX.Controls;
@@ -24,6 +25,22 @@ public partial class ParametersControl : Avalonia.Controls.UserControl
     private TextBox GridSearchTextBox = null!;
     private GcsDataGrid ParamsDataGrid = null!;
     private ContentControl DetailHost = null!;
+
+    public ParametersControl()
+    {
+        InitializeComponent();
+        ParamsDataGrid.BeginningEdit += OnParamsGridBeginningEdit;
+        ParamsDataGrid.KeyDown += OnParamsDataGridKeyDown;
+        ParamsDataGrid.DoubleTapped += OnParamsDataGridDoubleTapped;
+        KeyDown += OnUserControlKeyDown;
+        DataContextChanged += UpdateDetailHost;
+    }
+
+    /// <summary>
+    /// The grid styles this view shares with the log downloader (Styles/DataGridStyles.axaml).
+    /// </summary>
+    private static IStyle LoadSharedStyles() =>
+        new StyleInclude(new Uri("avares://GcsX/")) { Source = new Uri("avares://GcsX/Styles/DataGridStyles.axaml") };
 
     /// <summary>
     /// Builds the whole view in code. Every control field is assigned by the Create* helpers before
@@ -203,7 +220,7 @@ public partial class ParametersControl : Avalonia.Controls.UserControl
         // Children selects the child collection for each node. The same template is reused at
         // every depth of the tree.
         ParameterTreeView.DataTemplates.Add(new FuncTreeDataTemplate<ParameterTreeNodeViewModel>(
-            (_, _) => CreateTreeNodeContent(),
+            (_, _) => BuildParameterNodeTemplate(),
             node => node.Children));
 
         treeFrame.Child = ParameterTreeView;
@@ -335,7 +352,7 @@ public partial class ParametersControl : Avalonia.Controls.UserControl
             VerticalContentAlignment = VerticalAlignment.Center
         };
         // The Moving Base RTK option sits in the class row, so it is shown only when both
-        // HasDroneIdParam and IsMovingBaseRtkEnabled are true.
+        // ShowClassSelector and ShowMovingBaseOption are true.
         movingBase.Bind(CheckBox.IsCheckedProperty, new ReflectionBinding("IsMovingBaseRtkSelected") { Mode = BindingMode.TwoWay });
         movingBase.Bind(Visual.IsVisibleProperty, new ReflectionBinding("IsMovingBaseRtkEnabled"));
         BindResource(movingBase, CheckBox.ForegroundProperty, "TextPrimaryBrush");
@@ -451,7 +468,7 @@ public partial class ParametersControl : Avalonia.Controls.UserControl
         // The icon, text box and clear button are placed in columns 0, 1 and 2 of the inner
         // Auto,*,Auto grid, not the filter bar grid.
         Grid.SetColumn(GridSearchTextBox, 1);
-        GridSearchTextBox.Bind(TextBox.TextProperty, new ReflectionBinding("GridSearchText") { Mode = BindingMode.TwoWay });
+        GridSearchTextBox.Bind(TextBox.TextProperty, new ReflectionBinding("SearchText"));
         BindResource(GridSearchTextBox, TextBox.ForegroundProperty, "TextPrimaryBrush");
         BindResource(GridSearchTextBox, TextBox.CaretBrushProperty, "AccentBrush");
 
@@ -472,9 +489,9 @@ public partial class ParametersControl : Avalonia.Controls.UserControl
             VerticalContentAlignment = VerticalAlignment.Center
         };
         Grid.SetColumn(clearButton, 2);
-        clearButton.Bind(Button.CommandProperty, new ReflectionBinding("ClearGridSearchCommand"));
+        clearButton.Bind(Button.CommandProperty, new ReflectionBinding("ClearSearchCommand"));
         // The clear button appears only while there is search text.
-        clearButton.Bind(Visual.IsVisibleProperty, new ReflectionBinding("HasGridSearchText"));
+        clearButton.Bind(Visual.IsVisibleProperty, new ReflectionBinding("HasSearchText"));
         ToolTip.SetTip(clearButton, "필터 제거");
         BindResource(clearButton, Button.ForegroundProperty, "TextPrimaryBrush");
 
@@ -597,34 +614,34 @@ public partial class ParametersControl : Avalonia.Controls.UserControl
         {
             Width = new DataGridLength(1.5, DataGridLengthUnitType.Star),
             Header = CreateValueHeader(),
-            CellTemplate = CreateCellTemplate(CreateValueCell),
-            CellEditingTemplate = CreateCellTemplate(CreateValueEditor)
+            CellTemplate = CreateCellTemplate(BuildParameterValueTemplate),
+            CellEditingTemplate = CreateCellTemplate(BuildParameterValueEditorTemplate)
         });
         ParamsDataGrid.Columns.Add(new DataGridTemplateColumn
         {
             Width = new DataGridLength(1, DataGridLengthUnitType.Star),
             Header = CreateFilterHeader("Original", "IsOriginalFilterActive", "OriginalFilterBg", "ToggleOriginalFilterCommand", "ShowWriteActions",
                 "클릭: Original과 다른 항목만 필터 (다시 클릭 시 해제)"),
-            CellTemplate = CreateCellTemplate(CreateOriginalValueCell)
+            CellTemplate = CreateOriginalValueCellTemplate()
         });
         ParamsDataGrid.Columns.Add(new DataGridTemplateColumn
         {
             Width = new DataGridLength(1, DataGridLengthUnitType.Star),
             Header = CreateFilterHeader("File", "IsFileFilterActive", "FileFilterBg", "ToggleFileFilterCommand", "HasFileValues",
                 "클릭: File과 다른 항목만 필터 (다시 클릭 시 해제)"),
-            CellTemplate = CreateCellTemplate(CreateFileValueCell)
+            CellTemplate = CreateFileValueCellTemplate()
         });
         ParamsDataGrid.Columns.Add(new DataGridTemplateColumn
         {
             Header = "Default",
             Width = new DataGridLength(1, DataGridLengthUnitType.Star),
-            CellTemplate = CreateCellTemplate(CreateDefaultValueCell)
+            CellTemplate = CreateSmallTextCellTemplate("DefaultVal")
         });
         ParamsDataGrid.Columns.Add(new DataGridTemplateColumn
         {
             Header = "Units",
             Width = new DataGridLength(1, DataGridLengthUnitType.Star),
-            CellTemplate = CreateCellTemplate(CreateUnitsCell)
+            CellTemplate = CreateUnitsCellTemplate()
         });
         ParamsDataGrid.Columns.Add(new DataGridTemplateColumn
         {
@@ -636,7 +653,7 @@ public partial class ParametersControl : Avalonia.Controls.UserControl
         {
             Header = "Description",
             Width = new DataGridLength(4, DataGridLengthUnitType.Star),
-            CellTemplate = CreateCellTemplate(CreateDescriptionCell)
+            CellTemplate = CreateCellTemplate(BuildDescriptionCell)
         });
 
         return ParamsDataGrid;
@@ -649,6 +666,85 @@ public partial class ParametersControl : Avalonia.Controls.UserControl
     private static FuncDataTemplate<ParameterTreeNodeViewModel> CreateCellTemplate(Func<Control> build)
     {
         return new FuncDataTemplate<ParameterTreeNodeViewModel>((_, _) => build());
+    }
+
+    /// <summary>
+    /// Enum parameters pick from a combo box bound to SelectedOption; bitmask parameters show their
+    /// set bits and open a list where each click toggles one bit; other parameters show their
+    /// options text. Picking follows the grid view model's IsConnected, like the value editor.
+    /// </summary>
+    private static Control CreateOptionsCell()
+    {
+        var text = new TextBlock
+        {
+            FontSize = 11,
+            VerticalAlignment = VerticalAlignment.Center,
+            TextTrimming = TextTrimming.CharacterEllipsis
+        };
+        text.Bind(TextBlock.TextProperty, new ReflectionBinding("OptionsText"));
+        text.Bind(Visual.IsVisibleProperty, new ReflectionBinding("!HasOptions"));
+
+        var combo = new ComboBox
+        {
+            Height = 24,
+            MinHeight = 0,
+            Padding = new Thickness(4, 0, 4, 0),
+            BorderThickness = new Thickness(0),
+            Background = Brushes.Transparent,
+            HorizontalAlignment = HorizontalAlignment.Stretch,
+            VerticalAlignment = VerticalAlignment.Center,
+            VerticalContentAlignment = VerticalAlignment.Center
+        };
+        combo.Bind(ItemsControl.ItemsSourceProperty, new ReflectionBinding("Options"));
+        combo.Bind(ComboBox.SelectedItemProperty, new ReflectionBinding("SelectedOption") { Mode = BindingMode.TwoWay });
+        combo.Bind(Visual.IsVisibleProperty, new ReflectionBinding("HasEnumOptions"));
+        combo.Bind(InputElement.IsEnabledProperty, GridContextBinding("IsConnected"));
+        BindResource(combo, ComboBox.ForegroundProperty, "AccentCyanFg");
+
+        var bitmask = new Button
+        {
+            Height = 24,
+            MinHeight = 0,
+            Padding = new Thickness(4, 0, 4, 0),
+            BorderThickness = new Thickness(0),
+            Background = Brushes.Transparent,
+            HorizontalAlignment = HorizontalAlignment.Stretch,
+            HorizontalContentAlignment = HorizontalAlignment.Left,
+            VerticalAlignment = VerticalAlignment.Center,
+            VerticalContentAlignment = VerticalAlignment.Center,
+            FontSize = 11
+        };
+        bitmask.Bind(Button.ContentProperty, new ReflectionBinding("SelectedBitmaskText"));
+        bitmask.Bind(Visual.IsVisibleProperty, new ReflectionBinding("HasBitmaskOptions"));
+        bitmask.Bind(InputElement.IsEnabledProperty, GridContextBinding("IsConnected"));
+        BindResource(bitmask, Button.ForegroundProperty, "AccentCyanFg");
+
+        // Each option's text carries its "[✓] " or "[ ] " mark, which ToggleOption keeps current.
+        var bits = new ItemsControl
+        {
+            ItemTemplate = new FuncDataTemplate<ParameterOption>((_, _) =>
+            {
+                var item = new Button
+                {
+                    Background = Brushes.Transparent,
+                    BorderThickness = new Thickness(0),
+                    Padding = new Thickness(4, 2, 4, 2),
+                    HorizontalAlignment = HorizontalAlignment.Stretch,
+                    HorizontalContentAlignment = HorizontalAlignment.Left
+                };
+                item.Bind(Button.ContentProperty, new ReflectionBinding("Value"));
+                item.Click += (_, _) =>
+                {
+                    if (bitmask.DataContext is ParameterTreeNodeViewModel node && item.DataContext is ParameterOption option)
+                        node.ToggleOptionCommand.Execute(option);
+                };
+                return item;
+            })
+        };
+        bits.Bind(ItemsControl.ItemsSourceProperty, new ReflectionBinding("DataContext.Options") { Source = bitmask });
+        bitmask.Flyout = new Flyout { Placement = PlacementMode.Bottom, Content = bits };
+
+        return new Panel { Children = { text, combo, bitmask } };
     }
 
     private static Button CreateValueHeader()

@@ -5,6 +5,7 @@ using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
+using Avalonia.Media;
 
 namespace GcsX.Views;
 
@@ -53,7 +54,7 @@ public partial class LogAnalysisWindow : Window
         var nameText = new TextBlock
         {
             FontSize          = 11,
-            FontWeight        = Avalonia.Media.FontWeight.Bold,
+            FontWeight        = FontWeight.Bold,
             VerticalAlignment = VerticalAlignment.Center,
         };
         nameText.Bind(TextBlock.TextProperty, new Binding("Series.Name"));

@@ -155,7 +155,7 @@ public partial class TelemetryBarView : UserControl
         var items = new ItemsControl
         {
             ItemsPanel = new FuncTemplate<Panel?>(CreateStatusItemsPanel),
-            ItemTemplate = new FuncDataTemplate<object>((_, _) => CreateStatusItemCell()),
+            ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildTelemetryItem()),
         };
         items.Bind(ItemsControl.ItemsSourceProperty, new ReflectionBinding("StatusItems"));
         items.AddHandler(PointerMovedEvent, OnTelemetryItemPointerMoved,
@@ -180,6 +180,12 @@ public partial class TelemetryBarView : UserControl
 
         Content = bar;
     }
+
+    /// <summary>
+    /// Items wrap left to right; the separator item's full-width line (BuildSpacerLine) breaks
+    /// the bar into the upper and lower rows that the drag handlers tell apart.
+    /// </summary>
+    private static Panel CreateStatusItemsPanel() => new WrapPanel { Orientation = Orientation.Horizontal };
 
     private const string CellDragMime = "x-gcsx/status-cell";
 
