@@ -9,6 +9,10 @@ using GcsX.ViewModels;
 using GcsX.Views;
 using Xunit;
 
+// Tests here point the per-user folders elsewhere through process-wide environment variables,
+// so test classes must not run side by side.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace GcsX.Tests;
 
 /// <summary>
@@ -20,14 +24,22 @@ public sealed class MainWindowHeadlessTests : IDisposable
 {
     // The view model reads and writes its settings under the user's configuration folders.
     private readonly string _home = Directory.CreateTempSubdirectory("gcsx-ui-").FullName;
+    private readonly string? _configHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+    private readonly string? _dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
 
     public MainWindowHeadlessTests()
     {
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(_home, "config"));
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(_home, "data"));
+        // The folders must exist, or the runtime reports no such folder and paths become relative.
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(_home, "config")).FullName);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(_home, "data")).FullName);
     }
 
-    public void Dispose() => Directory.Delete(_home, recursive: true);
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _configHome);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _dataHome);
+        Directory.Delete(_home, recursive: true);
+    }
 
     public static class HeadlessApp
     {

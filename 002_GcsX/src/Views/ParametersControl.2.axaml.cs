@@ -129,7 +129,7 @@ public partial class ParametersControl : UserControl
             VerticalAlignment = VerticalAlignment.Center,
             Padding = new Thickness(2, 0, 2, 0)
         };
-        valueText.Bind(TextBlock.TextProperty, new Binding("Value"));
+        valueText.Bind(TextBlock.TextProperty, new Binding("ValueText"));
         valueText.Bind(TextBlock.ForegroundProperty, valueText.GetResourceObservable("AccentCyanFg"));
         dock.Children.Add(valueText);
 
@@ -139,8 +139,6 @@ public partial class ParametersControl : UserControl
     private Control BuildParameterValueEditorTemplate()
     {
         var textBox = new TextBox();
-        // Typed text goes through ValueText, whose setter reports the edit to the owning view model
-        // (undo stack, modified list); setting Value does not.
         textBox.Bind(TextBox.TextProperty, new Binding("ValueText") { Mode = BindingMode.TwoWay });
         textBox.Bind(TemplatedControl.ForegroundProperty, textBox.GetResourceObservable("AccentCyanFg"));
         textBox.Bind(TemplatedControl.BackgroundProperty, new Binding("ValueBackground"));

@@ -162,6 +162,10 @@ public partial class TelemetryBarView : UserControl
             RoutingStrategies.Direct | RoutingStrategies.Bubble);
         items.AddHandler(PointerReleasedEvent, OnTelemetryItemPointerReleased,
             RoutingStrategies.Direct | RoutingStrategies.Bubble);
+        // The constructor looks the items control up by name, as in the other code-built views.
+        var nameScope = new NameScope();
+        nameScope.Register("ItemsControl", items);
+        NameScope.SetNameScope(this, nameScope);
 
         var activeAlert = new TextBlock { Classes = { "active-alert" } };
         activeAlert.BindClass("critical", new ReflectionBinding("IsActiveAlertCritical"), null);

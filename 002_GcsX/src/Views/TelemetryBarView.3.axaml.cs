@@ -17,10 +17,13 @@ namespace GcsX.Views;
 
 public partial class TelemetryBarView : UserControl
 {
+    private ItemsControl? _itemsControl;
+
     public TelemetryBarView()
     {
         InitializeComponent();
         StartupTimeline.Mark("      sub: TelemetryBarView");
+        _itemsControl = this.FindControl<ItemsControl>("ItemsControl");
         // The layout (order and hidden items) is persisted by MainViewModel whenever StatusItems
         // or an item's IsVisible changes.
         AttachedToVisualTree += TelemetryBarView_AttachedToVisualTree;
