@@ -54,7 +54,7 @@ public partial class LogAnalysisWindow : Window
         var nameText = new TextBlock
         {
             FontSize          = 11,
-            FontWeight        = FontWeight.Bold,
+            FontWeight        = Avalonia.Media.FontWeight.Bold,
             VerticalAlignment = VerticalAlignment.Center,
         };
         nameText.Bind(TextBlock.TextProperty, new Binding("Series.Name"));
