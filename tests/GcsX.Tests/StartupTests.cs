@@ -1,0 +1,94 @@
+using System.Diagnostics;
+using System.Text.RegularExpressions;
+using Avalonia;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Headless;
+using Avalonia.Threading;
+using GcsX.Services;
+using GcsX.ViewModels;
+using Xunit;
+
+namespace GcsX.Tests;
+
+/// <summary>The program's start path on Avalonia's headless platform: App builds MainWindow with
+/// MainViewModel, the window reaches "window opened", and a TCP connect to the stand-in vehicle
+/// reaches the connected state with its heartbeat shown.</summary>
+public sealed class StartupTests : IDisposable
+{
+    private readonly string _home = Directory.CreateTempSubdirectory("gcsx-start-").FullName;
+    private readonly string? _configHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+
+    public StartupTests()
+        => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(_home, "config")).FullName);
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _configHome);
+        Directory.Delete(_home, recursive: true);
+    }
+
+    [Fact]
+    public async Task App_OpensMainWindowWithItsViewModel_AndConnectsToTheVehicleOverTcp()
+    {
+        using var vehicle = StandInVehicle.Start(out int port);
+        using var session = HeadlessUnitTestSession.StartNew(typeof(MainWindowHeadlessTests.HeadlessApp));
+        await session.Dispatch(async () =>
+        {
+            var lifetime = new ClassicDesktopStyleApplicationLifetime();
+            Application.Current!.ApplicationLifetime = lifetime;
+            Application.Current.OnFrameworkInitializationCompleted();
+
+            var window = lifetime.MainWindow!;
+            var vm = Assert.IsType<MainViewModel>(window.DataContext);
+            window.Show();
+            Dispatcher.UIThread.RunJobs();
+            string timeline = File.ReadAllText(Path.Combine(AppConfigStore.SettingsDirectory, "startup_timeline.txt"));
+            Assert.Contains("MainViewModel ctor", timeline);
+            Assert.Contains("window opened", timeline);
+
+            vm.SelectedConnectionType = "TCP Network";
+            vm.TcpHost = "127.0.0.1";
+            vm.TcpPort = port;
+            await vm.ConnectCommand.ExecuteAsync(null);
+            var until = DateTime.UtcNow.AddSeconds(15);
+            while (!(vm.IsConnected && vm.FlightMode != "—") && DateTime.UtcNow < until)
+                await Task.Delay(100);
+            Assert.True(vm.IsConnected, vm.StatusText);
+            Assert.Equal("STABILIZE", vm.FlightMode, ignoreCase: true);
+            window.Close();
+        }, CancellationToken.None);
+    }
+}
+
+/// <summary>Runs the stand-in vehicle of stubs/vehicle on a free TCP port.</summary>
+internal sealed class StandInVehicle : IDisposable
+{
+    private readonly Process _process;
+    private StandInVehicle(Process process) => _process = process;
+
+    public static StandInVehicle Start(out int port)
+    {
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(dir.FullName, "GcsX.sln"))) dir = dir.Parent!;
+        var psi = new ProcessStartInfo("node", $"vehicle.js --port 0 --udp off")
+        {
+            WorkingDirectory = Path.Combine(dir.FullName, "stubs", "vehicle"),
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+        };
+        var process = Process.Start(psi)!;
+        string? line;
+        while ((line = process.StandardOutput.ReadLine()) != null)
+        {
+            var m = Regex.Match(line, @"TCP [^:\s]+:(\d+)");
+            if (m.Success) { port = int.Parse(m.Groups[1].Value); return new StandInVehicle(process); }
+        }
+        throw new InvalidOperationException("The stand-in vehicle did not start: " + process.StandardError.ReadToEnd());
+    }
+
+    public void Dispose()
+    {
+        try { _process.Kill(); } catch { }
+        _process.Dispose();
+    }
+}
