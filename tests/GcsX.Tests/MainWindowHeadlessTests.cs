@@ -41,12 +41,6 @@ public sealed class MainWindowHeadlessTests : IDisposable
         Directory.Delete(_home, recursive: true);
     }
 
-    public static class HeadlessApp
-    {
-        public static AppBuilder BuildAvaloniaApp() =>
-            AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
-    }
-
     /// <summary>Keeps every binding failure and every warning about a property or resource.</summary>
     private sealed class ErrorSink : ILogSink
     {
@@ -74,7 +68,7 @@ public sealed class MainWindowHeadlessTests : IDisposable
     [Fact]
     public async Task Every_area_of_the_main_window_opens_without_binding_errors()
     {
-        using var session = HeadlessUnitTestSession.StartNew(typeof(HeadlessApp));
+        var session = HeadlessApp.Session;
         var (errors, opened) = await session.Dispatch<(List<string>, List<string>)>(() =>
         {
             var sink = new ErrorSink();
@@ -137,7 +131,7 @@ public sealed class MainWindowHeadlessTests : IDisposable
     [Fact]
     public async Task Log_analysis_window_shows_a_DataFlash_log_without_binding_errors()
     {
-        using var session = HeadlessUnitTestSession.StartNew(typeof(HeadlessApp));
+        var session = HeadlessApp.Session;
         var (errors, series) = await session.Dispatch<(List<string>, int)>(() =>
         {
             var sink = new ErrorSink();

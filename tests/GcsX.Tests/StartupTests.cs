@@ -31,13 +31,12 @@ public sealed class StartupTests : IDisposable
     public async Task App_OpensMainWindowWithItsViewModel_AndConnectsToTheVehicleOverTcp()
     {
         using var vehicle = StandInVehicle.Start(out int port);
-        using var session = HeadlessUnitTestSession.StartNew(typeof(MainWindowHeadlessTests.HeadlessApp));
-        await session.Dispatch(async () =>
+        await HeadlessApp.Session.Dispatch<int>(async () =>
         {
+            // App's own start with the desktop lifetime the program runs under (the session's App
+            // supplies the platform and the styles).
             var lifetime = new ClassicDesktopStyleApplicationLifetime();
-            Application.Current!.ApplicationLifetime = lifetime;
-            Application.Current.OnFrameworkInitializationCompleted();
-
+            new App { ApplicationLifetime = lifetime }.OnFrameworkInitializationCompleted();
             var window = lifetime.MainWindow!;
             var vm = Assert.IsType<MainViewModel>(window.DataContext);
             window.Show();
@@ -56,6 +55,7 @@ public sealed class StartupTests : IDisposable
             Assert.True(vm.IsConnected, vm.StatusText);
             Assert.Equal("STABILIZE", vm.FlightMode, ignoreCase: true);
             window.Close();
+            return 0;
         }, CancellationToken.None);
     }
 }
