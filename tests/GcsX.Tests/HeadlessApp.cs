@@ -6,29 +6,36 @@ using Xunit;
 namespace GcsX.Tests;
 
 /// <summary>
-/// Tests that dispatch to the session go in this collection: they run alone, since each dispatch resets Avalonia's UI
-/// dispatcher, and a test on another thread would meanwhile take it over (or have its own timers run on it).
+/// Tests on the headless session run on their own, after the others: their view models read and save the per-user
+/// settings, whose folder other tests switch while they run.
 /// </summary>
-[CollectionDefinition(HeadlessApp.Collection, DisableParallelization = true)]
-public sealed class HeadlessCollection;
+[CollectionDefinition(Name, DisableParallelization = true)]
+public sealed class HeadlessCollection
+{
+    public const string Name = "Headless";
+}
 
-/// <summary>One headless Avalonia session for the whole test run (Avalonia can be set up only once per process).</summary>
+/// <summary>
+/// The one Avalonia headless session of the test process (Avalonia can be set up only once per process); tests run
+/// their UI work on it through <c>HeadlessApp.Session.Dispatch</c>.
+/// </summary>
 public static class HeadlessApp
 {
-    public const string Collection = "Headless Avalonia";
-    private static readonly object Gate = new();
-    private static HeadlessUnitTestSession? _session;
+    private static readonly Lazy<HeadlessUnitTestSession> LazySession = new(() => HeadlessUnitTestSession.StartNew(typeof(HeadlessApp)));
 
-    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<GcsX.App>()
-        .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = true });
+    public static HeadlessUnitTestSession Session => LazySession.Value;
 
-    public static HeadlessUnitTestSession Session
-    {
-        get { lock (Gate) return _session ??= HeadlessUnitTestSession.StartNew(typeof(HeadlessApp)); }
-    }
+    public static AppBuilder BuildAvaloniaApp() =>
+        AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = true });
 
-    // The program keeps its settings under ApplicationData, which follows XDG_CONFIG_HOME: keep them out of the user's home.
+    // Per-user settings, tile cache and logs go to a folder of this test process, never to the user's own.
     [ModuleInitializer]
-    internal static void UseTempConfigHome() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME",
-        Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), $"gcsx-tests-{Guid.NewGuid():N}")).FullName);
+    internal static void UseTempUserFolders()
+    {
+        // The folders must exist: a missing one makes GetFolderPath answer "" and paths fall into the working folder.
+        var home = Directory.CreateTempSubdirectory("gcsx-tests-").FullName;
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(home, "config")).FullName);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(home, "data")).FullName);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(home, recursive: true); } catch (IOException) { } };
+    }
 }

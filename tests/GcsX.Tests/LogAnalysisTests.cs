@@ -4,7 +4,7 @@ using Xunit;
 
 namespace GcsX.Tests;
 
-[Collection(HeadlessApp.Collection)]
+[Collection(HeadlessCollection.Name)]
 public class LogAnalysisTests
 {
     private static string DataPath(string name) => Path.Combine(AppContext.BaseDirectory, "Data", name);
