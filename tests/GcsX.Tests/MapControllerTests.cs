@@ -95,7 +95,7 @@ public sealed class MapControllerTests
         Assert.Equal(expected.Y, marker.Point.Y, 3);
     }
 
-    [Fact(Skip = "Nothing redraws the drone marker while the vehicle state is live: UpdateDroneMarker runs only when the live state starts (before any position) and from the no-link blink timer")]
+    [Fact]
     public Task The_drone_marker_follows_the_live_vehicle_position() => OnMap(async (vm, _, map) =>
     {
         await ReplaySampleToItsEnd(vm);

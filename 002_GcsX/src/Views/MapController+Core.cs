@@ -22,6 +22,7 @@ internal sealed partial class MapController
     private readonly OpenSkyAdsbClient _openSky = new();
     private bool _isAirspaceLayerVisible = true;
     private int _mapFpsLimit = 10;
+    private Avalonia.Threading.DispatcherTimer? _frameTimer;
     private double _selectedPinLat = double.NaN;
     private double _selectedPinLon = double.NaN;
     private DateTime _lastUserInteractionTime = DateTime.MinValue;
@@ -665,6 +666,7 @@ internal sealed partial class MapController
         // The drone marker blinks whenever there is no live vehicle state.
         if (!ViewModel.HasLiveVehicleState)
         {
+            _frameTimer?.Stop();
             StartBlinkTimer();
         }
         else
@@ -674,6 +676,22 @@ internal sealed partial class MapController
             // stopped mid-blink, it would stay hidden.
             _blinkVisible = true;
             UpdateDroneMarker();
+            StartFrameTimer();
         }
+    }
+
+    /// <summary>
+    /// While the vehicle state is live, the drone and home markers follow it at MapFpsLimit frames
+    /// a second; both skip their work when nothing they draw has changed.
+    /// </summary>
+    private void StartFrameTimer()
+    {
+        if (_frameTimer == null)
+        {
+            _frameTimer = new Avalonia.Threading.DispatcherTimer();
+            _frameTimer.Tick += (_, _) => { UpdateDroneMarker(); UpdateHomeMarker(); };
+        }
+        _frameTimer.Interval = TimeSpan.FromMilliseconds(1000.0 / Math.Max(1, _mapFpsLimit));
+        _frameTimer.Start();
     }
 }

@@ -470,6 +470,7 @@ namespace GcsX.Views
             set
             {
                 _mapFpsLimit = value;
+                if (_frameTimer?.IsEnabled == true) StartFrameTimer();
                 // The setter refreshes the menu check marks on every assignment, including when
                 // the value has not changed.
                 UpdateFpsMenuCheckedState();
