@@ -35,6 +35,20 @@ public class LogParserTests
     }
 
     [Fact]
+    public void ParseLogFile_BinRowsUseInvariantNumbersOnACommaDecimalMachine()
+    {
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        try
+        {
+            var log = LogParser.ParseLogFile(DataPath("flight.bin"));
+            var row = log.Rows.First(r => r.Type == "PARM" && r.Values.Contains("BATT_LOW_VOLT"));
+            Assert.Contains("10.5", row.Values);
+        }
+        finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
+    }
+
+    [Fact]
     public async Task ConvertBinToLog_WritesEveryRecordAsText()
     {
         var output = Path.Combine(Path.GetTempPath(), $"gcsx-{Guid.NewGuid():N}.log");

@@ -426,7 +426,7 @@ public static class LogParser
         foreach (char type in format)
         {
             var pair = GetValueAndSize(type, buffer, pos, limit);
-            result.Add(pair.val.ToString() ?? string.Empty);
+            result.Add(Convert.ToString(pair.val, CultureInfo.InvariantCulture) ?? string.Empty);
             pos += pair.size;
         }
         return result;
