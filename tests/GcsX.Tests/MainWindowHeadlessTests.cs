@@ -42,7 +42,7 @@ public sealed class MainWindowHeadlessTests : IDisposable
     }
 
     /// <summary>Keeps every binding failure and every warning about a property or resource.</summary>
-    private sealed class ErrorSink : ILogSink
+    internal sealed class ErrorSink : ILogSink
     {
         public readonly List<string> Errors = new();
 

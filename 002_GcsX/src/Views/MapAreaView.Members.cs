@@ -43,6 +43,8 @@ public partial class MapAreaView : UserControl
             rtsp.OnUndockChanged = OnUndockRequested;
             rtsp.OnSwapChanged = session => OnActiveMapCameraChanged(vm, session);
             rtsp.GetParentBounds = GetVideoAreaSize;
+            // Cameras saved as undocked get their windows back.
+            foreach (var session in rtsp.Sessions.Where(s => s.IsUndocked)) OnUndockRequested(session, true);
         }
     }
 

@@ -40,7 +40,7 @@ namespace GcsX.Views
                         var win = new RtspCameraWindow { DataContext = session };
                         GlobalHotkeys.AttachReboot(win, () => DataContext as MainViewModel);
                         _undockedWindows[session] = win;
-                        if (VisualRoot is Window mainWin)
+                        if (TopLevel.GetTopLevel(this) is Window mainWin)
                         {
                             win.Show(mainWin);
                         }

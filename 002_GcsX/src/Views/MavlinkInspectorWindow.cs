@@ -76,7 +76,7 @@ public class MavlinkInspectorWindow : Window
         };
         fields.Bind(ItemsControl.ItemsSourceProperty, new Binding(nameof(MavlinkInspectorViewModel.SelectedFields)));
         var fieldsHeader = new TextBlock { FontWeight = FontWeight.Bold, Margin = new Thickness(0, 0, 0, 8) };
-        fieldsHeader.Bind(TextBlock.TextProperty, new Binding($"{nameof(MavlinkInspectorViewModel.SelectedMessage)}.{nameof(MavlinkMessageRowViewModel.Name)}") { FallbackValue = "Select a message" });
+        fieldsHeader.Bind(TextBlock.TextProperty, new Binding($"{nameof(MavlinkInspectorViewModel.SelectedMessage)}?.{nameof(MavlinkMessageRowViewModel.Name)}") { TargetNullValue = "Select a message" });
         var fieldsPanel = new DockPanel();
         DockPanel.SetDock(fieldsHeader, Dock.Top);
         fieldsPanel.Children.Add(fieldsHeader);

@@ -24,7 +24,7 @@ public partial class ParametersControl : UserControl
             OnOriginalValueDoubleTapped,
             "Double click to restore original value",
             "OriginalValueBackground",
-            "$parent[DataGrid].DataContext.IsOriginalFilterActive",
+            "DataContext.IsOriginalFilterActive",
             "OriginalValueText",
             "OriginalValueColor"));
 
@@ -34,7 +34,7 @@ public partial class ParametersControl : UserControl
             OnFileValueDoubleTapped,
             "Double click to apply file value",
             "FileValueBackground",
-            "$parent[DataGrid].DataContext.IsFileFilterActive",
+            "DataContext.IsFileFilterActive",
             "FileValueText",
             "FileValueColor"));
 
@@ -73,7 +73,10 @@ public partial class ParametersControl : UserControl
         border.Bind(Border.BackgroundProperty, new ReflectionBinding(backgroundPath));
         // The "filter-on" class follows the grid's view model flag, letting styles highlight the
         // cell while that filter is active.
-        border.BindClass("filter-on", new ReflectionBinding(filterActivePath), null);
+        border.BindClass("filter-on", new Binding(filterActivePath)
+        {
+            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(DataGrid) }
+        }, null);
         panel.Children.Add(border);
 
         var text = new TextBlock
