@@ -101,13 +101,11 @@ public static class Program
         // The render watchdog leaves settings/safe_render after a stall; later readers only check
         // the environment variable.
         bool safeRender = string.Equals(Environment.GetEnvironmentVariable("GCSX_SAFE_RENDER"), "1", StringComparison.Ordinal)
-            || File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "GcsX", "settings", "safe_render"));
+            || File.Exists(Path.Combine(AppConfigStore.SettingsDirectory, "safe_render"));
         if (safeRender) Environment.SetEnvironmentVariable("GCSX_SAFE_RENDER", "1");
 
-        // No platform provider exists in the code, so the Null speech, port and gamepad hooks stay.
-        App.SpeechService ??= new NullSpeechService();
-        App.PortInfoProvider ??= new NullPortInfoProvider();
-        App.GamepadService ??= new NullGamepadService();
+        // App's speech, port and gamepad hooks keep their Null defaults: no platform provider
+        // exists in the code to assign before the framework starts.
 
         BuildAvaloniaApp(safeRender).StartWithClassicDesktopLifetime(args);
     }

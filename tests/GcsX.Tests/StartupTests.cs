@@ -68,11 +68,12 @@ internal sealed class StandInVehicle : IDisposable
 
     public static StandInVehicle Start(out int port)
     {
-        var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(dir.FullName, "GcsX.sln"))) dir = dir.Parent!;
-        var psi = new ProcessStartInfo("node", $"vehicle.js --port 0 --udp off")
+        // The same script the SITL card starts.
+        var script = SitlSimulationCardViewModel.FindVehicleScript()
+            ?? throw new InvalidOperationException("stubs/vehicle/vehicle.js not found");
+        var psi = new ProcessStartInfo("node", "vehicle.js --port 0 --udp off")
         {
-            WorkingDirectory = Path.Combine(dir.FullName, "stubs", "vehicle"),
+            WorkingDirectory = Path.GetDirectoryName(script)!,
             RedirectStandardOutput = true,
             RedirectStandardError = true,
         };
