@@ -6,16 +6,6 @@ using Xunit;
 namespace GcsX.Tests;
 
 /// <summary>
-/// Tests on the headless session run on their own, after the others: their view models read and save the per-user
-/// settings, whose folder other tests switch while they run.
-/// </summary>
-[CollectionDefinition(Name, DisableParallelization = true)]
-public sealed class HeadlessCollection
-{
-    public const string Name = "Headless";
-}
-
-/// <summary>
 /// The one Avalonia headless session of the test process (Avalonia can be set up only once per process); tests run
 /// their UI work on it through <c>HeadlessApp.Session.Dispatch</c>.
 /// </summary>

@@ -4,7 +4,6 @@ using Xunit;
 
 namespace GcsX.Tests;
 
-[Collection(HeadlessCollection.Name)]
 public class LogAnalysisTests
 {
     private static string DataPath(string name) => Path.Combine(AppContext.BaseDirectory, "Data", name);

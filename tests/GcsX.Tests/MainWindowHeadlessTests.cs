@@ -9,8 +9,9 @@ using GcsX.ViewModels;
 using GcsX.Views;
 using Xunit;
 
-// Tests here point the per-user folders elsewhere through process-wide environment variables,
-// so test classes must not run side by side.
+// Tests point the per-user folders elsewhere through process-wide environment variables, and each
+// dispatch to the headless session resets Avalonia's UI dispatcher, so test classes must not run
+// side by side.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace GcsX.Tests;

@@ -19,7 +19,6 @@ namespace GcsX.Tests;
 /// The map as MainView's MapController builds it once MainWindow is shown with its MainViewModel, as App does:
 /// the layer stack, the vehicle marker fed by telemetry and the mission markers and path. No tile is ever loaded.
 /// </summary>
-[Collection(HeadlessCollection.Name)]
 public sealed class MapControllerTests
 {
     /// <summary>Opens MainWindow with a fresh view model and runs the test body on the UI thread.</summary>

@@ -9,7 +9,6 @@ namespace GcsX.Tests;
 /// mission written and read back, a parameter written from the grid's Write button, arming and a
 /// mode change followed by the heartbeat.
 /// </summary>
-[Collection(HeadlessCollection.Name)]
 public sealed class VehicleJobsTests
 {
     [Fact]

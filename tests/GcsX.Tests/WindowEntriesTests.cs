@@ -16,7 +16,6 @@ namespace GcsX.Tests;
 /// command or a button of the window it comes from), on a headless MainWindow connected to the
 /// stand-in vehicle: each must open with its view model and without a binding or resource warning.
 /// </summary>
-[Collection(HeadlessCollection.Name)]
 public sealed class WindowEntriesTests
 {
     [Fact]
