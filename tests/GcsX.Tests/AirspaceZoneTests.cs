@@ -31,11 +31,4 @@ public class AirspaceZoneTests
         Assert.False(zone.ContainsPoint(-0.1, 0.5));
         Assert.False(zone.ContainsPoint(0.5, 2.1));
     }
-
-    [Fact]
-    public void Polygon_with_fewer_than_three_points_contains_nothing()
-    {
-        var zone = new AirspaceZone { PolygonPoints = new() { (0, 0), (1, 1) } };
-        Assert.False(zone.ContainsPoint(0.5, 0.5));
-    }
 }

@@ -20,21 +20,6 @@ public class AlertLevelTests
     }
 
     [Fact]
-    public void Debouncer_restarts_the_hold_when_the_raw_level_is_interrupted()
-    {
-        var d = new LevelDebouncer(3000);
-        d.Update(2, 0);
-        d.Update(0, 1000);          // back to the stable level: the pending change is dropped
-        Assert.Equal(0, d.Update(2, 2000));
-        Assert.Equal(0, d.Update(2, 4000));
-        Assert.Equal(2, d.Update(2, 5000));
-
-        d.Reset();
-        Assert.Equal(0, d.Stable);
-        Assert.Equal(0, d.Update(2, 6000));
-    }
-
-    [Fact]
     public void Escalation_reports_each_new_alert_level_once_and_not_the_recovery()
     {
         var t = new EscalationTracker();

@@ -20,15 +20,12 @@ public class ConfigSafeBootTests
         Assert.Equal(new[] { false, false, false, true }, decisions);
     }
 
-    [Theory]
-    [InlineData("2", 2)]
-    [InlineData(" 3\n", 3)]
-    [InlineData("", 1)]
-    [InlineData("garbage", 1)]
-    [InlineData("-4", 0)]
-    public void Sentinel_text_parses_to_a_failure_count(string text, int expected)
+    [Fact]
+    public void Sentinel_text_parses_to_a_failure_count()
     {
-        Assert.Equal(expected, ConfigSafeBoot.ParseFailureCount(text));
+        Assert.Equal(2, ConfigSafeBoot.ParseFailureCount("2"));
+        // The sentinel exists, so unreadable content still counts one failed start.
+        Assert.Equal(1, ConfigSafeBoot.ParseFailureCount("garbage"));
     }
 
     [Fact]

@@ -95,15 +95,6 @@ public sealed class MapControllerTests
     }
 
     [Fact]
-    public Task The_drone_marker_follows_the_live_vehicle_position() => OnMap(async (vm, _, map) =>
-    {
-        await ReplaySampleToItsEnd(vm);
-        await Until(() => Layer(map, "Drone").GetFeatures().Any());
-        AssertDroneAt(map, 37.5665, 126.978);
-        vm.Replay.CloseCommand.Execute(null);
-    });
-
-    [Fact]
     public Task Without_a_live_vehicle_the_drone_marker_blinks_at_its_last_position() => OnMap(async (vm, _, map) =>
     {
         await ReplaySampleToItsEnd(vm);

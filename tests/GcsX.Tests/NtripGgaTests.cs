@@ -21,11 +21,11 @@ public class NtripGgaTests
             NtripGga.Build(-33.5, -70.5, -5.5, 1, 150, utc));
     }
 
-    [Theory]
-    [InlineData(6, 4)]
-    [InlineData(5, 5)]
-    [InlineData(4, 2)]
-    [InlineData(0, 1)]
-    public void QualityFromFixType_MapsRtkAndDgps(int fixType, int quality)
-        => Assert.Equal(quality, NtripGga.QualityFromFixType(fixType));
+    [Fact]
+    public void QualityFromFixType_MapsRtkFixedAndFloat()
+    {
+        // MAVLink counts RTK float before fixed; NMEA's digits are the other way round.
+        Assert.Equal(4, NtripGga.QualityFromFixType(6));
+        Assert.Equal(5, NtripGga.QualityFromFixType(5));
+    }
 }

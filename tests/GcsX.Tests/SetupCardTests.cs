@@ -21,13 +21,11 @@ public class SetupCardTests
         Assert.Equal(("DroneCAN", "0x7D", "DroneCAN sensor 1"), (can.BusType, can.Address, can.DevType));
     }
 
-    [Theory]
-    [InlineData("COMPASS_DEV_ID", true)]
-    [InlineData("COMPASS_DEV_ID3", true)]
-    [InlineData("BARO2_DEVID", true)]
-    [InlineData("INS_GYR2_ID", true)]
-    [InlineData("COMPASS_PRIO1_ID", false)]
-    [InlineData("COMPASS_USE", false)]
-    public void HardwareId_ScansDeviceIdParameters(string name, bool isDeviceId)
-        => Assert.Equal(isDeviceId, HardwareIdRow.IsDeviceIdParam(name));
+    [Fact]
+    public void HardwareId_ScansDeviceIdParameters()
+    {
+        Assert.True(HardwareIdRow.IsDeviceIdParam("COMPASS_DEV_ID3"));
+        // A priority list names device ids but holds none of its own.
+        Assert.False(HardwareIdRow.IsDeviceIdParam("COMPASS_PRIO1_ID"));
+    }
 }

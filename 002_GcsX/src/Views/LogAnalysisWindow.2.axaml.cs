@@ -13,6 +13,110 @@ namespace GcsX.Views;
 
 public partial class LogAnalysisWindow : Window
 {
+    public LogAnalysisWindow()
+    {
+        InitializeComponent();
+        DataContext = MainWindow.Instance.DataContext;
+        // Without the main dock view model there is nothing to bind, so setup stops here.
+        if (DataContext is not MainDockViewModel) return;
+
+        (DataContext as MainDockViewModel)!.DataStatus.ConnectionSettings = App.Settings.ConnectionSettings;
+
+        var vs = (DataContext as MainDockViewModel)!.DataStatus.VehicleStatus;
+        var fs = (DataContext as MainDockViewModel)!.DataStatus.FlightStatus;
+
+        var gr = new Group("Group 0", 0);
+        add(0, "VSTA");
+        add(1, "GPS1");
+        add(1, "GPS2");
+        add(0, "CMPS");
+        add(0, "AHRS");
+        add(0, "BARO");
+        add(0, "POW");
+        add(0, "CTRL");
+        add(0, "PWMO");
+        add(0, "PWMI");
+        add(0, "CAM");
+        add(0, "CONFIG");
+        add(0, "NAV");
+        add(0, "CTL");
+        add(0, "IMU");
+        add(0, "CMD");
+
+        // Numbered groups run from 1 to NumLogWindow inclusive. The ID is stored as a byte.
+        for (int i = 1; i <= ((MainDockViewModel)DataContext).IoStore.Settings.NumLogWindow; i++)
+        {
+            var g = new Group($"Group {i}", (byte)i);
+            Groups.Add(g);
+            ((MainDockViewModel)DataContext).IoStore.Settings.Groups.Add(g);
+
+            foreach (var t in vs.Types)
+            {
+                // Only "CTL" starts checked in every group.
+                var item = new TypeItem(t.Type, t.TypeByte, g)
+                {
+                    IsChecked = t.Type == "CTL"
+                };
+                item.PropertyChanged += Item_PropertyChanged;
+                g.Types.Add(item);
+            }
+
+            foreach (var t in fs.Types)
+            {
+                // Flight status types get a "DFA_" prefix so they can be told apart from vehicle
+                // types of the same name.
+                var item = new TypeItem($"DFA_{t.Type}", t.TypeByte, g)
+                {
+                    IsChecked = t.Type == "CTL"
+                };
+                item.PropertyChanged += Item_PropertyChanged;
+                g.Types.Add(item);
+            }
+        }
+
+        var p = StorageProvider.SaveFilePickerAsync(new ()
+        {
+            Title = "Analysis file name",
+        });
+
+        p.Wait();
+
+        // A cancelled picker, or a file with no local path, leaves the window without groups.
+        if (p.Result is null) return;
+
+        if (p.Result.TryGetLocalPath() is null) return;
+
+        filePath = p.Result.TryGetLocalPath()!;
+        // The title shows only the text after the last backslash.
+        Title = filePath.Split('\\')[^1];
+
+        Items.Add(("View All", gr));
+        foreach (var g in Groups)
+        {
+            Items.Add((g.Name, g));
+            g.UpdateHeader();
+        }
+
+        Closing += (s, e) =>
+        {
+            if (DataContext == null) return;
+
+            (DataContext as MainDockViewModel)!.DataStatus.ConnectionSettings = new ();
+
+            foreach (var g in Groups)
+            {
+                (DataContext as MainDockViewModel)!.IoStore.Settings.Groups.RemoveFirstItem(gg => g.ID == gg.ID);
+            }
+        };
+    }
+
+    private void OnGroupNodePointerPressed(object? sender, PointerPressedEventArgs e)
+    {
+        if (TreeView.SelectedItem is not Group g) return;
+
+        g.IsChecked = !g.IsChecked;
+    }
+
     private void add(byte g, string t)
     {
         var item = new TypeItem(t, 0, Groups[g])
