@@ -28,7 +28,14 @@ public sealed class FirmwareUploader
     readonly Func<string, int, Stream> _open;
     readonly Func<string[]> _listPorts;
 
-    public FirmwareUploader() : this(OpenSerial, SerialPort.GetPortNames) { }
+    public FirmwareUploader() : this(OpenSerial, PortNames) { }
+
+    /// <summary>
+    /// The system's serial ports, then the names in the GCSX_SERIAL_PORTS environment setting
+    /// (separated like PATH), e.g. pseudo-terminals, which the system never lists.
+    /// </summary>
+    public static string[] PortNames() => [.. SerialPort.GetPortNames(),
+        .. (Environment.GetEnvironmentVariable("GCSX_SERIAL_PORTS") ?? "").Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries)];
 
     /// <summary>Ports are opened through <paramref name="open"/> (name, baud) and listed through <paramref name="listPorts"/>.</summary>
     public FirmwareUploader(Func<string, int, Stream> open, Func<string[]> listPorts)
@@ -46,7 +53,7 @@ public sealed class FirmwareUploader
     /// </summary>
     public static string? ProbeBootloader(string? port, int timeoutMs)
     {
-        var names = port != null ? new List<string> { port } : SearchOrder(SelectCandidates(SerialPort.GetPortNames(), null, null));
+        var names = port != null ? new List<string> { port } : SearchOrder(SelectCandidates(PortNames(), null, null));
         foreach (var name in names)
         {
             using var s = TryOpenBootloader(OpenSerial, name, DefaultBaud, timeoutMs);

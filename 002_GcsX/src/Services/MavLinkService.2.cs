@@ -869,7 +869,7 @@ namespace GcsX.Services
                 // list is returned.
                 if (OperatingSystem.IsWindows() || OperatingSystem.IsLinux() || OperatingSystem.IsMacOS())
                 {
-                    var ports = SerialPort.GetPortNames().Distinct().ToList();
+                    var ports = FirmwareUploader.PortNames().Distinct().ToList();
 
                     // Windows only: keep just the ports the port-info provider
                     // also reports. A failing lookup leaves the plain list.
