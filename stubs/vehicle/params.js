@@ -1,5 +1,7 @@
 // Stand-in for the parameter table of a real vehicle's autopilot (ArduPilot-style multicopter, quad X):
-// the parameters GcsX's setup cards and parameter screen read and write, with typical values.
+// the parameters GcsX's setup cards and parameter screen read and write, with typical values, and the
+// vendor's own R_DRONE_ID (the airframe number) and R_DRONE_CLASS (1 = ED1, whose GNSS receivers run
+// GPSn_GNSS_MODE 77). These values are also the defaults a reset (FORMAT_VERSION 0, then reboot) restores.
 // One row per parameter: [name, value, MAV_PARAM_TYPE]. The row number is the param_index.
 const INT8 = 2, INT16 = 4, INT32 = 6, REAL32 = 9; // MAV_PARAM_TYPE
 
@@ -180,16 +182,16 @@ module.exports = [
   ['FS_THR_ENABLE',    1,        INT8],
   ['FS_THR_VALUE',     975,      INT16],
   ['FS_VIBE_ENABLE',   1,        INT8],
-  ['GPS1_GNSS_MODE',   0,        INT8],
-  ['GPS1_POS_X',       0,        REAL32],
-  ['GPS1_POS_Y',       0,        REAL32],
-  ['GPS1_POS_Z',       0,        REAL32],
+  ['GPS1_GNSS_MODE',   77,       INT8],
+  ['GPS1_POS_X',       0.15,     REAL32],
+  ['GPS1_POS_Y',       -0.05,    REAL32],
+  ['GPS1_POS_Z',       -0.1,     REAL32],
   ['GPS1_RATE_MS',     200,      INT16],
   ['GPS1_TYPE',        1,        INT8],
-  ['GPS2_GNSS_MODE',   0,        INT8],
-  ['GPS2_POS_X',       0,        REAL32],
-  ['GPS2_POS_Y',       0,        REAL32],
-  ['GPS2_POS_Z',       0,        REAL32],
+  ['GPS2_GNSS_MODE',   77,       INT8],
+  ['GPS2_POS_X',       -0.15,    REAL32],
+  ['GPS2_POS_Y',       0.05,     REAL32],
+  ['GPS2_POS_Z',       -0.1,     REAL32],
   ['GPS2_RATE_MS',     200,      INT16],
   ['GPS2_TYPE',        1,        INT8],
   ['GPS_AUTO_CONFIG',  1,        INT8],
@@ -237,12 +239,12 @@ module.exports = [
   ['INS_NOTCH_BW',     40,       REAL32],
   ['INS_NOTCH_ENABLE', 0,        INT8],
   ['INS_NOTCH_FREQ',   80,       REAL32],
-  ['INS_POS1_X',       0,        REAL32],
-  ['INS_POS1_Y',       0,        REAL32],
-  ['INS_POS1_Z',       0,        REAL32],
-  ['INS_POS2_X',       0,        REAL32],
-  ['INS_POS2_Y',       0,        REAL32],
-  ['INS_POS2_Z',       0,        REAL32],
+  ['INS_POS1_X',       0.03,     REAL32],
+  ['INS_POS1_Y',       -0.01,    REAL32],
+  ['INS_POS1_Z',       0.02,     REAL32],
+  ['INS_POS2_X',       0.03,     REAL32],
+  ['INS_POS2_Y',       0.01,     REAL32],
+  ['INS_POS2_Z',       0.02,     REAL32],
   ['INS_POS3_X',       0,        REAL32],
   ['INS_POS3_Y',       0,        REAL32],
   ['INS_POS3_Z',       0,        REAL32],
@@ -406,6 +408,8 @@ module.exports = [
   ['RTL_CONE_SLOPE',   3,        REAL32],
   ['RTL_LOIT_TIME',    5000,     INT32],
   ['RTL_SPEED',        0,        INT16],
+  ['R_DRONE_CLASS',    1,        INT8],
+  ['R_DRONE_ID',       101,      INT32],
   ['SCR_ENABLE',       0,        INT8],
   ['SERIAL0_BAUD',     115,      INT32],
   ['SERIAL0_OPTIONS',  0,        INT16],

@@ -1,15 +1,18 @@
 // Stand-in for a real vehicle and its autopilot (ArduPilot-style multicopter: MAV_AUTOPILOT_ARDUPILOTMEGA,
 // MAV_TYPE_QUADROTOR, system 1 component 1), so GcsX can be run and tested without hardware or a simulator.
 // Everything it sends is computed from what it receives and from a simple motion model: telemetry at the
-// requested rates, parameters (params.js), missions/fence/rally, commands with COMMAND_ACK, calibrations,
-// DataFlash log download, MAVFTP (no files: NAK FileNotFound) and RTCM injection.
+// requested rates, parameters (params.js; a reboot after FORMAT_VERSION 0 restores its defaults),
+// missions/fence/rally, commands with COMMAND_ACK, calibrations, DataFlash log download, MAVFTP (the one
+// file @PARAM/param.pck, the packed parameter list; other paths NAK FileNotFound), RTCM injection and
+// ADS-B traffic (ADSB_VEHICLE for two aircraft circling home).
 //
-//   node vehicle.js [--port 5762] [--host 127.0.0.1] [--udp 127.0.0.1:14550|off] [--home lat,lon,alt] [--logs DIR]
+//   node vehicle.js [--port 5762] [--host 127.0.0.1] [--udp 127.0.0.1:14550|off] [--home lat,lon,alt] [--heading DEG] [--logs DIR]
 //
 //   --port   TCP port to listen on (GCS connects as client; 0 = any free port, printed on start)
 //   --host   address the TCP server and the UDP socket bind to
 //   --udp    where to send UDP telemetry (replies go to whoever sent); "off" disables UDP
 //   --home   start/home location: latitude,longitude,altitude AMSL in metres
+//   --heading  initial heading (yaw) in degrees
 //   --logs   folder whose *.bin DataFlash files are served by LOG_REQUEST_LIST/LOG_REQUEST_DATA
 'use strict';
 const net = require('net');
@@ -41,7 +44,7 @@ const ACCELCAL_SUCCESS = 16777215;
 
 // ---------------------------------------------------------------- options
 function parseArgs(argv) {
-  const o = { port: 5762, host: '127.0.0.1', udp: '127.0.0.1:14550', home: [-35.363261, 149.16523, 584],
+  const o = { port: 5762, host: '127.0.0.1', udp: '127.0.0.1:14550', home: [-35.363261, 149.16523, 584], heading: 0,
     logs: path.join(__dirname, 'logs') };
   for (let i = 0; i < argv.length; i++) {
     const a = argv[i], v = argv[++i];
@@ -49,10 +52,12 @@ function parseArgs(argv) {
     else if (a === '--host') o.host = v;
     else if (a === '--udp') o.udp = v;
     else if (a === '--home') o.home = v.split(',').map(Number);
+    else if (a === '--heading') o.heading = Number(v);
     else if (a === '--logs') o.logs = path.resolve(v);
     else throw new Error(`unknown option ${a} (see the top of vehicle.js)`);
   }
   if (o.home.length !== 3 || o.home.some((x) => !Number.isFinite(x))) throw new Error('--home needs lat,lon,alt');
+  if (!Number.isFinite(o.heading)) throw new Error('--heading needs degrees');
   return o;
 }
 const opts = parseArgs(process.argv.slice(2));
@@ -125,12 +130,12 @@ const STREAMS = { 1: ['RAW_IMU', 'SCALED_IMU2', 'SCALED_IMU3'],
 
 const S = {
   boot: Date.now(), silentUntil: 0, rebooting: false, last: Date.now(),
-  armed: false, mode: 0, lat: homeLat, lon: homeLon, alt: 0, vn: 0, ve: 0, vd: 0, heading: 0, throttle: 0,
+  armed: false, mode: 0, lat: homeLat, lon: homeLon, alt: 0, vn: 0, ve: 0, vd: 0, heading: ((opts.heading % 360) + 360) % 360, throttle: 0,
   home: { lat: homeLat, lon: homeLon, alt: homeAlt }, target: null, speed: null, rtl: null, missionSeq: 0,
   consumedMah: 0, current: 0, rc: {}, mount: { roll: 0, pitch: 0, yaw: 0, mode: 3, sys: 0, comp: 0 },
   rtcm: { count: 0, bytes: 0, lastAt: 0, reported: 0, reportAt: 0 }, rebootNeeded: null,
   accelCal: null, magCal: null, compassMot: null, motorTest: null, upload: null, logsErased: false,
-  missions: { 0: [], 1: [], 2: [] }, intervals: { ...DEFAULT_RATES }, due: {},
+  missions: { 0: [], 1: [], 2: [] }, intervals: { ...DEFAULT_RATES }, due: {}, adsbDue: 0,
 };
 S.mount.mode = P('MNT1_DEFLT_MODE');
 const now = () => Date.now();
@@ -721,15 +726,68 @@ function finishCompassMot() {
   broadcast(make('COMMAND_ACK', { command: 241, result: ok ? RESULT.ACCEPTED : RESULT.FAILED }));
 }
 
-// ---------------------------------------------------------------- MAVFTP: no file system on this vehicle
+// ---------------------------------------------------------------- MAVFTP: one read-only file, @PARAM/param.pck
+// The packed parameter list: [magic 0x671B u16][num_params u16][total_params u16], then per parameter
+// [type:4 low bits][(new name chars - 1):4 high | chars shared with the previous name:4 low][new chars][value LE],
+// type 1 int8, 2 int16, 3 int32, 4 float.
+const PCK_TYPE = { 2: 1, 4: 2, 6: 3, 9: 4 }; // MAV_PARAM_TYPE -> packed type
+function packedParams() {
+  const head = Buffer.alloc(6), parts = [head];
+  head.writeUInt16LE(0x671b, 0); head.writeUInt16LE(params.length, 2); head.writeUInt16LE(params.length, 4);
+  let prev = '';
+  for (const p of params) {
+    let common = 0;
+    while (common < Math.min(15, p.id.length - 1, prev.length) && p.id[common] === prev[common]) common++;
+    const type = PCK_TYPE[p.type], fresh = p.id.slice(common), v = Buffer.alloc(type === 1 ? 1 : type === 2 ? 2 : 4);
+    if (type === 1) v.writeInt8(p.value); else if (type === 2) v.writeInt16LE(p.value);
+    else if (type === 3) v.writeInt32LE(p.value); else v.writeFloatLE(p.value);
+    parts.push(Buffer.from([type, ((fresh.length - 1) << 4) | common]), Buffer.from(fresh, 'ascii'), v);
+    prev = p.id;
+  }
+  return Buffer.concat(parts);
+}
+const FTP_DATA = 239; // payload bytes after the 12-byte header
+const FTP_ERR = { INVALID_SESSION: 4, NO_SESSIONS: 5, EOF: 6, UNKNOWN_COMMAND: 7, FILE_NOT_FOUND: 10 };
+const ftpFile = { session: 0, data: null }; // the one session, like the autopilot's
 function ftp(m, from) {
-  const q = m.payload, op = q[3];
-  const r = Array(251).fill(0);
-  const seq = ((q[0] | (q[1] << 8)) + 1) & 0xffff;
-  r[0] = seq & 255; r[1] = seq >> 8; r[2] = q[2]; r[5] = op; r.splice(8, 4, ...q.slice(8, 12));
-  const err = op === 1 || op === 2 ? 0 : op === 3 || op === 4 || op === 8 || op === 14 ? 10 : op === 5 || op === 15 ? 4 : 7;
-  if (err) { r[3] = 129; r[4] = 1; r[12] = err; } else r[3] = 128; // NAK FileNotFound / InvalidSession / UnknownCommand
-  reply(from, make('FILE_TRANSFER_PROTOCOL', { targetNetwork: 0, targetSystem: from.sys, targetComponent: from.comp, payload: r }));
+  const q = m.payload, op = q[3], session = q[2], size = q[4], offset = q[8] | (q[9] << 8) | (q[10] << 16) | (q[11] * 2 ** 24);
+  let seq = (q[0] | (q[1] << 8)) & 0xffff;
+  const send = (fields) => { // ACK (err undefined) or NAK (error code in the first data byte)
+    const r = Array(251).fill(0);
+    seq = (seq + 1) & 0xffff;
+    r[0] = seq & 255; r[1] = seq >> 8; r[2] = session; r[5] = op; r.splice(8, 4, ...q.slice(8, 12));
+    if (fields.err !== undefined) { r[3] = 129; r[4] = 1; r[12] = fields.err; } else {
+      r[3] = 128;
+      if (fields.data) { r[4] = fields.data.length; r.splice(12, fields.data.length, ...fields.data); }
+      if (fields.offset !== undefined) r.splice(8, 4, ...[0, 8, 16, 24].map((b) => (fields.offset >>> b) & 255));
+      r[6] = fields.last ? 1 : 0;
+    }
+    reply(from, make('FILE_TRANSFER_PROTOCOL', { targetNetwork: 0, targetSystem: from.sys, targetComponent: from.comp, payload: r }));
+  };
+  const open = () => ftpFile.data && session === ftpFile.session;
+  const chunk = (ofs) => [...ftpFile.data.subarray(ofs, ofs + Math.min(size || FTP_DATA, FTP_DATA))];
+  if (op === 1) return send(open() ? {} : { err: FTP_ERR.INVALID_SESSION }); // TerminateSession
+  if (op === 2) { ftpFile.data = null; return send({}); } // ResetSessions
+  if (op === 4) { // OpenFileRO
+    const file = Buffer.from(q.slice(12, 12 + size)).toString('ascii').replace(/\0.*$/s, '');
+    if (file !== '@PARAM/param.pck') return send({ err: FTP_ERR.FILE_NOT_FOUND });
+    if (ftpFile.data) return send({ err: FTP_ERR.NO_SESSIONS });
+    ftpFile.data = packedParams();
+    const len = ftpFile.data.length;
+    return send({ data: [len & 255, (len >> 8) & 255, (len >> 16) & 255, len >>> 24] });
+  }
+  if (op === 5 || op === 15) { // ReadFile, BurstReadFile (the rest of the file in one burst)
+    if (!open()) return send({ err: FTP_ERR.INVALID_SESSION });
+    if (offset >= ftpFile.data.length) return send({ err: FTP_ERR.EOF });
+    if (op === 5) return send({ data: chunk(offset), offset });
+    for (let o = offset; o < ftpFile.data.length;) {
+      const data = chunk(o);
+      send({ data, offset: o, last: o + data.length >= ftpFile.data.length });
+      o += data.length;
+    }
+    return;
+  }
+  send({ err: op === 3 || op === 8 || op === 14 ? FTP_ERR.FILE_NOT_FOUND : FTP_ERR.UNKNOWN_COMMAND }); // no other files
 }
 
 // ---------------------------------------------------------------- logs
@@ -751,8 +809,26 @@ function logStep(link) {
   }
 }
 
+// ---------------------------------------------------------------- ADS-B traffic: two aircraft circling home
+const TRAFFIC = [ // radius m, height above home m, ground speed m/s, +1 clockwise / -1 anticlockwise (seen from above)
+  { icao: 0x7c5a01, callsign: 'SIM101', emitter: 1, radius: 2500, height: 450, speed: 60, dir: 1, phase: 0 },
+  { icao: 0x7c5a02, callsign: 'SIM202', emitter: 2, radius: 4000, height: 900, speed: 110, dir: -1, phase: Math.PI },
+];
+const TRAFFIC_T0 = Date.now();
+function adsbVehicle(a, t) {
+  const th = a.phase + a.dir * a.speed / a.radius * (t - TRAFFIC_T0) / 1000; // bearing from home
+  const n = a.radius * Math.cos(th), e = a.radius * Math.sin(th);
+  const lat = S.home.lat + n / R_EARTH * 180 / Math.PI;
+  const lon = S.home.lon + e / (R_EARTH * Math.cos(S.home.lat * Math.PI / 180)) * 180 / Math.PI;
+  return make('ADSB_VEHICLE', { ICAOAddress: a.icao, lat: lat * 1e7, lon: lon * 1e7, altitudeType: 1,
+    altitude: (S.home.alt + a.height) * 1000, heading: wrap360(th * 180 / Math.PI + a.dir * 90) * 100, horVelocity: a.speed * 100,
+    verVelocity: 0, callsign: a.callsign, emitterType: a.emitter, tslc: 1, flags: 1 | 2 | 4 | 8 | 16 | 32 | 64, squawk: 1200 }); // valid coords..squawk, simulated
+}
+
 // ---------------------------------------------------------------- main loop
 function reboot() {
+  if (P('FORMAT_VERSION') === 0) PARAM_TABLE.forEach(([, value], i) => { params[i].value = value; }); // storage wiped: defaults
+  ftpFile.data = null;
   Object.assign(S, { boot: now(), rebooting: false, armed: false, mode: 0, target: null, speed: null, rebootNeeded: null,
     accelCal: null, magCal: null, compassMot: null, motorTest: null, upload: null, intervals: { ...DEFAULT_RATES }, due: {} });
   for (const l of links) { l.paramQueue = []; l.logXfer = null; }
@@ -779,6 +855,10 @@ function tick() {
   for (const l of links) {
     for (const i of l.paramQueue.splice(0, 40)) l.send(paramValue(i));
     logStep(l);
+  }
+  if (t >= S.adsbDue) {
+    S.adsbDue = t + 1000;
+    for (const a of TRAFFIC) broadcast(adsbVehicle(a, t));
   }
   if (S.rtcm.count > S.rtcm.reported && t - S.rtcm.reportAt >= 10000) {
     text(SEV.INFO, `RTCM: ${S.rtcm.count} packets, ${S.rtcm.bytes} bytes injected`);

@@ -158,6 +158,8 @@ namespace GcsX.ViewModels
             psi.ArgumentList.Add(port.ToString(CultureInfo.InvariantCulture));
             psi.ArgumentList.Add("--home");
             psi.ArgumentList.Add(home);
+            psi.ArgumentList.Add("--heading");
+            psi.ArgumentList.Add(Heading.ToString("F1", CultureInfo.InvariantCulture));
 
             var process = new Process { StartInfo = psi, EnableRaisingEvents = true };
             process.OutputDataReceived += (_, e) => { if (e.Data != null) Dispatcher.UIThread.Post(() => AppendLog(e.Data)); };
