@@ -624,7 +624,7 @@ public partial class MavLinkService
             if (hasSession)
             {
                 LogFtpDebug("[FetchParametersViaFtpAsync] Ending session (fire and forget)...");
-                SendFtpCommandNoWait(3, session); // TerminateSession
+                SendFtpCommandNoWait(1, session); // TerminateSession
             }
         }
 
