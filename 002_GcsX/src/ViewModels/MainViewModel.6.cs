@@ -728,6 +728,7 @@ public partial class MainViewModel : ViewModelBase, IParametersViewModel, IDispo
         try
         {
             var selectedPath = SelectedNode?.FullPath;
+            var selectedIsFolder = SelectedNode is { IsParameter: false };
             // The current expansion is captured before the tree is replaced, so it survives the
             // rebuild.
             var expanded = GetCurrentExpandedPaths();
@@ -822,7 +823,7 @@ public partial class MainViewModel : ViewModelBase, IParametersViewModel, IDispo
 
                 if (selectedPath != null)
                 {
-                    var newSelectedNode = FindNodeByFullPath(ParameterTree, selectedPath);
+                    var newSelectedNode = FindNodeByFullPath(ParameterTree, selectedPath, selectedIsFolder);
                     if (newSelectedNode != null)
                     {
                         SelectedNode = newSelectedNode;
@@ -845,16 +846,18 @@ public partial class MainViewModel : ViewModelBase, IParametersViewModel, IDispo
         }
     }
 
-    private ParameterTreeNodeViewModel? FindNodeByFullPath(IEnumerable<ParameterTreeNodeViewModel> nodes, string path)
+    // A folder and the parameter named like it inside (RTL_ALT beside RTL_ALT_FINAL) share one
+    // FullPath, so the lookup names which of the two it wants: a parameter unless told otherwise.
+    private ParameterTreeNodeViewModel? FindNodeByFullPath(IEnumerable<ParameterTreeNodeViewModel> nodes, string path, bool folder = false)
     {
         foreach (var node in nodes)
         {
-            if (node.FullPath.Equals(path, StringComparison.OrdinalIgnoreCase))
+            if (node.IsParameter != folder && node.FullPath.Equals(path, StringComparison.OrdinalIgnoreCase))
             {
                 return node;
             }
 
-            var result = FindNodeByFullPath(node.Children, path);
+            var result = FindNodeByFullPath(node.Children, path, folder);
             if (result != null)
             {
                 return result;

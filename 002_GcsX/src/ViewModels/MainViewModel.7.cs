@@ -268,6 +268,7 @@ namespace GcsX.ViewModels
                     SelectedParamUnits = "";
                     SelectedParamMin = null;
                     SelectedParamMax = null;
+                    SelectedParamDefault = "";
                     // Without metadata, read-only status comes from the file export exclusion
                     // list.
                     SelectedParamReadOnly = FileService.ShouldExclude(fullPath);
@@ -421,7 +422,12 @@ namespace GcsX.ViewModels
             }
 
             // isWriteAll forces the ARMED confirmation even when only one parameter is modified.
-            await WriteNodesAsync(modifiedNodes, isWriteAll: true);
+            var result = await WriteNodesAsync(modifiedNodes, isWriteAll: true);
+            // A cancelled confirmation has already said so in the status line.
+            if (!result.ConfirmationCancelled)
+            {
+                StatusText = FormatParameterWriteStatus(result.Total, result.Written.Count, result.Mismatched, result.Failed, result.AbortedByDisconnect);
+            }
         }
 
         // Writes the given modified nodes to the drone. Shared by the tree-wide Write-All and the
@@ -479,6 +485,11 @@ namespace GcsX.ViewModels
             var abortedAt = await Task.Run(() => PerformParameterWritesAsync(jobs, written, mismatched, failed));
             // If the task faults, this line is skipped and the flag stays set.
             _bulkWriteInProgress = false;
+            IsWriteProgressVisible = false;
+            // This continuation runs at a higher priority than the loop's posted node updates and
+            // status texts, so the recount is queued behind them and awaited: the count sees the
+            // stored values, and a caller's result line comes after the last "Writing …".
+            await Dispatcher.UIThread.InvokeAsync(RecalculateModifiedCount, DispatcherPriority.Default);
             if (_refetchDeferredDuringBulkWrite)
             {
                 _refetchDeferredDuringBulkWrite = false;
