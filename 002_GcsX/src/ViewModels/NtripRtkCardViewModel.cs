@@ -379,7 +379,9 @@ namespace GcsX.ViewModels
             {
                 // Both the card list and the shared list are replaced wholesale in the order
                 // received. An empty result clears both and reports 0. The result is then saved to
-                // the app config.
+                // the app config. Clearing the list blanks the editable mount point box, which writes
+                // back through its binding, so the chosen mount point is kept and put back after.
+                var chosen = NtripMountpoint;
                 AvailableMountpoints.Clear();
                 if (MainViewModel.NtripAvailableMountpoints == null)
                 {
@@ -394,6 +396,7 @@ namespace GcsX.ViewModels
                     AvailableMountpoints.Add(mp);
                     MainViewModel.NtripAvailableMountpoints.Add(mp);
                 }
+                NtripMountpoint = chosen;
                 StatusMessage = $"Fetched {mountpoints.Count} mountpoints";
                 MainViewModel.SaveAppConfig();
             });
