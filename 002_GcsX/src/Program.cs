@@ -104,8 +104,10 @@ public static class Program
             || File.Exists(Path.Combine(AppConfigStore.SettingsDirectory, "safe_render"));
         if (safeRender) Environment.SetEnvironmentVariable("GCSX_SAFE_RENDER", "1");
 
-        // App's speech, port and gamepad hooks keep their Null defaults: no platform provider
-        // exists in the code to assign before the framework starts.
+        // The platform hooks are assigned before the framework starts: App reads SpeechService when
+        // it makes the main view model. The port hook keeps its Null default.
+        if (OperatingSystem.IsLinux()) App.GamepadService = new LinuxGamepadService();
+        App.SpeechService = new FifoSpeechService();
 
         BuildAvaloniaApp(safeRender).StartWithClassicDesktopLifetime(args);
     }
