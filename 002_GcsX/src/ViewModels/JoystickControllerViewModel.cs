@@ -170,9 +170,10 @@ public partial class JoystickControllerViewModel : ObservableObject, IDisposable
     private void Refuse(string message)
     {
         Notice?.Invoke(message);
-        // Refuse runs inside OnEnabledChanged(true). Setting false re-enters OnEnabledChanged and
-        // then StopControl, where _phase is still Idle, so no release is sent.
-        Enabled = false;   // OnEnabledChanged를 거쳐 StopControl로 이어진다
+        // Refuse runs inside OnEnabledChanged(true), within the switch's own write, which doesn't
+        // read back a change made there, so false is set once that write is over. It re-enters
+        // OnEnabledChanged and then StopControl, where _phase is still Idle, so no release is sent.
+        Dispatcher.UIThread.Post(() => Enabled = false);   // OnEnabledChanged를 거쳐 StopControl로 이어진다
     }
 
     private void StartControl()
