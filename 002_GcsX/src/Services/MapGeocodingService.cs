@@ -12,6 +12,10 @@ public class MapGeocodingService
 {
     private static readonly HttpClient HttpClient;
 
+    // Environment settings that point the searches elsewhere, e.g. at a server on this machine.
+    static readonly string NominatimUrl = Environment.GetEnvironmentVariable("GCSX_NOMINATIM_BASE_URL") is { Length: > 0 } value ? value : "https://nominatim.openstreetmap.org";
+    static readonly string What3WordsUrl = Environment.GetEnvironmentVariable("GCSX_WHAT3WORDS_BASE_URL") is { Length: > 0 } value ? value : "https://api.what3words.com/v3";
+
     static MapGeocodingService()
     {
         HttpClient = new HttpClient();
@@ -74,7 +78,7 @@ public class MapGeocodingService
         // 4. General Nominatim search
         try
         {
-            var url = $"https://nominatim.openstreetmap.org/search?q={Uri.EscapeDataString(query)}&format=jsonv2";
+            var url = $"{NominatimUrl}/search?q={Uri.EscapeDataString(query)}&format=jsonv2";
             HttpResponseMessage response = await HttpClient.GetAsync(url).ConfigureAwait(false);
             if (response.IsSuccessStatusCode)
             {
@@ -119,7 +123,7 @@ public class MapGeocodingService
         {
             // The invariant culture keeps a dot as the decimal separator, whatever the user's
             // locale.
-            var url = string.Format(CultureInfo.InvariantCulture, "https://nominatim.openstreetmap.org/reverse?format=jsonv2&lat={0}&lon={1}", latitude, longitude);
+            var url = string.Format(CultureInfo.InvariantCulture, "{0}/reverse?format=jsonv2&lat={1}&lon={2}", NominatimUrl, latitude, longitude);
             HttpResponseMessage response = await HttpClient.GetAsync(url).ConfigureAwait(false);
             if (response.IsSuccessStatusCode)
             {
@@ -141,7 +145,7 @@ public class MapGeocodingService
         {
             try
             {
-                var url = string.Format(CultureInfo.InvariantCulture, "https://api.what3words.com/v3/convert-to-3wa?coordinates={0},{1}&key={2}", latitude, longitude, what3wordsApiKey);
+                var url = string.Format(CultureInfo.InvariantCulture, "{0}/convert-to-3wa?coordinates={1},{2}&key={3}", What3WordsUrl, latitude, longitude, what3wordsApiKey);
                 HttpResponseMessage response = await HttpClient.GetAsync(url).ConfigureAwait(false);
                 if (response.IsSuccessStatusCode)
                 {
@@ -312,7 +316,7 @@ public class MapGeocodingService
         {
             // The API expects the bare words, so any leading slashes are removed.
             string cleaned = words.TrimStart('/');
-            var url = "https://api.what3words.com/v3/convert-to-coordinates?words=" + Uri.EscapeDataString(cleaned) + "&key=" + apiKey;
+            var url = What3WordsUrl + "/convert-to-coordinates?words=" + Uri.EscapeDataString(cleaned) + "&key=" + apiKey;
             HttpResponseMessage response = await HttpClient.GetAsync(url).ConfigureAwait(false);
             if (response.IsSuccessStatusCode)
             {

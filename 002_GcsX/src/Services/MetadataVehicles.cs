@@ -6,7 +6,9 @@ namespace GcsX.Services;
 /// parameter-metadata folders.</summary>
 public static class MetadataVehicles
 {
-    private const string BaseUrl = "https://autotest.ardupilot.org/Parameters/";
+    // The environment setting GCSX_PARAM_METADATA_BASE_URL points the downloads elsewhere, e.g. at a
+    // server on this machine.
+    private static readonly string BaseUrl = Environment.GetEnvironmentVariable("GCSX_PARAM_METADATA_BASE_URL") is { Length: > 0 } value ? value : "https://autotest.ardupilot.org/Parameters/";
 
     /// <summary>Null for vehicle types we have no metadata set for (camera,
     /// blimp, etc.) — callers treat that as "nothing to show".</summary>

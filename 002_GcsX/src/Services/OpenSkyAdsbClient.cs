@@ -19,6 +19,9 @@ public sealed class OpenSkyAdsbClient
         Timeout = TimeSpan.FromSeconds(10),
     };
 
+    // Environment setting that points the queries elsewhere, e.g. at a server on this machine.
+    private static readonly string BaseUrl = Environment.GetEnvironmentVariable("GCSX_OPENSKY_BASE_URL") is { Length: > 0 } value ? value : "https://opensky-network.org/api";
+
     public async Task<List<AdsbVehicle>> QueryAsync(double latMin, double lonMin, double latMax, double lonMax, CancellationToken ct)
     {
         var result = new List<AdsbVehicle>();
@@ -28,8 +31,8 @@ public sealed class OpenSkyAdsbClient
             // locale.
             string url = string.Format(
                 System.Globalization.CultureInfo.InvariantCulture,
-                "https://opensky-network.org/api/states/all?lamin={0}&lomin={1}&lamax={2}&lomax={3}",
-                latMin, lonMin, latMax, lonMax);
+                "{0}/states/all?lamin={1}&lomin={2}&lamax={3}&lomax={4}",
+                BaseUrl, latMin, lonMin, latMax, lonMax);
 
             using var resp = await Http.GetAsync(url, ct).ConfigureAwait(false);
             if (!resp.IsSuccessStatusCode) return result;

@@ -33,6 +33,9 @@ namespace GcsX.Services
 
         private const string Dataset = "mapzen";
 
+        // Environment setting that points the lookups elsewhere, e.g. at a server on this machine.
+        private static readonly string BaseUrl = Environment.GetEnvironmentVariable("GCSX_OPENTOPODATA_BASE_URL") is { Length: > 0 } value ? value : "https://api.opentopodata.org/v1";
+
         // Maximum locations per request.
         private const int MaxPointsPerCall = 100;
 
@@ -99,7 +102,7 @@ namespace GcsX.Services
                     sb.Append(',');
                     sb.Append(p.Lon.ToString("F6", CultureInfo.InvariantCulture));
                 }
-                string url = $"https://api.opentopodata.org/v1/{Dataset}?locations={sb}";
+                string url = $"{BaseUrl}/{Dataset}?locations={sb}";
                 try
                 {
                     using var resp = await Http.GetAsync(url, ct).ConfigureAwait(false);

@@ -141,10 +141,27 @@ public static class MapTileSource
     /// <summary>
     /// 타일 HTTP 요청용 클라이언트. 타임아웃을 짧게 두어 요청이 오래 묶이지 않게 한다.
     /// </summary>
-    private static readonly HttpClient _tileHttpClient = new HttpClient
+    private static readonly HttpClient _tileHttpClient = new HttpClient(new TileBaseUrlHandler())
     {
         Timeout = TimeSpan.FromSeconds(3)
     };
+
+    /// <summary>
+    /// The GCSX_MAP_TILES_BASE_URL environment setting, when set, takes the place of every provider's
+    /// scheme and host (e.g. a server on this machine); each provider's own path and query are kept.
+    /// </summary>
+    private sealed class TileBaseUrlHandler() : DelegatingHandler(new HttpClientHandler())
+    {
+        private static readonly string? BaseUrl =
+            Environment.GetEnvironmentVariable("GCSX_MAP_TILES_BASE_URL") is { Length: > 0 } value ? value : null;
+
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            if (BaseUrl != null) request.RequestUri = new Uri(BaseUrl + request.RequestUri!.PathAndQuery);
+            return base.SendAsync(request, ct);
+        }
+    }
+
     /// <summary>
     /// The breaker and network-check fields are static, so a failure in any layer pauses network
     /// use for all of them.
@@ -668,7 +685,8 @@ public static class MapTileSource
                 sourceType,
                 "YOUR_BING_MAPS_KEY", // Bing Maps Key
                 null,
-                null,
+                // BruTile refuses to send a tile request without a User-Agent, as for the other layers.
+                req => req.Headers.UserAgent.ParseAdd("GcsX/1.0"),
                 0,
                 20);
 
