@@ -19,6 +19,8 @@ public partial class MainViewModel : ViewModelBase, IParametersViewModel, IDispo
     [NotifyPropertyChangedFor(nameof(LeftColumnMinWidth))]
     [NotifyPropertyChangedFor(nameof(LeftColumnMaxWidth))]
     [NotifyPropertyChangedFor(nameof(WorkspaceMinWidth))]
+    [NotifyPropertyChangedFor(nameof(WorkspacePanelToggleGlyph))]
+    [NotifyPropertyChangedFor(nameof(WorkspacePanelToggleTooltip))]
     private bool _isWorkspaceExpanded = false;
 
     /// <summary>

@@ -81,8 +81,9 @@ public partial class MainViewModel : ViewModelBase, IParametersViewModel, IDispo
     public partial ushort ServoOut16 { get; set; }
 
     // --- Simple HUD Warning Properties ---
+    // Null while the vehicle is outside every zone: the map's no-fly banner shows only when it is set.
     [ObservableProperty]
-    public partial string AirspaceBreachText { get; set; } = "";
+    public partial string? AirspaceBreachText { get; set; }
 
     /// <summary>
     /// Until this is set true, the variance fields below hold their default 0, which would

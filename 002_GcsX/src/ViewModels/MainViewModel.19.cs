@@ -146,6 +146,14 @@ public partial class MainViewModel : ViewModelBase, IParametersViewModel, IDispo
                     ToggleWorkspace();
                 else
                 {
+                    // Without a connection, a card of the Setup list (the vehicle's calibrations and
+                    // outputs) is not opened; the status bar says so and nothing else changes. The
+                    // Configuration list (SITL, joystick, NTRIP, …) stays open without a vehicle.
+                    if (!IsConnected && SetupMenuItems.Contains(item))
+                    {
+                        StatusText = $"기체가 연결되어 있지 않아 {item.Title}을(를) 열 수 없습니다. 먼저 연결하세요.";
+                        return;
+                    }
                     CurrentSetupSection = item.Section;
                     if (CurrentView != "Setup")
                     {

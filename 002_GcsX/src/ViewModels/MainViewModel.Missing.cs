@@ -165,6 +165,9 @@ public partial class MainViewModel
 
     public bool BothPanelsExpanded => IsLeftPanelExpanded && IsWorkspaceExpanded;
     public bool IsSidebarExpanded => IsLeftPanelExpanded || IsWorkspaceExpanded;
+    /// <summary>The workspace panel's collapse button: its glyph and tooltip follow the panel's open state.</summary>
+    public string WorkspacePanelToggleGlyph => IsWorkspaceExpanded ? "◀" : "▶";
+    public string WorkspacePanelToggleTooltip => IsWorkspaceExpanded ? "Collapse the panel" : "Expand the panel";
     /// <summary>The splitter between the connection and workspace columns shows only when both are open.</summary>
     public GridLength SplitterColumnWidth => new(BothPanelsExpanded ? 4 : 0);
 

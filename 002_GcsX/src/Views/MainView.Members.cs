@@ -115,7 +115,9 @@ public partial class MainView : UserControl
 
         if (vm.ShowParameterColumns) EnsureParametersArea();
         ShowSetupCard();
-        RefreshMapStatus();
+        // UpdateMapHost gives the map the controller's context menu, which is none until InitializeMap
+        // has kept the markup's; so before the map is initialized InitializeMapOnce does the refresh.
+        if (_mapInitialized) RefreshMapStatus();
     }
 
     private void InitializeMapOnce()

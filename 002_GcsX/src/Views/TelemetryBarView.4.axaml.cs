@@ -13,8 +13,10 @@ namespace GcsX.Views;
 public partial class TelemetryBarView : UserControl
 {
     /// <summary>
-    /// Each binding climbs to the nearest UserControl ancestor and reads its DataContext, so it
-    /// only resolves once the element sits inside such a control; detached, it stays unset.
+    /// Each binding climbs the logical tree to the nearest UserControl ancestor and reads its
+    /// DataContext, so it only resolves once the element sits inside such a control; detached, it
+    /// stays unset. The logical tree also leads out of the mode menu's popup, which has no visual
+    /// ancestors.
     /// </summary>
     private static ReflectionBinding ViewModelBinding(string path, string? stringFormat = null)
     {
@@ -22,7 +24,8 @@ public partial class TelemetryBarView : UserControl
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
             {
-                AncestorType = typeof(UserControl)
+                AncestorType = typeof(UserControl),
+                Tree = TreeType.Logical
             }
         };
         if (stringFormat != null)
