@@ -1,3 +1,4 @@
+using GcsX.Services;
 using GcsX.ViewModels;
 using Xunit;
 
@@ -30,4 +31,36 @@ public class SetupCardTests
     [InlineData("COMPASS_USE", false)]
     public void HardwareId_ScansDeviceIdParameters(string name, bool isDeviceId)
         => Assert.Equal(isDeviceId, HardwareIdRow.IsDeviceIdParam(name));
+
+    [Fact]
+    public async Task Failsafe_GcsLand_IsWrittenAsFsGcsEnable5()
+    {
+        using var vehicle = StandInVehicle.Start(out int port);
+        await HeadlessApp.Session.Dispatch<int>(async () =>
+        {
+            using var vm = new MainViewModel(new NullSpeechService());
+            async Task<bool> Until(Func<bool> done)
+            {
+                for (int i = 0; i < 150 && !done(); i++) await Task.Delay(100);
+                return done();
+            }
+            vm.SelectedConnectionType = "TCP Network";
+            vm.TcpHost = "127.0.0.1";
+            vm.TcpPort = port;
+            await vm.ConnectCommand.ExecuteAsync(null);
+            // Saves go through the parameter tree, which is built after the download.
+            Assert.True(await Until(() => vm.IsParametersReady && vm.ParameterTree.Count > 0), vm.StatusText);
+
+            // The GCS "Mode" list of the Failsafe card: its position is the value the save writes.
+            vm.SelectSetupViewCommand.Execute("Failsafe");
+            var card = vm.Setup.FailsafeCard;
+            card.FsGcsEnable.Value = card.FsGcsEnableOptions.IndexOf("Enabled always Land");
+            await card.WriteFailsafeCommand.ExecuteAsync(null);
+
+            // ArduCopter's FS_GCS_ENABLE: 5 is Land (3 is SmartRTL or RTL).
+            Assert.True(await Until(() => vm.Parameters.GetValueOrDefault("FS_GCS_ENABLE") == 5),
+                $"vehicle holds FS_GCS_ENABLE = {vm.Parameters.GetValueOrDefault("FS_GCS_ENABLE")}");
+            return 0;
+        }, CancellationToken.None);
+    }
 }

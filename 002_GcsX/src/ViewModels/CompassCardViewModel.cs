@@ -375,7 +375,7 @@ namespace GcsX.ViewModels
         public override string Description => "Calibrate internal and external compasses for accurate heading orientation.";
         public override string Icon => "🧭";
 
-        public List<CompassRotationOption> CompassRotationOptions { get; } = new List<CompassRotationOption>
+        public static List<CompassRotationOption> CompassRotationOptions { get; } = new List<CompassRotationOption>
         {
             new CompassRotationOption { Name = "ROTATION_NONE", Value = 0 },
             new CompassRotationOption { Name = "ROTATION_YAW_45", Value = 1 },

@@ -49,8 +49,11 @@ namespace GcsX.ViewModels
             "Disabled", "Enabled always RTL", "Enabled Continue with Mission in Auto", "Enabled always Land", "Enabled always SmartRTL or RTL", "Enabled always SmartRTL or Land"
         };
 
+        /// <summary>
+        /// The index is the FS_GCS_ENABLE value, whose numbering differs from FS_THR_ENABLE's.
+        /// </summary>
         public List<string> FsGcsEnableOptions { get; } = new() {
-            "Disabled", "Enabled always RTL", "Enabled Continue with Mission in Auto", "Enabled always Land", "Enabled always SmartRTL or RTL", "Enabled always SmartRTL or Land"
+            "Disabled", "Enabled always RTL", "Enabled Continue with Mission in Auto", "Enabled always SmartRTL or RTL", "Enabled always SmartRTL or Land", "Enabled always Land", "Enabled Auto DO_LAND_START or RTL", "Enabled always Brake or Land"
         };
 
         public List<string> FsEkfActionOptions { get; } = new() {

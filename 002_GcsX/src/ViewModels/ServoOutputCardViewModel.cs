@@ -238,6 +238,9 @@ namespace GcsX.ViewModels
             }
 
             MainViewModel.PropertyChanged += OnMainViewModelPropertyChanged;
+            // The outputs already reported show at once, not only after their next change.
+            for (int i = 1; i <= 16; i++)
+                OnMainViewModelPropertyChanged(MainViewModel, new PropertyChangedEventArgs($"ServoOut{i}"));
         }
 
         private void OnMainViewModelPropertyChanged(object? sender, PropertyChangedEventArgs e)
