@@ -74,9 +74,10 @@ public class LogParserTests
         Assert.Contains("<name>flight &amp; test</name>", kml);
         Assert.Contains("<coordinates>127,37.5,50 127.0001,37.5001,51 ", kml);
 
+        // The times are the fixes' own GPS times: week 2350, 302400 s and 302419 s, less 18 leap seconds.
         var gpx = FlightTrackExporter.ToGpx(path, "flight", log.LogStartDateTime.ToUniversalTime());
-        Assert.Contains("<trkpt lat=\"37.5\" lon=\"127\"><ele>50</ele><time>2025-01-22T11:59:32Z</time>", gpx);
-        Assert.Contains("<time>2025-01-22T11:59:51Z</time>", gpx);
+        Assert.Contains("<trkpt lat=\"37.5\" lon=\"127\"><ele>50</ele><time>2025-01-22T11:59:42Z</time>", gpx);
+        Assert.Contains("<time>2025-01-22T12:00:01Z</time>", gpx);
         Assert.Equal(20, gpx.Split("<trkpt").Length - 1);
     }
 }

@@ -48,7 +48,6 @@ public static class FlightTrackExporter
         // Start times at or before 2000-01-01 are treated as unset, and then no <time> elements
         // are written.
         bool hasTime = startUtc > new DateTime(2000, 1, 1);
-        double t0 = path.Count > 0 ? path[0].TimeS : 0.0;
         var sb = new StringBuilder();
         sb.AppendLine("<?xml version=\"1.0\" encoding=\"UTF-8\"?>");
         sb.AppendLine("<gpx version=\"1.1\" creator=\"GCS X\" xmlns=\"http://www.topografix.com/GPX/1/1\">");
@@ -61,9 +60,9 @@ public static class FlightTrackExporter
             sb.Append("<ele>").Append(Num(p.AltM)).Append("</ele>");
             if (hasTime)
             {
-                // Times are offsets from the first point. Example: start 12:00:00 UTC, TimeS 5.0
-                // then 65.0 gives 12:00:00 and 12:01:00.
-                var t = startUtc.AddSeconds(p.TimeS - t0);
+                // startUtc is the wall time at log time 0, so TimeS is added as it is. Example:
+                // start 12:00:00 UTC, TimeS 5.0 then 65.0 gives 12:00:05 and 12:01:05.
+                var t = startUtc.AddSeconds(p.TimeS);
                 // The Z suffix is literal text, so startUtc must already be in UTC; fractional
                 // seconds are dropped.
                 sb.Append("<time>").Append(t.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture)).Append("</time>");

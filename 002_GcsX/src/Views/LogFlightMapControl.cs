@@ -402,7 +402,12 @@ public partial class LogFlightMapControl : UserControl
         };
         var messageList = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<LogScrubMessage>((message, _) => new TextBlock { Text = message?.ToString() }),
+            ItemTemplate = new FuncDataTemplate<LogScrubMessage>((message, _) => new TextBlock
+            {
+                Text = $"{message?.Time}  {message?.Text}",
+                Foreground = message == null ? null : Brush.Parse(message.Color),
+                TextWrapping = TextWrapping.Wrap,
+            }),
         };
         messageList.Bind(ItemsControl.ItemsSourceProperty, new Binding("ScrubMessages"));
         messageScroll.Content = messageList;
