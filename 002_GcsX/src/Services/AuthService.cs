@@ -72,9 +72,10 @@ public sealed class AuthService
     /// <summary>
     /// Opens the browser at the consent page and waits (up to 5 minutes, or until
     /// <see cref="CancelLogin"/>) for the redirect to a loopback port, then trades the code for
-    /// tokens.
+    /// tokens. When no browser opens, <paramref name="showAddress"/> gets the address to open by
+    /// hand, and the wait goes on.
     /// </summary>
-    public async Task<(TokenResponse? tokens, UserInfoResponse? userInfo, string? error)> LoginAsync(string clientId)
+    public async Task<(TokenResponse? tokens, UserInfoResponse? userInfo, string? error)> LoginAsync(string clientId, Action<string>? showAddress = null)
     {
         _loginCts?.Cancel();
         using var cts = new CancellationTokenSource(LoginTimeout);
@@ -104,7 +105,7 @@ public sealed class AuthService
         }
         catch (Exception ex)
         {
-            return (null, null, $"Could not open the browser ({ex.Message}). Open this address: {url}");
+            showAddress?.Invoke($"Could not open the browser ({ex.Message}). Open this address: {url}");
         }
 
         string? code;

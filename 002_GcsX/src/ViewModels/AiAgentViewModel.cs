@@ -659,12 +659,9 @@ public partial class AiAgentViewModel : ViewModelBase
 
         try
         {
-            var (tokens, userInfo, error) = await _authService.LoginAsync(OAuthClientId);
-            if (error != null)
-            {
-                ErrorMessage = error;
-                return;
-            }
+            var (tokens, userInfo, error) = await _authService.LoginAsync(OAuthClientId, address => ErrorMessage = address);
+            ErrorMessage = error;
+            if (error != null) return;
 
             if (tokens != null)
             {
@@ -794,7 +791,8 @@ public partial class AiAgentViewModel : ViewModelBase
 
         if (AiProvider != "OpenRouter")
         {
-            var hasKey = !string.IsNullOrWhiteSpace(ApiKey);
+            // Groq's own key is the key that counts for Groq; ApiKey is the Gemini key.
+            var hasKey = !string.IsNullOrWhiteSpace(AiProvider == "Groq" ? GroqApiKey : ApiKey);
             var canUseAccessToken = IsLoggedIn && !string.IsNullOrEmpty(OAuthAccessToken);
             if (!hasKey && !canUseAccessToken)
             {
