@@ -168,8 +168,10 @@ namespace GcsX.ViewModels
         {
             if (string.IsNullOrEmpty(url)) return;
 
+            // Checked before the removal: the bound list box clears the selection as its item goes.
+            bool wasSelected = SelectedRtspUrl == url;
             RtspUrls.Remove(url);
-            if (SelectedRtspUrl == url)
+            if (wasSelected)
             {
                 // Deleting the selected address moves the selection to the first one left, or to
                 // null when the list is empty.
@@ -208,6 +210,8 @@ namespace GcsX.ViewModels
         {
             if (session == null) return;
 
+            // Docking first closes the session's own window, if it has one.
+            session.IsUndocked = false;
             session.Stop();
             // The swap is cleared while the session is still in Sessions, so the overlay
             // notifications still reach it before removal.

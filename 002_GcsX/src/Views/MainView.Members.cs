@@ -99,6 +99,7 @@ public partial class MainView : UserControl
         {
             _viewModel.PropertyChanged -= OnViewModelPropertyChanged;
             _viewModel.MavLinkMessages.CollectionChanged -= OnMavLinkMessagesChanged;
+            _viewModel.RtspCamera.Sessions.CollectionChanged -= OnRtspSessionsChanged;
         }
         _viewModel = vm;
         _dialogController.ViewModel = vm;
@@ -109,6 +110,7 @@ public partial class MainView : UserControl
 
         vm.PropertyChanged += OnViewModelPropertyChanged;
         vm.MavLinkMessages.CollectionChanged += OnMavLinkMessagesChanged;
+        vm.RtspCamera.Sessions.CollectionChanged += OnRtspSessionsChanged;
         vm.RequestMapCaptureBase64 = async () => (await CaptureMapImageBase64())!;
         vm.QueryMapViewportBounds = () => GetMapViewportBoundsText()!;
         vm.CaptureMainWindowPng = CaptureMainWindowPng;
@@ -151,6 +153,10 @@ public partial class MainView : UserControl
 
     private void OnMavLinkMessagesChanged(object? sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e)
         => Dispatcher.UIThread.Post(_logController.UpdateMavLinkSelectableText);
+
+    // The video band's row opens with the first docked camera and closes after the last.
+    private void OnRtspSessionsChanged(object? sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e)
+        => RefreshMapStatus();
 
     /// <summary>
     /// Looks a name up in this view's names, then in the nested views' own name scopes
@@ -218,6 +224,12 @@ public partial class MainView : UserControl
     private void OnFpsLimitMenuClick(object? sender, RoutedEventArgs e) => _mapController.OnFpsLimitMenuClick(sender!, e);
 
     private void OnShowDebugInfoClick(object? sender, RoutedEventArgs e) => ShowDebugInfo = !ShowDebugInfo;
+
+    // The caches are measured each time their menu opens, so the sizes follow the downloads since.
+    private async void OnCachesSubmenuOpened(object? sender, RoutedEventArgs e)
+    {
+        if (_viewModel != null) await _viewModel.RefreshCacheItemsAsync();
+    }
 
     private void OnMiniMapClick(object? sender, RoutedEventArgs e)
     {
