@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.VisualTree;
@@ -23,6 +24,7 @@ public partial class MapAreaView : UserControl
     public MapAreaView()
     {
         InitializeComponent();
+        VideoBandItems.ItemsPanel = new FuncTemplate<Panel?>(CreateVideoBandPanel);
         DataContextChanged += (_, _) => Attach(DataContext as MainViewModel);
         // The slider handles its own presses, so the scrub start and end are taken on the way down.
         ReplaySlider.AddHandler(PointerPressedEvent, OnReplaySliderPointerPressed, RoutingStrategies.Tunnel);
