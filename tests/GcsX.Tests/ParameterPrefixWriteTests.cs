@@ -1,6 +1,7 @@
 using GcsX.Services;
 using GcsX.ViewModels;
 using Xunit;
+using static GcsX.Tests.StandInVehicle;
 
 namespace GcsX.Tests;
 
@@ -17,16 +18,7 @@ public sealed class ParameterPrefixWriteTests
         await HeadlessApp.Session.Dispatch<int>(async () =>
         {
             using var vm = new MainViewModel(new NullSpeechService());
-            async Task<bool> Until(Func<bool> done)
-            {
-                for (int i = 0; i < 150 && !done(); i++) await Task.Delay(100);
-                return done();
-            }
-
-            vm.SelectedConnectionType = "TCP Network";
-            vm.TcpHost = "127.0.0.1";
-            vm.TcpPort = port;
-            await vm.ConnectCommand.ExecuteAsync(null);
+            await Connect(vm, port);
             // The tree is built in the background after the load; the lookup searches it.
             Assert.True(await Until(() => vm.IsConnected && vm.IsParametersReady && vm.ParameterTree.Count > 0), vm.StatusText);
 

@@ -45,14 +45,8 @@ public sealed class StartupTests : IDisposable
             Assert.Contains("MainViewModel ctor", timeline);
             Assert.Contains("window opened", timeline);
 
-            vm.SelectedConnectionType = "TCP Network";
-            vm.TcpHost = "127.0.0.1";
-            vm.TcpPort = port;
-            await vm.ConnectCommand.ExecuteAsync(null);
-            var until = DateTime.UtcNow.AddSeconds(15);
-            while (!(vm.IsConnected && vm.FlightMode != "—") && DateTime.UtcNow < until)
-                await Task.Delay(100);
-            Assert.True(vm.IsConnected, vm.StatusText);
+            await StandInVehicle.Connect(vm, port);
+            Assert.True(await StandInVehicle.Until(() => vm.IsConnected && vm.FlightMode != "—"), vm.StatusText);
             Assert.Equal("STABILIZE", vm.FlightMode, ignoreCase: true);
             window.Close();
             return 0;
@@ -85,6 +79,22 @@ internal sealed class StandInVehicle : IDisposable
             if (m.Success) { port = int.Parse(m.Groups[1].Value); return new StandInVehicle(process); }
         }
         throw new InvalidOperationException("The stand-in vehicle did not start: " + process.StandardError.ReadToEnd());
+    }
+
+    /// <summary>Connects the view model to the vehicle on port over TCP, as the connection bar's Connect does.</summary>
+    public static Task Connect(MainViewModel vm, int port)
+    {
+        vm.SelectedConnectionType = "TCP Network";
+        vm.TcpHost = "127.0.0.1";
+        vm.TcpPort = port;
+        return vm.ConnectCommand.ExecuteAsync(null);
+    }
+
+    /// <summary>Waits, with the UI thread free for the program's own work, until done holds or 15 s pass.</summary>
+    public static async Task<bool> Until(Func<bool> done)
+    {
+        for (int i = 0; i < 150 && !done(); i++) await Task.Delay(100);
+        return done();
     }
 
     public void Dispose()

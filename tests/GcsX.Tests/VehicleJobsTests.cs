@@ -1,6 +1,7 @@
 using GcsX.Services;
 using GcsX.ViewModels;
 using Xunit;
+using static GcsX.Tests.StandInVehicle;
 
 namespace GcsX.Tests;
 
@@ -18,16 +19,7 @@ public sealed class VehicleJobsTests
         await HeadlessApp.Session.Dispatch<int>(async () =>
         {
             using var vm = new MainViewModel(new NullSpeechService());
-            async Task<bool> Until(Func<bool> done)
-            {
-                for (int i = 0; i < 150 && !done(); i++) await Task.Delay(100);
-                return done();
-            }
-
-            vm.SelectedConnectionType = "TCP Network";
-            vm.TcpHost = "127.0.0.1";
-            vm.TcpPort = port;
-            await vm.ConnectCommand.ExecuteAsync(null);
+            await Connect(vm, port);
             Assert.True(await Until(() => vm.IsConnected && vm.FlightMode != "—"), vm.StatusText);
 
             // Plan view: Add ×3 (from the vehicle's position, as Add starts there), Write to vehicle, Clear, Read from vehicle.

@@ -60,11 +60,8 @@ public sealed class WindowEntriesTests
                 return w;
             }
 
-            vm.SelectedConnectionType = "TCP Network";
-            vm.TcpHost = "127.0.0.1";
-            vm.TcpPort = port;
-            await vm.ConnectCommand.ExecuteAsync(null);
-            for (int i = 0; i < 150 && !vm.IsConnected; i++) await Task.Delay(100);
+            await StandInVehicle.Connect(vm, port);
+            await StandInVehicle.Until(() => vm.IsConnected);
 
             Click("Download DataFlash logs…");
             await OpensAndCloses(w => w is LogDownloaderWindow { DataContext: LogDownloaderViewModel } ? "LogDownloader" : null);
