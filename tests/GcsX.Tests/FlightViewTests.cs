@@ -14,7 +14,7 @@ namespace GcsX.Tests;
 
 /// <summary>
 /// The flight view of a headless MainWindow as a user meets it: the no-fly banner over the map, the
-/// map's right-click menu and the telemetry bar's Mode menu.
+/// map search's result, the map's right-click menu and the telemetry bar's Mode menu.
 /// </summary>
 public sealed class FlightViewTests
 {
@@ -55,6 +55,21 @@ public sealed class FlightViewTests
         Assert.True(banner.IsEffectivelyVisible);
         Assert.Contains(banner.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == vm.AirspaceBreachText && t.Text!.Length > 0);
         vm.Replay.CloseCommand.Execute(null);
+    });
+
+    [Fact]
+    public Task A_map_search_shows_its_result_under_the_search_box() => OnFlightView(async (vm, window, main) =>
+    {
+        // No geocoding server: the address lookup fails at once, the coordinates' DMS and plus code show all the same.
+        Environment.SetEnvironmentVariable("GCSX_NOMINATIM_BASE_URL", "http://127.0.0.1:9");
+        var box = main.FindControl<MapAreaView>("MapAreaPanel")!.GetVisualDescendants().OfType<TextBox>().Single(t => t.Name == "MapSearchTextBox");
+        box.Text = "37.5665, 126.978";
+        await vm.MapSearch.SearchCommand.ExecuteAsync(null);
+        Settle(window);
+
+        var shown = ((Control)box.Parent!).GetVisualDescendants().OfType<TextBlock>().Where(t => t.IsEffectivelyVisible).Select(t => t.Text).ToList();
+        Assert.Contains("37°33'59.40\"N 126°58'40.80\"E", shown);
+        Assert.Contains(vm.MapSearch.PlusCodeText, shown);
     });
 
     [Fact]
