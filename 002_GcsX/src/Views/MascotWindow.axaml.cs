@@ -57,6 +57,24 @@ public partial class MascotWindow : Window
     public MascotWindow()
     {
         InitializeComponent();
+        _view = this.FindControl<Model3DView>("MascotView");
+        _angleText = this.FindControl<TextBlock>("AngleText");
+        _helpBox = this.FindControl<Border>("HelpBox");
+
+        _state = LoadState();
+        if (_view != null)
+        {
+            _view.PitchOffset = _state.Pitch;
+            _view.YawOffset = _state.Yaw;
+            _view.RollOffset = _state.Roll;
+            _view.UserScale = _state.Scale;
+            _view.MotionMode = (MascotMotion)_state.Motion;
+            var path = ResolveModelPath();
+            if (path != null) _view.ModelPath = path;
+        }
+
+        KeyDown += OnKeyDown;
+        PointerPressed += OnPointerPressed;
         Opened += OnOpened;
         PositionChanged += OnPositionChanged;
         Closing += OnClosing;
