@@ -206,12 +206,12 @@ public partial class MainView : UserControl
 
     private void OnComboBoxPointerPressed(object? sender, PointerPressedEventArgs e)
     {
-        // Open the dropdown on press.
-        if (sender is ComboBox comboBox)
+        // The ComboBox opens its drop-down itself on the release; opening it here as well would
+        // have the release close it again.
+        if (sender is ComboBox)
         {
             // Marking the press handled stops the parent MenuItem from also reacting and closing
             // the menu.
-            comboBox.IsDropDownOpen = true;
             // Mark event as handled to prevent bubbling up to the MenuItem parent
             e.Handled = true;
         }
