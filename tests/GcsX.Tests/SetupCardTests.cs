@@ -32,6 +32,24 @@ public class SetupCardTests
     }
 
     [Fact]
+    public async Task RadioCard_ShowsTheVehiclesRcMinTrimMax_AfterAnFtpParameterLoad()
+    {
+        using var vehicle = StandInVehicle.Start(out int port);
+        await HeadlessApp.Session.Dispatch<int>(async () =>
+        {
+            using var vm = new MainViewModel(new NullSpeechService());
+            Assert.True(vm.UseMavLinkFtp);
+            await Connect(vm, port);
+            Assert.True(await Until(() => vm.IsParametersReady && vm.ParameterTree.Count > 0), vm.StatusText);
+
+            // The stand-in vehicle's RC1_MIN/TRIM/MAX, read from its @PARAM/param.pck.
+            var ch1 = vm.Setup.RadioChannels.First(c => c.ChannelIndex == 1);
+            Assert.Equal((1101, 1501, 1901), ((int)ch1.MinVal, (int)ch1.TrimVal, (int)ch1.MaxVal));
+            return 0;
+        }, CancellationToken.None);
+    }
+
+    [Fact]
     public async Task Failsafe_GcsLand_IsWrittenAsFsGcsEnable5()
     {
         using var vehicle = StandInVehicle.Start(out int port);

@@ -290,6 +290,7 @@ namespace GcsX.ViewModels
                                 foreach (var kv in paramsDict)
                                 {
                                     _parameters[kv.Key] = kv.Value;
+                                    ApplyParameterUpdates(kv.Key, kv.Value);
                                 }
 
                                 ProgressText = "Rebuilding tree...";

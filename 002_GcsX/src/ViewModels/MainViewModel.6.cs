@@ -54,66 +54,7 @@ public partial class MainViewModel : ViewModelBase, IParametersViewModel, IDispo
                 }
             }
 
-            if (string.Equals(name, "R_DRONE_ID", StringComparison.OrdinalIgnoreCase))
-            {
-                UpdateDroneId();
-            }
-
-            if (name.StartsWith("COMPASS_", StringComparison.OrdinalIgnoreCase))
-            {
-                Setup.Compass1.NotifyPropertiesChanged();
-                Setup.Compass2.NotifyPropertiesChanged();
-                Setup.Compass3.NotifyPropertiesChanged();
-            }
-
-            // Try live-update radio calibration cards (only when NOT capturing)
-            if (!Setup.IsRadioCalRunning && name.StartsWith("RC", StringComparison.OrdinalIgnoreCase) && name.Length > 4)
-            {
-                int underscoreIdx = name.IndexOf('_');
-                // An underscore past index 2 guarantees at least one character between "RC" and
-                // "_"; for "RC3_MIN" the channel text is "3" and the attribute is "MIN".
-                if (underscoreIdx > 2)
-                {
-                    if (int.TryParse(name.Substring(2, underscoreIdx - 2), out int chIdx) && chIdx >= 1 && chIdx <= 16)
-                    {
-                        var ch = Setup.RadioChannels.FirstOrDefault(c => c.ChannelIndex == chIdx);
-                        if (ch != null)
-                        {
-                            var attr = name.Substring(underscoreIdx + 1);
-                            // Values are clamped to 0..3000 before the ushort cast, so negative or
-                            // large floats cannot wrap.
-                            ushort clampedVal = (ushort)Math.Clamp(value, 0, 3000);
-                            if (string.Equals(attr, "MIN", StringComparison.OrdinalIgnoreCase))
-                                ch.MinVal = clampedVal;
-                            else if (string.Equals(attr, "MAX", StringComparison.OrdinalIgnoreCase))
-                                ch.MaxVal = clampedVal;
-                            else if (string.Equals(attr, "TRIM", StringComparison.OrdinalIgnoreCase))
-                                ch.TrimVal = clampedVal;
-                        }
-                    }
-                }
-            }
-
-            if (string.Equals(name, "FRAME_CLASS", StringComparison.OrdinalIgnoreCase)
-                || string.Equals(name, "FRAME_TYPE", StringComparison.OrdinalIgnoreCase)
-                || string.Equals(name, "FRAME", StringComparison.OrdinalIgnoreCase))
-            {
-                Setup.NotifyFrameProperties();
-            }
-
-            // Flight modes & compass live under SetupViewModel-owned state, not the parameter tree
-            if (name.StartsWith("FLTMODE", StringComparison.OrdinalIgnoreCase))
-            {
-                Setup.NotifyFlightModesAndCompassChanged();
-            }
-            else if (string.Equals(name, "SIMPLE", StringComparison.OrdinalIgnoreCase))
-            {
-                Setup.NotifyFlightModesAndCompassChanged();
-            }
-            else if (string.Equals(name, "SUPER_SIMPLE", StringComparison.OrdinalIgnoreCase))
-            {
-                Setup.NotifyFlightModesAndCompassChanged();
-            }
+            ApplyParameterUpdates(name, value);
 
             // Track which announced indices arrived so missing ones can be re-requested.
             if (count > 0 && index < count)
@@ -173,6 +114,72 @@ public partial class MainViewModel : ViewModelBase, IParametersViewModel, IDispo
                 UpdateSelectedParameterDetails(SelectedNode);
             }
         });
+    }
+
+    // Hands one value on to what shows it (drone id, compass items, radio channels, frame, flight
+    // modes); each PARAM_VALUE and each value of an FTP load comes through here.
+    private void ApplyParameterUpdates(string name, float value)
+    {
+        if (string.Equals(name, "R_DRONE_ID", StringComparison.OrdinalIgnoreCase))
+        {
+            UpdateDroneId();
+        }
+
+        if (name.StartsWith("COMPASS_", StringComparison.OrdinalIgnoreCase))
+        {
+            Setup.Compass1.NotifyPropertiesChanged();
+            Setup.Compass2.NotifyPropertiesChanged();
+            Setup.Compass3.NotifyPropertiesChanged();
+        }
+
+        // Try live-update radio calibration cards (only when NOT capturing)
+        if (!Setup.IsRadioCalRunning && name.StartsWith("RC", StringComparison.OrdinalIgnoreCase) && name.Length > 4)
+        {
+            int underscoreIdx = name.IndexOf('_');
+            // An underscore past index 2 guarantees at least one character between "RC" and
+            // "_"; for "RC3_MIN" the channel text is "3" and the attribute is "MIN".
+            if (underscoreIdx > 2)
+            {
+                if (int.TryParse(name.Substring(2, underscoreIdx - 2), out int chIdx) && chIdx >= 1 && chIdx <= 16)
+                {
+                    var ch = Setup.RadioChannels.FirstOrDefault(c => c.ChannelIndex == chIdx);
+                    if (ch != null)
+                    {
+                        var attr = name.Substring(underscoreIdx + 1);
+                        // Values are clamped to 0..3000 before the ushort cast, so negative or
+                        // large floats cannot wrap.
+                        ushort clampedVal = (ushort)Math.Clamp(value, 0, 3000);
+                        if (string.Equals(attr, "MIN", StringComparison.OrdinalIgnoreCase))
+                            ch.MinVal = clampedVal;
+                        else if (string.Equals(attr, "MAX", StringComparison.OrdinalIgnoreCase))
+                            ch.MaxVal = clampedVal;
+                        else if (string.Equals(attr, "TRIM", StringComparison.OrdinalIgnoreCase))
+                            ch.TrimVal = clampedVal;
+                    }
+                }
+            }
+        }
+
+        if (string.Equals(name, "FRAME_CLASS", StringComparison.OrdinalIgnoreCase)
+            || string.Equals(name, "FRAME_TYPE", StringComparison.OrdinalIgnoreCase)
+            || string.Equals(name, "FRAME", StringComparison.OrdinalIgnoreCase))
+        {
+            Setup.NotifyFrameProperties();
+        }
+
+        // Flight modes & compass live under SetupViewModel-owned state, not the parameter tree
+        if (name.StartsWith("FLTMODE", StringComparison.OrdinalIgnoreCase))
+        {
+            Setup.NotifyFlightModesAndCompassChanged();
+        }
+        else if (string.Equals(name, "SIMPLE", StringComparison.OrdinalIgnoreCase))
+        {
+            Setup.NotifyFlightModesAndCompassChanged();
+        }
+        else if (string.Equals(name, "SUPER_SIMPLE", StringComparison.OrdinalIgnoreCase))
+        {
+            Setup.NotifyFlightModesAndCompassChanged();
+        }
     }
 
     private void ArmParamLoadIdleTimer(ushort count)
