@@ -8,13 +8,15 @@ using Avalonia.VisualTree;
 using GcsX.Services;
 using GcsX.ViewModels;
 using GcsX.Views;
+using Mapsui.Layers;
+using Mapsui.Styles;
 using Xunit;
 
 namespace GcsX.Tests;
 
 /// <summary>
 /// The flight view of a headless MainWindow as a user meets it: the no-fly banner over the map, the
-/// map search's result, the map's right-click menu and the telemetry bar's Mode menu.
+/// map search's result, the map's right-click menu, the markers' images and the telemetry bar's Mode menu.
 /// </summary>
 public sealed class FlightViewTests
 {
@@ -72,8 +74,16 @@ public sealed class FlightViewTests
         Assert.Contains(vm.MapSearch.PlusCodeText, shown);
     });
 
+    /// <summary>Whether the map has loaded the image of the marker's ImageStyle, without which it draws no marker.</summary>
+    private static bool ImageLoaded(MainView main, string layer, Func<ImageStyle, bool> which)
+    {
+        var map = main.GetMapControl()!.Map;
+        var style = ((WritableLayer)map.Layers.Single(l => l.Name == layer)).GetFeatures().SelectMany(f => f.Styles).OfType<ImageStyle>().FirstOrDefault(which);
+        return style != null && map.RenderService.ImageSourceCache.Get(style.Image!) != null;
+    }
+
     [Fact]
-    public Task A_right_click_on_the_flight_map_opens_its_menu() => OnFlightView((vm, window, main) =>
+    public Task A_right_click_on_the_flight_map_opens_its_menu_whose_Add_Favorite_shows_a_star_at_once() => OnFlightView(async (vm, window, main) =>
     {
         var map = main.GetMapControl()!;
         var point = map.TranslatePoint(new Point(map.Bounds.Width / 2, map.Bounds.Height * 0.8), window)!.Value;
@@ -86,8 +96,20 @@ public sealed class FlightViewTests
         var headers = menu.Items.OfType<MenuItem>().Select(i => i.Header as string).ToList();
         Assert.Contains("Fly To Here", headers);
         Assert.Contains("Set Home Here", headers);
+        menu.Items.OfType<MenuItem>().Single(i => i.Header as string == "⭐ Add Favorite").Command!.Execute(null);
         menu.Close();
-        return Task.CompletedTask;
+        Assert.True(await StandInVehicle.Until(() => ImageLoaded(main, "Favorites", _ => true)));
+    });
+
+    [Fact]
+    public Task Arming_shows_the_drone_marker_with_its_red_outline_at_once() => OnFlightView(async (vm, window, main) =>
+    {
+        using var vehicle = StandInVehicle.Start(out int port);
+        await StandInVehicle.Connect(vm, port);
+        Assert.True(await StandInVehicle.Until(() => ImageLoaded(main, "Drone", s => s.Image!.Source.Contains("#FFFFFF"))), vm.StatusText);
+
+        vm.ArmVehicleCommand.Execute(null);
+        Assert.True(await StandInVehicle.Until(() => ImageLoaded(main, "Drone", s => s.Image!.Source.Contains("#FF0000"))), vm.StatusText);
     });
 
     [Fact]

@@ -235,7 +235,7 @@ internal sealed partial class MapController
     private void FetchMarkerImageIfChanged(bool imageSourceChanged)
     {
         if (imageSourceChanged)
-            _getMap()?.RefreshData(ChangeType.Continuous);
+            _getMap()?.RefreshData(ChangeType.Discrete);
     }
 
     public void UpdateDroneMarker()

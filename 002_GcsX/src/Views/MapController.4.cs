@@ -596,7 +596,7 @@ internal sealed partial class MapController
             }
             FavoritesLayer.DataHasChanged();
             // Data is refreshed only when a map exists.
-            var map = _getMap(); map?.RefreshData(ChangeType.Continuous); if (map == null) return; map.RefreshGraphics();
+            var map = _getMap(); map?.RefreshData(ChangeType.Discrete); if (map == null) return; map.RefreshGraphics();
         }
 
         /// <summary>Nearest favorite within hit radius, or null.</summary>
