@@ -174,6 +174,11 @@ public sealed class GlbModel
                         Array.Copy(flat, k * 16, sk.InverseBind[k], 0, 16);
                     }
                 }
+                else
+                {
+                    sk.InverseBind = new float[sk.Joints.Length][];
+                    for (int k = 0; k < sk.Joints.Length; k++) sk.InverseBind[k] = Mat.Identity();
+                }
                 m.Skins.Add(sk);
             }
 
@@ -205,8 +210,10 @@ public sealed class GlbModel
             }
         }
 
-        foreach (var mesh in root.GetProperty("meshes").EnumerateArray())
-            foreach (var prim in mesh.GetProperty("primitives").EnumerateArray())
+        var primMesh = new List<int>();
+        var meshesArr = root.GetProperty("meshes");
+        for (int mi = 0; mi < meshesArr.GetArrayLength(); mi++)
+            foreach (var prim in meshesArr[mi].GetProperty("primitives").EnumerateArray())
             {
                 var p = new Primitive();
                 var attrs = prim.GetProperty("attributes");
@@ -252,11 +259,18 @@ public sealed class GlbModel
                     }
                 }
                 m.Primitives.Add(p);
+                primMesh.Add(mi);
             }
 
         if (m.Skins.Count > 0)
             foreach (var p in m.Primitives)
                 if (p.Joints.Length > 0) { p.SkinIndex = 0; m.IsSkinned = true; }
+        if (m.Skins.Count > 0)
+            foreach (var node in m.Nodes)
+                if (node.Mesh >= 0 && node.Skin >= 0 && node.Skin < m.Skins.Count)
+                    for (int k = 0; k < m.Primitives.Count; k++)
+                        if (primMesh[k] == node.Mesh && m.Primitives[k].Joints.Length > 0)
+                            m.Primitives[k].SkinIndex = node.Skin;
 
         // VRM humanoid bone map: bone name -> node index.
         if (root.TryGetProperty("extensions", out var exts))
@@ -502,13 +516,22 @@ public sealed class GlbModel
 
     private static float[] ReadFloatVec(byte[] bin, JsonElement acc, JsonElement bvs, int idx, int comps)
     {
-        var (offset, count, _) = AccInfo(acc, bvs, idx, out int stride);
-        if (stride == 0) stride = comps * 4;
-        CheckRange(bin, offset, count, stride, comps * 4);
+        var (offset, count, compType) = AccInfo(acc, bvs, idx, out int stride);
+        int size = compType switch { 5121 => 1, 5123 => 2, _ => 4 };
+        if (stride == 0) stride = comps * size;
+        CheckRange(bin, offset, count, stride, comps * size);
         var result = new float[count * comps];
         for (int i = 0; i < count; i++)
             for (int c = 0; c < comps; c++)
-                result[i * comps + c] = BitConverter.ToSingle(bin, offset + i * stride + c * 4);
+            {
+                int o = offset + i * stride + c * size;
+                result[i * comps + c] = compType switch
+                {
+                    5121 => bin[o] / 255f,
+                    5123 => BitConverter.ToUInt16(bin, o) / 65535f,
+                    _ => BitConverter.ToSingle(bin, o),
+                };
+            }
         return result;
     }
 
