@@ -57,7 +57,8 @@ namespace GcsX.Controls
             {
                 RequestNextFrameRendering();
             }
-            else if (change.Property == MotionModeProperty)
+            else if (change.Property == MotionModeProperty ||
+                     change.Property == AutoRotateProperty || change.Property == AutoAnimateProperty)
             {
                 EnsureTimer();
                 RequestNextFrameRendering();
