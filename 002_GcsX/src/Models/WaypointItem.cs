@@ -69,7 +69,7 @@ public class WaypointItem : ObservableObject
     /// every label.
     /// </summary>
     public string Param2Label => Command switch {
-        "LOITER_TURNS" or "LOITER_TIME" => "Radius (m)",
+        "LOITER_TURNS" or "LOITER_TIME" => "Heading Req.",
         "DO_CHANGE_SPEED" => "Speed (m/s)",
         "DO_JUMP" => "Repeat Count",
         "DO_SET_CAM_TRIGG_DIST" => "Shutter (ms)",
@@ -83,7 +83,7 @@ public class WaypointItem : ObservableObject
     };
 
     public string Param3Label => Command switch {
-        "LOITER_TURNS" => "Direction",
+        "LOITER_TURNS" or "LOITER_TIME" => "Radius (m)",
         "DO_REPEAT_SERVO" or "DO_REPEAT_RELAY" => "Repeat Count",
         "DO_MOUNT_CONTROL" => "Yaw (°)",
         "DO_WINCH" => "Length (m)",
