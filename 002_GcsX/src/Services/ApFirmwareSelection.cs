@@ -102,7 +102,7 @@ namespace GcsX.Services
             var src = entries.ToList();
             // Sorting before DistinctBy decides which duplicate survives: the first in order is
             // kept, so here an entry with Latest set beats an otherwise equal one.
-            var noButton = src.Where(f => (f.CompanyBuild == null)).OrderByDescending(f => f.Latest).ThenByDescending(VersionKey).DistinctBy(DedupeKey).ToList();
+            var noButton = src.Where(f => (f.CompanyBuild == null)).OrderByDescending(VersionKey).ThenByDescending(f => f.Latest).DistinctBy(DedupeKey).ToList();
             var withButton = src.Where(f => f.CompanyBuild != null).OrderByDescending(VersionKey).ThenByDescending(f => f.CompanyBuild).DistinctBy(DedupeKey).ToList();
             var merged = new List<ApFirmwareInfo>(noButton.Count + withButton.Count);
             int i = 0, j = 0;
