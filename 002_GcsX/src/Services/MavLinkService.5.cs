@@ -658,7 +658,7 @@ public partial class MavLinkService
     {
         const ushort msgId = 285; // GIMBAL_DEVICE_ATTITUDE_STATUS
         // The interval is in microseconds: 100000 µs gives 10 Hz.
-        var intervalUs = on ? 100000f : 0f; // 10Hz / 중지
+        var intervalUs = on ? 100000f : -1f; // 10Hz / 중지
         SendCommandLong(
             511, // MAV_CMD_SET_MESSAGE_INTERVAL
             msgId, intervalUs, 0, 0, 0, 0, 0);
