@@ -65,4 +65,30 @@ public sealed class VehicleJobsTests
             return 0;
         }, CancellationToken.None);
     }
+
+    [Fact]
+    public async Task Releasing_an_RC_override_hands_channels_9_to_18_back_at_once()
+    {
+        using var vehicle = StandInVehicle.Start(out int port);
+        await HeadlessApp.Session.Dispatch<int>(async () =>
+        {
+            using var vm = new MainViewModel(new NullSpeechService());
+            await Connect(vm, port);
+            Assert.True(await Until(() => vm.IsConnected && vm.FlightMode != "—"), vm.StatusText);
+            ushort chan9 = 0;
+            vm.MavLinkService.PacketReceived += p => { if (p.data is MAVLink.mavlink_rc_channels_t rc) chan9 = rc.chan9_raw; };
+
+            var channels = new ushort[18];
+            channels[8] = 1900;
+            vm.MavLinkService.SendRcChannelsOverride(channels);
+            Assert.True(await Until(() => chan9 == 1900), $"channel 9 reads {chan9}");
+
+            // Without a release the vehicle would hold the override for RC_OVERRIDE_TIME (3 s).
+            var released = System.Diagnostics.Stopwatch.StartNew();
+            vm.MavLinkService.ReleaseRcOverride();
+            Assert.True(await Until(() => chan9 == 1500), $"channel 9 reads {chan9}");
+            Assert.True(released.Elapsed < TimeSpan.FromSeconds(2), $"released after {released.Elapsed}");
+            return 0;
+        }, CancellationToken.None);
+    }
 }

@@ -157,9 +157,12 @@ namespace GcsX.Services
             // Channels beyond the eighteenth are ignored.
             if (!IsConnected || _stream == null || channels == null) return;
 
-            // Channels past the array's end are sent as 0. An empty or short array therefore
-            // releases every channel it does not reach.
-            ushort C(int i) => i < channels.Length ? channels[i] : (ushort)0;
+            // Channels past the array's end, and zeros in channels 9 to 18, are sent as a release:
+            // 0 for channels 1 to 8, UINT16_MAX-1 for channels 9 to 18, where 0 means ignore.
+            // An empty or short array therefore releases every channel it does not reach.
+            ushort C(int i) => i < channels.Length && (i < 8 || channels[i] != 0)
+                ? channels[i]
+                : (i < 8 ? (ushort)0 : (ushort)(ushort.MaxValue - 1));
             var msg = new MAVLink.mavlink_rc_channels_override_t
             {
                 target_system = targetSystem,
