@@ -60,7 +60,7 @@ public class ParameterMetadataService
     public async Task SetVehicleTypeAsync(byte mavType)
     {
         MetadataVehicle? vehicle = MetadataVehicles.FromMavType(mavType);
-        if (vehicle is null || vehicle == _requestedVehicle)
+        if (vehicle is null || (vehicle == _requestedVehicle && Generation > 0))
         {
             return;
         }
