@@ -136,9 +136,9 @@ namespace GcsX.Services
                         idx++;
                     }
                 }
-                catch (OperationCanceledException)
+                catch (OperationCanceledException) when (ct.IsCancellationRequested)
                 {
-                    // Cancellation propagates, while every other failure is swallowed.
+                    // Caller cancellation propagates, while every other failure (timeouts included) is swallowed.
                     throw;
                 }
                 catch
