@@ -97,6 +97,7 @@ namespace GcsX.Utils
                 var li = Alphabet.IndexOf(clean[i]);
                 var ni = Alphabet.IndexOf(clean[i + 1]);
                 if (li < 0 || ni < 0) return null;
+                if (i == 0 && (li * area >= 180 || ni * grid >= 360)) return null;
 
                 var newLat = latLo + li * area;
                 var newLng = lngLo + ni * grid;
