@@ -321,6 +321,7 @@ public partial class AccelCalibCardViewModel : CardViewModelBase
     /// </summary>
     public void HandleAccelCalPosition(int posVal)
     {
+        if (!IsAccelCalRunning) return;
         if (posVal == (int)ACCELCAL_VEHICLE_POS.SUCCESS)
         {
             AccelCalFinish(true);
