@@ -130,7 +130,7 @@ namespace GcsX.ViewModels
             get => _sensorIndex;
             set
             {
-                if (SetProperty(ref _sensorIndex, value))
+                if (SetProperty(ref _sensorIndex, value) && !_isSyncing)
                 {
                     // Index 0 ("Other") and any index out of range leave the multiplier and amps
                     // per volt as they are. Each preset sends two parameters when connected.
@@ -606,7 +606,7 @@ namespace GcsX.ViewModels
             set
             {
                 // This mirrors SensorIndex and writes only the BATT2_* parameters.
-                if (SetProperty(ref _sensor2Index, value))
+                if (SetProperty(ref _sensor2Index, value) && !_isSyncing)
                 {
                     switch (value)
                     {
@@ -1075,9 +1075,8 @@ namespace GcsX.ViewModels
                         {
                             foreach (var r in BatteryCalibrationRows) r.Refresh();
                         }
-                        // Commit only after the index setters have run. They can rewrite the
-                        // tracked values (for example, to a preset's exact numbers), so committing
-                        // earlier would leave the card dirty right after a sync.
+                        // Commit only after the index setters have run, so the card is not
+                        // left dirty right after a sync.
                         CommitTrackables();
                     }
                     finally
