@@ -1173,6 +1173,7 @@ public partial class FirmwareViewModel : ViewModelBase
             var path = await _apFirmware.DownloadAsync(firmware, progress, _downloadCts.Token);
             FirmwareFilePath = path;
             FirmwareFileName = Path.GetFileName(path);
+            IsFlashCompleted = false;
             ClearFlashResult();
             OnlineStatusText = "다운로드 완료: " + FirmwareFileName + ". 아래 'Upload Firmware' 로 플래싱하거나, 원격 굽기의 'Send to phone' 으로 보내세요.";
             try
