@@ -78,5 +78,9 @@ public class LogAnalysisTests
         await pvm.LoadFromFileCommand.ExecuteAsync(null);
         pvm.ToggleFileFilterCommand.Execute(null);
         Assert.Equal(new[] { "BATT_LOW_VOLT" }, pvm.GridParameters.Select(p => p.FullPath).ToArray());
+
+        // A search rebuilds the tree; the comparison with the file stays.
+        pvm.SearchText = "BATT";
+        Assert.Equal(new[] { "BATT_LOW_VOLT" }, pvm.GridParameters.Select(p => p.FullPath).ToArray());
     }
 }

@@ -17,6 +17,7 @@ public partial class LogParametersViewModel : ViewModelBase, IParametersViewMode
 {
     private readonly ParameterMetadataService? _metadataService;
     private readonly Dictionary<string, float> _parameters = new();
+    private Dictionary<string, float>? _fileValues;
 
     [ObservableProperty]
     private GridLength _middleColumnWidth = new GridLength(280);
@@ -177,6 +178,7 @@ public partial class LogParametersViewModel : ViewModelBase, IParametersViewMode
             {
                 var fileService = new FileService();
                 var loaded = fileService.LoadParameters(stream, _metadataService);
+                _fileValues = loaded;
                 
                 // Update the ParameterTree by setting FileValue
                 SetFileValues(ParameterTree, loaded);
@@ -274,9 +276,11 @@ public partial class LogParametersViewModel : ViewModelBase, IParametersViewMode
             newTree.Add(ConvertToViewModel(root, expanded));
         }
 
-        // Replacing the collection drops any file values loaded earlier, because SetFileValues
-        // writes them onto the old nodes.
+        // Replacing the collection creates new nodes, so file values loaded earlier are written
+        // onto them again.
         ParameterTree = newTree;
+        if (_fileValues != null)
+            SetFileValues(ParameterTree, _fileValues);
 
         // The tree holds new node objects after each rebuild, so the old selection is looked up
         // again by full path, ignoring case. If the search has hidden it, SelectedNode keeps
