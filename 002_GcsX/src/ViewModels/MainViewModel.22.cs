@@ -46,7 +46,7 @@ public partial class YawStatusItemViewModel : StatusItemViewModel
 /// <summary>
 /// Main ViewModel for the aerial telemetry display.
 /// </summary>
-public partial class MainViewModel : ObservableObject
+public partial class MainViewModel
 {
     // ─────────────────────────────────────────────────────────────────────
     // Commands
