@@ -182,8 +182,11 @@ public partial class MainViewModel : ViewModelBase, IParametersViewModel, IDispo
         }
     }
 
+    private ushort _paramLoadIdleCount;
+
     private void ArmParamLoadIdleTimer(ushort count)
     {
+        _paramLoadIdleCount = count;
         if (_paramLoadIdleTimer == null)
         {
             // The timer is created once, disarmed, and only armed through Change; its callback
@@ -192,7 +195,7 @@ public partial class MainViewModel : ViewModelBase, IParametersViewModel, IDispo
             {
                 Dispatcher.UIThread.Post(() =>
                 {
-                    OnParamLoadIdle(count);
+                    OnParamLoadIdle(_paramLoadIdleCount);
                 });
             }, null, System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
         }
