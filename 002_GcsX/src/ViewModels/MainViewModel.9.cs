@@ -494,7 +494,7 @@ namespace GcsX.ViewModels
         {
             // The reported count is capped before indexing. The loop also stops at the shorter of
             // the two arrays, so a short or null array never causes an out-of-range read.
-            int visible = Math.Min((int)satellitesVisible, MaxParamGapRounds);
+            int visible = Math.Min((int)satellitesVisible, prns?.Length ?? 0);
 
             list.Clear();
             if (visible > 0 && prns != null && snrs != null)
@@ -547,7 +547,7 @@ namespace GcsX.ViewModels
                         // For a byte, GetHashCode is the value itself, so the offset is prn % 5 −
                         // 2, in the range −2..2. Example: PRN 7 gives 0 and PRN 9 gives +2.
                         double offset = (prn.GetHashCode() % 5) - 2;
-                        snr = Math.Clamp(snr + offset, CurrentEmaTauSeconds, 50);
+                        snr = Math.Clamp(snr + offset, 0, 50);
                     }
 
                     var (id, _, c) = GetSatelliteInfo(prn);
