@@ -72,4 +72,30 @@ public class SetupCardTests
             return 0;
         }, CancellationToken.None);
     }
+
+    [Fact]
+    public async Task MotorTest_StopDuringTestAll_SendsNoFurtherStart()
+    {
+        using var vehicle = StandInVehicle.Start(out int port);
+        await HeadlessApp.Session.Dispatch<int>(async () =>
+        {
+            using var vm = new MainViewModel(new NullSpeechService());
+            await Connect(vm, port);
+            Assert.True(await Until(() => vm.IsConnected && vm.FlightMode != "—"), vm.StatusText);
+
+            // Stop is pressed while Test All still has motors to start, 100 ms apart.
+            vm.SelectSetupViewCommand.Execute("MotorTest");
+            var card = vm.Setup.MotorTestCard;
+            Assert.True(await Until(() => card.Motors.Count > 0));
+            var testAll = card.TestAllMotorsCommand.ExecuteAsync(null);
+            await Task.Delay(50);
+            card.StopAllMotorsCommand.Execute(null);
+            await testAll;
+
+            // A start sent after the stop would run its motor, armed, for the test's 2 s.
+            await Task.Delay(1500);
+            Assert.False(vm.IsArmed, card.TestStatusText);
+            return 0;
+        }, CancellationToken.None);
+    }
 }

@@ -40,6 +40,7 @@ public partial class MotorTestCardViewModel : CardViewModelBase, IDisposable
     public const float StopMotorCount = 1f;
 
     private CancellationTokenSource? _sequenceCts;
+    private int _stopGeneration;
 
     [ObservableProperty] private string _motorPreviewTitle = "";
     public bool HasMotorPreview => MotorMarkers.Count > 0;
@@ -209,9 +210,10 @@ public partial class MotorTestCardViewModel : CardViewModelBase, IDisposable
     private async Task TestAllMotors()
     {
         if (RefuseStart()) return;
+        int generation = _stopGeneration;
         foreach (var motor in Motors.ToList())
         {
-            if (!IsConnected) break;
+            if (!IsConnected || generation != _stopGeneration) break;
             SendStart("전체 모터 테스트",
                 motorSeq: motor.TestOrder,
                 throttle: ThrottlePercent,
@@ -220,7 +222,7 @@ public partial class MotorTestCardViewModel : CardViewModelBase, IDisposable
                 order: 0,
                 runSeconds: DurationSeconds);
             // Starts are spaced 100 ms apart, so the vehicle receives them one after another
-            // rather than in a single burst. The loop stops sending once the link drops.
+            // rather than in a single burst. The loop stops sending once the link drops or a stop is pressed.
             await Task.Delay(100);
         }
     }
@@ -228,6 +230,7 @@ public partial class MotorTestCardViewModel : CardViewModelBase, IDisposable
     [RelayCommand(CanExecute = nameof(CanStopAllMotors))]
     private void StopAllMotors()
     {
+        _stopGeneration++;
         _sequenceCts?.Cancel();
         IsSequenceRunning = false;
         _ = SendStopAsync("모터 정지");
@@ -466,6 +469,7 @@ public partial class MotorTestCardViewModel : CardViewModelBase, IDisposable
         // Nothing is sent unless a test may be running. The 2 s cap keeps an unanswered stop from
         // holding up the disconnect.
         if (!TestMayBeRunning || !IsConnected) return;
+        _stopGeneration++;
         _sequenceCts?.Cancel();
         // Whichever finishes first ends the wait. A stop that is still pending keeps running in
         // the background.
