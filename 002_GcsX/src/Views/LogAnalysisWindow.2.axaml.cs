@@ -74,29 +74,6 @@ public partial class LogAnalysisWindow : Window
             }
         }
 
-        var p = StorageProvider.SaveFilePickerAsync(new ()
-        {
-            Title = "Analysis file name",
-        });
-
-        p.Wait();
-
-        // A cancelled picker, or a file with no local path, leaves the window without groups.
-        if (p.Result is null) return;
-
-        if (p.Result.TryGetLocalPath() is null) return;
-
-        filePath = p.Result.TryGetLocalPath()!;
-        // The title shows only the text after the last backslash.
-        Title = filePath.Split('\\')[^1];
-
-        Items.Add(("View All", gr));
-        foreach (var g in Groups)
-        {
-            Items.Add((g.Name, g));
-            g.UpdateHeader();
-        }
-
         Closing += (s, e) =>
         {
             if (DataContext == null) return;
@@ -106,6 +83,30 @@ public partial class LogAnalysisWindow : Window
             foreach (var g in Groups)
             {
                 (DataContext as MainDockViewModel)!.IoStore.Settings.Groups.RemoveFirstItem(gg => g.ID == gg.ID);
+            }
+        };
+
+        Opened += async (s, e) =>
+        {
+            var p = await StorageProvider.SaveFilePickerAsync(new ()
+            {
+                Title = "Analysis file name",
+            });
+
+            // A cancelled picker, or a file with no local path, leaves the window without groups.
+            if (p is null) return;
+
+            if (p.TryGetLocalPath() is null) return;
+
+            filePath = p.TryGetLocalPath()!;
+            // The title shows only the text after the last backslash.
+            Title = filePath.Split('\\')[^1];
+
+            Items.Add(("View All", gr));
+            foreach (var g in Groups)
+            {
+                Items.Add((g.Name, g));
+                g.UpdateHeader();
             }
         };
     }
