@@ -87,13 +87,13 @@ public partial class LogAnalysisWindow : Window
     }
 
     /// <summary>
-    /// Rows added here are laid out side by side with 15 units between them.
+    /// Rows added here are stacked top to bottom with 15 units between them.
     /// </summary>
     private static Panel CreateEventRowsPanel()
     {
         return new StackPanel
         {
-            Orientation = Orientation.Horizontal,
+            Orientation = Orientation.Vertical,
             Spacing = 15
         };
     }
