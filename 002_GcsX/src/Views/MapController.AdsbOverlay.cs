@@ -48,7 +48,7 @@ internal sealed partial class MapController
             Maximum = max,
             Increment = 1,
             FormatString = "0",
-            Height = AdsbMaxQuerySpanDeg,
+            Height = 30,
             FontSize = 12,
             Margin = new Thickness(10, 3, 0, 3),
         };
