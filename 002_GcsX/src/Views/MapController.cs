@@ -543,6 +543,7 @@ internal sealed partial class MapController
         if (AirspaceLayer != null)
         {
             AirspaceLayer.Enabled = isVisible;
+            UpdateAirspaceLayer();
             AirspaceLayer.DataHasChanged();
             _getMap()?.RefreshGraphics();
         }
