@@ -150,4 +150,22 @@ public sealed class MapControllerTests
         Assert.Equal(2, path.NumPoints);
         return Task.CompletedTask;
     });
+
+    [Fact]
+    public void A_tile_past_the_provider_zoom_is_cut_from_its_parents_matching_quarter()
+    {
+        // Parent tile: red top half, blue bottom half. Rows count from the top, so one level
+        // deeper row 0 lies in the top half and row 1 in the bottom half.
+        using var parent = new SkiaSharp.SKBitmap(256, 256);
+        using (var canvas = new SkiaSharp.SKCanvas(parent))
+        {
+            canvas.Clear(SkiaSharp.SKColors.Blue);
+            canvas.DrawRect(0, 0, 256, 128, new SkiaSharp.SKPaint { Color = SkiaSharp.SKColors.Red });
+        }
+        var bytes = parent.Encode(SkiaSharp.SKEncodedImageFormat.Png, 100).ToArray();
+
+        using var top = SkiaSharp.SKBitmap.Decode(MapTileSource.CropAndScaleTile(bytes, 1, 0, 0));
+        using var bottom = SkiaSharp.SKBitmap.Decode(MapTileSource.CropAndScaleTile(bytes, 1, 0, 1));
+        Assert.Equal((SkiaSharp.SKColors.Red, SkiaSharp.SKColors.Blue), (top.GetPixel(128, 128), bottom.GetPixel(128, 128)));
+    }
 }

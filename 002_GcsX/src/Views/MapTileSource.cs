@@ -563,8 +563,8 @@ public static class MapTileSource
             byte[] combined;
             if (labelBytes == null || labelBytes.Length == 0 || labelBytes == MapTileSource.TransparentTileBytes)
             {
-                // When the label layer is missing, the combined tile and its cache entry hold
-                // plain satellite imagery for that tile.
+                // When the label layer is missing, the combined tile holds plain satellite
+                // imagery for that tile and is not stored in the cache.
                 combined = satelliteBytes;
             }
             else
@@ -572,12 +572,12 @@ public static class MapTileSource
                 combined = BlendVWorldTiles(satelliteBytes, labelBytes);
             }
 
-            if (_persistentCache != null && combined.Length > 0)
+            if (_persistentCache != null && combined.Length > 0 && combined != satelliteBytes)
             {
                 try
                 {
-                    // Results are stored on disk whether or not they were blended, and a later
-                    // request returns them from the cache check above.
+                    // Only blended results are stored on disk, and a later request returns them
+                    // from the cache check above.
                     _persistentCache.Add(tileInfo.Index, combined);
                 }
                 catch { }
@@ -819,10 +819,10 @@ public static class MapTileSource
             // The low diff bits of the column choose the horizontal slot inside the parent.
             // Example with diff 2: col 6 gives 6 & 3 = 2, so srcX = 2 * 64 = 128.
             int srcX = (col & mask) * cropSize;
-            // Rows are flipped within the parent: the parent's top pixel row holds the sub-tile
-            // with the highest row index under this scheme. Example with diff 2: row 5 gives row &
-            // 3 = 1, so srcY = (3 - 1) * 64 = 128.
-            int srcY = (mask - (row & mask)) * cropSize;
+            // Rows count from the top within the parent: the parent's top pixel row holds the
+            // sub-tile with the lowest row index under this scheme. Example with diff 2: row 5
+            // gives row & 3 = 1, so srcY = 1 * 64 = 64.
+            int srcY = (row & mask) * cropSize;
 
             using var bitmap = new SKBitmap(tileSize, tileSize);
             using var canvas = new SKCanvas(bitmap);
