@@ -312,6 +312,7 @@ namespace GcsX.Views
         {
             // Redraw at once with the new route and no terrain, so stale samples never show
             // against a changed path. The terrain fetch follows after the debounce.
+            _computeCts?.Cancel();
             BuildNodesAndDrawImmediately();
 
             _debounce ??= CreateDebounce();
