@@ -116,7 +116,7 @@ public partial class MainViewModel : ViewModelBase, IParametersViewModel, IDispo
                 File.WriteAllBytes(path, png);
                 foreach (var old in new DirectoryInfo(dir).GetFiles("shot-*.png")
                              .OrderByDescending(f => f.CreationTimeUtc)
-                             .Skip(RadioTxBufWarnPct))
+                             .Skip(20))
                 {
                     try
                     {

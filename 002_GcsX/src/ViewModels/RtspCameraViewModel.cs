@@ -37,10 +37,10 @@ namespace GcsX.ViewModels
             double totalSpacing = spacing * (count - 1);
             // Spacing is taken out before the split. Example: a 1000 wide band with 4 feeds leaves
             // (1000 - 3*8)/4 = 244 per feed.
-            double sessionYaw = (islandWidth - totalSpacing) / count;
+            double sessionWidth = (islandWidth - totalSpacing) / count;
             // With the 100 floor, many feeds in a narrow band can together overflow the band
             // width.
-            if (sessionYaw < 100) sessionYaw = 100;
+            if (sessionWidth < 100) sessionWidth = 100;
 
             for (int i = 0; i < count; i++)
             {
@@ -53,7 +53,7 @@ namespace GcsX.ViewModels
                 double ar = s.AspectRatio;
 
                 // Max height limited by slider or available width-driven height
-                double maxHeightPossible = sessionYaw / ar + controlsOverhead;
+                double maxHeightPossible = sessionWidth / ar + controlsOverhead;
                 double actualSessionHeight = Math.Min(islandHeight, maxHeightPossible);
                 // The 100 floor can exceed the band height on a very short band.
                 if (actualSessionHeight < 100) actualSessionHeight = 100;

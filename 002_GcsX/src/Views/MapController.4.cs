@@ -590,7 +590,7 @@ internal sealed partial class MapController
                         pt.Styles.Add(new SymbolStyle { SymbolScale = 1.25, SymbolType = SymbolType.Ellipse, Fill = null, Outline = new Mapsui.Styles.Pen(MapColor.Parse("#FFFFFF"), 3) });
                     }
                     pt.Styles.Add(new ImageStyle { Image = FavoriteStarSvg, SymbolScale = 1.8 });
-                    pt.Styles.Add(new LabelStyle { Text = fav.Name, ForeColor = MapsuiColor.White, BackColor = new MapsuiBrush(MapsuiColor.FromArgb(TrailBaseAlpha, 20, 20, 24)), Font = new Mapsui.Styles.Font { Size = 9 }, HorizontalAlignment = LabelStyle.HorizontalAlignmentEnum.Center, VerticalAlignment = LabelStyle.VerticalAlignmentEnum.Top, Offset = new Offset(0, -16) });
+                    pt.Styles.Add(new LabelStyle { Text = fav.Name, ForeColor = MapsuiColor.White, BackColor = new MapsuiBrush(MapsuiColor.FromArgb(150, 20, 20, 24)), Font = new Mapsui.Styles.Font { Size = 9 }, HorizontalAlignment = LabelStyle.HorizontalAlignmentEnum.Center, VerticalAlignment = LabelStyle.VerticalAlignmentEnum.Top, Offset = new Offset(0, -16) });
                     FavoritesLayer.Add(pt);
                 }
             }
@@ -648,7 +648,7 @@ internal sealed partial class MapController
                 // the location.
                 pin.Styles.Add(new ImageStyle { Image = LocationPinSvg, SymbolScale = 1.2, RelativeOffset = new RelativeOffset(0, 0.5) });
                 if (!string.IsNullOrWhiteSpace(label))
-                    pin.Styles.Add(new LabelStyle { Text = label, ForeColor = MapsuiColor.White, BackColor = new MapsuiBrush(MapsuiColor.FromArgb(TrailBaseAlpha, 20, 20, 24)), Font = new Mapsui.Styles.Font { Size = 9 }, HorizontalAlignment = LabelStyle.HorizontalAlignmentEnum.Center, VerticalAlignment = LabelStyle.VerticalAlignmentEnum.Top, Offset = new Offset(0, -42) });
+                    pin.Styles.Add(new LabelStyle { Text = label, ForeColor = MapsuiColor.White, BackColor = new MapsuiBrush(MapsuiColor.FromArgb(150, 20, 20, 24)), Font = new Mapsui.Styles.Font { Size = 9 }, HorizontalAlignment = LabelStyle.HorizontalAlignmentEnum.Center, VerticalAlignment = LabelStyle.VerticalAlignmentEnum.Top, Offset = new Offset(0, -42) });
                 LocationPinLayer.Add(pin);
             }
             LocationPinLayer.DataHasChanged(); _getMap()?.RefreshGraphics();

@@ -181,7 +181,7 @@ internal sealed partial class MapController
     private static readonly TimeSpan AdsbStaleAfter = TimeSpan.FromSeconds(60);
     // 트레일 실선(항공기 SVG와 같은 호박색, 반투명) / 라벨 배경 — 모든 항공기가 같은 스타일 객체를 공유
     private static readonly VectorStyle AdsbTrailStyle = new() { Line = new Mapsui.Styles.Pen(new ProjectionColor(255, 179, 0, 140), 2) };
-    private static readonly Mapsui.Styles.Brush AdsbLabelBack = new(ProjectionColor.FromArgb(TrailBaseAlpha, 20, 20, 24));
+    private static readonly Mapsui.Styles.Brush AdsbLabelBack = new(ProjectionColor.FromArgb(150, 20, 20, 24));
 
     public void SetAdsbEnabled(bool enabled)
     {

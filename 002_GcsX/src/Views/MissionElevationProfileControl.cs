@@ -595,14 +595,14 @@ namespace GcsX.Views
             // Y축 라벨
             if (h >= 110)
             {
-                DrawRotatedLabel(context, "AMSL 고도(m)", textBrush, PaddingTop, pTop + chartH / 2);
+                DrawRotatedLabel(context, "AMSL 고도(m)", textBrush, 12, pTop + chartH / 2);
             }
 
             var nodes = _nodes;
             if (nodes.Count < 2)
             {
                 var ph = new FormattedText("경로 없음 (Waypoint를 추가하세요)", CultureInfo.CurrentCulture,
-                    FlowDirection.LeftToRight, LabelTypeface, PaddingTop, textBrush);
+                    FlowDirection.LeftToRight, LabelTypeface, 12, textBrush);
                 context.DrawText(ph, new Point(pLeft + chartW / 2 - ph.Width / 2, pTop + chartH / 2 - 8));
                 return;
             }
@@ -787,7 +787,7 @@ namespace GcsX.Views
                 var statusBrush = _hasCollision ? (IBrush)WarnTextBrush : textBrush;
                 var statusText = new FormattedText(_statusMessage, CultureInfo.CurrentCulture,
                     FlowDirection.LeftToRight, BoldTypeface, 11, statusBrush);
-                context.DrawText(statusText, new Point(pLeft + 6, PaddingRight));
+                context.DrawText(statusText, new Point(pLeft + 6, 14));
             }
 
             // ── 툴팁 ──
