@@ -15,10 +15,10 @@ public partial class AiAssistantView : UserControl
 
         this.FindControl<ItemsControl>("ChatMessagesList")!.ItemTemplate = CreateChatMessageTemplate();
         this.FindControl<ItemsControl>("PastedImagesList")!.ItemTemplate = new FuncDataTemplate<PastedImageItem>((_, _) => BuildPastedImageItem());
-        this.FindControl<ItemsControl>("PastedImagesList")!.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)XamlClosure_7.Build_12(null!));
-        this.FindControl<ItemsControl>("ScriptRowsList")!.ItemTemplate = new FuncDataTemplate<ParameterScriptRow>((_, _) => (Control)XamlClosure_7.Build_10(null!));
-        this.FindControl<ItemsControl>("ScriptProblemsList")!.ItemTemplate = new FuncDataTemplate<string>((_, _) => (Control)XamlClosure_7.Build_11(null!));
-        var modelTemplate = new FuncDataTemplate<ModelItem>((_, _) => (Control)XamlClosure_7.Build_9(null!));
+        this.FindControl<ItemsControl>("PastedImagesList")!.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)ListTemplates.BuildPastedImagesPanel(null!));
+        this.FindControl<ItemsControl>("ScriptRowsList")!.ItemTemplate = new FuncDataTemplate<ParameterScriptRow>((_, _) => (Control)ListTemplates.BuildScriptRow(null!));
+        this.FindControl<ItemsControl>("ScriptProblemsList")!.ItemTemplate = new FuncDataTemplate<string>((_, _) => (Control)ListTemplates.BuildScriptProblem(null!));
+        var modelTemplate = new FuncDataTemplate<ModelItem>((_, _) => (Control)ListTemplates.BuildModelItem(null!));
         this.FindControl<ComboBox>("ModelComboBox")!.ItemTemplate = modelTemplate;
         this.FindControl<ComboBox>("OpenRouterModelComboBox")!.ItemTemplate = modelTemplate;
         this.FindControl<ComboBox>("ThinkingComboBox")!.ItemTemplate = CreateDisplayNameTemplate();

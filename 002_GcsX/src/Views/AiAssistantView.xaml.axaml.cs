@@ -10,13 +10,13 @@ namespace GcsX.Views;
 
 public partial class AiAssistantView : UserControl
 {
-    private partial class XamlClosure_7
+    private partial class ListTemplates
     {
         /// <summary>
         /// Item template for one suggestion: its name in semibold with the description wrapped
         /// beneath.
         /// </summary>
-        public static object Build_9(System.IServiceProvider provider)
+        public static object BuildModelItem(System.IServiceProvider provider)
         {
             var panel = new StackPanel();
             panel.Spacing = 2.0;
@@ -46,7 +46,7 @@ public partial class AiAssistantView : UserControl
         /// One row per proposed setting change. Each row is its own Grid, so the Auto columns are
         /// sized per row, and the MinWidth values below keep short values lined up across rows.
         /// </summary>
-        public static object Build_10(System.IServiceProvider provider)
+        public static object BuildScriptRow(System.IServiceProvider provider)
         {
             var grid = new Grid();
             grid.ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto,Auto,Auto");
@@ -113,7 +113,7 @@ public partial class AiAssistantView : UserControl
             return grid;
         }
 
-        public static object Build_11(System.IServiceProvider provider)
+        public static object BuildScriptProblem(System.IServiceProvider provider)
         {
             var text = new TextBlock();
             // With no path, the binding shows the item itself as the warning text.
@@ -124,7 +124,7 @@ public partial class AiAssistantView : UserControl
             return text;
         }
 
-        public static object Build_12(System.IServiceProvider provider)
+        public static object BuildPastedImagesPanel(System.IServiceProvider provider)
         {
             var panel = new StackPanel();
             // Template priority ranks below a local value, so setting these directly on the panel

@@ -10,13 +10,13 @@ namespace GcsX.Views;
 
 public partial class LogAnalysisWindow : Window
 {
-    private partial class XamlClosure_12
+    private partial class DiagnosticCardTemplate
     {
         /// <summary>
         /// Builds a single list card. It returns the root Border after every element has had
         /// EndInit.
         /// </summary>
-        public static object Build_7(IServiceProvider serviceProvider)
+        public static object BuildDiagnosticCard(IServiceProvider serviceProvider)
         {
             // Dynamic resources follow theme changes at runtime, unlike values set once.
             void BindResource(StyledElement target, AvaloniaProperty property, string resourceKey)

@@ -10,9 +10,9 @@ namespace GcsX.Views;
 
 public partial class MapStatusView : UserControl
 {
-    private partial class XamlClosure_17
+    private partial class ChannelBarTemplates
     {
-        public static object Build_4(IServiceProvider serviceProvider)
+        public static object BuildChannelCell(IServiceProvider serviceProvider)
         {
             // The 78-pixel height is the 64-pixel bar area plus the 12-pixel satellite row and its
             // 1-pixel top margin. Changing one of these means changing the others, or the bar area
@@ -84,7 +84,7 @@ public partial class MapStatusView : UserControl
             return root;
         }
 
-        public static object Build_5(IServiceProvider serviceProvider)
+        public static object BuildChannelBarsPanel(IServiceProvider serviceProvider)
         {
             var panel = new StackPanel();
             // Template priority lets styles or local values set on the panel override this
@@ -97,10 +97,10 @@ public partial class MapStatusView : UserControl
         }
 
         /// <summary>
-        /// This builds the same channel cell as Build_4. Any change to one should be made in both
+        /// This builds the same channel cell as BuildChannelCell. Any change to one should be made in both
         /// so that the bars look the same.
         /// </summary>
-        public static object Build_6(IServiceProvider serviceProvider)
+        public static object BuildSecondChannelCell(IServiceProvider serviceProvider)
         {
             var root = new Grid
             {

@@ -129,14 +129,14 @@ public partial class TelemetryBarView : UserControl
         // type.
         content.Bind(ContentControl.ContentProperty, new ReflectionBinding());
         // Templates are matched in order, so an item type not listed here gets no specific view.
-        // The XamlClosure_27 builders do not use their service provider.
+        // The ReadoutTemplates builders do not use their service provider.
         content.DataTemplates.Add(new FuncDataTemplate<ModeStatusItemViewModel>((_, _) => BuildFlightModePanel()));
         content.DataTemplates.Add(new FuncDataTemplate<RollStatusItemViewModel>((_, _) => BuildRollPanel()));
         content.DataTemplates.Add(new FuncDataTemplate<PitchStatusItemViewModel>((_, _) => BuildPitchPanel()));
-        content.DataTemplates.Add(new FuncDataTemplate<YawStatusItemViewModel>((_, _) => (Control)XamlClosure_27.Build_6(null!)));
-        content.DataTemplates.Add(new FuncDataTemplate<Volt1StatusItemViewModel>((_, _) => (Control)XamlClosure_27.Build_7(null!)));
-        content.DataTemplates.Add(new FuncDataTemplate<Volt2StatusItemViewModel>((_, _) => (Control)XamlClosure_27.Build_8(null!)));
-        content.DataTemplates.Add(new FuncDataTemplate<AltitudeStatusItemViewModel>((_, _) => (Control)XamlClosure_27.Build_9(null!)));
+        content.DataTemplates.Add(new FuncDataTemplate<YawStatusItemViewModel>((_, _) => (Control)ReadoutTemplates.BuildYawPanel(null!)));
+        content.DataTemplates.Add(new FuncDataTemplate<Volt1StatusItemViewModel>((_, _) => (Control)ReadoutTemplates.BuildVolt1Panel(null!)));
+        content.DataTemplates.Add(new FuncDataTemplate<Volt2StatusItemViewModel>((_, _) => (Control)ReadoutTemplates.BuildVolt2Panel(null!)));
+        content.DataTemplates.Add(new FuncDataTemplate<AltitudeStatusItemViewModel>((_, _) => (Control)ReadoutTemplates.BuildAltitudePanel(null!)));
         content.DataTemplates.Add(new FuncDataTemplate<Gps1StatusItemViewModel>((_, _) => (Control)BuildGps1Panel()));
         content.DataTemplates.Add(new FuncDataTemplate<Gps2StatusItemViewModel>((_, _) => (Control)BuildGps2Panel()));
         content.DataTemplates.Add(new FuncDataTemplate<SeparatorStatusItemViewModel>((_, _) => (Control)BuildSpacerLine()));

@@ -8,27 +8,27 @@ namespace GcsX.Views
 {
     public partial class TelemetryBarView : UserControl
     {
-        private partial class XamlClosure_27
+        private partial class ReadoutTemplates
         {
             /// <summary>
             /// Each call builds a new panel, so no control is shared between instances.
             /// </summary>
-            public static object Build_6(IServiceProvider serviceProvider)
+            public static object BuildYawPanel(IServiceProvider serviceProvider)
             {
                 return CreateReadout("Yaw", "AttitudeYaw", "{0:0.0}°", "AccentCyanFg", 45);
             }
 
-            public static object Build_7(IServiceProvider serviceProvider)
+            public static object BuildVolt1Panel(IServiceProvider serviceProvider)
             {
                 return CreateReadout("Volt 1", "BatteryVoltage", "{0:0.00} V", "ValueYellowFg", 48);
             }
 
-            public static object Build_8(IServiceProvider serviceProvider)
+            public static object BuildVolt2Panel(IServiceProvider serviceProvider)
             {
                 return CreateReadout("Volt 2", "BatteryVoltage2", "{0:0.00} V", "ValueYellowFg", 48);
             }
 
-            public static object Build_9(IServiceProvider serviceProvider)
+            public static object BuildAltitudePanel(IServiceProvider serviceProvider)
             {
                 return CreateReadout("Altitude", "Altitude", "{0:0.0} m", "AccentBrush", 50);
             }
