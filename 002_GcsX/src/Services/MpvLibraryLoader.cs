@@ -9,24 +9,6 @@ using GcsX.Models;
 
 namespace GcsX.Services;
 
-public partial class MavLinkService
-{
-    private enum FtpSendOutcome
-    {
-        Answered,
-        TimedOut,
-        InitFailed,
-        NotSent,
-    }
-
-    public enum TargetLatchDecision
-    {
-        Keep,
-        Latch,
-        CorrectComponent,
-    }
-}
-
 public static class MpvLibraryLoader
 {
     private static readonly object _gate = new();

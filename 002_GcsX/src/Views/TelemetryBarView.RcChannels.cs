@@ -72,8 +72,9 @@ public partial class TelemetryBarView : UserControl
     {
         // The path is resolved against the nearest ancestor UserControl, not the bar's own
         // DataContext, so the bars show the host view's values even inside a panel with another
-        // data context. The logical tree is climbed, as in TelemetryBarView.4's overload, so the
-        // Mode item's menu (in a popup, without visual ancestors) also finds it.
+        // data context. The logical tree is climbed, as in the overload in
+        // TelemetryBarView.ModeAndAttitude.cs, so the Mode item's menu (in a popup, without visual
+        // ancestors) also finds it.
         return new ReflectionBinding("DataContext." + property)
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
