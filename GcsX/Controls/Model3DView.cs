@@ -388,7 +388,7 @@ namespace GcsX.Controls
                 unsafe
                 {
                     fixed (float* pp = pr.Positions)
-                        gl.BufferData(GlConsts.GL_ARRAY_BUFFER, (IntPtr)(pr.Positions.Length * sizeof(float)), (IntPtr)pp, GlConsts.GL_STATIC_DRAW);
+                        gl.BufferData(GlConsts.GL_ARRAY_BUFFER, pr.Positions.Length * sizeof(float), (IntPtr)pp, GlConsts.GL_STATIC_DRAW);
                 }
                 gl.VertexAttribPointer(0, 3, GlConsts.GL_FLOAT, 0, 12, IntPtr.Zero);
                 gl.EnableVertexAttribArray(0);
@@ -399,7 +399,7 @@ namespace GcsX.Controls
                 unsafe
                 {
                     fixed (float* pn = normals)
-                        gl.BufferData(GlConsts.GL_ARRAY_BUFFER, (IntPtr)(normals.Length * sizeof(float)), (IntPtr)pn, GlConsts.GL_STATIC_DRAW);
+                        gl.BufferData(GlConsts.GL_ARRAY_BUFFER, normals.Length * sizeof(float), (IntPtr)pn, GlConsts.GL_STATIC_DRAW);
                 }
                 gl.VertexAttribPointer(1, 3, GlConsts.GL_FLOAT, 0, 12, IntPtr.Zero);
                 gl.EnableVertexAttribArray(1);
@@ -412,7 +412,7 @@ namespace GcsX.Controls
                     unsafe
                     {
                         fixed (float* pu = pr.UVs)
-                            gl.BufferData(GlConsts.GL_ARRAY_BUFFER, (IntPtr)(pr.UVs.Length * sizeof(float)), (IntPtr)pu, GlConsts.GL_STATIC_DRAW);
+                            gl.BufferData(GlConsts.GL_ARRAY_BUFFER, pr.UVs.Length * sizeof(float), (IntPtr)pu, GlConsts.GL_STATIC_DRAW);
                     }
                     gl.VertexAttribPointer(4, 2, GlConsts.GL_FLOAT, 0, 8, IntPtr.Zero);
                     gl.EnableVertexAttribArray(4);
@@ -431,7 +431,7 @@ namespace GcsX.Controls
                     unsafe
                     {
                         fixed (float* pj = jf)
-                            gl.BufferData(GlConsts.GL_ARRAY_BUFFER, (IntPtr)(jf.Length * sizeof(float)), (IntPtr)pj, GlConsts.GL_STATIC_DRAW);
+                            gl.BufferData(GlConsts.GL_ARRAY_BUFFER, jf.Length * sizeof(float), (IntPtr)pj, GlConsts.GL_STATIC_DRAW);
                     }
                     gl.VertexAttribPointer(2, 4, GlConsts.GL_FLOAT, 0, 16, IntPtr.Zero);
                     gl.EnableVertexAttribArray(2);
@@ -440,7 +440,7 @@ namespace GcsX.Controls
                     unsafe
                     {
                         fixed (float* pw = pr.Weights)
-                            gl.BufferData(GlConsts.GL_ARRAY_BUFFER, (IntPtr)(pr.Weights.Length * sizeof(float)), (IntPtr)pw, GlConsts.GL_STATIC_DRAW);
+                            gl.BufferData(GlConsts.GL_ARRAY_BUFFER, pr.Weights.Length * sizeof(float), (IntPtr)pw, GlConsts.GL_STATIC_DRAW);
                     }
                     gl.VertexAttribPointer(3, 4, GlConsts.GL_FLOAT, 0, 16, IntPtr.Zero);
                     gl.EnableVertexAttribArray(3);
@@ -451,7 +451,7 @@ namespace GcsX.Controls
                 unsafe
                 {
                     fixed (uint* pi = pr.Indices)
-                        gl.BufferData(GlConsts.GL_ELEMENT_ARRAY_BUFFER, (IntPtr)(pr.Indices.Length * sizeof(uint)), (IntPtr)pi, GlConsts.GL_STATIC_DRAW);
+                        gl.BufferData(GlConsts.GL_ELEMENT_ARRAY_BUFFER, pr.Indices.Length * sizeof(uint), (IntPtr)pi, GlConsts.GL_STATIC_DRAW);
                 }
 
                 gl.BindVertexArray(0);

@@ -88,7 +88,7 @@ public partial class MavLinkService
             // Reject implausibly large reported sizes to avoid OOM
             if (fileSize > MaxFtpDownloadFileSize)
             {
-                LogFtpDebug($"[DownloadFileViaFtpAsync] Autopilot reported an implausible file size for '{remotePath}' ({fileSize} bytes, max {(uint)MaxFtpDownloadFileSize}). Aborting download.");
+                LogFtpDebug($"[DownloadFileViaFtpAsync] Autopilot reported an implausible file size for '{remotePath}' ({fileSize} bytes, max {MaxFtpDownloadFileSize}). Aborting download.");
                 return false;
             }
 
@@ -168,7 +168,7 @@ public partial class MavLinkService
                         // Progress counts only the unbroken prefix from offset 0, so out-of-order
                         // bytes beyond a gap don't count. For example, 4780 contiguous of 9560
                         // bytes gives 0.5.
-                        progress = fileSize == 0 ? 0 : (float)_ftpBurstRanges.ContiguousLength / (float)fileSize;
+                        progress = fileSize == 0 ? 0 : _ftpBurstRanges.ContiguousLength / (float)fileSize;
                         // Recovery: data arrived (so the transfer is alive and this is not
                         // just a host that ignores burst requests) but enough packets were
                         // lost that the burst has stalled — request the first gap.
@@ -345,7 +345,7 @@ public partial class MavLinkService
 
                         if (progressCallback != null)
                         {
-                            progressCallback(fileSize == 0 ? 0 : (float)localRanges.ContiguousLength / (float)fileSize);
+                            progressCallback(fileSize == 0 ? 0 : localRanges.ContiguousLength / (float)fileSize);
                         }
                     }
 

@@ -220,7 +220,7 @@ public partial class MavLinkService
                     // OpenFile's size can be an estimate and bursts may run past it. Example: a
                     // reported 20000 gives 24096 bytes. The size was capped above, so the addition
                     // cannot overflow.
-                    _ftpBurstBuffer = new byte[Math.Max((uint)fileSize + 4096, 4096)];
+                    _ftpBurstBuffer = new byte[Math.Max(fileSize + 4096, 4096)];
                     _ftpBurstMaxSize = MaxFtpParamFileSize;
                     _ftpBurstReportedEnd = fileSize;
                     _ftpBurstBytesReceived = 0;
@@ -300,7 +300,7 @@ public partial class MavLinkService
                         // Progress counts only the contiguous prefix. Example: 12000 contiguous
                         // bytes of a 24000-byte target gives 0.5. A zero target gives 0, not a
                         // division by zero.
-                        progress = (endTarget == 0) ? 0 : (float)_ftpBurstRanges.ContiguousLength / (float)endTarget;
+                        progress = (endTarget == 0) ? 0 : _ftpBurstRanges.ContiguousLength / (float)endTarget;
                         // 1초 이상 유휴일 때만 다음 누락 오프셋을 찾는다.
                         if (hasData && idleElapsedMs > 1000.0)
                         {
@@ -473,7 +473,7 @@ public partial class MavLinkService
                                 // Each read is capped at the block size and at what remains of the
                                 // gap. Example: 100 bytes left in a gap gives want = 100;
                                 // otherwise 239.
-                                byte want = (byte)Math.Min((uint)readSize, gapEnd - off);
+                                byte want = (byte)Math.Min(readSize, gapEnd - off);
 
                                 var readResp = await SendFtpRequestAsync(5, session, off, want, null, cancellationToken, 3);
                                 if (!readResp.HasValue)
@@ -528,9 +528,9 @@ public partial class MavLinkService
                                 // Read replies carry their offset at payload byte 8 and their data
                                 // from byte 12. The chunk is placed by its own offset, not the
                                 // requested one.
-                                Array.Copy(readResp.Value.payload, 12, burstBuffer, (int)chunkOff, (int)chunk);
+                                Array.Copy(readResp.Value.payload, 12, burstBuffer, (int)chunkOff, chunk);
                                 receivedRanges.Add(chunkOff, chunk);
-                                FtpDownloadProgressChanged?.Invoke(ftpEffectiveFileSize == 0 ? 0 : (float)((float)receivedRanges.ContiguousLength / (float)ftpEffectiveFileSize));
+                                FtpDownloadProgressChanged?.Invoke(ftpEffectiveFileSize == 0 ? 0 : receivedRanges.ContiguousLength / (float)ftpEffectiveFileSize);
 
                                 uint advanced = chunkOff + chunk;
                                 // If a reply does not move past the requested offset, reading

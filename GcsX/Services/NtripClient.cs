@@ -481,7 +481,7 @@ namespace GcsX.Services
                     // The buffer is searched for the 0xD3 preamble and any bytes before it are
                     // discarded, so the stream resynchronises after garbage or a lost frame start.
                     // When no preamble is present at all, the whole buffer is cleared.
-                    int start = acc.IndexOf((byte)0xD3);
+                    int start = acc.IndexOf(0xD3);
                     if (start < 0) { acc.Clear(); break; }
                     if (start > 0) acc.RemoveRange(0, start);
                     // Three bytes (preamble plus the two length bytes) are needed before the

@@ -2472,7 +2472,7 @@ Examples:
                 Utils.AiCommandNumber.TryParse(wpParts[1], out double lon))
             {
                 // A null altitude leaves the waypoint at whatever AddWaypointAt assigns.
-                double? alt = (wpParts.Length > 2 && Utils.AiCommandNumber.TryParse(wpParts[2], out double altParsed)) ? (double?)altParsed : null;
+                double? alt = (wpParts.Length > 2 && Utils.AiCommandNumber.TryParse(wpParts[2], out double altParsed)) ? altParsed : null;
                 Dispatcher.UIThread.Post(() =>
                 {
                     _parent.AddWaypointAt(lat, lon);

@@ -416,7 +416,7 @@ namespace GcsX.ViewModels
 
             var paramsToWrite = new List<(string Name, float Value)>
             {
-                ("FLTMODE_CH", (float)FlightModeChannel.Value)
+                ("FLTMODE_CH", FlightModeChannel.Value)
             };
 
             int skipped = 0;
@@ -427,7 +427,7 @@ namespace GcsX.ViewModels
                 // the write and counted in skipped, so the vehicle keeps its current value for it
                 // and that slot stays dirty.
                 if (TryGetFlightModeValueFromName(modeName!, out int v))
-                    paramsToWrite.Add((paramName, (float)v));
+                    paramsToWrite.Add((paramName, v));
                 else
                     skipped++;
             }
@@ -439,8 +439,8 @@ namespace GcsX.ViewModels
             AddMode("FLTMODE5", FltMode5.Value);
             AddMode("FLTMODE6", FltMode6.Value);
 
-            paramsToWrite.Add(("SIMPLE", (float)GetUiSimpleBitmask()));
-            paramsToWrite.Add(("SUPER_SIMPLE", (float)GetUiSuperSimpleBitmask()));
+            paramsToWrite.Add(("SIMPLE", GetUiSimpleBitmask()));
+            paramsToWrite.Add(("SUPER_SIMPLE", GetUiSuperSimpleBitmask()));
 
             FlightModesSaveStatusText = "저장 중...";
 

@@ -142,7 +142,7 @@ public partial class FrameTypeCardViewModel : CardViewModelBase
         // The -1 sentinel from the getters means the parameter has not been received. Such a value
         // never reaches the layout lookup, and the preview stays empty.
         var layout = fc < 0 || ft < 0
-            ? (FrameName: (string?)null, Motors: null)
+            ? (FrameName: null, Motors: null)
             : MotorLayoutService.GetLayout(fc, ft);
 
         if (layout.Motors == null || layout.Motors.Count == 0)

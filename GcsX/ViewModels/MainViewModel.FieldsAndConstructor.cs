@@ -485,7 +485,7 @@ public partial class MainViewModel : ViewModelBase, IParametersViewModel, IDispo
         Joystick.ParametersReady = () => IsParametersReady;
         // Returns null rather than 0 for an unknown parameter, so the joystick can tell a missing
         // value from a real zero.
-        Joystick.GetParameter = name => _parameters.TryGetValue(name, out var value) ? value : (float?)null;
+        Joystick.GetParameter = name => _parameters.TryGetValue(name, out var value) ? value : null;
         Joystick.Notice += msg => Dispatcher.UIThread.Post(() => { StatusText = msg; });
 
         var speech = speechService ?? new NullSpeechService();
@@ -528,7 +528,7 @@ public partial class MainViewModel : ViewModelBase, IParametersViewModel, IDispo
         PropertyChanged += OnPortPollingConditionChanged;
         UpdatePortRefreshTimerState();
 
-        ((System.ComponentModel.INotifyPropertyChanged)DisconnectCommand).PropertyChanged += (_, e) =>
+        DisconnectCommand.PropertyChanged += (_, e) =>
         {
             if (e.PropertyName == "IsRunning" && DisconnectCommand.IsRunning)
             {

@@ -494,7 +494,7 @@ namespace GcsX.ViewModels
         {
             // The reported count is capped before indexing. The loop also stops at the shorter of
             // the two arrays, so a short or null array never causes an out-of-range read.
-            int visible = Math.Min((int)satellitesVisible, prns?.Length ?? 0);
+            int visible = Math.Min(satellitesVisible, prns?.Length ?? 0);
 
             list.Clear();
             if (visible > 0 && prns != null && snrs != null)

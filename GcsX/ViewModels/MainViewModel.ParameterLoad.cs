@@ -70,7 +70,7 @@ public partial class MainViewModel : ViewModelBase, IParametersViewModel, IDispo
             {
                 // The readout is refreshed only on every 25th parameter or at completion, to limit
                 // UI churn during the initial download.
-                if (receivedCount >= (int)count || receivedCount % 25 == 0)
+                if (receivedCount >= count || receivedCount % 25 == 0)
                 {
                     // A zero count would divide by zero, so progress shows 0 instead.
                     LoadProgress = count > 0 ? (double)receivedCount / count : 0.0;

@@ -270,7 +270,7 @@ namespace GcsX.ViewModels
                         14 => MainViewModel.ServoOut14,
                         15 => MainViewModel.ServoOut15,
                         16 => MainViewModel.ServoOut16,
-                        _ => (ushort)0
+                        _ => 0
                     };
                     // Channels are stored in order starting at index 0, so channel n is at n - 1.
                     Channels[channelNum - 1].Position = rawPos;

@@ -265,7 +265,7 @@ internal sealed partial class MapController
                 SetHoverWaypoint(hit, mapControl);
                 // A waypoint hit takes precedence, so a favorite under a waypoint is not
                 // highlighted.
-                var favHit = hit == null ? HitTestFavorite(mapControl, pos) : (FavoriteLocation)null;
+                var favHit = hit == null ? HitTestFavorite(mapControl, pos) : null;
                 SetHoverFavorite(favHit, mapControl);
             }
 

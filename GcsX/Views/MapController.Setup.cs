@@ -489,7 +489,7 @@ internal sealed partial class MapController
 
         // The ContextMenu from the markup is kept so that UpdateMapHost can switch back to it when
         // leaving the plan view.
-        _mapContextMenu = mapControl.ContextMenu as Avalonia.Controls.ContextMenu;
+        _mapContextMenu = mapControl.ContextMenu;
         _planContextMenu = CreatePlanContextMenu();
 
         mapControl.PointerMoved += OnMapPointerMoved;

@@ -713,7 +713,7 @@ public static class MapTileSource
 
                 // The zoom limit here is 19, though the source was created for levels 0 to 20;
                 // tiles above 19 are made by scaling.
-                var tileSource = new OfflineAwareTileSource((BruTile.IHttpTileSource)httpTileSource, fileCache, 19);
+                var tileSource = new OfflineAwareTileSource(httpTileSource, fileCache, 19);
                 return new TileLayer(tileSource, minTiles: 400, maxTiles: 600);
             }
         }

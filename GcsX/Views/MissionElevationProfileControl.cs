@@ -784,7 +784,7 @@ namespace GcsX.Views
             // ── 상태 메시지 ──
             if (!string.IsNullOrEmpty(_statusMessage))
             {
-                var statusBrush = _hasCollision ? (IBrush)WarnTextBrush : textBrush;
+                var statusBrush = _hasCollision ? WarnTextBrush : textBrush;
                 var statusText = new FormattedText(_statusMessage, CultureInfo.CurrentCulture,
                     FlowDirection.LeftToRight, BoldTypeface, 11, statusBrush);
                 context.DrawText(statusText, new Point(pLeft + 6, 14));

@@ -51,7 +51,7 @@ namespace GcsX.Views
                 // The flag stops the position and size handlers from writing these values back
                 // into the session while they are being restored.
                 _syncingFromWindow = true;
-                Position = new PixelPoint((int)session.X, (int)session.Y);
+                Position = new PixelPoint(session.X, session.Y);
                 Width = session.Width;
                 Height = session.Height;
                 _snapHoldX = int.MinValue;

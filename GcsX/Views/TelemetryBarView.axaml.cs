@@ -70,7 +70,7 @@ namespace GcsX.Views
             {
                 if (DataContext is not MainViewModel vm) return;
                 if (sender is not ItemsControl itemsControl) return;
-                var itemsPanel = itemsControl.ItemsPanelRoot as Panel;
+                var itemsPanel = itemsControl.ItemsPanelRoot;
                 if (itemsPanel == null) return;
 
                 Point mousePos = e.GetPosition(itemsPanel);
