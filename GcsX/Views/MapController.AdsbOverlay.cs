@@ -41,7 +41,7 @@ internal sealed partial class MapController
     /// </summary>
     internal static Avalonia.Controls.NumericUpDown CreateNumberInput(decimal value, decimal min, decimal max)
     {
-        var n = new Avalonia.Controls.NumericUpDown
+        return new Avalonia.Controls.NumericUpDown
         {
             Value = value,
             Minimum = min,
@@ -52,7 +52,6 @@ internal sealed partial class MapController
             FontSize = 12,
             Margin = new Thickness(10, 3, 0, 3),
         };
-        return n;
     }
 
     /// <summary>

@@ -23,13 +23,12 @@ public partial class TelemetryBarView : UserControl
 
     private static object BuildSpacerLine()
     {
-        var border = new Border
+        return new Border
         {
             Height = 1,
             Width = 9999,
             Background = new ImmutableSolidColorBrush(0xFFFFFF)
         };
-        return border;
     }
 
     private static StackPanel BuildGpsPanel(string label, string textProperty, string colorProperty)
