@@ -500,7 +500,7 @@ namespace GcsX.Services
             // The subtraction is done in long, so a newer, larger boot time gives a negative
             // result rather than wrapping. Example: 60000 ms then 1000 ms is a 59000 ms drop,
             // which counts as a reboot.
-            if (_hasBootMs && (long)_lastBootMs - timeBootMs > 3000)
+            if (_hasBootMs && (long)_lastBootMs - timeBootMs > BootTimeRegressionToleranceMs)
             {
                 LogDebug($"[CheckForVehicleReboot] Boot time regressed {_lastBootMs} → {timeBootMs} ms — vehicle rebooted.");
                 // The new, lower value becomes the baseline, so the following messages of the new
@@ -611,7 +611,7 @@ namespace GcsX.Services
                         var parse = new MavlinkParse(false);
                         // Heartbeats identify the sender rather than address it,
                         // so they carry the GCS's own system and component id.
-                        byte[] packet = parse.GenerateMAVLinkPacket20(MAVLINK_MSG_ID.HEARTBEAT, heartbeat, false, 255, 190, GetNextSequenceNumber());
+                        byte[] packet = parse.GenerateMAVLinkPacket20(MAVLINK_MSG_ID.HEARTBEAT, heartbeat, false, GcsSystemId, GcsComponentId, GetNextSequenceNumber());
 
                         // Any failed write ends the loop. Disconnect runs on another task, so this
                         // loop does not wait on its own teardown.
@@ -720,7 +720,7 @@ namespace GcsX.Services
                 };
                 // These packets carry the GCS's own ids, 255 and 190, as sender, the same as the
                 // heartbeat.
-                byte[] packet = parse.GenerateMAVLinkPacket20(MAVLINK_MSG_ID.REQUEST_DATA_STREAM, sReq, false, 255, 190, GetNextSequenceNumber());
+                byte[] packet = parse.GenerateMAVLinkPacket20(MAVLINK_MSG_ID.REQUEST_DATA_STREAM, sReq, false, GcsSystemId, GcsComponentId, GetNextSequenceNumber());
                 // A failed write is not retried here. Each stream is requested once per call.
                 TryWritePacket(packet, nameof(RequestDataStreams));
             }

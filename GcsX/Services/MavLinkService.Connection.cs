@@ -592,7 +592,7 @@ namespace GcsX.Services
                     Array.Clear(_ftpPayloadShared, 0, _ftpPayloadShared.Length);
                     Array.Copy(BitConverter.GetBytes(seq), 0, _ftpPayloadShared, 0, 2);
                     _ftpPayloadShared[2] = _ftpSession;
-                    _ftpPayloadShared[3] = 15; // BurstReadFile
+                    _ftpPayloadShared[3] = FtpOpCode.BURST_READ_FILE;
                     _ftpPayloadShared[4] = (byte)_ftpBurstBlockSize;
                     Array.Copy(BitConverter.GetBytes(nextOffset), 0, _ftpPayloadShared, 8, 4);
                     Array.Clear(_ftpRawDataShared, 0, _ftpRawDataShared.Length);
@@ -603,7 +603,7 @@ namespace GcsX.Services
                     // bytes.
                     Array.Copy(_ftpPayloadShared, 0, _ftpRawDataShared, 3, 251);
                     var generator = new MAVLink.MavlinkParse();
-                    packet = generator.GenerateMAVLinkPacket20(MAVLink.MAVLINK_MSG_ID.FILE_TRANSFER_PROTOCOL, _ftpRawDataShared, false, 255, 190, GetNextSequenceNumber());
+                    packet = generator.GenerateMAVLinkPacket20(MAVLink.MAVLINK_MSG_ID.FILE_TRANSFER_PROTOCOL, _ftpRawDataShared, false, GcsSystemId, GcsComponentId, GetNextSequenceNumber());
                 }
                 if (_stream != null)
                 {
@@ -653,7 +653,7 @@ namespace GcsX.Services
                     _ftpRawDataShared[2] = _targetComponentId;
                     Array.Copy(_ftpPayloadShared, 0, _ftpRawDataShared, 3, 251);
                     var generator = new MAVLink.MavlinkParse();
-                    packet = generator.GenerateMAVLinkPacket20(MAVLink.MAVLINK_MSG_ID.FILE_TRANSFER_PROTOCOL, _ftpRawDataShared, false, 255, 190, GetNextSequenceNumber());
+                    packet = generator.GenerateMAVLinkPacket20(MAVLink.MAVLINK_MSG_ID.FILE_TRANSFER_PROTOCOL, _ftpRawDataShared, false, GcsSystemId, GcsComponentId, GetNextSequenceNumber());
                 }
                 if (_stream != null)
                 {
@@ -694,7 +694,7 @@ namespace GcsX.Services
                     Array.Clear(_ftpPayloadShared, 0, _ftpPayloadShared.Length);
                     Array.Copy(BitConverter.GetBytes(seq), 0, _ftpPayloadShared, 0, 2);
                     _ftpPayloadShared[2] = _ftpSession;
-                    _ftpPayloadShared[3] = 5; // ReadFile
+                    _ftpPayloadShared[3] = FtpOpCode.READ_FILE;
                     _ftpPayloadShared[4] = (byte)_ftpBurstBlockSize;
                     Array.Copy(BitConverter.GetBytes(offset), 0, _ftpPayloadShared, 8, 4);
                     Array.Clear(_ftpRawDataShared, 0, _ftpRawDataShared.Length);
@@ -703,7 +703,7 @@ namespace GcsX.Services
                     _ftpRawDataShared[2] = _targetComponentId;
                     Array.Copy(_ftpPayloadShared, 0, _ftpRawDataShared, 3, 251);
                     var generator = new MAVLink.MavlinkParse();
-                    packet = generator.GenerateMAVLinkPacket20(MAVLink.MAVLINK_MSG_ID.FILE_TRANSFER_PROTOCOL, _ftpRawDataShared, false, 255, 190, GetNextSequenceNumber());
+                    packet = generator.GenerateMAVLinkPacket20(MAVLink.MAVLINK_MSG_ID.FILE_TRANSFER_PROTOCOL, _ftpRawDataShared, false, GcsSystemId, GcsComponentId, GetNextSequenceNumber());
                 }
                 if (_stream != null)
                 {

@@ -138,7 +138,7 @@ public partial class MavLinkService
                     // component, followed by the 251-byte FTP payload.
                     Array.Copy(_ftpPayloadShared, 0, _ftpRawDataShared, 3, 251);
 
-                    burstRequest = new MAVLink.MavlinkParse(false).GenerateMAVLinkPacket20(MAVLink.MAVLINK_MSG_ID.FILE_TRANSFER_PROTOCOL, _ftpRawDataShared, false, 255, 190, GetNextSequenceNumber());
+                    burstRequest = new MAVLink.MavlinkParse(false).GenerateMAVLinkPacket20(MAVLink.MAVLINK_MSG_ID.FILE_TRANSFER_PROTOCOL, _ftpRawDataShared, false, GcsSystemId, GcsComponentId, GetNextSequenceNumber());
                 }
 
                 // The write lock keeps this packet from interleaving with other writes on the same

@@ -115,9 +115,9 @@ public partial class MavLinkService
             {
                 LogFtpDebug($"[FetchParametersViaFtpAsync] OpenFile probe round {capWait + 1}/{budget.OpenRounds}...");
                 _ftpInitFailed = false;
-                // Opcode 4 opens the path read-only. The size byte is the ASCII path length.
+                // OPEN_FILE_RO opens the path read-only. The size byte is the ASCII path length.
                 FtpSendResult openResult = await SendFtpRequestCoreAsync(
-                    4,
+                    FtpOpCode.OPEN_FILE_RO,
                     0,
                     0,
                     (byte)pathBytes.Length,
@@ -128,17 +128,17 @@ public partial class MavLinkService
                 openResp = openResult.Response;
                 openHitInitFailure = openResult.Outcome == FtpSendOutcome.InitFailed;
                 // 128 is ACK. Any other reply, or none, counts as a failed round.
-                if (openResp.HasValue && openResp.Value.payload[3] == 128) break; // ACK
+                if (openResp.HasValue && openResp.Value.payload[3] == FtpOpCode.ACK) break;
 
                 // "failed to initialize MAVFTP"는 영구적인 거부가 아니다 — 펌웨어가 다음 FTP 프레임에
                 // 워커 초기화를 다시 시도하므로 별도 예산(최대 4회, 2초 간격)으로 재시도한다.
-                if (openHitInitFailure && initFailureRetries < 4 && !cancellationToken.IsCancellationRequested)
+                if (openHitInitFailure && initFailureRetries < FtpProbePolicy.InitFailureRetries && !cancellationToken.IsCancellationRequested)
                 {
                     initFailureRetries++;
                     LogDebug($"[FTP-PROBE] 'failed to initialize MAVFTP' 응답 → 재시도 {initFailureRetries}/4 ({ftpWatch.ElapsedMilliseconds} ms)");
-                    LogFtpDebug($"[FetchParametersViaFtpAsync] OpenFile probe was answered with 'failed to initialize MAVFTP' (the autopilot's FTP worker would not start). Retrying {initFailureRetries}/4 " +
-                        $"after {2000} ms — it re-attempts that allocation on the next FTP frame.");
-                    await Task.Delay(2000, cancellationToken);
+                    LogFtpDebug($"[FetchParametersViaFtpAsync] OpenFile probe was answered with 'failed to initialize MAVFTP' (the autopilot's FTP worker would not start). Retrying {initFailureRetries}/{FtpProbePolicy.InitFailureRetries} " +
+                        $"after {FtpProbePolicy.InitFailureRetryDelayMs} ms — it re-attempts that allocation on the next FTP frame.");
+                    await Task.Delay(FtpProbePolicy.InitFailureRetryDelayMs, cancellationToken);
                     continue;
                 }
 
@@ -147,8 +147,8 @@ public partial class MavLinkService
 
                 LogFtpDebug($"[FetchParametersViaFtpAsync] OpenFile probe round {capWait} failed. Resetting sessions and retrying...");
                 // Between rounds, sessions are reset and the loop pauses 300 ms before reopening.
-                await SendFtpRequestAsync(2, 0, 0, 0, null, cancellationToken, budget.ResetAttempts);
-                await Task.Delay(300, cancellationToken);
+                await SendFtpRequestAsync(FtpOpCode.RESET_SESSIONS, 0, 0, 0, null, cancellationToken, budget.ResetAttempts);
+                await Task.Delay(FtpProbeBudget.InterRoundDelayMs, cancellationToken);
             }
 
             // 무응답(Timeout/InitFailed)과 명시적 거부(Nak)를 구분한다.
@@ -156,7 +156,7 @@ public partial class MavLinkService
             FtpProbeOutcome outcome;
             if (!openResp.HasValue)
                 outcome = openHitInitFailure ? FtpProbeOutcome.InitFailed : FtpProbeOutcome.NoAnswer;
-            else if (openResp.Value.payload[3] == 128)
+            else if (openResp.Value.payload[3] == FtpOpCode.ACK)
                 outcome = FtpProbeOutcome.Ack;
             else
             {
@@ -243,7 +243,7 @@ public partial class MavLinkService
                     System.Array.Clear(_ftpPayloadShared!, 0, _ftpPayloadShared!.Length);
                     Array.Copy(BitConverter.GetBytes(seqNum), 0, _ftpPayloadShared!, 0, 2);
                     _ftpPayloadShared![2] = session;
-                    _ftpPayloadShared![3] = 15; // BurstReadFile
+                    _ftpPayloadShared![3] = FtpOpCode.BURST_READ_FILE;
                     _ftpPayloadShared![4] = (byte)_ftpBurstBlockSize;
                     Array.Copy(BitConverter.GetBytes((uint)0), 0, _ftpPayloadShared!, 8, 4); // Start at 0
 
@@ -259,7 +259,7 @@ public partial class MavLinkService
                     var burstParser = new MAVLink.MavlinkParse(false);
                     // The frame is sent as system 255, component 190, and takes the next link
                     // sequence number so the stream's sequence stays continuous.
-                    burstBytes = burstParser.GenerateMAVLinkPacket20(MAVLINK_MSG_ID.FILE_TRANSFER_PROTOCOL, _ftpRawDataShared!, false, 255, 190, GetNextSequenceNumber());
+                    burstBytes = burstParser.GenerateMAVLinkPacket20(MAVLINK_MSG_ID.FILE_TRANSFER_PROTOCOL, _ftpRawDataShared!, false, GcsSystemId, GcsComponentId, GetNextSequenceNumber());
                 }
 
                 if (_stream == null || !IsConnected) throw new Exception("Disconnected");
@@ -302,7 +302,7 @@ public partial class MavLinkService
                         // division by zero.
                         progress = (endTarget == 0) ? 0 : _ftpBurstRanges.ContiguousLength / (float)endTarget;
                         // 1초 이상 유휴일 때만 다음 누락 오프셋을 찾는다.
-                        if (hasData && idleElapsedMs > 1000.0)
+                        if (hasData && idleElapsedMs > FtpProbePolicy.BurstRetryIntervalMs)
                         {
                             progressCeilingEnd = NextMissingBurstOffset();
                         }
@@ -310,7 +310,7 @@ public partial class MavLinkService
                     FtpDownloadProgressChanged?.Invoke(progress);
 
                     // Advanced recovery timeout (1 second idle or 120s total timeout)
-                    if (hasData && idleElapsedMs > 1000)
+                    if (hasData && idleElapsedMs > FtpProbePolicy.BurstRetryIntervalMs)
                     {
                         // uint.MaxValue from NextMissingBurstOffset means nothing is missing up to
                         // the known end. After a second of silence, the burst is treated as
@@ -324,12 +324,12 @@ public partial class MavLinkService
 
                         // At most 29 resumes are sent, each from the first missing offset. The
                         // idle timer is reset so the next resume waits another full second.
-                        if (++idleRetries < 30)
+                        if (++idleRetries < FtpProbePolicy.BurstRetryAttempts)
                         {
                             uint resumeOffset = progressCeilingEnd;
 
                             _lastBurstPacketTime = DateTime.UtcNow;
-                            LogDebug($"[FTP-PARAM] 버스트 유휴 {1000.0:F0} ms → offset={resumeOffset}에서 재요청 ({idleRetries}/{30})");
+                            LogDebug($"[FTP-PARAM] 버스트 유휴 {FtpProbePolicy.BurstRetryIntervalMs:F0} ms → offset={resumeOffset}에서 재요청 ({idleRetries}/{FtpProbePolicy.BurstRetryAttempts})");
                             SendNextBurstRequest(resumeOffset);
                         }
                         else
@@ -338,13 +338,13 @@ public partial class MavLinkService
                             break;
                         }
                     }
-                    else if (!hasData && idleElapsedMs > 1000)
+                    else if (!hasData && idleElapsedMs > FtpProbePolicy.BurstRetryIntervalMs)
                     {
                         // No burst data received yet at all
-                        if (++startRetries < 30)
+                        if (++startRetries < FtpProbePolicy.BurstRetryAttempts)
                         {
                             _lastBurstPacketTime = DateTime.UtcNow;
-                            LogDebug($"[FTP-PARAM] 버스트 시작 없음 → 재요청 ({startRetries}/{30})");
+                            LogDebug($"[FTP-PARAM] 버스트 시작 없음 → 재요청 ({startRetries}/{FtpProbePolicy.BurstRetryAttempts})");
                             SendNextBurstRequest(0);
                         }
                         else
@@ -354,9 +354,9 @@ public partial class MavLinkService
                         }
                     }
                     // Absolute maximum burst timeout = 120 seconds to support very slow and congested telemetry links
-                    else if (overallElapsedMs > 120000)
+                    else if (overallElapsedMs > FtpProbePolicy.BurstGlobalSafetyMs)
                     {
-                        LogDebug($"[FTP-PARAM] 버스트 전체 안전 타임아웃 {120000.0:F0} ms");
+                        LogDebug($"[FTP-PARAM] 버스트 전체 안전 타임아웃 {FtpProbePolicy.BurstGlobalSafetyMs:F0} ms");
                         break;
                     }
                 }
@@ -416,7 +416,7 @@ public partial class MavLinkService
                         // own resets.
                         try { await SendFtpRequestAsync(3, session, 0, 0, null, cancellationToken, 3); } catch { }
                     }
-                    try { await SendFtpRequestAsync(2, 0, 0, 0, null, cancellationToken, 3); } catch { } // Reset sessions
+                    try { await SendFtpRequestAsync(FtpOpCode.RESET_SESSIONS, 0, 0, 0, null, cancellationToken, 3); } catch { }
 
                     mavlink_file_transfer_protocol_t? recoveryOpenResp = null;
                     startRetries = 0;
@@ -424,13 +424,13 @@ public partial class MavLinkService
                     {
                         LogFtpDebug($"[FetchParametersViaFtpAsync-Recovery] OpenFile attempt {startRetries + 1}...");
                         recoveryOpenResp = await SendFtpRequestAsync(4, 0, 0, (byte)pathBytes.Length, pathBytes, cancellationToken, 3);
-                        if (recoveryOpenResp.HasValue && recoveryOpenResp.Value.payload[3] == 128) break;
-                        await SendFtpRequestAsync(2, 0, 0, 0, null, cancellationToken, 3);
+                        if (recoveryOpenResp.HasValue && recoveryOpenResp.Value.payload[3] == FtpOpCode.ACK) break;
+                        await SendFtpRequestAsync(FtpOpCode.RESET_SESSIONS, 0, 0, 0, null, cancellationToken, 3);
                         await Task.Delay(300, cancellationToken);
                         startRetries++;
                     }
 
-                    if (recoveryOpenResp.HasValue && recoveryOpenResp.Value.payload[3] == 128)
+                    if (recoveryOpenResp.HasValue && recoveryOpenResp.Value.payload[3] == FtpOpCode.ACK)
                     {
                         // Recovery reads must use the new session id. The size reported by the
                         // reopen is only logged; ftpEffectiveFileSize is unchanged.
@@ -475,7 +475,7 @@ public partial class MavLinkService
                                 // otherwise 239.
                                 byte want = (byte)Math.Min(readSize, gapEnd - off);
 
-                                var readResp = await SendFtpRequestAsync(5, session, off, want, null, cancellationToken, 3);
+                                var readResp = await SendFtpRequestAsync(FtpOpCode.READ_FILE, session, off, want, null, cancellationToken, 3);
                                 if (!readResp.HasValue)
                                 {
                                     if (startRetries == 0)
@@ -488,7 +488,7 @@ public partial class MavLinkService
 
                                 // Any opcode other than 128 is a NAK.
                                 byte opcode = readResp.Value.payload[3];
-                                if (opcode != 128) // NAK
+                                if (opcode != FtpOpCode.ACK) // NAK
                                 {
                                     byte errCode = readResp.Value.payload.Length > FtpDataOffset ? readResp.Value.payload[FtpDataOffset] : (byte)255;
                                     // Errno 6 and 2 both mean the read ran past the end. The
@@ -528,7 +528,7 @@ public partial class MavLinkService
                                 // Read replies carry their offset at payload byte 8 and their data
                                 // from byte 12. The chunk is placed by its own offset, not the
                                 // requested one.
-                                Array.Copy(readResp.Value.payload, 12, burstBuffer, (int)chunkOff, chunk);
+                                Array.Copy(readResp.Value.payload, FtpDataOffset, burstBuffer, (int)chunkOff, chunk);
                                 receivedRanges.Add(chunkOff, chunk);
                                 FtpDownloadProgressChanged?.Invoke(ftpEffectiveFileSize == 0 ? 0 : receivedRanges.ContiguousLength / (float)ftpEffectiveFileSize);
 

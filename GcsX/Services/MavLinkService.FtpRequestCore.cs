@@ -64,8 +64,8 @@ namespace GcsX.Services
                     MAVLINK_MSG_ID.FILE_TRANSFER_PROTOCOL,
                     _ftpRawDataShared,
                     false,
-                    255,  // GCS system ID
-                    190,  // GCS component ID
+                    GcsSystemId,
+                    GcsComponentId,
                     GetNextSequenceNumber()
                 );
             }
@@ -76,9 +76,9 @@ namespace GcsX.Services
             string fullStr = data != null ? System.Text.Encoding.ASCII.GetString(data).Replace("\0", "\\0") : "null";
             string logHex = BitConverter.ToString(packetBytes).Replace("-", "");
 
-            // Suppress noisy logging for routine polling opcodes (ListDirectory=0x0F, ReadFile=0x05).
+            // Suppress noisy logging for routine polling opcodes (BurstReadFile, ReadFile).
             // These are sent frequently during full FTP syncs.
-            if (opcode != 0x0F && opcode != 0x05)
+            if (opcode != FtpOpCode.BURST_READ_FILE && opcode != FtpOpCode.READ_FILE)
             {
                 LogFtpDebug($"[SendFtpRequestAsync] OUT - Seq: {currentSeq}, Opcode: {opcode}, Session: {session}, Offset: {offset}, Size: {size}, Data(Hex): {fullHex}, Data(Str): {fullStr}");
                 LogFtpDebug($"[SendFtpRequestAsync] OUT - Packet (Hex): {logHex}");
@@ -151,7 +151,7 @@ namespace GcsX.Services
                             : "";
 
                         // Log IN response details
-                        if (!((opcode == 0x05 || opcode == 0x0F) && (respOpcode == 0x80))) // Suppress routine success ACKs for reads/dirs
+                        if (!((opcode == FtpOpCode.READ_FILE || opcode == FtpOpCode.BURST_READ_FILE) && (respOpcode == FtpOpCode.ACK))) // Suppress routine success ACKs for reads and burst reads
                         {
                             LogFtpDebug($"[SendFtpRequestAsync] IN  - ACK/NAK Received. Seq: {respSeq}, Session: {respSession}, Opcode: {respOpcode}, Size: {respSize}, Offset: {respOffset}, Data(Hex, first 30B): {respFullData}");
                         }

@@ -188,14 +188,14 @@ namespace GcsX.Services
             };
 
             var parser = new MAVLink.MavlinkParse(false);
-            // The packet is sent as sysid 255, compid 190. These are the same ids IsAddressedToUs
-            // treats as this station's, so the two must change together.
+            // The packet is sent as GcsSystemId and GcsComponentId (255/190), the ids
+            // IsAddressedToUs treats as this station's.
             byte[] bytes = parser.GenerateMAVLinkPacket20(
                 MAVLink.MAVLINK_MSG_ID.RC_CHANNELS_OVERRIDE,
                 msg,
                 false,
-                255,
-                190,
+                GcsSystemId,
+                GcsComponentId,
                 GetNextSequenceNumber());
 
             TryWritePacket(bytes, "SendRcChannelsOverride");
@@ -367,7 +367,7 @@ namespace GcsX.Services
         /// compid or broadcast (0).
         /// </summary>
         public static bool IsAddressedToUs(byte targetSystem, byte targetComponent) =>
-            (targetSystem == 255 || targetSystem == 0) &&
+            (targetSystem == GcsSystemId || targetSystem == 0) &&
             (targetComponent == (byte)MAVLink.MAV_COMPONENT.MAV_COMP_ID_MISSIONPLANNER || targetComponent == 0);
 
         /// <summary>

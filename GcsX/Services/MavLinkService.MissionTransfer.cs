@@ -327,14 +327,14 @@ namespace GcsX.Services
 
                     // There are two limits. Five timeouts in a row without progress end the
                     // dialog, and so does 60 s in total, even while items keep trickling in.
-                    if (++retries > 5 || overall.ElapsedMilliseconds > 60000)
+                    if (++retries > MissionItemMaxRetries || overall.ElapsedMilliseconds > MissionOverallTimeoutMs)
                     {
                         LogFtpDebug($"[{tag}] giving up at seq {Volatile.Read(ref lastRequested)} after {retries} retries / {overall.ElapsedMilliseconds}ms");
                         CancelMissionTransfer(missionType);
                         return false;
                     }
                     int seq = Volatile.Read(ref lastRequested);
-                    LogFtpDebug($"[{tag}] no progress, retransmitting {(seq < 0 ? "MISSION_COUNT" : $"seq {seq}")} ({retries}/5)");
+                    LogFtpDebug($"[{tag}] no progress, retransmitting {(seq < 0 ? "MISSION_COUNT" : $"seq {seq}")} ({retries}/{MissionItemMaxRetries})");
                     // If the vehicle never asked for an item, the MISSION_COUNT may have been
                     // lost, so the dialog restarts from the count.
                     if (seq < 0) SendCount();
@@ -474,13 +474,13 @@ namespace GcsX.Services
                     if (tcs.Task.IsCompleted) return tcs.Task.Result;
                     if (phaseAdvanced) { retries = 0; continue; } // item arrived → stall clock resets
 
-                    if (++retries > 5 || overall.ElapsedMilliseconds > 60000)
+                    if (++retries > MissionItemMaxRetries || overall.ElapsedMilliseconds > MissionOverallTimeoutMs)
                     {
                         LogFtpDebug($"[{tag}] giving up with {byseq.Count}/{expected} items after {retries} retries / {overall.ElapsedMilliseconds}ms");
                         CancelMissionTransfer(missionType);
                         return null;
                     }
-                    LogFtpDebug($"[{tag}] no progress, re-requesting {(expected < 0 ? "MISSION_COUNT" : $"seq {nextWanted}")} ({retries}/5)");
+                    LogFtpDebug($"[{tag}] no progress, re-requesting {(expected < 0 ? "MISSION_COUNT" : $"seq {nextWanted}")} ({retries}/{MissionItemMaxRetries})");
                     // Before a count is known, the whole list is requested again. After that, only
                     // the lowest missing item is requested.
                     if (expected < 0) RequestList();
@@ -693,7 +693,7 @@ namespace GcsX.Services
                     MAVLINK_MSG_ID.SET_POSITION_TARGET_GLOBAL_INT,
                     cmd,
                     false,
-                    255,
+                    GcsSystemId,
                     (int)MAV_COMPONENT.MAV_COMP_ID_MISSIONPLANNER,
                     GetNextSequenceNumber());
 
@@ -754,7 +754,7 @@ namespace GcsX.Services
             };
             var parser = new MavlinkParse(false);
             byte[] packet = parser.GenerateMAVLinkPacket20(
-                MAVLINK_MSG_ID.LOG_REQUEST_LIST, cmd, false, 255,
+                MAVLINK_MSG_ID.LOG_REQUEST_LIST, cmd, false, GcsSystemId,
                 (int)MAV_COMPONENT.MAV_COMP_ID_MISSIONPLANNER, GetNextSequenceNumber());
             SendRawPacket(packet);
         }
@@ -772,7 +772,7 @@ namespace GcsX.Services
             };
             var parser = new MavlinkParse(false);
             byte[] packet = parser.GenerateMAVLinkPacket20(
-                MAVLINK_MSG_ID.LOG_REQUEST_DATA, cmd, false, 255,
+                MAVLINK_MSG_ID.LOG_REQUEST_DATA, cmd, false, GcsSystemId,
                 (int)MAV_COMPONENT.MAV_COMP_ID_MISSIONPLANNER, GetNextSequenceNumber());
             SendRawPacket(packet);
         }
@@ -787,7 +787,7 @@ namespace GcsX.Services
             };
             var parser = new MavlinkParse(false);
             byte[] packet = parser.GenerateMAVLinkPacket20(
-                MAVLINK_MSG_ID.LOG_REQUEST_END, cmd, false, 255,
+                MAVLINK_MSG_ID.LOG_REQUEST_END, cmd, false, GcsSystemId,
                 (int)MAV_COMPONENT.MAV_COMP_ID_MISSIONPLANNER, GetNextSequenceNumber());
             SendRawPacket(packet);
         }
@@ -802,7 +802,7 @@ namespace GcsX.Services
             };
             var parser = new MavlinkParse(false);
             byte[] packet = parser.GenerateMAVLinkPacket20(
-                MAVLINK_MSG_ID.LOG_ERASE, cmd, false, 255,
+                MAVLINK_MSG_ID.LOG_ERASE, cmd, false, GcsSystemId,
                 (int)MAV_COMPONENT.MAV_COMP_ID_MISSIONPLANNER, GetNextSequenceNumber());
             SendRawPacket(packet);
         }
@@ -935,7 +935,7 @@ namespace GcsX.Services
             bool completed;
             // An AggregateException means the connect finished by failing. It counts as completed,
             // and IsFaulted below turns it into the real exception.
-            try { completed = connectTask.Wait(TimeSpan.FromSeconds(8)); }
+            try { completed = connectTask.Wait(TimeSpan.FromSeconds(TcpConnectTimeoutSeconds)); }
             catch (AggregateException) { completed = true; }
             if (!completed)
             {
@@ -943,7 +943,7 @@ namespace GcsX.Services
                 _tcpClient = null;
                 // On timeout, the client is closed and cleared so the next connect starts from a
                 // clean state.
-                throw new TimeoutException($"TCP connection to {host}:{port} timed out after {8}s.");
+                throw new TimeoutException($"TCP connection to {host}:{port} timed out after {TcpConnectTimeoutSeconds}s.");
             }
             if (connectTask.IsFaulted)
             {

@@ -605,7 +605,7 @@ namespace GcsX.Services
 
                     // Data ACKs (128) for file reads are not logged, to avoid flooding the log
                     // with one line per block.
-                    if (!(opcode == 128 && (reqOpcode == (byte)FTPOP.BurstReadFile || reqOpcode == (byte)FTPOP.ReadFile)))
+                    if (!(opcode == FtpOpCode.ACK && (reqOpcode == (byte)FTPOP.BurstReadFile || reqOpcode == (byte)FTPOP.ReadFile)))
                     {
                         LogFtpDebug($"[HandlePacket] FTP IN - SysId: {packet.sysid}, CompId: {packet.compid}, Seq: {seqNum}, Session: {session}, Opcode: {opcode}, Size: {size}, ReqOp: {reqOpcode}, BurstComp: {burstComp}, Offset: {offset}, Data(Hex, first 30B): {hexData}");
                     }
@@ -638,7 +638,7 @@ namespace GcsX.Services
                             _ftpSeqNumber = (ushort)((seqNum + 1u) % 65536u);
                         }
 
-                        if (opcode == 128)
+                        if (opcode == FtpOpCode.ACK)
                         {
                             byte dataSize = ftpMsg.payload[4];
                             uint dataOffset = BitConverter.ToUInt32(ftpMsg.payload, 8);
@@ -752,7 +752,7 @@ namespace GcsX.Services
                             _ftpSeqNumber = (ushort)((seqNum + 1u) % 65536u);
                         }
 
-                        if (opcode == 128)
+                        if (opcode == FtpOpCode.ACK)
                         {
                             byte dataSize = ftpMsg.payload[4];
                             uint dataOffset = BitConverter.ToUInt32(ftpMsg.payload, 8);
