@@ -34,7 +34,7 @@ namespace GcsX.Views
         private TileLayer? _baseLayer;
         private LogAnalysisViewModel? _viewModel;
         private bool _pendingFit;
-        private double _stripHeight = 130;
+        private double _stripHeight = LogFlightStripLayout.DefaultHeight;
         private MapProvider _provider;
         private MapLayerType _layerType;
 
@@ -193,7 +193,7 @@ namespace GcsX.Views
         private void RestoreStripHeight()
         {
             _stripHeight = LogFlightStripLayout.Normalize(_viewModel?.Main?.LogFlightStripHeight
-                                                          ?? 130);
+                                                          ?? LogFlightStripLayout.DefaultHeight);
             ApplyStripRowHeight();
         }
 
@@ -205,7 +205,7 @@ namespace GcsX.Views
             RowDefinition row = LayoutRoot.RowDefinitions[StripRowIndex];
             // When hidden, MinHeight must drop to 0 as well, or the 130 px minimum would keep the
             // row open.
-            row.MinHeight = show ? 130 : 0;
+            row.MinHeight = show ? LogFlightStripLayout.MinHeight : 0;
             row.Height = new GridLength(show ? _stripHeight : 0, GridUnitType.Pixel);
         }
 

@@ -13,6 +13,7 @@ using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Styling;
 using GcsX.Controls;
+using GcsX.Utils;
 using GcsX.ViewModels;
 using Mapsui.UI.Avalonia;
 
@@ -84,7 +85,7 @@ public partial class LogFlightMapControl : UserControl
         LayoutRoot = Register(new Grid(), "LayoutRoot");
         LayoutRoot.RowDefinitions.Add(new RowDefinition(1, GridUnitType.Star) { MinHeight = 140 });
         LayoutRoot.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
-        LayoutRoot.RowDefinitions.Add(new RowDefinition(130, GridUnitType.Pixel) { MinHeight = 130, MaxHeight = 600 });
+        LayoutRoot.RowDefinitions.Add(new RowDefinition(LogFlightStripLayout.DefaultHeight, GridUnitType.Pixel) { MinHeight = LogFlightStripLayout.MinHeight, MaxHeight = LogFlightStripLayout.MaxHeight });
         Content = LayoutRoot;
 
         // Map area
@@ -292,7 +293,7 @@ public partial class LogFlightMapControl : UserControl
             CornerRadius = new CornerRadius(8),
             Padding = new Thickness(10, 8, 10, 8),
         }, "StripBorder");
-        Grid.SetRow(StripBorder, 2);
+        Grid.SetRow(StripBorder, StripRowIndex);
         StripBorder.Bind(Visual.IsVisibleProperty, new Binding("HasScrubState"));
         BindResource(StripBorder, Border.BackgroundProperty, "SurfaceBrush");
         BindResource(StripBorder, Border.BorderBrushProperty, "PanelBorderBrush");
@@ -370,7 +371,7 @@ public partial class LogFlightMapControl : UserControl
         StripGrid.Children.Add(rcColumn);
 
         var spacer = new Border { Background = new ImmutableSolidColorBrush(0x00FFFFFF) };
-        Grid.SetColumn(spacer, 3);
+        Grid.SetColumn(spacer, MessageFillerColumnIndex);
         StripGrid.Children.Add(spacer);
 
         MessageSplitter = Register(new GridSplitter
@@ -389,9 +390,9 @@ public partial class LogFlightMapControl : UserControl
             BorderThickness = new Thickness(1),
             CornerRadius = new CornerRadius(6),
             Padding = new Thickness(8, 4, 8, 4),
-            MinWidth = 160,
+            MinWidth = LogFlightStripLayout.MinMessageWidth,
         }, "MessageBorder");
-        Grid.SetColumn(MessageBorder, 5);
+        Grid.SetColumn(MessageBorder, MessageColumnIndex);
         BindResource(MessageBorder, Border.BackgroundProperty, "SurfaceAltBrush");
         BindResource(MessageBorder, Border.BorderBrushProperty, "PanelBorderBrush");
 

@@ -562,7 +562,7 @@ internal sealed partial class MapController
             // The first point has no previous point and keeps a segment of 0. After that, a move
             // under 2 m adds nothing to the trail.
             segmentMeters = HaversineMeters(_trailLastLat, _trailLastLon, lat, lon);
-            if (segmentMeters < 2) return; // 2m 미만 이동은 기록하지 않음
+            if (segmentMeters < TrailMinPointSpacingMeters) return; // 2m 미만 이동은 기록하지 않음
         }
 
         // Outside replay the time is double.MaxValue. Every later TruncateTrailTo call then counts

@@ -256,7 +256,7 @@ internal sealed partial class MapController
                     var ddx = pos.X - _leftPressPos.X;
                     var ddy = pos.Y - _leftPressPos.Y;
                     // 6 px is the drag threshold, compared squared to avoid a square root.
-                    if ((ddx * ddx + ddy * ddy) > 6 * 6) _leftDragged = true;
+                    if ((ddx * ddx + ddy * ddy) > ClickMoveThreshold * ClickMoveThreshold) _leftDragged = true;
                 }
             }
             else

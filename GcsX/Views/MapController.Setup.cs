@@ -348,8 +348,8 @@ internal sealed partial class MapController
                 cX = 14135490.0;
                 cY = 4518375.0;
                 var resolvedResolutions = navigator.Resolutions;
-                cRes = (resolvedResolutions != null && resolvedResolutions.Count > 5)
-                    ? resolvedResolutions[5]
+                cRes = (resolvedResolutions != null && resolvedResolutions.Count > DefaultZoomLevel)
+                    ? resolvedResolutions[DefaultZoomLevel]
                     : DefaultZoomResolution;
             }
 
@@ -454,10 +454,10 @@ internal sealed partial class MapController
         // top of the ones before it.
         UpdateMapLayer();
 
-        // Resolutions[5] is available because the override above always produces 22 entries.
+        // Resolutions[DefaultZoomLevel] is available because the override above always produces 22 entries.
         mapControl.Map.Navigator.CenterOnAndZoomTo(
             new MPoint(14135490.0, 4518375.0),
-            mapControl.Map.Navigator.Resolutions[5]);
+            mapControl.Map.Navigator.Resolutions[DefaultZoomLevel]);
 
         TargetLayer = new WritableLayer { Name = "Target", Style = null };
         mapControl.Map.Layers.Add(TargetLayer);
