@@ -592,7 +592,7 @@ namespace GcsX.Services
                     double secSinceData = (now - _lastDataTicks) / 1000.0;
                     // The bit rate is only updated inside the read loop. The monitor forces it to
                     // 0 after 5 s without data, so a silent caster does not show the last rate.
-                    if (secSinceData >= 5.0 && _bps != 0)
+                    if (secSinceData >= NtripLinkPolicy.NoDataSeconds && _bps != 0)
                     {
                         _bps = 0;
                         BpsReceived?.Invoke(0);
@@ -600,7 +600,7 @@ namespace GcsX.Services
 
                     // Link status reports a stall only if the last injection failed and none has
                     // succeeded for 2 s, so a single failed send does not raise it.
-                    bool stalled = _lastInjectFailed && (now - _lastInjectOkTicks) / 1000.0 >= 2.0;
+                    bool stalled = _lastInjectFailed && (now - _lastInjectOkTicks) / 1000.0 >= NtripLinkPolicy.InjectFailSeconds;
                     bool noFix = !TryGetFreshFix(out _, out _, out _, out _, out _);
                     LinkStatusChanged?.Invoke(new NtripLinkStatus(_injectedBytes, _injectedFrames, _droppedBytes, _droppedFrames, _oversizeFrames, _filteredFrames, secSinceData, stalled, noFix, _vrsMountpoint));
                 }

@@ -116,7 +116,7 @@ public partial class MainViewModel
             // Gives the vehicle time to go down before the first attempt, so the attempt does not
             // reach the link that is about to drop.
             await Task.Delay(TimeSpan.FromSeconds(3), token);
-            var deadline = DateTime.UtcNow.AddSeconds(60);
+            var deadline = DateTime.UtcNow.AddSeconds(RebootReconnectTimeoutSeconds);
             int attempt = 0;
             while (!token.IsCancellationRequested && DateTime.UtcNow < deadline)
             {
@@ -153,8 +153,6 @@ public partial class MainViewModel
 
             await Dispatcher.UIThread.InvokeAsync(() =>
             {
-                // The message prints RebootReconnectTimeoutSeconds, while the loop deadline above
-                // is fixed at 60 seconds.
                 StatusText = IsConnected
                     ? "재부팅 후 재연결되었습니다."
                     : $"재부팅 후 {RebootReconnectTimeoutSeconds}초 내에 재연결하지 못했습니다. 수동으로 연결해 주세요.";

@@ -352,15 +352,15 @@ namespace GcsX.ViewModels
             // There are two data-gap tiers. From 5 s a short notice is shown, and from 30 s a
             // longer message that suggests reconnecting. The tiers are exclusive, so at 42 s only
             // the 30 s text appears.
-            if (s.SecondsSinceData >= 30)
+            if (s.SecondsSinceData >= NtripLinkPolicy.StalledSeconds)
                 parts.Add($"데이터 중단 {s.SecondsSinceData:F0}초 — 캐스터가 보정 데이터를 보내지 않습니다. '연결 해제' 후 다시 연결하세요.");
-            else if (s.SecondsSinceData >= 5)
+            else if (s.SecondsSinceData >= NtripLinkPolicy.NoDataSeconds)
                 parts.Add($"데이터 없음 {s.SecondsSinceData:F0}초");
             if (s.InjectFailing)
                 parts.Add("기체 미연결 — 보정 데이터 버려지는 중");
             // For a VRS mountpoint the fix-wait notice is shown at once. For other mountpoints it
             // appears only after at least 5 s without data.
-            if (s.WaitingForFix && (s.VrsMountpoint || s.SecondsSinceData >= 5))
+            if (s.WaitingForFix && (s.VrsMountpoint || s.SecondsSinceData >= NtripLinkPolicy.NoDataSeconds))
                 parts.Add("기체 GPS 3D fix 대기 중 — 위치(GGA)를 보내지 않았습니다. VRS 마운트포인트는 위치를 받기 전에는 보정 데이터를 보내지 않습니다.");
             // The connection line is always added after the warnings, so warnings appear above it.
             string baseline = _connectedWithTls ? "Connected (TLS encrypted)" : "Connected (plaintext)";
