@@ -8,6 +8,7 @@ using MAVLink;
 using Avalonia.Threading;
 using GcsX.Models;
 using GcsX.Services;
+using GcsX.Utils;
 
 namespace GcsX.ViewModels
 {
@@ -125,7 +126,7 @@ namespace GcsX.ViewModels
             Compass1.IsCalibrating = false;
             Compass2.IsCalibrating = false;
             Compass3.IsCalibrating = false;
-            MainViewModel.LogCustomMavLinkMessage("[지자기 캘리브레이션] 중단: " + reason, 3);
+            MainViewModel.LogCustomMavLinkMessage("[지자기 캘리브레이션] 중단: " + reason, SeverityLevel.Error);
             TtsService.Instance.SpeakAsync("지자기 캘리브레이션 실패", false);
         }
 
@@ -154,7 +155,7 @@ namespace GcsX.ViewModels
             CompassCalRebootRequired = false;
             CompassCalStatus = "기체를 모든 방향으로 천천히 회전시키세요 (각 면이 위·아래·양옆·앞·뒤를 향하도록).";
             IsCompassCalRunning = true;
-            MainViewModel.LogCustomMavLinkMessage("지자기 캘리브레이션 시작 명령 전송 (DO_START_MAG_CAL)", 6);
+            MainViewModel.LogCustomMavLinkMessage("지자기 캘리브레이션 시작 명령 전송 (DO_START_MAG_CAL)", SeverityLevel.Info);
             // The watchdog is armed before the start command is awaited, so a board that never
             // answers and never reports still ends the run after 45 s.
             ArmCompassWatchdog();
@@ -198,7 +199,7 @@ namespace GcsX.ViewModels
             _compassCalRun++; // 이후 도착하는 ACK를 무시한다
             if (MainViewModel.IsConnected)
             {
-                MainViewModel.LogCustomMavLinkMessage("지자기 캘리브레이션 취소 명령 전송 (DO_CANCEL_MAG_CAL)", 6);
+                MainViewModel.LogCustomMavLinkMessage("지자기 캘리브레이션 취소 명령 전송 (DO_CANCEL_MAG_CAL)", SeverityLevel.Info);
                 MainViewModel.MavLinkService.SendCommandLong(
                     (ushort)MAV_CMD.DO_CANCEL_MAG_CAL, 0, 0, 1, 0, 0, 0, 0);
             }
@@ -233,7 +234,7 @@ namespace GcsX.ViewModels
         {
             if (!IsCompassCalRunning)
             {
-                MainViewModel.LogCustomMavLinkMessage($"[HandleMagCalProgress] 실행 중이 아님: 수신 무시 (compass={p.compass_id}, progress={p.completion_pct}%)", 6);
+                MainViewModel.LogCustomMavLinkMessage($"[HandleMagCalProgress] 실행 중이 아님: 수신 무시 (compass={p.compass_id}, progress={p.completion_pct}%)", SeverityLevel.Info);
                 return;
             }
 

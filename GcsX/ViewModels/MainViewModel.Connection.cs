@@ -12,6 +12,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using GcsX.Models;
 using GcsX.Services;
+using GcsX.Utils;
 using Avalonia.Threading;
 using SkiaSharp;
 using Mapsui.Nts;
@@ -668,7 +669,7 @@ public partial class MainViewModel : ViewModelBase, IParametersViewModel, IDispo
         Dispatcher.UIThread.Post(() =>
         {
             StatusText = "기체가 재부팅되었습니다 — 파라미터를 다시 읽습니다.";
-            LogCustomMavLinkMessage("[REBOOT] 기체 재부팅 감지. 파라미터를 재다운로드합니다.", 3);
+            LogCustomMavLinkMessage("[REBOOT] 기체 재부팅 감지. 파라미터를 재다운로드합니다.", SeverityLevel.Error);
             // This flag is reset so that parameter detection for the rebooted board runs again.
             _paramsRequestedOnDetection = false;
             Setup.NotifyConnectionChanged();

@@ -516,7 +516,7 @@ namespace GcsX.ViewModels
                 // holds them.
                 recorder.Stop();
                 StatusText = $"Telemetry log saved: {segmentNote} ({packets:N0} packets, {bytes / 1024.0 / 1024.0:F1} MB)";
-                LogCustomMavLinkMessage($"[TLOG] 기록 종료: {path} (세그먼트 {segments}개)", 6);
+                LogCustomMavLinkMessage($"[TLOG] 기록 종료: {path} (세그먼트 {segments}개)", SeverityLevel.Info);
             }
             else
             {
@@ -532,7 +532,7 @@ namespace GcsX.ViewModels
                 {
                     _mavLinkService.Tlog.Start(filePath);
                     StatusText = "Recording telemetry log: " + name;
-                    LogCustomMavLinkMessage("[TLOG] 기록 시작: " + filePath, 6);
+                    LogCustomMavLinkMessage("[TLOG] 기록 시작: " + filePath, SeverityLevel.Info);
                 }
                 catch (Exception ex)
                 {
@@ -556,7 +556,7 @@ namespace GcsX.ViewModels
             Dispatcher.UIThread.Post(() =>
             {
                 StatusText = message;
-                LogCustomMavLinkMessage("[TLOG] " + message, 3);
+                LogCustomMavLinkMessage("[TLOG] " + message, SeverityLevel.Error);
                 OnPropertyChanged(nameof(IsTlogRecording));
                 OnPropertyChanged(nameof(TlogButtonText));
             });

@@ -399,7 +399,7 @@ public partial class MainViewModel : ViewModelBase, IParametersViewModel, IDispo
         };
     }
 
-    public void LogCustomMavLinkMessage(string text, byte severity = 6)
+    public void LogCustomMavLinkMessage(string text, byte severity = SeverityLevel.Info)
     {
         var (sevText, sevColor) = GetSeverityInfo(severity);
 
@@ -609,7 +609,7 @@ public partial class MainViewModel : ViewModelBase, IParametersViewModel, IDispo
             }
             catch (Exception ex)
             {
-                LogCustomMavLinkMessage($"[MAG_CAL_PROGRESS] 에러: {ex.Message}", 3);
+                LogCustomMavLinkMessage($"[MAG_CAL_PROGRESS] 에러: {ex.Message}", SeverityLevel.Error);
             }
         }
         else if (packet.msgid == 192) // MAG_CAL_REPORT
@@ -626,7 +626,7 @@ public partial class MainViewModel : ViewModelBase, IParametersViewModel, IDispo
             }
             catch (Exception ex)
             {
-                LogCustomMavLinkMessage($"[MAG_CAL_REPORT] 에러: {ex.Message}", 3);
+                LogCustomMavLinkMessage($"[MAG_CAL_REPORT] 에러: {ex.Message}", SeverityLevel.Error);
             }
         }
         else if (packet.msgid == 25) // GPS_STATUS

@@ -361,7 +361,7 @@ public partial class MainViewModel : ViewModelBase, IParametersViewModel, IDispo
 
         _paramSetChangeRefetchPending = true;
         StatusText = $"파라미터 구성이 변경되었습니다 ({reason}) — 목록을 다시 읽는 중...";
-        LogCustomMavLinkMessage($"[PARAM] 파라미터 집합 변경 감지: {reason}. 재다운로드합니다.", 6);
+        LogCustomMavLinkMessage($"[PARAM] 파라미터 집합 변경 감지: {reason}. 재다운로드합니다.", SeverityLevel.Info);
 
         var timer = new Avalonia.Threading.DispatcherTimer
         {

@@ -64,7 +64,7 @@ namespace GcsX.ViewModels
                     Replay.LoadSource(player, name);
                 }
                 StatusText = "로그 재생 준비: " + name;
-                LogCustomMavLinkMessage("[REPLAY] 재생 로드: " + path, 6);
+                LogCustomMavLinkMessage("[REPLAY] 재생 로드: " + path, SeverityLevel.Info);
             }
             catch (Exception ex)
             {

@@ -326,7 +326,7 @@ public partial class MainViewModel : ViewModelBase, IParametersViewModel, IDispo
             // current zones are logged again.
             foreach (var z in newZones.Count > 0 ? newZones : breachedZones)
             {
-                LogCustomMavLinkMessage($"[AIRSPACE] 비행금지구역 진입: {z.Id} - {z.Name}", 3);
+                LogCustomMavLinkMessage($"[AIRSPACE] 비행금지구역 진입: {z.Id} - {z.Name}", SeverityLevel.Error);
             }
 
             if (CanSpeakVehicleAlerts)
