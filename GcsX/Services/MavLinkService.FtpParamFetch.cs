@@ -423,7 +423,7 @@ public partial class MavLinkService
                     while (startRetries < 3 && !cancellationToken.IsCancellationRequested)
                     {
                         LogFtpDebug($"[FetchParametersViaFtpAsync-Recovery] OpenFile attempt {startRetries + 1}...");
-                        recoveryOpenResp = await SendFtpRequestAsync(4, 0, 0, (byte)pathBytes.Length, pathBytes, cancellationToken, 3);
+                        recoveryOpenResp = await SendFtpRequestAsync(FtpOpCode.OPEN_FILE_RO, 0, 0, (byte)pathBytes.Length, pathBytes, cancellationToken, 3);
                         if (recoveryOpenResp.HasValue && recoveryOpenResp.Value.payload[3] == FtpOpCode.ACK) break;
                         await SendFtpRequestAsync(FtpOpCode.RESET_SESSIONS, 0, 0, 0, null, cancellationToken, 3);
                         await Task.Delay(300, cancellationToken);
