@@ -263,14 +263,15 @@ public sealed class GlbModel
             }
 
         if (m.Skins.Count > 0)
+        {
             foreach (var p in m.Primitives)
                 if (p.Joints.Length > 0) { p.SkinIndex = 0; m.IsSkinned = true; }
-        if (m.Skins.Count > 0)
             foreach (var node in m.Nodes)
                 if (node.Mesh >= 0 && node.Skin >= 0 && node.Skin < m.Skins.Count)
                     for (int k = 0; k < m.Primitives.Count; k++)
                         if (primMesh[k] == node.Mesh && m.Primitives[k].Joints.Length > 0)
                             m.Primitives[k].SkinIndex = node.Skin;
+        }
 
         // VRM humanoid bone map: bone name -> node index.
         if (root.TryGetProperty("extensions", out var exts))
