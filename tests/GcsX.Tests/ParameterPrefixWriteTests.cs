@@ -26,7 +26,9 @@ public sealed class ParameterPrefixWriteTests
             vm.MavLinkService.ParameterReceived += (name, value, _, _) => { if (name == "RTL_ALT") echoed = value; };
             var notLanded = await vm.WriteParametersVerifiedAsync([("RTL_ALT", 2500f)]);
             Assert.Empty(notLanded);
-            Assert.Equal(2500f, echoed);
+            // The verified write resumes as soon as its own handler has seen the echo, which can be
+            // before this handler, later in the same event, has run.
+            Assert.True(await Until(() => echoed == 2500f), $"vehicle reports RTL_ALT = {echoed}");
             Assert.Equal(2500f, vm.Parameters["RTL_ALT"]);
             return 0;
         }, CancellationToken.None);
