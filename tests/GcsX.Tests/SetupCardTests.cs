@@ -80,12 +80,14 @@ public class SetupCardTests
         await HeadlessApp.Session.Dispatch<int>(async () =>
         {
             using var vm = new MainViewModel(new NullSpeechService());
+            // The card, made before the link comes up, lists its motors when the connection changes.
+            // (Opening it through the setup menu would be saved as the last setup section, and the
+            // next test's main window would start on it.)
+            var card = vm.Setup.MotorTestCard;
             await Connect(vm, port);
             Assert.True(await Until(() => vm.IsConnected && vm.FlightMode != "—"), vm.StatusText);
 
             // Stop is pressed while Test All still has motors to start, 100 ms apart.
-            vm.SelectSetupViewCommand.Execute("MotorTest");
-            var card = vm.Setup.MotorTestCard;
             Assert.True(await Until(() => card.Motors.Count > 0));
             var testAll = card.TestAllMotorsCommand.ExecuteAsync(null);
             await Task.Delay(50);
