@@ -86,6 +86,9 @@ namespace GcsX.Services
         public string KindLabel => "DataFlash";
 
         private readonly object _lock = new();
+        /// <summary>Held by a playback tick and by ApplyStateAt from picking their rows to their
+        /// last dispatch, so the two never interleave their messages.</summary>
+        private readonly object _dispatchLock = new();
         private double _speed = 1.0;
         public double Speed
         {
@@ -192,39 +195,43 @@ namespace GcsX.Services
         /// text streams also re-emit their recent history.</summary>
         public void ApplyStateAt(double seconds, bool rebuildHistory)
         {
-            double tActual = Math.Clamp(seconds, 0.0, _duration) + _t0;
-            var pending = new List<(double t, MAVLinkMessage msg)>();
-            foreach (var ch in _channels)
+            lock (_dispatchLock)
             {
-                int li = ch.LastAtOrBefore(tActual);
-                if (li < 0) continue;
-                // Only text streams rebuild history, capped at the last MessageHistoryLimit rows
-                // up to and including li; every other channel sends just its current row.
-                int first = (ch.IsHistory && rebuildHistory) ? Math.Max(0, li - MessageHistoryLimit + 1) : li;
-                for (int i = first; i <= li; i++)
+                double tActual = Math.Clamp(seconds, 0.0, _duration) + _t0;
+                var pending = new List<(double t, MAVLinkMessage msg)>();
+                // The rows are picked and LastIndex is recorded under the lock, as the playback
+                // loop does, so neither thread sees the other's channels half updated.
+                lock (_lock)
                 {
-                    var m = ch.Build(i, tActual);
-                    if (m != null) pending.Add((ch.Times[i], m));
-                }
+                    foreach (var ch in _channels)
+                    {
+                        int li = ch.LastAtOrBefore(tActual);
+                        if (li < 0) continue;
+                        // Only text streams rebuild history, capped at the last MessageHistoryLimit rows
+                        // up to and including li; every other channel sends just its current row.
+                        int first = (ch.IsHistory && rebuildHistory) ? Math.Max(0, li - MessageHistoryLimit + 1) : li;
+                        for (int i = first; i <= li; i++)
+                        {
+                            var m = ch.Build(i, tActual);
+                            if (m != null) pending.Add((ch.Times[i], m));
+                        }
 
-                // Recording li here keeps the playback loop from re-sending the rows this call
-                // just dispatched.
-                ch.LastIndex = li;
+                        // Recording li here keeps the playback loop from re-sending the rows this call
+                        // just dispatched.
+                        ch.LastIndex = li;
+                    }
+                    _position = Math.Clamp(seconds, 0.0, _duration);
+                    _basePos = _position;
+                    _baseWallMs = Environment.TickCount64;
+                }
+                // Listeners are told to reset before any rebuilt message is dispatched, so the fresh
+                // state lands on cleared views.
+                StateReset?.Invoke(seconds, rebuildHistory);
+                // Messages from all channels go out in log-time order, not channel order, so a
+                // consumer sees them interleaved as they were recorded.
+                foreach (var (_, m) in pending.OrderBy(x => x.t))
+                    try { _dispatch(m); } catch (Exception) { }
             }
-            // Messages are built outside the lock; only the clock fields are updated under it.
-            lock (_lock)
-            {
-                _position = Math.Clamp(seconds, 0.0, _duration);
-                _basePos = _position;
-                _baseWallMs = Environment.TickCount64;
-            }
-            // Listeners are told to reset before any rebuilt message is dispatched, so the fresh
-            // state lands on cleared views.
-            StateReset?.Invoke(seconds, rebuildHistory);
-            // Messages from all channels go out in log-time order, not channel order, so a
-            // consumer sees them interleaved as they were recorded.
-            foreach (var (_, m) in pending.OrderBy(x => x.t))
-                try { _dispatch(m); } catch (Exception) { }
         }
 
         private void Run(int token)
@@ -235,57 +242,65 @@ namespace GcsX.Services
             while (true)
             {
                 double pos;
-                lock (_lock)
-                {
-                    // Pause, Stop, Dispose and a later Play all bump _runToken, so this check is
-                    // what ends a superseded loop even if _playing is true again.
-                    if (token != _runToken || !_playing) break;
-                    pos = CurrentVirtualLocked();
-                    // Reaching the end stops playback and pins the position at the duration; Play
-                    // later restarts from zero when it finds the position there.
-                    if (pos >= _duration)
-                    {
-                        _position = _duration;
-                        _basePos = _duration;
-                        _playing = false;
-                        break;
-                    }
-
-                    _position = pos;
-                }
-                double tActual = pos + _t0;
+                bool ended = false;
                 var pending = new List<(double t, MAVLinkMessage msg)>();
-                foreach (var ch in _channels)
+                // A tick holds _dispatchLock from reading the clock to its last dispatch, so an
+                // ApplyStateAt (a seek) can't send its reset between this tick's rows.
+                lock (_dispatchLock)
                 {
-                    int li = ch.LastAtOrBefore(tActual);
-                    // Nothing is sent when no row has been reached yet or the newest row was
-                    // already sent, so a slow channel is not repeated every tick.
-                    if (li < 0 || li == ch.LastIndex) continue;
-                    if (ch.IsHistory)
+                    lock (_lock)
                     {
-                        // Every message dated inside the window this tick just crossed goes out,
-                        // not just the one at its right edge, capped at the history limit.
-                        int from = Math.Max(ch.LastIndex + 1, li - MessageHistoryLimit + 1);
-                        for (int i = from; i <= li; i++)
+                        // Pause, Stop, Dispose and a later Play all bump _runToken, so this check is
+                        // what ends a superseded loop even if _playing is true again.
+                        if (token != _runToken || !_playing) break;
+                        pos = CurrentVirtualLocked();
+                        // Reaching the end stops playback and pins the position at the duration; this
+                        // last tick still sends the rows up to the end. Play later restarts from zero
+                        // when it finds the position there.
+                        if (pos >= _duration)
                         {
-                            var m = ch.Build(i, tActual);
-                            if (m != null) pending.Add((ch.Times[i], m));
+                            pos = _duration;
+                            _basePos = _duration;
+                            _playing = false;
+                            ended = true;
+                        }
+
+                        _position = pos;
+                        double tActual = pos + _t0;
+                        foreach (var ch in _channels)
+                        {
+                            int li = ch.LastAtOrBefore(tActual);
+                            // Nothing is sent when no row has been reached yet or the newest row was
+                            // already sent, so a slow channel is not repeated every tick.
+                            if (li < 0 || li == ch.LastIndex) continue;
+                            if (ch.IsHistory)
+                            {
+                                // Every message dated inside the window this tick just crossed goes out,
+                                // not just the one at its right edge, capped at the history limit.
+                                int from = Math.Max(ch.LastIndex + 1, li - MessageHistoryLimit + 1);
+                                for (int i = from; i <= li; i++)
+                                {
+                                    var m = ch.Build(i, tActual);
+                                    if (m != null) pending.Add((ch.Times[i], m));
+                                }
+                            }
+                            else
+                            {
+                                var m = ch.Build(li, tActual);
+                                if (m != null) pending.Add((ch.Times[li], m));
+                            }
+
+                            ch.LastIndex = li;
                         }
                     }
-                    else
-                    {
-                        var m = ch.Build(li, tActual);
-                        if (m != null) pending.Add((ch.Times[li], m));
-                    }
 
-                    ch.LastIndex = li;
+                    // A handler that throws is ignored so one failing consumer cannot stop the replay
+                    // thread.
+                    foreach (var (_, m) in pending.OrderBy(x => x.t))
+                        try { _dispatch(m); } catch (Exception) { }
                 }
 
-                // A handler that throws is ignored so one failing consumer cannot stop the replay
-                // thread.
-                foreach (var (_, m) in pending.OrderBy(x => x.t))
-                    try { _dispatch(m); } catch (Exception) { }
-
+                if (ended) break;
                 Thread.Sleep(tickMs);
             }
         }

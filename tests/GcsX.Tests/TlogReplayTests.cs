@@ -1,4 +1,5 @@
 using GcsX.Services;
+using GcsX.Utils;
 using MAVLink;
 using Xunit;
 
@@ -46,5 +47,25 @@ public class TlogReplayTests
         player.Load(DataPath("sample.tlog"));
         player.ApplyStateAt(0.15, rebuildHistory: false);
         Assert.Equal(new uint[] { 0, 30 }, seen.Select(m => m.msgid).ToArray());
+    }
+
+    [Fact]
+    public void DataFlashReplay_PlayedToItsEnd_SendsTheLogsLastRows()
+    {
+        var seen = new List<MAVLinkMessage>();
+        using var source = DataFlashReplaySource.TryCreate(LogParser.ParseLogFile(DataPath("flight.bin")), m => { lock (seen) seen.Add(m); })!;
+        source.Speed = 32;
+        source.Play();
+
+        // flight.bin ends with the DISARMED event at 31 s, the last row of the log: once playback has stopped at
+        // the end, the last heartbeat sent shows the vehicle disarmed (the one before, at 15 s, is armed).
+        bool DisarmedAtTheEnd()
+        {
+            lock (seen)
+                return !source.IsPlaying && seen.Last(m => m.data is mavlink_heartbeat_t).data is mavlink_heartbeat_t hb
+                    && (hb.base_mode & (byte)MAV_MODE_FLAG.MAV_MODE_FLAG_SAFETY_ARMED) == 0;
+        }
+        Assert.True(SpinWait.SpinUntil(DisarmedAtTheEnd, TimeSpan.FromSeconds(10)));
+        Assert.Equal(source.DurationSeconds, source.PositionSeconds);
     }
 }
