@@ -658,9 +658,9 @@ namespace GcsX.Controls
                              mode == MascotMotion.Wave || mode == MascotMotion.Nod || mode == MascotMotion.Jump))
                 mode = MascotMotion.Float;
 
-            // Modes without their own pose use the arms-down base pose; a null pose makes
-            // UploadBones pick the baked clip or rest pose.
-            Dictionary<int, float[]> bp = skinned ? BasePose(hb) : null;
+            // Modes without their own pose use the arms-down base pose, unless a baked clip plays;
+            // a null pose makes UploadBones pick the baked clip or rest pose.
+            Dictionary<int, float[]> bp = skinned && !AnimateBaked ? BasePose(hb) : null;
 
             switch (mode)
             {
