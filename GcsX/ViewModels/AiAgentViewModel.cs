@@ -369,6 +369,7 @@ public partial class AiAgentViewModel : ViewModelBase
         }
 
         OAuthAccessToken = result.Item1.access_token;
+        OAuthIdToken = result.Item1.id_token;
         if (!string.IsNullOrEmpty(result.Item1.refresh_token))
         {
             OAuthRefreshToken = result.Item1.refresh_token;
@@ -1048,6 +1049,7 @@ public partial class AiAgentViewModel : ViewModelBase
                     if (refreshError == null && newTokens != null)
                     {
                         OAuthAccessToken = newTokens.access_token;
+                        OAuthIdToken = newTokens.id_token;
                         if (!string.IsNullOrEmpty(newTokens.refresh_token))
                             OAuthRefreshToken = newTokens.refresh_token;
                         RecordTokenExpiry(newTokens);
@@ -1112,7 +1114,21 @@ public partial class AiAgentViewModel : ViewModelBase
                             string? nextReply;
                             UsageMetadataItem nextUsage;
                             string? nextErr;
-                            if (AiProvider == "Groq")
+                            if (AiProvider == "AIS Server")
+                            {
+                                // The AIS server keeps no history, so the follow-up asks the question
+                                // again together with the requested data.
+                                var result = await _aiAgentService.GenerateAisChatContentAsync(
+                                    AisServerMode == "Share"
+                                        ? "https://ais-pre.example/api/chat"
+                                        : "https://ais-dev.example/api/chat",
+                                    new JsonRpcRequest { Params = new JsonRpcParams { message = msg + "\n\n" + requestPrompt } },
+                                    OAuthIdToken, _cts.Token);
+                                nextReply = result.Item1;
+                                nextUsage = result.Item2;
+                                nextErr = result.Item3;
+                            }
+                            else if (AiProvider == "Groq")
                             {
                                 var currentGroqKey = GroqApiKey;
                                 var currentGroqModelId = string.IsNullOrWhiteSpace(GroqModelId) ? "llama-3.3-70b-versatile" : GroqModelId;

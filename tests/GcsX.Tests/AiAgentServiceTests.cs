@@ -1,7 +1,10 @@
 using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Text.Json.Nodes;
 using GcsX.Models;
 using GcsX.Services;
+using GcsX.ViewModels;
 using Xunit;
 
 namespace GcsX.Tests;
@@ -122,5 +125,71 @@ public class AiAgentServiceTests
             """{"jsonrpc":"2.0","id":1001,"error":{"code":-32001,"message":"quota exceeded"}}""")));
         var (_, _, rpcError) = await failing.GenerateAisChatContentAsync("http://localhost:9/api/chat", payload, null, default);
         Assert.Contains("quota exceeded", rpcError);
+    }
+
+    [Fact]
+    public async Task AisChat_in_the_program_renews_the_id_token_and_answers_a_request_tag_through_the_AIS_server()
+    {
+        // A local token endpoint and AIS server: the AIS server takes only the renewed id token, and its first answer
+        // asks for a parameter with a request tag. Gemini is the wrong service and refuses.
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var baseUrl = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}";
+        probe.Stop();
+        using var server = new HttpListener();
+        server.Prefixes.Add(baseUrl + "/");
+        server.Start();
+        _ = Task.Run(async () =>
+        {
+            while (server.IsListening)
+            {
+                HttpListenerContext ctx;
+                try { ctx = await server.GetContextAsync(); } catch (Exception) { return; }
+                var body = await new StreamReader(ctx.Request.InputStream).ReadToEndAsync();
+                var (status, json) = ctx.Request.Url!.AbsolutePath switch
+                {
+                    "/token" => (200, """{"access_token":"ya29.new","expires_in":3600,"id_token":"id.new"}"""),
+                    "/ais" when ctx.Request.Headers["Authorization"] != "Bearer id.new" =>
+                        (401, """{"jsonrpc":"2.0","id":1001,"error":{"code":401,"message":"Invalid or expired id token"}}"""),
+                    "/ais" when body.Contains("battery capacity?") && body.Contains("Requested Parameter Data") =>
+                        (200, """{"jsonrpc":"2.0","id":1001,"result":{"message":"BATT_CAPACITY is not loaded yet."}}"""),
+                    "/ais" => (200, """{"jsonrpc":"2.0","id":1001,"result":{"message":"[REQUEST: PARAM BATT_CAPACITY]"}}"""),
+                    _ => (403, """{"error":{"code":403,"message":"wrong service"}}"""),
+                };
+                ctx.Response.StatusCode = status;
+                await ctx.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(json));
+                ctx.Response.Close();
+            }
+        });
+        var settings = new[] { AiAgentService.AisChatUrlEnvVar, AiAgentService.GeminiBaseUrlEnvVar, AuthService.TokenEndpointEnvVar };
+        Environment.SetEnvironmentVariable(settings[0], baseUrl + "/ais");
+        Environment.SetEnvironmentVariable(settings[1], baseUrl + "/gemini");
+        Environment.SetEnvironmentVariable(settings[2], baseUrl + "/token");
+        using var vm = new MainViewModel(new NullSpeechService());
+        var ai = vm.AiAgent;
+        // The start's own session restore runs in the background; it finds no refresh token yet and must be past that
+        // check before the test signs in, or it renews the tokens itself.
+        await Task.Delay(500);
+        var saved = (ai.UserEmail, ai.OAuthClientId, ai.OAuthAccessToken, ai.OAuthIdToken, ai.OAuthRefreshToken, ai.AiProvider);
+        try
+        {
+            // Signed in over an hour ago: the access token and the id token that came with it have both expired.
+            ai.UserEmail = "pilot@example.com";
+            ai.OAuthClientId = "cid.apps";
+            ai.OAuthAccessToken = "ya29.old";
+            ai.OAuthIdToken = "id.old";
+            ai.OAuthRefreshToken = "1//refresh";
+            ai.AiProvider = "AIS Server";
+            ai.ChatInputText = "battery capacity?";
+            await ai.SendChatMessageCommand.ExecuteAsync(null);
+
+            Assert.Null(ai.ErrorMessage);
+            Assert.Equal("BATT_CAPACITY is not loaded yet.", ai.ChatMessages.Last().Message);
+        }
+        finally
+        {
+            (ai.UserEmail, ai.OAuthClientId, ai.OAuthAccessToken, ai.OAuthIdToken, ai.OAuthRefreshToken, ai.AiProvider) = saved;
+            foreach (var setting in settings) Environment.SetEnvironmentVariable(setting, null);
+        }
     }
 }
