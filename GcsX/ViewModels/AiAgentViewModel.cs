@@ -273,6 +273,10 @@ public partial class AiAgentViewModel : ViewModelBase
     // ── AIS Server Provider Computed Properties ──────────────────────────────
     public bool IsOpenRouterProvider => AiProvider == "OpenRouter";
     public bool IsAisProvider => AiProvider == "AIS Server";
+    /// <summary>The AIS chat endpoint of the chosen server mode.</summary>
+    private string AisChatBaseUrl => AisServerMode == "Share"
+        ? "https://ais-pre.example/api/chat"
+        : "https://ais-dev.example/api/chat";
 
     // ── Google OAuth 2.0 Settings (AIS Server Integration) ──────────────────
     [ObservableProperty]
@@ -607,10 +611,6 @@ public partial class AiAgentViewModel : ViewModelBase
     {
         try
         {
-            var aisBaseUrl = AisServerMode == "Share" 
-                ? "https://ais-pre.example/api/chat"
-                : "https://ais-dev.example/api/chat";
-
             var payload = new JsonRpcRequest
             {
                 id = 1001,
@@ -624,7 +624,7 @@ public partial class AiAgentViewModel : ViewModelBase
             using var cts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(5));
             // A 5 s timeout keeps a dead server from holding up startup. All errors are swallowed,
             // so the meter just stays empty.
-            var (_, usage, _) = await _aiAgentService.GenerateAisChatContentAsync(aisBaseUrl, payload, OAuthIdToken, cts.Token);
+            var (_, usage, _) = await _aiAgentService.GenerateAisChatContentAsync(AisChatBaseUrl, payload, OAuthIdToken, cts.Token);
             
             if (usage != null && usage.used != null && usage.total != null && usage.total > 0)
             {
@@ -893,10 +893,6 @@ public partial class AiAgentViewModel : ViewModelBase
 
             if (AiProvider == "AIS Server")
             {
-                var aisBaseUrl = AisServerMode == "Share" 
-                    ? "https://ais-pre.example/api/chat"
-                    : "https://ais-dev.example/api/chat";
-                
                 var aisParams = new List<CustomParamItem>();
                 if (_parent.Parameters.Count > 0)
                 {
@@ -986,7 +982,7 @@ public partial class AiAgentViewModel : ViewModelBase
                 };
 
                 var aisResult = await _aiAgentService.GenerateAisChatContentAsync(
-                    aisBaseUrl, aisPayload, OAuthIdToken, _cts.Token);
+                    AisChatBaseUrl, aisPayload, OAuthIdToken, _cts.Token);
                 reply = aisResult.Item1;
                 usage = aisResult.Item2;
                 error = aisResult.Item3;
@@ -1119,9 +1115,7 @@ public partial class AiAgentViewModel : ViewModelBase
                                 // The AIS server keeps no history, so the follow-up asks the question
                                 // again together with the requested data.
                                 var result = await _aiAgentService.GenerateAisChatContentAsync(
-                                    AisServerMode == "Share"
-                                        ? "https://ais-pre.example/api/chat"
-                                        : "https://ais-dev.example/api/chat",
+                                    AisChatBaseUrl,
                                     new JsonRpcRequest { Params = new JsonRpcParams { message = msg + "\n\n" + requestPrompt } },
                                     OAuthIdToken, _cts.Token);
                                 nextReply = result.Item1;
